@@ -111,7 +111,7 @@ namespace Pelralin.App
                 return;
             try
             {
-                _dl = LayoutEngine.Lay(_ed.T, _data, DocPrint.Measurer,
+                _dl = Pelralin.Core.Printing.LayoutEngine.Lay(_ed.T, _data, DocPrint.Measurer,
                     new LayoutOptions { ReserveMarker = true });
             }
             catch (Exception ex)

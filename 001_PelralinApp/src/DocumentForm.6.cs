@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
-using Pelralin.App.Properties;
 using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using Pelralin.Core.Data;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Localization;
 using Pelralin.Core.Services;

@@ -434,7 +434,7 @@ namespace Pelralin.App
         {
             if (_cur == null) return null;
             var data = SampleData();
-            return LayoutEngine.Lay(ReportFrames.ForSample(_cur, data), data, M,
+            return Pelralin.Core.Printing.LayoutEngine.Lay(ReportFrames.ForSample(_cur, data), data, M,
                 new LayoutOptions { ReserveMarker = true });
         }
 

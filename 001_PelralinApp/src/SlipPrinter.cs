@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
+using Pelralin.Core.Domain;
 using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 

@@ -1,5 +1,4 @@
 using Pelralin.Core.Domain;
-using Pelralin.Core.Models;
 
 namespace Pelralin.Core.Infrastructure
 {

@@ -8,17 +8,6 @@ using Pelralin.Core.Services;
 
 namespace Pelralin.Core.Licensing
 {
-    public enum LicenseState
-    {
-        Valid,
-        Missing,           // no license file yet
-        Corrupt,           // unreadable / not a license file
-        BadSignature,      // tampered, or signed with a key this build does not trust
-        WrongProduct,      // product/edition mismatch
-        WrongDevice,       // machine signals do not match the license
-        Expired,           // trial license whose end date passed
-    }
-
     public sealed class LicenseStatus
     {
         public LicenseState State;

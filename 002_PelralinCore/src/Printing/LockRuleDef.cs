@@ -11,8 +11,6 @@ using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Services;
 using Pelralin.Core.Printing;
 using Pelralin.Core.EditionModules;
-using Pelralin.Core.Dashboards;
-using Pelralin.Core.UI;
 namespace Pelralin.Core.Printing {
 /// <summary>3.31.1 dependency rule: a register, the groups of bindings it needs, the condition
 /// under which it applies and its captions. Bindings lists every binding of every group.</summary>

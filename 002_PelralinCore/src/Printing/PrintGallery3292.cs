@@ -7,8 +7,6 @@ using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Services;
 using Pelralin.Core.Printing;
 using Pelralin.Core.EditionModules;
-using Pelralin.Core.Dashboards;
-using Pelralin.Core.UI;
 namespace Pelralin.Core.Printing {
 /// <summary>3.29.2 - keys of the gallery's print designs.</summary>
 public static class PrintGallery3292 {

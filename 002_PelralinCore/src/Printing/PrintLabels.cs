@@ -15,8 +15,6 @@ using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Services;
 using Pelralin.Core.Printing;
 using Pelralin.Core.EditionModules;
-using Pelralin.Core.Dashboards;
-using Pelralin.Core.UI;
 namespace Pelralin.Core.Printing {
 /// <summary>One resolved name in both languages.</summary>
 public sealed class LabelPair {

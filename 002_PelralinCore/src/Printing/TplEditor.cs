@@ -1078,7 +1078,8 @@ namespace Pelralin.Core.Printing
             Do("template", t =>
             {
                 string fam = t.Family, paper = t.Paper;
-                var kinds = t.Kinds.ToList(), dts = t.DocTypes.ToList();
+                var kinds = t.Kinds.ToList();
+                var dts = t.DocTypes.ToList();
                 change(t);
                 t.Family = fam;
                 t.Paper = paper;

@@ -260,7 +260,7 @@ namespace Pelralin.Core.Services
             var whs = new MasterService(_s).Warehouses();
             // A warehouse is defaulted for stock-moving types and also for types without lines;
             // with no warehouses defined it stays null.
-            if (dt.Stock != StockEffect.None || !dt.Lines) d.WarehouseId = whs.Count > 0 ? whs[0].Id : (int?)null;
+            if (dt.Stock != StockEffect.None || dt.Lines != LineKind.Items) d.WarehouseId = whs.Count > 0 ? whs[0].Id : (int?)null;
             var banks = new MasterService(_s).CashBanks();
             if (banks.Count > 0 && (dt.HasPayMode || dt.HasCashBank))
                 d.CashBankId = (banks.Find(x => x.Kind == "C") ?? banks[0]).Id;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Pelralin.Core.Api;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Localization;

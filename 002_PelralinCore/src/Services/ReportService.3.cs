@@ -1,5 +1,5 @@
 using System; using System.Collections.Generic; using System.Data; using System.IO; using System.Linq;
-using Pelralin.Core.Domain; using Pelralin.Core.Infrastructure; using Pelralin.Core.Localization; using Pelralin.Core.Security;
+using Pelralin.Core.Domain; using Pelralin.Core.Infrastructure; using Pelralin.Core.Localization;
 namespace Pelralin.Core.Services
 {
     public sealed partial class ReportService

@@ -10,8 +10,6 @@ namespace Pelralin.Core.Services
     // كل تقرير يولّد عبر نتيجة موحدة، و الرقابة تتم داخل الخدمة نفسها كي لا تتجاوز نداءً بعينه الواجهة
     public sealed partial class ReportService
     {
-        private Db Db { get { return _s.Db; } }
-
         public ReportService(Session s) { _s = s; }
 
         private static string Range(System.DateTime from, System.DateTime to)

@@ -1409,8 +1409,8 @@ namespace Pelralin.Core.Services {
                 foreach (int pb in new[] { 1, 7, 8, 9 })
                     if (f.Box[pb].Diff != 0)
                         res.FooterLines.Add(L.T("vr.portalDiff", pb, Money.F(f.Box[pb].Vat), Money.F(f.Box[pb].PortalVat), Money.F(f.Box[pb].Diff)));
-                foreach (VatCorrection c in f.Corrections)
-                    res.FooterLines.Add(L.T("vr.corrLine", P(c.ForFrom, c.ForTo), Money.F(c.OutputDiff), Money.F(c.InputDiff), c.Reason));
+                foreach (VatCorrection vc in f.Corrections)
+                    res.FooterLines.Add(L.T("vr.corrLine", P(vc.ForFrom, vc.ForTo), Money.F(vc.OutputDiff), Money.F(vc.InputDiff), vc.Reason));
                 res.FooterLines.Add(L.T("vr.recon"));
                 foreach (VatCheck ck in f.Checks) res.FooterLines.Add("  " + ck.Id + "  " + ck.Text);
                 // Blocking issues and warnings print before informational ones.

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Pelralin.Core;
-using Pelralin.Core.Data;
 using Pelralin.Core.Domain;
 using Pelralin.Core.EditionModules.Laundry;
 using Pelralin.Core.Localization;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Pelralin.App.Reports;
 using Pelralin.Core.Domain;
 using Pelralin.Core.EditionModules.Pharmacy;
 using Pelralin.Core.Localization;

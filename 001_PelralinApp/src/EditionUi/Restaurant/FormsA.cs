@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using Pelralin.Core.Domain;
 using Pelralin.Core.EditionModules.Restaurant;
 using Pelralin.Core.Localization;
-using Pelralin.Core.Reports;
 using Pelralin.Core.Services;
 
 namespace Pelralin.App.EditionUi.Restaurant

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Pelralin.Core.Db;
 using Pelralin.Core.EditionModules.Restaurant;
 using Pelralin.Core.Localization;
 using Pelralin.Core.Services;

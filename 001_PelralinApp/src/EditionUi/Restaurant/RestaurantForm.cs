@@ -5,7 +5,6 @@ using System.Drawing.Printing;
 using System.Linq;
 using System.Windows.Forms;
 using Pelralin.App;
-using Pelralin.App.Editions;
 using Pelralin.Core.Domain;
 using Pelralin.Core.EditionModules.Restaurant;
 using Pelralin.Core.Localization;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Pelralin.App.UI;
 using Pelralin.Core.Domain;
 using Pelralin.Core.EditionModules.Restaurant;
 using Pelralin.Core.Localization;

@@ -1,4 +1,3 @@
-using Pelralin.Core.Billing;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Printing;

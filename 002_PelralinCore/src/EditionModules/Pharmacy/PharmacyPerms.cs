@@ -1,9 +1,6 @@
 using Pelralin.Core.Domain;
 using Pelralin.Core.VendorLink;
-using Pelralin.Core.Glass;
 using Pelralin.Core.Infrastructure;
-using Pelralin.Core.Sms;
-using Pelralin.Core.WhatsappSender;
 
 namespace Pelralin.Core.EditionModules.Pharmacy
 {

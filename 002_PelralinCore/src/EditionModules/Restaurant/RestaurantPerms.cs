@@ -1,9 +1,7 @@
 using System;
 using System.Net.Sockets;
-using Pelralin.Core.Billing;
 using Pelralin.Core.Domain;
 using Pelralin.Core.EditionModules;
-using Pelralin.Core.Glass;
 using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Printing;
 using Pelralin.Core.Services;
