@@ -253,7 +253,6 @@ namespace Pelralin.Core.Infrastructure
             finally
             {
                 if (_sqlTx != null) _sqlTx.Dispose();
-                if (_jetTx != null) _jetTx.Dispose();
                 _sqlTx = null; _jetTx = null;
                 Leave();
             }
