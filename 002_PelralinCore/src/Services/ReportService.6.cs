@@ -20,7 +20,7 @@ namespace Pelralin.Core.Services
             var bal = Db.Query(@"SELECT ItemId, SUM(QtyIn-QtyOut) AS Q, SUM(IIF(QtyIn>0,CostAmount,-CostAmount)) AS V
                 FROM StockMoves WHERE MoveDate<=?" + (warehouseId.HasValue ? " AND WarehouseId=" + warehouseId.Value : "") + " GROUP BY ItemId", x => new { I = Db.I(x, "ItemId"), Q = Db.D(x, "Q"), V = Db.D(x, "V") }, asOf.Date).ToDictionary(x => x.I);
             var units = new MasterService(_s).Units().ToDictionary(u => u.Id);
-            foreach (var it in new ItemService(_s).List().Where(i => i.IsStock))
+            foreach (var it in new ItemService(_s).List(false).Where(i => i.IsStock))
             {
                 decimal q = bal.ContainsKey(it.Id) ? bal[it.Id].Q : 0;
                 if (q == 0 && !includeZero) continue;
@@ -47,7 +47,7 @@ namespace Pelralin.Core.Services
             var bal = Db.Query(@"SELECT ItemId, SUM(QtyIn-QtyOut) AS Q, SUM(IIF(QtyIn>0,CostAmount,-CostAmount)) AS V
                 FROM StockMoves GROUP BY ItemId", x => new { I = Db.I(x, "ItemId"), Q = Db.D(x, "Q"), V = Db.D(x, "V") }).ToDictionary(x => x.I);
             decimal tv = 0, mv = 0;
-            foreach (var it in new ItemService(_s).List().Where(i => i.IsStock))
+            foreach (var it in new ItemService(_s).List(false).Where(i => i.IsStock))
             {
                 // Stock items with no moves at all are left out; items whose moves net to zero
                 // still appear.
@@ -199,7 +199,7 @@ namespace Pelralin.Core.Services
             var inv = new InventoryService(_s);
             foreach (var it in new ItemService(_s).List(true).Where(i => i.IsStock))
             {
-                decimal q = inv.OnHand(it.Id);
+                decimal q = inv.OnHand(it.Id, null);
                 // A limit of zero or less means no limit is set, so such items never appear in
                 // either report.
                 bool hit = belowMin ? (it.MinQty > 0 && q < it.MinQty) : (it.MaxQty > 0 && q > it.MaxQty);

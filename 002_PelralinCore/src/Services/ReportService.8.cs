@@ -14,14 +14,14 @@ namespace Pelralin.Core.Services
         {
             var r = new ReportResult { Title = L.T("rpt.vat"), Subtitle = Range(from, to) };
             r.Col(L.T("col.description"), ColKind.Text, 3).Col(L.T("col.net"), ColKind.Money, 1.2f).Col(L.T("col.vat"), ColKind.Money, 1.2f);
-            Func<string, object[], List<VatLine>> qL = (where, args) => Db.Query(
+            Func<string, object[], List<VatReturnService.Ln>> qL = (where, args) => Db.Query(
                 "SELECT d.DocType AS T, d.ZeroReason AS ZR, l.TaxCategory AS K, l.VatRate AS R, l.VatNonRecoverable AS NR, SUM(l.NetAmount) AS N, SUM(l.VatAmount) AS V FROM DocLines l INNER JOIN Documents d ON d.Id=l.DocumentId WHERE d.DocType IN ('SI','SR','SD','PI','PR') AND (d.ImportVat IS NULL OR d.ImportVat='') AND " + where + " GROUP BY d.DocType, d.ZeroReason, l.TaxCategory, l.VatRate, l.VatNonRecoverable",
-                x => new VatLine { T = Db.S(x, "T"), ZR = Db.S(x, "ZR"), K = Db.S(x, "K"), R = Db.D(x, "R"), NR = Db.B(x, "NR"), N = Db.D(x, "N"), V = Db.D(x, "V") }, args);
+                x => new VatReturnService.Ln { T = Db.S(x, "T"), ZR = Db.S(x, "ZR"), K = Db.S(x, "K"), R = Db.D(x, "R"), NR = Db.B(x, "NR"), N = Db.D(x, "N"), V = Db.D(x, "V") }, args);
             var lines = qL("(d.Status=? OR d.Status=?) AND d.DocDate>=? AND d.DocDate<=?", new object[] { "P", "C", from.Date, to.Date });
             foreach (var vl in qL("d.Status=? AND d.CancelDate>=? AND d.CancelDate<=?", new object[] { "C", from.Date, to.Date })) { vl.N = -vl.N; vl.V = -vl.V; lines.Add(vl); }
-            Func<string, object[], List<VatLine>> qA = (where, args) => Db.Query(
+            Func<string, object[], List<VatReturnService.Ln>> qA = (where, args) => Db.Query(
                 "SELECT d.DocType AS T, s.ZeroReason AS ZR, a.TaxCategory AS K, a.VatRate AS R, SUM(a.NetAmount) AS N, SUM(a.VatAmount) AS V FROM (DocAdvances a INNER JOIN Documents d ON d.Id=a.DocumentId) INNER JOIN Documents s ON s.Id=a.AdvanceDocId WHERE " + where + " GROUP BY d.DocType, s.ZeroReason, a.TaxCategory, a.VatRate",
-                x => new VatLine { T = Db.S(x, "T"), ZR = Db.S(x, "ZR"), K = Db.S(x, "K"), R = Db.D(x, "R"), N = -Db.D(x, "N"), V = -Db.D(x, "V") }, args);
+                x => new VatReturnService.Ln { T = Db.S(x, "T"), ZR = Db.S(x, "ZR"), K = Db.S(x, "K"), R = Db.D(x, "R"), N = -Db.D(x, "N"), V = -Db.D(x, "V") }, args);
             var advs = qA("(d.Status=? OR d.Status=?) AND d.DocDate>=? AND d.DocDate<=?", new object[] { "P", "C", from.Date, to.Date });
             foreach (var va in qA("d.Status=? AND d.CancelDate>=? AND d.CancelDate<=?", new object[] { "C", from.Date, to.Date })) { va.N = -va.N; va.V = -va.V; advs.Add(va); }
             lines.AddRange(advs);

@@ -755,7 +755,7 @@ namespace Pelralin.Core.Services {
             f.Checks.Add(new VatCheck { Id = "I10", Expected = 0, Actual = inn, Ok = inn == 0,
                 Text = L.T("vr.chk.I10", Money.Dt(rec.To)) + ": " + Money.F(inn) + (inn == 0 ? "  ✓" : "  " + L.T("vr.chk.I10items")) });
         }
-        private sealed class Ln {
+        internal sealed class Ln {
             public int Id;
             public string T, ZR, K;                // type, held zero-rated reason, tax category
             public DateTime DD;
