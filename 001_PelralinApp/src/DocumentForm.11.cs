@@ -131,7 +131,7 @@ public sealed partial class DocumentForm : Form
             var it = RequireLineItem();
             DateTime from, to;
             LinePeriod(out from, out to);
-            LineMain.Report(IsPurchaseSide ? ReportDefs.ItemPurchases : ReportDefs.ItemSales, f => f.SetItem(it.Id, from, to));
+            LineMain.Report(IsPurchaseSide ? ReportDefs.ItemPurchases : ReportDefs.ItemSales, f => f.SetItem(it.Id, from, to, null));
         }
 
         /// <summary>Items window for the line item, with that item selected.</summary>

@@ -65,8 +65,10 @@ namespace Pelralin.Core.Services
             if (due != null && !(due is DBNull)) contra.Add(Convert.ToInt32(due));
             foreach (var doc in lines.GroupBy(x => x.Id))
             {
-                bool clears = doc.Any(x => x.A == outAcc && x.Dr > 0 || x.A == inAcc && x.Cr > 0);
-                bool settles = clears && (doc.Any(x => contra.Contains(x.A)) || doc.Any(x => x.A == outAcc) && doc.Any(x => x.A == inAcc));
+                // Judged on the voucher's own lines (a cancellation's reversal lines swap the sides).
+                var own = doc.Where(x => !x.R).ToList();
+                bool clears = own.Any(x => x.A == outAcc && x.Dr > 0 || x.A == inAcc && x.Cr > 0);
+                bool settles = clears && (own.Any(x => contra.Contains(x.A)) || own.Any(x => x.A == outAcc) && own.Any(x => x.A == inAcc));
                 int no = doc.First().No;
                 if (settles) { if (!res.Skipped.Contains(no)) res.Skipped.Add(no); continue; }
                 // Only the VAT-account lines dated in the period count.
