@@ -30,6 +30,7 @@ namespace Pelralin.App
         // an update from a file is not on the site the SYSTEM task downloads from
         static bool _imported;
         static bool _busy;
+        static string _notice;
 
         static UpdateAgent()
         {
@@ -208,7 +209,9 @@ namespace Pelralin.App
             string v;
             using (var db = Db.Open(AppState.CompanyPath)) v = Pelralin.Core.Updates.MaintenanceNotice.Get(db);
             string text = v == null ? null : L.T("upd.maintenance", v);
-            if (text != PendingNotice) Notice(text);
+            if (text == _notice) return;
+            _notice = text;
+            Notice(text);
         }
 
         // The outcome of the last update, shown once after the restart.
@@ -297,16 +300,17 @@ namespace Pelralin.App
                         lock (gate) { done = true; if (gaveUp) Post(later); }
                     }
                 });
-                f.Show(owner);
-                for (;;)
+                // the form closes itself once the work is done or Later was pressed
+                var poll = new System.Windows.Forms.Timer { Interval = 100 };
+                poll.Tick += delegate
                 {
-                    lock (gate) { if (done) break; }
-                    if (f.LaterClicked || f.IsDisposed) break;
-                    Application.DoEvents();
-                    Thread.Sleep(30);
-                }
-                f.Done();
-                f.Close();
+                    bool d;
+                    lock (gate) d = done;
+                    if (d || f.LaterClicked) { poll.Stop(); f.Done(); f.Close(); }
+                };
+                f.Shown += delegate { poll.Start(); };
+                f.ShowDialog(owner);
+                poll.Dispose();
             }
             lock (gate) { if (!done) gaveUp = true; return done; }
         }
