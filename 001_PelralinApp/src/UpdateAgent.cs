@@ -71,8 +71,10 @@ namespace Pelralin.App
                 return;
             if (r != null)
             {
-                Offer(r);
+                // offered to the status bar only after the question, so it is not asked twice
+                Ready = r;
                 if (Ui.Confirm(L.T("upd.confirmNow", UpdateVersion.Text(r.Version), r.Manifest.Notes))) InstallNowAndExit(true);
+                Offer(r);
             }
             else if (UpdateClient.LastSetupOffer != null) OfferSetup(owner, UpdateClient.LastSetupOffer);
             else Ui.Info(msg ?? L.T("upd.none"));
@@ -92,8 +94,9 @@ namespace Pelralin.App
             {
                 if (r == null) { Ui.Error(L.T("upd.refused", error)); return; }
                 _imported = true;
-                Offer(r);
+                Ready = r;
                 if (Ui.Confirm(L.T("upd.fileOk", UpdateVersion.Text(r.Version), r.Manifest.Notes))) InstallNowAndExit(true);
+                Offer(r);
             };
             if (Behind(owner, L.T("upd.checking"), null,
                     delegate { try { r = UpdateClient.ImportBundle(file); } catch (Exception e) { error = e.Message; } }, done))
