@@ -263,9 +263,7 @@ namespace Pelralin.App
                     {
                         // Any parse failure, whatever its kind, surfaces only as the single "not
                         // an authorisation" message.
-                        doc = SignedDoc.Parse(File.ReadAllText(path, Encoding.UTF8),
-                            "-----BEGIN MEHWAR ZATCA PHASE2 AUTHORISATION-----",
-                            "-----END MEHWAR ZATCA PHASE2 AUTHORISATION-----");
+                        doc = SignedDoc.Parse(File.ReadAllText(path, Encoding.UTF8), Phase2.AuthBegin, Phase2.AuthEnd);
                     }
                     catch
                     {

@@ -14,7 +14,7 @@ namespace Pelralin.App
     public sealed class ZatcaStatusForm : Form
     {
         /// <summary>مَنفذ الإرسال إلى الهيئة.</summary>
-        public static IZatcaTransport Transport;
+        public static IZatcaTransport Transport = new ZatcaHttp();
 
         private Pelralin.Core.Services.Session S { get { return AppState.Session; } }
         private readonly Label _summary = new Label { AutoSize = true, MaximumSize = new Size(900, 0), Margin = new Padding(8), Font = Ui.BoldFont, UseMnemonic = false, Name = "summary" };

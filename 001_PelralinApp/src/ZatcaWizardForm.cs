@@ -39,7 +39,7 @@ namespace Pelralin.App
         /// <summary>
         /// Shared transport passed to every onboarding call; it is set from outside the form.
         /// </summary>
-        public static IZatcaTransport Transport;
+        public static IZatcaTransport Transport = new ZatcaHttp();
 
         private readonly TextBox _cn = Ui.Txt(420);
         private readonly TextBox _serial = Ui.Txt(420);

@@ -53,8 +53,7 @@ namespace Pelralin.Core.Zatca
             {
                 // A parse failure of any kind becomes a single message, so the caller never sees
                 // parser exceptions.
-                doc = SignedDoc.Parse(authText, "-----BEGIN MEHWAR ZATCA PHASE2 AUTHORISATION-----",
-                    "-----END MEHWAR ZATCA PHASE2 AUTHORISATION-----");
+                doc = SignedDoc.Parse(authText, Phase2.AuthBegin, Phase2.AuthEnd);
             }
             catch
             {
