@@ -153,6 +153,7 @@ namespace Pelralin.Core.Zatca
                 if (r.Errors.Count == 0 && Str(j, "message") != "") r.Errors.Add(Str(j, "message"));
             }
             r.Status = Str(j, clearanceStatus == "1" ? "clearanceStatus" : "reportingStatus");
+            if (r.Status == "" && clearanceStatus == null) r.Status = Str(j, "clearanceStatus");
             if (r.Status == "" && v != null) r.Status = Str(v, "status");
             // 200 = accepted, 202 = accepted with warnings.
             r.Accepted = res.Status == 200 || res.Status == 202;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text;
@@ -91,7 +92,7 @@ namespace Pelralin.Core.Zatca
             doc.LoadXml(xml);
             XmlNamespaceManager ns = Ns(doc);
             foreach (string x in new[] { "/*/ext:UBLExtensions", "/*/cac:Signature", "/*/cac:AdditionalDocumentReference[cbc:ID='QR']" })
-                foreach (XmlNode n in doc.SelectNodes(x, ns)) n.ParentNode.RemoveChild(n);
+                foreach (XmlNode n in doc.SelectNodes(x, ns).Cast<XmlNode>().ToList()) n.ParentNode.RemoveChild(n);
             var t = new XmlDsigC14NTransform(false);
             t.LoadInput(doc);
             using (var s = (Stream)t.GetOutput(typeof(Stream)))
