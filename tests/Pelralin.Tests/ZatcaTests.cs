@@ -104,7 +104,7 @@ namespace Pelralin.Tests
                 Assert.Equal(KnownHash, Convert.ToBase64String(ZatcaSigner.InvoiceHash(s.Xml)));
                 Assert.Contains("<ds:DigestValue>" + KnownHash + "</ds:DigestValue>", s.Xml);
                 Assert.Contains("<ds:X509SerialNumber>4242</ds:X509SerialNumber>", s.Xml);
-                Assert.DoesNotContain(UblWriter.ExtMarker, s.Xml);
+                Assert.DoesNotContain("<!--", s.Xml);
 
                 Dictionary<int, byte[]> q = Tlv(s.Qr);
                 Assert.Equal(Enumerable.Range(1, 9), q.Keys.OrderBy(k => k));
