@@ -247,7 +247,7 @@ namespace Pelralin.App
             if (rowIndex >= _grid.Rows.Count || _grid.Rows[rowIndex].IsNewRow)
                 rowIndex = _grid.Rows.Add();
             var row = _grid.Rows[rowIndex];
-            if (_dt.Lines == LineKind.Item)
+            if (_dt.Lines == LineKind.Items)
             {
                 // رصيد الصنف من حركات المستودعات.
                 var qty = S.Db.Query("SELECT ItemId, SUM(QtyIn-QtyOut) AS Q FROM StockMoves GROUP BY ItemId",

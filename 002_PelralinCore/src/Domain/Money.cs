@@ -118,6 +118,14 @@ namespace Pelralin.Core.Domain
         public static bool Valid(string c) { return c == Standard || c == Zero || c == Exempt || c == OutOfScope; }
     }
 
+    /// <summary>Document type codes of <see cref="DocType.All"/>, by code and by name.</summary>
+    public static class DocTypes
+    {
+        public const string SI = "SI", SR = "SR", SD = "SD", PI = "PI", PR = "PR", RV = "RV", PV = "PV", TR = "TR";
+        public const string Sales = SI, SalesReturn = SR, Purchase = PI, Receipt = RV, Payment = PV, Journal = "JV",
+                            Quote = "QT", SalesOrder = "SO", PurchaseOrder = "PO", VatReturn = "VR";
+    }
+
     /// <summary>
     /// A static descriptor of one document type, listing which lines it carries, its stock effect,
     /// its party kind and whether it posts.

@@ -160,7 +160,7 @@ public static class Phase2
       .Add("company.name", s.Company.NameAr).Add("company.id", LegalIdOf(s.Company))
       .Add("company.vat", s.Company.VatNo).Add("company.uid", s.Company.CompanyUid)
       .Add("license", lic.License.LicenseId)
-      .Add("device.policy", DeviceIdentity.Policy.ToString(CultureInfo.InvariantCulture));
+      .Add("device.policy", DeviceIdentity.PolicyVersion.ToString(CultureInfo.InvariantCulture));
     // Every current device signal goes into the request under "device.", so the returned
     // entitlement can be matched against this machine.
     foreach (KeyValuePair<string, string> p in DeviceIdentity.Current())
@@ -213,7 +213,7 @@ public static class Phase2
       return "ملف التفعيل صادر لقاعدة بيانات شركة أخرى (لا يُنقل بين الشركات).";
     // The device policy must match exactly; signals gathered under another policy are not compared
     // at all.
-    if (f.Get("device.policy") != DeviceIdentity.Policy.ToString(CultureInfo.InvariantCulture))
+    if (f.Get("device.policy") != DeviceIdentity.PolicyVersion.ToString(CultureInfo.InvariantCulture))
       return "صيغة ربط الجهاز في ملف التفعيل غير مدعومة.";
     string why;
     if (!DeviceIdentity.Matches(Signals(f), DeviceIdentity.Current(), out why))
@@ -311,7 +311,7 @@ public static class Phase2
       .Add("entitlement", e.Payload.Get("entitlement"))
       .Add("company.name", s.Company.NameAr).Add("company.id", LegalIdOf(s.Company))
       .Add("company.vat", s.Company.VatNo).Add("company.uid", s.Company.CompanyUid)
-      .Add("device.policy", DeviceIdentity.Policy.ToString(CultureInfo.InvariantCulture));
+      .Add("device.policy", DeviceIdentity.PolicyVersion.ToString(CultureInfo.InvariantCulture));
     foreach (KeyValuePair<string, string> p in DeviceIdentity.Current())
       f.Add("device." + p.Key, p.Value);
     // The challenge goes into the code so the vendor's document can be tied back to this exact

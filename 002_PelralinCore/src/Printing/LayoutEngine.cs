@@ -364,7 +364,7 @@ namespace Pelralin.Core.Printing
             }
 
             // Omitted / failed: a visible word, never a half-written code.
-            if (_d.Qr != QrState.Omitted && _d.QrText.Length > 0)
+            if (_d.Qr != QrState.None && _d.QrText.Length > 0)
             {
                 // The fallback text is 10 smaller than the style size, but never below the
                 // minimum. It wraps inside the element and may grow the element.

@@ -172,7 +172,7 @@ namespace Pelralin.Core.Printing
             if (sf == null) return new List<string> { Short, Worst };
             // Credit and debit notes on a fiscal family use the family's note variant set in place
             // of its regular one.
-            return sf.Fiscal && (docType == DocType.SR || docType == DocType.SD)
+            return sf.Fiscal && (docType == DocTypes.SR || docType == DocTypes.SD)
                 ? sf.NoteVariants.ToList() : sf.Variants.ToList();
         }
 
@@ -201,8 +201,8 @@ namespace Pelralin.Core.Printing
             bool cust = sales && kind == "Standard";
             bool worst = variant == Worst;
             var p = new PrintData { DocType = docType, Fiscal = sales, Standard = cust, Phase2 = phase2,
-                Qr = sales ? QrState.Fiscal : QrState.None, QrPayload = sales ? SampleQr : "" };
-            p.IsNote = docType == DocType.SR || docType == DocType.SD;
+                Qr = sales ? QrState.Code : QrState.None, QrPayload = sales ? SampleQr : "" };
+            p.IsNote = docType == DocTypes.SR || docType == DocTypes.SD;
             var v = p.Values;
             v["Company.NameAr"] = worst ? new string('م', 20) + " شركة المحور التجارية للتجارة العامة والمقاولات والصيانة والتشغيل والتوريدات المحدودة " + new string('ب', 20) : "شركة المحور التجارية";
             v["Company.NameEn"] = "Al Mehwar Trading Co.";
@@ -230,9 +230,9 @@ namespace Pelralin.Core.Printing
                 // A credit or debit note takes its title from the note type, whatever the kind.
                 // Otherwise a standard kind gives a tax invoice and any other kind gives a
                 // simplified one.
-                v["Doc.KindTitle"] = L.In(true, p.IsNote ? (docType == DocType.SR ? "doc.creditNote" : "doc.debitNote") : (cust ? "doc.taxInvoice" : "doc.simplifiedTaxInvoice"));
-                v["Doc.KindTitleEn"] = L.In(false, p.IsNote ? (docType == DocType.SR ? "doc.creditNote" : "doc.debitNote") : (cust ? "doc.taxInvoice" : "doc.simplifiedTaxInvoice"));
-                v["Doc.TypeTitle"] = p.IsNote ? (docType == DocType.SR ? "مرتجع" : "إشعار مدين") : "بيع";
+                v["Doc.KindTitle"] = L.In(true, p.IsNote ? (docType == DocTypes.SR ? "doc.creditNote" : "doc.debitNote") : (cust ? "doc.taxInvoice" : "doc.simplifiedTaxInvoice"));
+                v["Doc.KindTitleEn"] = L.In(false, p.IsNote ? (docType == DocTypes.SR ? "doc.creditNote" : "doc.debitNote") : (cust ? "doc.taxInvoice" : "doc.simplifiedTaxInvoice"));
+                v["Doc.TypeTitle"] = p.IsNote ? (docType == DocTypes.SR ? "مرتجع" : "إشعار مدين") : "بيع";
             }
             else v["Doc.TypeTitle"] = DocType.Get(docType).Name(true);
             if (quote)
@@ -334,7 +334,7 @@ namespace Pelralin.Core.Printing
                 v["Purchase.ImportVatBase"] = 12999999.99m; v["Purchase.ImportVatRate"] = 15m; v["Purchase.ImportVatAmount"] = 1950000.00m;
                 v["Purchase.LandedCost"] = 123456.78m;
             }
-            if (docType == DocType.PR) { v["Doc.SourceNo"] = "1041"; v["Doc.SourceDate"] = new DateTime(2026, 3, 1); }
+            if (docType == DocTypes.PR) { v["Doc.SourceNo"] = "1041"; v["Doc.SourceDate"] = new DateTime(2026, 3, 1); }
             p.Logo = new byte[] { 0x89 };
 
             // Non-sales families stop here, so the pay, tax wording and QR keys are set only for
@@ -423,7 +423,7 @@ namespace Pelralin.Core.Printing
                 // A payment voucher puts its amount in the debit column and a receipt voucher in
                 // the credit column. Any other account-line type leaves both at zero and only
                 // fills Line.Amount.
-                bool dr = docType == DocType.PV, cr = docType == DocType.RV;   // journal lines carry their own side
+                bool dr = docType == DocTypes.PV, cr = docType == DocTypes.RV;   // journal lines carry their own side
                 for (int i = 1; i <= n; i++)
                 {
                     // In the worst case 12345678.12 / 8 = 1543209.765, which Math.Round's default
@@ -475,7 +475,7 @@ namespace Pelralin.Core.Printing
             else
             {
                 v["Doc.Warehouse"] = worst ? "المستودع الرئيسي للمواد الخام وقطع الغيار - المنطقة الصناعية الثانية" : "المستودع الرئيسي";
-                if (docType == DocType.TR) v["Doc.ToWarehouse"] = worst ? "مستودع الفرع الشمالي للتوزيع والتخزين المبرد" : "مستودع 2";
+                if (docType == DocTypes.TR) v["Doc.ToWarehouse"] = worst ? "مستودع الفرع الشمالي للتوزيع والتخزين المبرد" : "مستودع 2";
                 decimal qtyT = 0, costT = 0;
                 for (int i = 1; i <= n; i++)
                 {

@@ -53,7 +53,7 @@ namespace Pelralin.Core.Services
             foreach (DocLine ln in d.Lines)
             {
                 ln.LineNum = n++;
-                if (t.Lines != DocLineMode.Money)
+                if (t.Lines != LineKind.Accounts)
                 {
                     // A factor of zero or less is reset to 1 so BaseQty never collapses to zero or
                     // flips sign.
@@ -171,7 +171,7 @@ namespace Pelralin.Core.Services
                 }
             }
 
-            d.SubTotal = t.Lines == DocLineMode.Money ? tot : sub;
+            d.SubTotal = t.Lines == LineKind.Accounts ? tot : sub;
             // Advance set-off (ESK-ADV-1.1): the gross settled by slips reduces what the invoice owes.
             d.Prepaid = d.Advances == null ? 0 : d.Advances.Sum(a => a.NetAmount + a.VatAmount);
             d.DiscountTotal = disc;

@@ -36,7 +36,7 @@ namespace Pelralin.Core.Services
                     if (forPosting) CheckPartyRules(d, p);
                 }
             }
-            if (dt.Lines == DocLineMode.Item && dt.Posts && d.WarehouseId == null)
+            if (dt.Lines == LineKind.Items && dt.Posts && d.WarehouseId == null)
                 throw new BusinessException(L.T("err.noWarehouse"));
             if (dt.Stock == StockEffect.Transfer)
             {
@@ -75,7 +75,7 @@ namespace Pelralin.Core.Services
             foreach (var l in d.Lines)
             {
                 n++;
-                if (dt.Lines == DocLineMode.Item)
+                if (dt.Lines == LineKind.Items)
                 {
                     if (l.ItemId == null) throw new BusinessException(L.T("err.noItem", n));
                     // A stock count allows a counted quantity of zero. Count lines skip the

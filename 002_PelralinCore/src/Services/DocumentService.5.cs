@@ -395,11 +395,11 @@ namespace Pelralin.Core.Services
         {
             if (!d.Type.HasVat || (d.DocType != DocTypes.Sales && d.DocType != DocTypes.SalesReturn
                 && d.DocType != "SD")) return;
-            foreach (var cat in new[] { TaxCategory.ZeroRated, TaxCategory.Exempt })
+            foreach (var cat in new[] { TaxCat.Zero, TaxCat.Exempt })
             {
                 // Only categories that actually occur on the lines get a reason.
                 if (!d.Lines.Any(l => l.TaxCategory == cat)) continue;
-                string code = cat == TaxCategory.ZeroRated ? d.ZeroReason : d.ExemptReason;
+                string code = cat == TaxCat.Zero ? d.ZeroReason : d.ExemptReason;
                 // If the document has no code, the company-wide default for that category is used.
                 if (string.IsNullOrEmpty(code))
                     code = CompanyService.GetSetting(Db, Zatca.ZatcaVatex.SettingKey(cat), "");
@@ -411,9 +411,9 @@ namespace Pelralin.Core.Services
                     throw new BusinessException(Localization.L.T("err.vatexCategory", code));
                 // The column name is chosen from two fixed literals, and the code is passed as a
                 // parameter.
-                Db.Execute("UPDATE Documents SET " + (cat == TaxCategory.ZeroRated ? "ZeroReason" : "ExemptReason") +
+                Db.Execute("UPDATE Documents SET " + (cat == TaxCat.Zero ? "ZeroReason" : "ExemptReason") +
                     "=? WHERE Id=?", code, d.Id);
-                if (cat == TaxCategory.ZeroRated) d.ZeroReason = code; else d.ExemptReason = code;
+                if (cat == TaxCat.Zero) d.ZeroReason = code; else d.ExemptReason = code;
             }
         }
     }

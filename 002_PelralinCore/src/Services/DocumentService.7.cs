@@ -25,8 +25,8 @@ namespace Pelralin.Core.Services
             // When the invoice holds no reason of its own, the reason issued for it in that tax
             // category is used instead, so the credit note carries the same zero-rated and exempt
             // reasons.
-            doc.ZeroReason = inv.ZeroReason ?? IssuedReason(inv.Id, TaxCategories.Z);
-            doc.ExemptReason = inv.ExemptReason ?? IssuedReason(inv.Id, TaxCategories.E);
+            doc.ZeroReason = inv.ZeroReason ?? IssuedReason(inv.Id, TaxCat.Zero);
+            doc.ExemptReason = inv.ExemptReason ?? IssuedReason(inv.Id, TaxCat.Exempt);
             doc.WarehouseId = inv.WarehouseId;
             doc.PayMode = inv.PayMode;
             doc.CashBankId = inv.CashBankId;
@@ -56,8 +56,8 @@ namespace Pelralin.Core.Services
             doc.SourceDocId = inv.Id;
             doc.CostCenterId = inv.CostCenterId;
             doc.ProjectId = inv.ProjectId;
-            doc.ZeroReason = inv.ZeroReason ?? IssuedReason(inv.Id, TaxCategories.Z);
-            doc.ExemptReason = inv.ExemptReason ?? IssuedReason(inv.Id, TaxCategories.E);
+            doc.ZeroReason = inv.ZeroReason ?? IssuedReason(inv.Id, TaxCat.Zero);
+            doc.ExemptReason = inv.ExemptReason ?? IssuedReason(inv.Id, TaxCat.Exempt);
             doc.WarehouseId = inv.WarehouseId;
             doc.PayMode = inv.PayMode;
             doc.CashBankId = inv.CashBankId;

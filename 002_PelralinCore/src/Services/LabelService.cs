@@ -130,7 +130,7 @@ namespace Pelralin.Core.Services
         {
             Document d = new DocumentService(s).Get(documentId);
             if (d == null) throw new BusinessException(L.T("err.docMissing"));
-            if (d.Type.Lines != Pelralin.Core.Domain.DocLineTarget.Goods)
+            if (d.Type.Lines != LineKind.Items)
                 throw new BusinessException(L.T("err.labelsNoItems"));
             var list = new List<LabelRequest>();
             foreach (DocLine l in d.Lines)
