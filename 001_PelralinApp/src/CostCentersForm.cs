@@ -63,7 +63,7 @@ namespace Pelralin.App
 
         private void Reload(int? select = null)
         {
-            var all = new CostCenterService(S).List(includeInactive: false);
+            var all = new CostCenterService(S).List(false);
             _grid.Rows.Clear();
             foreach (var c in all)
             {
