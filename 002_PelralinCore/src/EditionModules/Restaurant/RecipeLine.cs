@@ -9,6 +9,7 @@ namespace Pelralin.Core.EditionModules.Restaurant
         public decimal Qty;
         public string Code, Name, Unit;
         public decimal UnitCost;
+        public int Version;           // row version read with the line (0: none kept)
         /// <summary>
         /// Each line's cost is rounded on its own, so the dish total is a sum of rounded values.
         /// </summary>
