@@ -62,6 +62,57 @@ namespace Pelralin.Core.Services
             public decimal  Amount;   // + in, – out
         }
 
+        /// <summary>Clean lines of a statement text. The header is the first line that names a date column
+        /// and an amount (or debit and credit) column, under a tab, semicolon or comma separator; blank rows are skipped.</summary>
+        public static List<ParsedLine> Parse(string text)
+        {
+            string[] lines = (text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+            int h = -1, cDate = -1, cDesc = -1, cRef = -1, cAmt = -1, cDr = -1, cCr = -1;
+            char sep = ',';
+            for (int i = 0; i < lines.Length && h < 0; i++)
+                foreach (char c in new[] { '\t', ';', ',' })
+                {
+                    List<string> f = Split(lines[i], c).ConvertAll(x => x.Trim().Trim('"').Trim().ToLowerInvariant());
+                    cDate = Col(f, DateNames); cAmt = Col(f, AmountNames); cDr = Col(f, DebitNames); cCr = Col(f, CreditNames);
+                    if (cDate >= 0 && (cAmt >= 0 || (cDr >= 0 && cCr >= 0)))
+                    { h = i; sep = c; cDesc = Col(f, DescNames); cRef = Col(f, RefNames); break; }
+                }
+            if (h < 0) throw new BusinessException(L.T("err.csvColumns"));
+            var r = new List<ParsedLine>();
+            for (int i = h + 1; i < lines.Length; i++)
+            {
+                List<string> f = Split(lines[i], sep);
+                if (f.All(x => x.Trim().Trim('"').Trim().Length == 0)) continue;
+                string pre = L.T("err.csvRowPrefix", i + 1);
+                var p = new ParsedLine { RowNo = i + 1, Description = Field(f, cDesc), Reference = Field(f, cRef) };
+                if (!TryDate(Field(f, cDate), out p.Date)) throw new BusinessException(pre + L.T("err.csvDate", Field(f, cDate)));
+                if (cAmt >= 0)
+                {
+                    if (!TryAmount(Field(f, cAmt), out p.Amount)) throw new BusinessException(pre + L.T("err.csvAmount", Field(f, cAmt)));
+                }
+                else
+                {
+                    // Credit is money in, debit money out; an empty cell is zero.
+                    decimal dr = 0, cr = 0;
+                    if (Field(f, cDr).Length > 0 && !TryAmount(Field(f, cDr), out dr)) throw new BusinessException(pre + L.T("err.csvAmount", Field(f, cDr)));
+                    if (Field(f, cCr).Length > 0 && !TryAmount(Field(f, cCr), out cr)) throw new BusinessException(pre + L.T("err.csvAmount", Field(f, cCr)));
+                    p.Amount = Math.Abs(cr) - Math.Abs(dr);
+                }
+                r.Add(p);
+            }
+            return r;
+        }
+
+        static int Col(List<string> header, string[] names)
+        {
+            return header.FindIndex(x => Array.IndexOf(names, x) >= 0);
+        }
+
+        static string Field(List<string> f, int col)
+        {
+            return col >= 0 && col < f.Count ? f[col].Trim().Trim('"').Trim() : "";
+        }
+
         /// <summary>Split a CSV line honouring double quotes ("" is an escaped quote).</summary>
         static List<string> Split(string line, char sep)
         {
