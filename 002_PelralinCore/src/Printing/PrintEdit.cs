@@ -40,7 +40,7 @@ namespace Pelralin.Core.Printing
             var db = s.Db;
             var fam = TplFamily.Of(d.DocType);
             if (fam == null) throw new BusinessException(L.T("des.noFamily"));
-            var ff = FiscalPrintFacts.For(db, d);
+            var ff = FiscalPrintFacts.For(db, d, null, true);
             // Only fiscal families split by kind; every other family resolves with the "*" kind.
             string kind = TplFamily.Fiscal(fam) ? (ff.Standard ? "Standard" : "Simplified") : "*";
             var ctx = new ResolveContext {
@@ -48,7 +48,7 @@ namespace Pelralin.Core.Printing
                 Channel = roll ? "Receipt" : "Doc",
                 UserId = s.User == null ? 0 : s.User.Id
             };
-            var resolved = TemplateStore.Resolve(db, ctx, m);
+            var resolved = TemplateStore.Resolve(db, ctx, m, null);
             if (resolved != null)
                 return new PrintEditTarget { TemplateId = resolved.Info.Id, Source = resolved.Source };
 
@@ -89,7 +89,7 @@ namespace Pelralin.Core.Printing
         {
             s.Demand(Perm.DocView(d.DocType));
             var db = s.Db;
-            var ff = FiscalPrintFacts.For(db, d);
+            var ff = FiscalPrintFacts.For(db, d, null, true);
             DocLabels lab = null;
             // Labels are optional for preview; any failure to load them yields data without labels
             // rather than no preview.

@@ -151,7 +151,7 @@ namespace Pelralin.Core.Services
             db.ArchiveCopy = archive;                 // حالة الاتصال المفتوح تُضبط دائماً، ولو لم يتغيّر الملف
             if (IsArchive(db) == archive) return;
             CompanyService.SetSetting(db, ArchiveKey, archive ? "1" : "0");
-            new AuditService(db).Log(null, archive ? "archiveCopy" : "archiveCopyCleared", "Company", why: why);
+            new AuditService(db).Log(null, archive ? "archiveCopy" : "archiveCopyCleared", "Company", null, why);
         }
 
         /// <summary>تقرّر هل النسخة المفتوحة أرشيف، بمقارنتها بالشركات في مجلدها وفي مجلد البيانات.</summary>

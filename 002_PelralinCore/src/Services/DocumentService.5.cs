@@ -94,7 +94,7 @@ namespace Pelralin.Core.Services
             CapReturnImport(d);
 
             NormalizeEvidence(d);
-            Validate(d, dupSupplierInv: false);
+            Validate(d, forPosting: false);
 
             return KeepIdentityOnFailure(d, () => Db.InTransaction(() =>
             {

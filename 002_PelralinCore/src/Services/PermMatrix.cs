@@ -37,7 +37,7 @@ namespace Pelralin.Core.Services
         /// R fills only open, save, print and export. Post and cancel are set only by the
         /// document-type loop.
         /// </summary>
-        static Row R(string titleKey, string open, string save, string print = null, string export = null)
+        static Row R(string titleKey, string open, string save = null, string print = null, string export = null)
         {
             var r = new Row { Title = L.T(titleKey) };
             r.Codes[Open] = open; r.Codes[Save] = save; r.Codes[Print] = print; r.Codes[Export] = export;
