@@ -25,13 +25,13 @@ namespace Pelralin.Core.Printing
             int h = (int)((a - r) * 100);
             string s = r == 0 && h > 0 ? "" : Counted(r, Riyal);
             if (h > 0) s += (s.Length > 0 ? " و" : "") + Counted(h, Halala);
-            return (v < 0 ? "سالب " : "") + "فقط " + s + " لا غير";
+            return "فقط " + (v < 0 ? "سالب " : "") + s + " لا غير";
         }
 
         /// <summary>A count with its noun: «ريال واحد», «ريالان», «ثلاثة ريالات», «أحد عشر ريالاً», «مائة ريال».</summary>
         static string Counted(long n, string[] noun)
         {
-            if (n == 1) return noun[0] + " واحد";
+            if (n == 1) return noun[0] + (noun == Halala ? " واحدة" : " واحد");
             if (n == 2) return noun[1];
             return Words(n) + " " + Form(n, noun);
         }
