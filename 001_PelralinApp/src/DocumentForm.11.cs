@@ -256,7 +256,7 @@ public sealed partial class DocumentForm : Form
             rows.Add(new object[] { 0, L.T("lbl.total"), Money.R4(balances.Sum(b => b.Value) / factor), Money.R4(balances.Sum(b => b.Value)) });
             LookupDialog.Pick(this, L.T("mnu.lineAllWarehouses") + " — " + it.Name(L.Arabic) + " (" + lineUnit + " / " + baseUnit + ")",
                 new[] { "col.warehouse", "col.qtyLineUnit", "col.qtyBaseUnit" },
-                new[] { ColKind.Text, ColKind.Number, ColKind.Number }, rows);
+                new[] { ColKind.Text, ColKind.Number, ColKind.Number }, rows, "");
         }
 
         private void LineLocation()
@@ -290,7 +290,7 @@ public sealed partial class DocumentForm : Form
                 kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Number };
             }
             if (rows.Count == 0) { Ui.Info(L.T("msg.lineNoAlternatives", it.Name(L.Arabic))); return; }
-            int pick = LookupDialog.Pick(this, L.T("mnu.lineAlternatives") + " — " + it.Name(L.Arabic), cols, kinds, rows);
+            int pick = LookupDialog.Pick(this, L.T("mnu.lineAlternatives") + " — " + it.Name(L.Arabic), cols, kinds, rows, "");
             // Zero or less means the dialog was cancelled or nothing was chosen.
             if (pick <= 0) return;
             // Read-only states and synthetic lines keep the answer as information only.

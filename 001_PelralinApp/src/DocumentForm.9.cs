@@ -180,7 +180,7 @@ namespace Pelralin.App {
             var rows = Svc.List(new DocFilter { DocType = _dt.Code });
             int id = LookupDialog.Pick(this, L.T("btn.findDoc"), new[] { "col.no", "col.date", "col.party", "col.status", "col.total" },
                 new[] { ColKind.Num, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Money },
-                rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate, x.PartyName, L.T("status." + x.Status), x.Total }).ToList());
+                rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate, x.PartyName, L.T("status." + x.Status), x.Total }).ToList(), "");
             if (id <= 0) return;
             if (_dirty && _doc.IsDraft && !Ui.Confirm(L.T("msg.discardChanges"))) return;
             _dirty = false;
@@ -193,7 +193,7 @@ namespace Pelralin.App {
                 int id = LookupDialog.Pick(this, L.T("btn.customerInvoices"), new[] { "col.no", "col.date", "col.payMode", "col.status", "col.total" },
                     new[] { ColKind.Num, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Money },
                     rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate,
-                        string.IsNullOrEmpty(x.PayMode) ? "" : L.T("pay." + x.PayMode), L.T("status." + x.Status), x.Total }).ToList());
+                        string.IsNullOrEmpty(x.PayMode) ? "" : L.T("pay." + x.PayMode), L.T("status." + x.Status), x.Total }).ToList(), "");
                 if (id <= 0) return;
                 if (!(MdiParent is MainForm main)) return;
                 var f = new DocumentForm(_dt.Code, id) { MdiParent = main, WindowState = FormWindowState.Maximized };
@@ -223,7 +223,7 @@ namespace Pelralin.App {
             var rows = Svc.OpenQuotes(_party.SelectedId);
             if (rows.Count == 0) { Ui.Info(L.T("msg.noOpenQuotes")); return; }
             int id = LookupDialog.Pick(this, L.T("btn.openQuotes"), new[] { "col.type", "col.no", "col.date", "col.validUntil", "col.party", "col.total" },
-                new[] { ColKind.Text, ColKind.Num, ColKind.Date, ColKind.Date, ColKind.Text, ColKind.Money }, rows);
+                new[] { ColKind.Text, ColKind.Num, ColKind.Date, ColKind.Date, ColKind.Text, ColKind.Money }, rows, "");
             if (id <= 0) return;
             var d = Svc.ConvertOrder(id);
             if (CanReplaceCurrent) { Show(d); _dirty = true; } else OpenInNewForm(d);

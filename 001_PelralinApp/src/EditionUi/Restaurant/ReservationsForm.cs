@@ -138,7 +138,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             // the pick seats nothing.
             if (!tableId.HasValue)
             {
-                List<object[]> rows = new RestaurantService(S).Map().Where(delegate(TableState t) { return !t.Busy; })
+                List<object[]> rows = new RestaurantService(S).Map(null).Where(delegate(TableState t) { return !t.Busy; })
                     .Select(delegate(TableState t) { return new object[] { t.Table.Id, t.Table.Name, t.Table.Seats }; })
                     .ToList();
                 int picked = LookupDialog.Pick(this, L.T("btn.seat"), new string[] { "lbl.restTable", "col.seats" },

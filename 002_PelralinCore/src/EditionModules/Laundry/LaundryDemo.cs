@@ -68,7 +68,7 @@ namespace Pelralin.Core.EditionModules.Laundry
                 Lines = { ln("Thobe", w, 5), ln("Shemagh / ghutra", w, 3) } });
             // The status moves one step at a time, P and then Y, before Deliver, following the
             // order each status follows.
-            svc.SetStatus(o1, "P"); svc.SetStatus(o1, "Y"); svc.Deliver(o1);
+            svc.SetStatus(o1, "P"); svc.SetStatus(o1, "Y"); svc.Deliver(o1, null, null);
 
             // 2) طلب آجل بعربون نقدي جزئي (الآجل = الكل − العربون)
             int o2 = svc.Receive(new Intake { Phone = "0550000102", CustomerName = "أم سارة (تجربة)", PayMode = "R", Deposit = 20m, DepositMode = "C", DepositBoxId = cash,
