@@ -106,7 +106,7 @@ namespace Pelralin.App
     {
         public static ITerminalAdapter Configured()
         {
-            return null;
+            return new SimulatedTerminal();
         }
     }
 }
