@@ -22,6 +22,7 @@ namespace Pelralin.Core.Services
         public string TemplateName;        // فارغ = رسالة حرة
         public string TemplateLang = "ar";
         public string ApiVersion = "v21.0";
+        static string Graph { get { return (Environment.GetEnvironmentVariable("PELRALIN_WHATSAPP_URL") ?? "https://graph.facebook.com").TrimEnd('/') + "/"; } }
 
         /// <summary>
         /// Two requests in order: the PDF is uploaded to the media endpoint first, and the returned
@@ -39,7 +40,7 @@ namespace Pelralin.Core.Services
 
             /* 1) رفع الملف */
             string boundary = "----boundary" + Guid.NewGuid().ToString("N");
-            var req = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + ApiVersion + "/" + PhoneNumberId + "/media");
+            var req = (HttpWebRequest)WebRequest.Create(Graph + ApiVersion + "/" + PhoneNumberId + "/media");
             req.Method = "POST";
             req.Headers["Authorization"] = "Bearer " + Token;
             req.ContentType = "multipart/form-data; boundary=" + boundary;
@@ -83,7 +84,7 @@ namespace Pelralin.Core.Services
             {
                 body = new { messaging_product = "whatsapp", to = to, type = "document", document = new { id = mediaId, filename = fileName, caption = caption } };
             }
-            var post = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + ApiVersion + "/" + PhoneNumberId + "/messages");
+            var post = (HttpWebRequest)WebRequest.Create(Graph + ApiVersion + "/" + PhoneNumberId + "/messages");
             post.Method = "POST";
             post.Headers["Authorization"] = "Bearer " + Token;
             post.ContentType = "application/json";
