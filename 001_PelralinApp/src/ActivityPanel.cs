@@ -163,7 +163,7 @@ namespace Pelralin.App
         {
             var p = Profile;
             // No profile clears every optional module, leaving only core ones ticked.
-            SetChecks(p == null ? new string[0] : ActivityService.Effective(p).ToArray());
+            SetChecks(p == null ? new string[0] : ActivityService.Effective(p, null).ToArray());
             Show(p);
         }
 

@@ -174,7 +174,7 @@ namespace Pelralin.App
                 FlatStyle = FlatStyle.Flat, DisplayStyle = DataGridViewComboBoxDisplayStyle.DropDownButton,
                 DataSource = ccs, ValueMember = "Id", DisplayMember = "Name"
             });
-            g.Columns.Add(Ui.Col("v", amounts ? "col.amount" : "col.pct", 1f, ColKind.Number, false));
+            g.Columns.Add(Ui.Col("v", amounts ? "col.amount" : "col.pct", 1f, ColKind.Qty, false));
             // Stops the grid from throwing when a loaded cost center id has no entry in the combo
             // list.
             g.DataError += delegate(object o, DataGridViewDataErrorEventArgs e) { e.ThrowException = false; };

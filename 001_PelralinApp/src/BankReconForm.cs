@@ -289,7 +289,7 @@ namespace Pelralin.App
             var sel = SelLines();
             if (sel.Count != 1 || sel[0].MatchId != null) { Ui.Error(L.T("msg.selectOneLine")); return; }
             if (!LineEntryDialog.Ask(this, sel[0], Ui.IntVal(_bank) ?? 0, out int acc, out decimal vat, out string inv, out string desc)) return;
-            Act(delegate { Svc.CreateEntry(Cur.Id, sel[0].Id, acc, vat, inv, desc); });
+            Act(delegate { Svc.CreateEntry(Cur.Id, sel[0].Id, acc, vat, inv, desc, null); });
         }
 
         void Report()

@@ -61,9 +61,9 @@ namespace Pelralin.App
         {
             switch (s)
             {
-                case Symbology.EAN13: return new EAN13Writer().encode(value);
-                case Symbology.EAN8: return new EAN8Writer().encode(value);
-                case Symbology.UPCA: return new EAN13Writer().encode("0" + value);   //  UPC-A = EAN-13 بصفر
+                case Symbology.Ean13: return new EAN13Writer().encode(value);
+                case Symbology.Ean8: return new EAN8Writer().encode(value);
+                case Symbology.UpcA: return new EAN13Writer().encode("0" + value);   //  UPC-A = EAN-13 بصفر
                 default: return new Code128Writer().encode(value);
             }
         }
@@ -73,16 +73,16 @@ namespace Pelralin.App
         {
             switch (s)
             {
-                case Symbology.EAN13: left = 11; right = 7; break;
-                case Symbology.EAN8: left = 7; right = 7; break;
-                case Symbology.UPCA: left = 9; right = 9; break;
+                case Symbology.Ean13: left = 11; right = 7; break;
+                case Symbology.Ean8: left = 7; right = 7; break;
+                case Symbology.UpcA: left = 9; right = 9; break;
                 default: left = 10; right = 10; break;               //  Code 128
             }
         }
 
         public static string SymbologyName(Symbology s)
         {
-            switch (s) { case Symbology.UPCA: return "UPC-A"; case Symbology.EAN8: return "EAN-8"; case Symbology.EAN13: return "EAN-13"; }
+            switch (s) { case Symbology.UpcA: return "UPC-A"; case Symbology.Ean8: return "EAN-8"; case Symbology.Ean13: return "EAN-13"; }
             return "Code 128";
         }
 

@@ -37,14 +37,14 @@ namespace Pelralin.App
             bool cost = S.Can("view.profit");
 
             // ----------------------------------------------------------------- period grid
-            _lines.Columns.Add(Ui.Col("date", "col.date", 0.8f, ColKind.DateCol));
+            _lines.Columns.Add(Ui.Col("date", "col.date", 0.8f, ColKind.Date));
             _lines.Columns.Add(Ui.Col("type", "col.docType", 1.1f));
-            _lines.Columns.Add(Ui.Col("no", "col.no", 0.5f, ColKind.Wholen));
+            _lines.Columns.Add(Ui.Col("no", "col.no", 0.5f, ColKind.Int));
             _lines.Columns.Add(Ui.Col("party", "lbl.customer", 1.6f));
-            _lines.Columns.Add(Ui.Col("sales", "col.salesNet", 1f, ColKind.MoneyCol));
-            _lines.Columns.Add(Ui.Col("cost", "col.cost", 1f, ColKind.MoneyCol));
-            _lines.Columns.Add(Ui.Col("base", "col.commBase", 1f, ColKind.MoneyCol));
-            _lines.Columns.Add(Ui.Col("comm", "col.commission", 1f, ColKind.MoneyCol));
+            _lines.Columns.Add(Ui.Col("sales", "col.salesNet", 1f, ColKind.Money));
+            _lines.Columns.Add(Ui.Col("cost", "col.cost", 1f, ColKind.Money));
+            _lines.Columns.Add(Ui.Col("base", "col.commBase", 1f, ColKind.Money));
+            _lines.Columns.Add(Ui.Col("comm", "col.commission", 1f, ColKind.Money));
             _lines.Columns.Add(Ui.Col("note", "col.lineNote", 1.2f));
             _lines.Columns["cost"].Visible = cost;
             _lines.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e)
@@ -53,14 +53,14 @@ namespace Pelralin.App
             };
 
             // ----------------------------------------------------------------- runs grid
-            _runs.Columns.Add(Ui.Col("id", "col.runNo", 0.6f, ColKind.Wholen));
-            _runs.Columns.Add(Ui.Col("date", "col.date", 0.8f, ColKind.DateCol));
+            _runs.Columns.Add(Ui.Col("id", "col.runNo", 0.6f, ColKind.Int));
+            _runs.Columns.Add(Ui.Col("date", "col.date", 0.8f, ColKind.Date));
             _runs.Columns.Add(Ui.Col("period", "lbl.period", 1.6f));
             _runs.Columns.Add(Ui.Col("basis", "lbl.commBasis", 1.4f));
-            _runs.Columns.Add(Ui.Col("rate", "col.ratePct", 0.6f, ColKind.MoneyCol));
-            _runs.Columns.Add(Ui.Col("base", "col.commBase", 1f, ColKind.MoneyCol));
-            _runs.Columns.Add(Ui.Col("comm", "col.commission", 1f, ColKind.MoneyCol));
-            _runs.Columns.Add(Ui.Col("jv", "col.jvNo", 0.6f, ColKind.Wholen));
+            _runs.Columns.Add(Ui.Col("rate", "col.ratePct", 0.6f, ColKind.Money));
+            _runs.Columns.Add(Ui.Col("base", "col.commBase", 1f, ColKind.Money));
+            _runs.Columns.Add(Ui.Col("comm", "col.commission", 1f, ColKind.Money));
+            _runs.Columns.Add(Ui.Col("jv", "col.jvNo", 0.6f, ColKind.Int));
             _runs.Columns.Add(Ui.Col("st", "col.status", 0.7f));
             _runs.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e)
             {

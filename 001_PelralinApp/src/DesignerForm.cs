@@ -720,10 +720,10 @@ namespace Pelralin.App
                     return groups.Length;
                 };
                 foreach (var f in PrintCatalogue.For(_ed.T.Family, Editions.Current.Id)
-                    .Where(x => x.Type != PrintFieldType.Picture && x.Key != "Tax.QrPayload" &&
+                    .Where(x => x.Type != PrintFieldType.Image && x.Key != "Tax.QrPayload" &&
                         !PrintCatalogue.FiscalOnly(x.Key) ||
                         (TplFamily.Fiscal(_ed.T.Family) && x.Key != "Tax.QrPayload" &&
-                        x.Type != PrintFieldType.Picture))
+                        x.Type != PrintFieldType.Image))
                     .Where(x => !x.Key.StartsWith("Line.", StringComparison.Ordinal))
                     .Distinct()
                     .Select((x, i) => new { x, i })

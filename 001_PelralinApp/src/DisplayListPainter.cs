@@ -52,7 +52,7 @@ namespace Pelralin.App
             {
                 switch (it.Kind)
                 {
-                    case DlKind.Box:
+                    case DlKind.Rect:
                         if (!string.IsNullOrEmpty(it.Fill)) using (var b = new SolidBrush(ColorOf(it.Fill, Color.White))) g.FillRectangle(b, it.X, it.Y, it.W, it.H);
                         if (it.Stroke > 0) using (var p = new Pen(ColorOf(it.Color, Color.Gray), it.Stroke)) g.DrawRectangle(p, it.X, it.Y, it.W, it.H);
                         break;

@@ -23,7 +23,7 @@ namespace Pelralin.App
             var rows = Svc.List(new DocFilter { DocType = "PI", Status = "P" });
             int id = LookupDialog.Pick(this, L.T("btn.fromPurchase"),
                 new[] { "col.no", "col.date", "col.party", "col.total" },
-                new[] { ColKind.Id, ColKind.Date, ColKind.Text, ColKind.Money },
+                new[] { ColKind.Int, ColKind.Date, ColKind.Text, ColKind.Money },
                 rows.Select(x => new object[] { x.Id, x.DocNo, x.DocDate, x.PartyName, x.Total }).ToList(), null);
             if (id <= 0) return;
             var src = Svc.Get(id);
@@ -166,7 +166,7 @@ namespace Pelralin.App
             };
             rr.Col(L.T("col.code"), ColKind.Text, 1)
               .Col(L.T("col.item"), ColKind.Text, 3)
-              .Col(L.T("col.qty"), ColKind.Number, 1)
+              .Col(L.T("col.qty"), ColKind.Qty, 1)
               .Col(L.T("col.price"), ColKind.Money, 1)
               .Col(L.T("col.discount"), ColKind.Money, 1)
               .Col(L.T("col.vat"), ColKind.Money, 1)

@@ -131,7 +131,7 @@ public sealed partial class DocumentForm : Form
             var it = RequireLineItem();
             DateTime from, to;
             LinePeriod(out from, out to);
-            LineMain.Report(IsPurchaseSide ? ReportDefs.ItemPurchases : ReportDefs.ItemSales, f => f.SetItem(it.Id, from, to));
+            LineMain.Report(IsPurchaseSide ? ReportDefs.ItemPurchases : ReportDefs.ItemSales, f => f.SetItem(it.Id, from, to, null));
         }
 
         /// <summary>Items window for the line item, with that item selected.</summary>
@@ -170,7 +170,7 @@ public sealed partial class DocumentForm : Form
             var it = RequireLineItem();
             S.Demand("items.print");
             string text = InputBox.Ask(this, "mnu.linePrintDesc",
-                L.T("msg.lineDescPrompt", it.Name(L.Arabic)), it.Notes ?? "");
+                L.T("msg.lineDescPrompt", it.Name(L.Arabic)), it.Notes ?? "", false);
             if (text == null) return;
             var p = DescriptionSlip(it, text, S.Company.NameAr);
             if (Ui.TestMode && TestPreview != null) TestPreview(p); else Printing.Preview(p, this);
@@ -256,7 +256,7 @@ public sealed partial class DocumentForm : Form
             rows.Add(new object[] { 0, L.T("lbl.total"), Money.R4(balances.Sum(b => b.Value) / factor), Money.R4(balances.Sum(b => b.Value)) });
             LookupDialog.Pick(this, L.T("mnu.lineAllWarehouses") + " — " + it.Name(L.Arabic) + " (" + lineUnit + " / " + baseUnit + ")",
                 new[] { "col.warehouse", "col.qtyLineUnit", "col.qtyBaseUnit" },
-                new[] { ColKind.Text, ColKind.Number, ColKind.Number }, rows);
+                new[] { ColKind.Text, ColKind.Qty, ColKind.Qty }, rows, "");
         }
 
         private void LineLocation()
@@ -280,17 +280,17 @@ public sealed partial class DocumentForm : Form
                 var drugs = new Pelralin.Core.EditionModules.Pharmacy.PharmacyService(S).Alternatives(it.Id);
                 rows = drugs.Select(a => (object[])new object[] { a.ItemId, a.Code, a.Name, a.Strength, a.Price, a.Valid }).ToList();
                 cols = new[] { "col.code", "col.name", "col.pharmStrength", "col.salePrice", "col.onHand" };
-                kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Number };
+                kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Qty };
             }
             else
             {
                 var subs = new ItemAlternativeService(S).List(it.Id, Ui.IntVal(_wh));
                 rows = subs.Select(a => (object[])new object[] { a.ItemId, a.Code, a.Name, a.Price, a.IsStock ? (object)a.OnHand : null }).ToList();
                 cols = new[] { "col.code", "col.name", "col.salePrice", "col.onHand" };
-                kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Number };
+                kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Qty };
             }
             if (rows.Count == 0) { Ui.Info(L.T("msg.lineNoAlternatives", it.Name(L.Arabic))); return; }
-            int pick = LookupDialog.Pick(this, L.T("mnu.lineAlternatives") + " — " + it.Name(L.Arabic), cols, kinds, rows);
+            int pick = LookupDialog.Pick(this, L.T("mnu.lineAlternatives") + " — " + it.Name(L.Arabic), cols, kinds, rows, "");
             // Zero or less means the dialog was cancelled or nothing was chosen.
             if (pick <= 0) return;
             // Read-only states and synthetic lines keep the answer as information only.

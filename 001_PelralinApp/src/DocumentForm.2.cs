@@ -113,7 +113,7 @@ namespace Pelralin.App
             if (_dt.Lines == LineKind.Items)
             {
                 Ui.Add(p, "lbl.warehouse", _wh);
-                _wh.SelectedIndexChanged += (s, e) => { Dirty(); if (_dt.Stock == StockEffect.Adjust) RefreshSystemQty(); };
+                _wh.SelectedIndexChanged += (s, e) => { Dirty(); if (_dt.Stock == StockEffect.Count) RefreshSystemQty(); };
             }
             if (_dt.Stock == StockEffect.Transfer)
             {

@@ -325,7 +325,7 @@ namespace Pelralin.App
             var ms = new MasterService(S);
             _units = ms.Units();
             // Leaf accounts are loaded only for document types that have lines.
-            if (_dt.Lines != LineKind.None)
+            if (_dt.Lines == LineKind.Accounts)
                 _leaves = new AccountService(S).Leaves();
             if (_dt.Code == "PI")
                 Ui.Fill(_landedAcc, new AccountService(S).Leaves().Select(a => new Ui.Opt((object)a.Id, a.Code + " " + a.Name(L.Arabic))), true);

@@ -76,7 +76,7 @@ namespace Pelralin.App
             _grid.Rows.Clear();
             foreach (DocLine l in d.Lines)
             {
-                if (_dt.Lines == LineKind.Item) AddItemRow(l);
+                if (_dt.Lines == LineKind.Items) AddItemRow(l);
                 else
                 {
                     // A party line takes its account from the party card, not from the line's
@@ -136,7 +136,7 @@ namespace Pelralin.App
 
             _loading = false;
 
-            if (_dt.Stock == StockEffect.Movement) RefreshSystemQty();
+            if (_dt.Stock == StockEffect.Count) RefreshSystemQty();
             Recalc();
             UpdatePartyInfo();
             // This is cleared last because Recalc and UpdatePartyInfo run after _loading is

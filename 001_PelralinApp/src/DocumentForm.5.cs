@@ -64,7 +64,7 @@ namespace Pelralin.App
             // Pay-mode documents also need a cash or bank account, so either flag keeps it.
             f.CashBankId = _dt.HasPayMode || _dt.HasCashBank ? Ui.IntVal(_cb) : null;
             f.WarehouseId = _dt.Lines == LineKind.Items ? Ui.IntVal(_wh) : null;
-            f.ToWarehouseId = _dt.Stock == StockEffect.TRANSFER ? Ui.IntVal(_wh2) : null;
+            f.ToWarehouseId = _dt.Stock == StockEffect.Transfer ? Ui.IntVal(_wh2) : null;
             if (_useCc) f.CostCenterId = Ui.IntVal(_ccb);
             if (_usePj) f.ProjectId = Ui.IntVal(_pjb);
             if (_useRep) { f.SalesRepId = Ui.IntVal(_repb); f.SalesRepChosen = true; }
@@ -281,7 +281,7 @@ namespace Pelralin.App
                         + (DocumentService.IsImportDoc(d) && d.ImportVatAmount != 0 ? "     " + L.T("imp.vatOf." + d.ImportVat) + ": " + Money.F(d.ImportVatAmount) : "");
                 else if (HasPrices) _totals.Text = L.T("lbl.total") + ": " + Money.F(d.Total);
                 else _totals.Text = L.T("lbl.items") + ": " + d.Lines.Count + "     " + L.T("col.qty") + ": "
-                    + Money.Q(d.Lines.Sum(delegate(DocLine x) { return _dt.Stock == StockEffect.STOCKTAKE ? x.CountedQty : x.Qty; }));
+                    + Money.Q(d.Lines.Sum(delegate(DocLine x) { return _dt.Stock == StockEffect.Count ? x.CountedQty : x.Qty; }));
             }
             else
             {

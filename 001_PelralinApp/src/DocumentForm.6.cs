@@ -41,7 +41,7 @@ namespace Pelralin.App
             var it = svc.FindByCodeOrBarcode(code, out u);
             if (it == null)
             {
-                var hits = svc.Search(code, 20);
+                var hits = svc.Search(code, 20, null);
                 var exact = hits.Where(x => string.Equals(x.NameAr, code, StringComparison.OrdinalIgnoreCase) || string.Equals(x.NameEn, code, StringComparison.OrdinalIgnoreCase)).ToList();
                 var pick = exact.Count == 1 ? exact[0] : (hits.Count == 1 ? hits[0] : null);
                 if (pick != null) it = svc.Get(pick.Id);
@@ -114,7 +114,7 @@ namespace Pelralin.App
             bool offer = false;
             var basis = S.SaleBasisFor(_partyCard == null ? null : _partyCard.PriceBasis);
             if (IsSalesSide)
-                price = UsesItemPromotions ? Core.Services.PriceService.SalePrice(it, u, basis, LineQty(row), _date.Value, ref offer)
+                price = UsesItemPromotions ? Core.Services.PriceService.SalePrice(it, u, basis, LineQty(row), _date.Value, out offer)
                     : Core.Services.PriceService.SalePrice(it, u, basis);
             else if (!CanSeeDefaultPrice) price = 0m;
             else if (_dt.Code == "PI" || _dt.Code == "PR" || _dt.Code == "PO") price = it.PurchaseDefault * u.Factor;
@@ -247,7 +247,7 @@ namespace Pelralin.App
             if (rowIndex >= _grid.Rows.Count || _grid.Rows[rowIndex].IsNewRow)
                 rowIndex = _grid.Rows.Add();
             var row = _grid.Rows[rowIndex];
-            if (_dt.Lines == LineKind.Item)
+            if (_dt.Lines == LineKind.Items)
             {
                 // رصيد الصنف من حركات المستودعات.
                 var qty = S.Db.Query("SELECT ItemId, SUM(QtyIn-QtyOut) AS Q FROM StockMoves GROUP BY ItemId",

@@ -241,7 +241,7 @@ namespace Pelralin.App
             string opp = kind == "C" ? "S" : "C";
             var parties = ps.List(kind).Concat(ps.List(opp)).Where(p => p.IsActive).ToList();
             int id = LookupDialog.Pick(this, L.T("frm.pickParty"), new[] { "col.code", "col.name", "col.partyKind", "col.mobile", "col.balance" },
-                new[] { ColKind.Normal, ColKind.Normal, ColKind.Normal, ColKind.Normal, ColKind.Number },
+                new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money },
                 parties.Select(p => new object[] { p.Id, p.Code, p.Name(L.Arabic), L.T(p.Kind == "C" ? "lbl.customer" : "lbl.supplier"), p.Mobile,
                     bal.ContainsKey(p.AccountId) ? bal[p.AccountId] : 0m }).ToList(), "");
             if (id <= 0) return;
@@ -272,7 +272,7 @@ namespace Pelralin.App
                 return;
             }
             int tid = LookupDialog.Pick(this, L.T("frm.pickTemplate"), new[] { "col.name", "col.notes" },
-                new[] { ColKind.Normal, ColKind.Normal },
+                new[] { ColKind.Text, ColKind.Text },
                 list.Select(t => new object[] { t.Id, t.Name, t.Notes }).ToList(), "");
             if (tid <= 0) return;
             if (_grid.Rows.Cast<DataGridViewRow>().Any(r => !r.IsNewRow && r.Tag != null)
@@ -371,7 +371,7 @@ namespace Pelralin.App
             if (Perm.PriceRightFor(want) != null) S.Demand(Perm.PriceRightFor(want));
             List<DocListRow> rows = Svc.List(new DocFilter { DocType = want, Status = "P", PartyId = _party.SelectedId });
             int id = LookupDialog.Pick(this, L.T("frm.pickInvoice"), new[] { "col.no", "col.date", "col.party", "col.payMode", "col.total" },
-                new[] { ColKind.Integer, ColKind.Date, ColKind.Normal, ColKind.Normal, ColKind.Number },
+                new[] { ColKind.Int, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Money },
                 rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate,
                     x.PartyName, x.PayMode == "" ? "" : L.T("pay." + x.PayMode), x.Total }).ToList(), null);
             if (id <= 0) return;

@@ -22,7 +22,7 @@ namespace Pelralin.App
             m.Items.Add(L.T("btn.previewA4"), null, (s, e) => PrintDoc(true, false));
             m.Items.Add(L.T("btn.printA4"), null, (s, e) => PrintDoc(false, false));
             // Receipt-width (80) printing is offered only for retail line documents.
-            if (_dt.Lines == LineKind.Retail)
+            if (_dt.Group == "sales")
             {
                 m.Items.Add(L.T("btn.preview80"), null, (s, e) => PrintDoc(true, true));
                 m.Items.Add(L.T("btn.print80"), null, (s, e) => PrintDoc(false, true));

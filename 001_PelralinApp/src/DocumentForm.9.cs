@@ -169,7 +169,7 @@ namespace Pelralin.App {
         private void OpenInNewForm(Document d) {
             MainForm main = Main320;
             if (main == null) { Show(d); _dirty = true; return; }
-            var f = new DocumentForm(d.DocType) { MdiParent = main, WindowState = FormWindowState.Maximized };
+            var f = new DocumentForm(d.DocType, 0) { MdiParent = main, WindowState = FormWindowState.Maximized };
             f.Show();
             f.Show(d);
             f._dirty = true;
@@ -179,8 +179,8 @@ namespace Pelralin.App {
         private void FindDoc() {
             var rows = Svc.List(new DocFilter { DocType = _dt.Code });
             int id = LookupDialog.Pick(this, L.T("btn.findDoc"), new[] { "col.no", "col.date", "col.party", "col.status", "col.total" },
-                new[] { ColKind.Num, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Amount },
-                rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate, x.PartyName, L.T("status." + x.Status), x.Total }).ToList());
+                new[] { ColKind.Int, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Money },
+                rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate, x.PartyName, L.T("status." + x.Status), x.Total }).ToList(), "");
             if (id <= 0) return;
             if (_dirty && _doc.IsDraft && !Ui.Confirm(L.T("msg.discardChanges"))) return;
             _dirty = false;
@@ -191,9 +191,9 @@ namespace Pelralin.App {
             Ui.Run(() => {
                 var rows = Svc.List(new DocFilter { DocType = _dt.Code == "SI" ? "SI" : _dt.Code, PartyId = _party.SelectedId });
                 int id = LookupDialog.Pick(this, L.T("btn.customerInvoices"), new[] { "col.no", "col.date", "col.payMode", "col.status", "col.total" },
-                    new[] { ColKind.Num, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Amount },
+                    new[] { ColKind.Int, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Money },
                     rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate,
-                        string.IsNullOrEmpty(x.PayMode) ? "" : L.T("pay." + x.PayMode), L.T("status." + x.Status), x.Total }).ToList());
+                        string.IsNullOrEmpty(x.PayMode) ? "" : L.T("pay." + x.PayMode), L.T("status." + x.Status), x.Total }).ToList(), "");
                 if (id <= 0) return;
                 if (!(MdiParent is MainForm main)) return;
                 var f = new DocumentForm(_dt.Code, id) { MdiParent = main, WindowState = FormWindowState.Maximized };
@@ -223,7 +223,7 @@ namespace Pelralin.App {
             var rows = Svc.OpenQuotes(_party.SelectedId);
             if (rows.Count == 0) { Ui.Info(L.T("msg.noOpenQuotes")); return; }
             int id = LookupDialog.Pick(this, L.T("btn.openQuotes"), new[] { "col.type", "col.no", "col.date", "col.validUntil", "col.party", "col.total" },
-                new[] { ColKind.Text, ColKind.Num, ColKind.Date, ColKind.Date, ColKind.Text, ColKind.Amount }, rows);
+                new[] { ColKind.Text, ColKind.Int, ColKind.Date, ColKind.Date, ColKind.Text, ColKind.Money }, rows, "");
             if (id <= 0) return;
             var d = Svc.ConvertOrder(id);
             if (CanReplaceCurrent) { Show(d); _dirty = true; } else OpenInNewForm(d);

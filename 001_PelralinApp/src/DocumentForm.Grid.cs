@@ -24,20 +24,20 @@ namespace Pelralin.App
             _grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(198, 222, 245);
             _grid.DefaultCellStyle.SelectionForeColor = Color.Black;
 
-            if (_dt.Lines == LineKind.Item)
+            if (_dt.Lines == LineKind.Items)
             {
                 _grid.Columns.Add(Ui.Col("code", "col.code", 0.9f, ColKind.Text, false));
                 _grid.Columns.Add(Ui.Col("item", "col.item", 2.6f, ColKind.Text, false));
                 _grid.Columns.Add(new DataGridViewComboBoxColumn { Name = "unit", HeaderText = L.T("col.unit"),
                     FillWeight = 80, FlatStyle = FlatStyle.Flat, DisplayStyle = DataGridViewComboBoxDisplayStyle.DropDownButton });
-                if (_dt.Stock == StockEffect.StockTake)
+                if (_dt.Stock == StockEffect.Count)
                 {
-                    _grid.Columns.Add(Ui.Col("sys", "lbl.systemQty", 0.9f, ColKind.Num, true));
-                    _grid.Columns.Add(Ui.Col("counted", "col.counted", 0.9f, ColKind.Num, false));
-                    _grid.Columns.Add(Ui.Col("diff", "lbl.difference", 0.9f, ColKind.Num, true));
+                    _grid.Columns.Add(Ui.Col("sys", "lbl.systemQty", 0.9f, ColKind.Qty, true));
+                    _grid.Columns.Add(Ui.Col("counted", "col.counted", 0.9f, ColKind.Qty, false));
+                    _grid.Columns.Add(Ui.Col("diff", "lbl.difference", 0.9f, ColKind.Qty, true));
                 }
                 else
-                    _grid.Columns.Add(Ui.Col("qty", "col.qty", 0.8f, ColKind.Num, false));
+                    _grid.Columns.Add(Ui.Col("qty", "col.qty", 0.8f, ColKind.Qty, false));
                 if (HasPrices)
                 {
                     if (PriceEntryGrid)
@@ -46,7 +46,7 @@ namespace Pelralin.App
                     if (_dt.HasVat)
                     {
                         _grid.Columns.Add(Ui.Col("disc", "col.discount", 0.8f, ColKind.Money, false));
-                        _grid.Columns.Add(Ui.Col("rate", "col.vatRate", 0.5f, ColKind.Num, false));
+                        _grid.Columns.Add(Ui.Col("rate", "col.vatRate", 0.5f, ColKind.Qty, false));
                         _grid.Columns.Add(Ui.Col("net", "col.net", 1.0f, ColKind.Money, true));
                         _grid.Columns.Add(Ui.Col("vat", "col.vat", 0.9f, ColKind.Money, true));
                     }
@@ -144,7 +144,7 @@ namespace Pelralin.App
             Deactivate += (s, e) => _suggest.CloseList();
         }
 
-        bool IsItemTextCol(int col) => col >= 0 && _dt.Lines == LineKind.Item && (_grid.Columns[col].Name == "code" || _grid.Columns[col].Name == "item");
+        bool IsItemTextCol(int col) => col >= 0 && _dt.Lines == LineKind.Items && (_grid.Columns[col].Name == "code" || _grid.Columns[col].Name == "item");
         void OnEditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
         {
             var tb = e.Control as TextBox;
@@ -182,7 +182,7 @@ namespace Pelralin.App
             if (_editBox == null || _grid.CurrentCell == null || !_grid.IsCurrentCellInEditMode) return;
             var gen = _searchGen; var q = ItemService.StripMarks(_editBox.Text).Trim();
             if (q.Length < 2) { _suggest.CloseList(); return; }
-            var matches = new ItemService(S).Search(q, 50, _dt.Lines == LineKind.Item ? Ui.IntVal(_wh) : null);
+            var matches = new ItemService(S).Search(q, 50, _dt.Lines == LineKind.Items ? Ui.IntVal(_wh) : null);
             // The search can take a while; if the user typed again or editing ended meanwhile, the
             // generation or edit box no longer match and these results are thrown away.
             if (gen != _searchGen || _editBox == null) return;
@@ -286,7 +286,7 @@ namespace Pelralin.App
             // Cancelling the edit can change the row state, so the row is checked again after it.
             if (row < 0 || row >= _grid.Rows.Count || _grid.Rows[row].IsNewRow) { Ui.Info(L.T("msg.selectLine")); return; }
             var rw = _grid.Rows[row];
-            string txt = _dt.Lines == LineKind.Item ? Convert.ToString(rw.Cells["item"].Value) : Convert.ToString(rw.Cells["aname"].Value);
+            string txt = _dt.Lines == LineKind.Items ? Convert.ToString(rw.Cells["item"].Value) : Convert.ToString(rw.Cells["aname"].Value);
             // A line with no item or account text is removed without asking.
             if (!string.IsNullOrEmpty(txt) && !Ui.Confirm(L.T("msg.confirmRemoveLine", txt))) return;
             _grid.Rows.RemoveAt(row);

@@ -154,7 +154,7 @@ namespace Pelralin.App
         /// and never for AO.
         /// </summary>
         bool HasPrices => _dt.Lines == LineKind.Items && _dt.Stock != StockEffect.Transfer
-                          && _dt.Stock != StockEffect.Adjust && _dt.Code != "AO";
+                          && _dt.Stock != StockEffect.Count && _dt.Code != "AO";
         ToolStripMenuItem _bFind, _bDebit, _bToQuote, _bOpenQuotes, _bFromPurchase,
                           _bInvDisc, _bExcel; readonly ContextMenuStrip _moreMenu;
         // the side panel - live totals

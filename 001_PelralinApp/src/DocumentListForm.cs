@@ -36,7 +36,7 @@ namespace Pelralin.App
             Text = L.T("frm.docList") + ": " + string.Join(" / ", _types.Select(t => DocType.Get(t).Name(L.Arabic)));
             _grid = Ui.Grid();
             _grid.Columns.Add(Ui.Col("type", "col.docType", 1.3f));
-            _grid.Columns.Add(Ui.Col("no", "col.no", 0.6f, ColKind.Count));
+            _grid.Columns.Add(Ui.Col("no", "col.no", 0.6f, ColKind.Int));
             _grid.Columns.Add(Ui.Col("date", "col.date", 0.9f, ColKind.Date));
             _grid.Columns.Add(Ui.Col("party", "col.party", 2.2f));
             _grid.Columns.Add(Ui.Col("pay", "col.payMode", 0.9f));

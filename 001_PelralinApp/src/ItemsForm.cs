@@ -704,7 +704,7 @@ namespace Pelralin.App
             var rows = (_items ?? new List<Item>()).Where(x => x.IsActive && x.Id != _cur.Id && !have.Contains(x.Id))
                        .Select(x => new object[] { x.Id, x.Code, x.Name(L.Arabic), x.SalePrice }).ToList();
             int pick = LookupDialog.Pick(this, L.T("btn.altAdd") + " — " + _cur.Name(L.Arabic),
-                new[] { "col.code", "col.name", "col.salePrice" }, new[] { ColKind.Text, ColKind.Text, ColKind.Money }, rows);
+                new[] { "col.code", "col.name", "col.salePrice" }, new[] { ColKind.Text, ColKind.Text, ColKind.Money }, rows, "");
             // A result of zero or less means nothing was picked.
             if (pick <= 0) return;
             // The new one goes at the end of the order, and the grid then selects it.

@@ -132,7 +132,7 @@ namespace Pelralin.App
                 var st = Pelralin.Core.Licensing.LicenseGate.Status;
                 if (st.Ok && st.TrialEnd.HasValue && st.TrialDaysLeft <= 7)
                     Ui.Info(st.Message + Environment.NewLine + L.T("msg.trialEnding"));
-                else if (st.State == Pelralin.Core.Licensing.LicenseState.ReadOnlyMode)
+                else if (st.State == Pelralin.Core.Licensing.LicenseState.Expired)
                     Ui.Info(st.Message);
                 try
                 {

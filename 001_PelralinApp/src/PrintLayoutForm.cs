@@ -218,7 +218,7 @@ namespace Pelralin.App
             _cols.Columns.Add(Ui.Col("key", "col.column", 1.1f, ColKind.Text, true));
             _cols.Columns.Add(Ui.Col("har", "col.headerAr", 1.2f, ColKind.Text));
             _cols.Columns.Add(Ui.Col("hen", "col.headerEn", 1.2f, ColKind.Text));
-            _cols.Columns.Add(Ui.Col("w", "col.width", 0.6f, ColKind.Number));
+            _cols.Columns.Add(Ui.Col("w", "col.width", 0.6f, ColKind.Qty));
             var alCol = new DataGridViewComboBoxColumn { Name = "al", HeaderText = L.T("col.align"), FillWeight = 80, FlatStyle = FlatStyle.Flat };
             foreach (var a in new[] { "Auto", "Right", "Center", "Left" }) alCol.Items.Add(L.T("align." + a));
             _cols.Columns.Add(alCol);

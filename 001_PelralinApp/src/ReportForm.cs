@@ -77,7 +77,7 @@ namespace Pelralin.App {
             }
             if ((p & RP.Item) != 0) {
                 top.Controls.Add(Ui.Lbl("lbl.item")); top.Controls.Add(_item);
-                Ui.Fill(_item, new ItemService(S).List().Select(i =>
+                Ui.Fill(_item, new ItemService(S).List(false).Select(i =>
                     new Ui.Opt(i.Id, i.Code + " - " + i.Name(L.Arabic))), false);
             }
             if ((p & (RP.Customer | RP.Supplier)) != 0) {
@@ -245,7 +245,7 @@ namespace Pelralin.App {
             _from.ValueChanged += delegate { FillShifts(); };
             _to.ValueChanged += delegate { FillShifts(); };
             top.Controls.Add(Ui.Lbl("lbl.kind")); top.Controls.Add(_kind);
-            Ui.Fill(_kind, new[] { SalesTableKind.All, SalesTableKind.WithReturns, SalesTableKind.SalesOnly, SalesTableKind.ReturnsOnly }
+            Ui.Fill(_kind, new[] { SalesTableKind.All, SalesTableKind.Sales, SalesTableKind.Returns, SalesTableKind.DebitNotes }
                 .Select(k => new Ui.Opt((int)k, L.T("st.kind." + k))), false);
             _kind.SelectedIndex = 0;
             top.Controls.Add(_byDue);
@@ -555,7 +555,7 @@ namespace Pelralin.App {
                 case RowLinkKind.Account: return "btn.openStatement";
                 case RowLinkKind.Item: return "btn.openItemCard";
                 case RowLinkKind.CostCenter: return "btn.openCostCenterIncome";
-                case RowLinkKind.Day: return "btn.openDaySales";
+                case RowLinkKind.SalesDay: return "btn.openDaySales";
                 default: return "btn.openDocument";
             }
         }
@@ -595,7 +595,7 @@ namespace Pelralin.App {
                     case RowLinkKind.Item: owner.Report(ReportDefs.ItemCard, delegate(ReportForm f) { f.SetItem(link.Id, from, to, wh); }); break;
                     case RowLinkKind.CostCenter: owner.Report(ReportDefs.IncomeByCostCenter, delegate(ReportForm f) { f.SetCostCenter(link.Id, from, to); }); break;
                     // A day link opens the sales table for that single day.
-                    case RowLinkKind.Day: owner.Report(ReportDefs.SalesTable, delegate(ReportForm f) { f.SetPeriod(link.Day, link.Day); }); break;
+                    case RowLinkKind.SalesDay: owner.Report(ReportDefs.SalesTable, delegate(ReportForm f) { f.SetPeriod(link.Day, link.Day); }); break;
                 }
             });
         }
@@ -652,8 +652,8 @@ namespace Pelralin.App {
                 // Minimum widths depend on the column kind. Other kinds get 70 scaled by the
                 // weight, at least 70.
                 gc.MinimumWidth = Ui.Px(col.Kind == Core.Services.ColKind.Text ? 88
-                    : col.Kind == Core.Services.ColKind.Money ? 80 : col.Kind == Core.Services.ColKind.Quantity ? 66
-                    : col.Kind == Core.Services.ColKind.Number ? 58 : (int)(70f * Math.Max(1f, col.Weight)));
+                    : col.Kind == Core.Services.ColKind.Money ? 80 : col.Kind == Core.Services.ColKind.Qty ? 66
+                    : col.Kind == Core.Services.ColKind.Int ? 58 : (int)(70f * Math.Max(1f, col.Weight)));
                 _grid.Columns.Add(gc);
             }
             _grid.ResumeLayout();

@@ -130,7 +130,7 @@ namespace Pelralin.App
                 var subject = new ReportSubject { ReportId = _reportId, Report = new ReportResult() };
                 // Otherwise resolves with empty preferences to show what Default would pick. A
                 // null result means Classic.
-                var r = ReportFrames.Resolve(S.Db, subject, new ReportFramePrefs(), "Doc", S.User.Id, DocPrint.Measurer);
+                var r = ReportFrames.Resolve(S.Db, subject, new ReportFramePrefs(), "Doc", S.User.Id, DocPrint.Measurer, null);
                 return r == null ? L.T("rf.classicName") : r.Info.Name;
             }
             catch (Exception) { return L.T("rf.classicName"); }               // resolution is best-effort for a label

@@ -39,9 +39,9 @@ namespace Pelralin.App
             _grid.Columns.Add(Ui.Col("ar", "lbl.nameAr", 1.8f, ColKind.Text));
             _grid.Columns.Add(Ui.Col("phone", "lbl.phone", 1.0f, ColKind.Text));
             _grid.Columns.Add(Ui.Col("area", "lbl.area", 1.0f, ColKind.Text));
-            _grid.Columns.Add(Ui.Col("rate", "lbl.repRate", 0.7f, ColKind.Number));
+            _grid.Columns.Add(Ui.Col("rate", "lbl.repRate", 0.7f, ColKind.Qty));
             _grid.Columns.Add(Ui.Col("basis", "lbl.commBasis", 1.4f, ColKind.Text));
-            _grid.Columns.Add(Ui.Col("cust", "col.customers", 0.6f, ColKind.Count));
+            _grid.Columns.Add(Ui.Col("cust", "col.customers", 0.6f, ColKind.Int));
             _grid.Columns.Add(Ui.Col("state", "lbl.active", 0.5f, ColKind.Text));
             _grid.SelectionChanged += (s, e) => { int r = Ui.SelectedRow(_grid); if (r >= 0) Show(_grid.Rows[r].Tag as SalesRep); };
 

@@ -255,16 +255,16 @@ namespace Pelralin.App
             {
                 ColKind k = R.Columns[i].Kind;
                 string s = Printing.Cell(row[i], k);
-                bool num = k == ColKind.Money || k == ColKind.Number;
+                bool num = k == ColKind.Money || k == ColKind.Qty;
                 bool wrapThis = ColWrap != null && ColWrap[i];
                 StringAlignment al = ColAlign != null && ColAlign[i].HasValue ? ColAlign[i].Value : (num ? (Rtl ? StringAlignment.Near : StringAlignment.Far) : (k == ColKind.Date ? StringAlignment.Center : StringAlignment.Near));
-                bool dir = k == ColKind.Name && Rtl;
+                bool dir = k == ColKind.Text && Rtl;
                 // For numbers in right-to-left, Near and Far are swapped and direction is left
                 // off, so numbers keep the same side as the chosen alignment.
                 StringFormat fmt = (!num) ? Printing.Fmt(al, dir, wrapThis) : Printing.Fmt(Rtl ? (al == StringAlignment.Far ? StringAlignment.Near : (al == StringAlignment.Near ? StringAlignment.Far : al)) : al, false, false);
                 // Leading double spaces on name cells mark indentation: each space shifts the text
                 // 3 units, only on the left-to-right side.
-                if (k == ColKind.Name && s.StartsWith("  "))
+                if (k == ColKind.Text && s.StartsWith("  "))
                 {
                     int ind = s.Length - s.TrimStart().Length; s = s.TrimStart();
                     g.DrawString(s, f, Brushes.Black, new RectangleF(_xs[i] + 2 + (Rtl ? 0 : ind * 3), y, _ws[i] - 4 - ind * 3, h), fmt);

@@ -165,7 +165,7 @@ namespace Pelralin.App
             Open("https://wa.me/" + phone + "?text=" + Uri.EscapeDataString(_msg.Text));
             // Recorded as MANUAL: the chat was only opened; nothing confirms the file was sent.
             new MessageService(AppState.Session).Record(_d.Id, "wa-manual", phone,
-                Path.GetFileName(_pdf), "MANUAL", null, "manual share opened");
+                Path.GetFileName(_pdf), "MANUAL", null, "manual share opened", null);
             OfferToSaveMobile(phone);
             ShowDrag();
         }

@@ -34,7 +34,7 @@ namespace Pelralin.Core.Domain
         public static string Q(decimal v) { return v.ToString("#,##0.####", CultureInfo.InvariantCulture); }
 
         /// <summary>A date rendered in string context, wrapped in left-to-right embedding marks.</summary>
-        public static string Dt(DateTime d)
+        public static string Dt(this DateTime d)
         {
             // Inside right-to-left Arabic text the embedding marks keep the digits and dashes of
             // yyyy-MM-dd in left-to-right order. The date pattern uses the current culture's

@@ -67,7 +67,7 @@ namespace Pelralin.App.EditionUi.Laundry
             _gS.Name = "laundrySvcGrid";
             _gS.Columns.Add(Ui.Col("n", "lbl.name", 2f));
             _gS.Columns.Add(Ui.Col("e", "lbl.nameEn", 2f));
-            _gS.Columns.Add(Ui.Col("s", "lbl.sortNo", 0.8f, ColKind.Number));
+            _gS.Columns.Add(Ui.Col("s", "lbl.sortNo", 0.8f, ColKind.Int));
             _gS.Columns.Add(Ui.Col("a", "col.active", 0.8f));
             _gS.SelectionChanged += delegate
             {

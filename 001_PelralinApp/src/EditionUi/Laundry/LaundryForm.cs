@@ -107,7 +107,7 @@ namespace Pelralin.App.EditionUi.Laundry
 
             _lines.Columns.Add(Ui.Col("g", "col.laundryGarment", 2.2f, ColKind.Text, true));
             _lines.Columns.Add(Ui.Col("s", "col.laundryService", 1.6f, ColKind.Text, true));
-            _lines.Columns.Add(Ui.Col("q", "col.qty", 0.7f, ColKind.Num, true));
+            _lines.Columns.Add(Ui.Col("q", "col.qty", 0.7f, ColKind.Qty, true));
             _lines.Columns.Add(Ui.Col("p", "col.price", 0.9f, ColKind.Money, true));
             _lines.Columns.Add(Ui.Col("t", "col.total", 1.0f, ColKind.Money, true));
             _lines.Columns.Add(Ui.Col("n", "col.laundryNote", 1.6f, ColKind.Text, true));

@@ -452,7 +452,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
                 // because of the visible box alone, with an empty number, produce no slip.
                 if (sale.Rx != null && !string.IsNullOrWhiteSpace(sale.Rx.RxNo))
                 {
-                    var slip = SlipPrint.Create(inv, "Slip.pharmacy");
+                    var slip = SlipPrint.Create(inv, "Slip.pharmacy", null);
                     if (slip != null)
                     {
                         TestPrinted.Add("rxslip:" + id);

@@ -76,8 +76,8 @@ namespace Pelralin.App.EditionUi.Restaurant
             _orderId = orderId;
             _grid.Name = "splitGrid"; _grid.ReadOnly = false;
             _grid.Columns.Add(Ui.Col("item", "col.item", 3f, ColKind.Text, true));
-            _grid.Columns.Add(Ui.Col("qty", "col.qty", 0.8f, ColKind.Quantity, true));
-            _grid.Columns.Add(Ui.Col("pay", "col.payQty", 1f, ColKind.Quantity, false));
+            _grid.Columns.Add(Ui.Col("qty", "col.qty", 0.8f, ColKind.Qty, true));
+            _grid.Columns.Add(Ui.Col("pay", "col.payQty", 1f, ColKind.Qty, false));
             foreach (var l in d.Lines)
             {
                 // The menu entry name is preferred when the item is known; otherwise the line

@@ -53,7 +53,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             _grid.Columns.Add(Ui.Col("code", "col.code", 0.8f, ColKind.Text, true));
             _grid.Columns.Add(Ui.Col("item", "col.item", 2.4f, ColKind.Text, true));
             _grid.Columns.Add(Ui.Col("unit", "col.unit", 0.9f, ColKind.Text, true));
-            _grid.Columns.Add(Ui.Col("qty", "col.recipeQty", 1.0f, ColKind.Num, false));
+            _grid.Columns.Add(Ui.Col("qty", "col.recipeQty", 1.0f, ColKind.Qty, false));
             if (_cost)
             {
                 _grid.Columns.Add(Ui.Col("uc", "col.unitCost", 1.0f, ColKind.Money, true));

@@ -37,7 +37,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             _grid.Columns.Add(Ui.Col("tb", "lbl.restTable", 1.0f, ColKind.Text, true));
             _grid.Columns.Add(Ui.Col("n", "lbl.customer", 2.0f, ColKind.Text, true));
             _grid.Columns.Add(Ui.Col("p", "lbl.phone", 1.2f, ColKind.Text, true));
-            _grid.Columns.Add(Ui.Col("g", "lbl.resGuests", 0.7f, ColKind.Count, true));
+            _grid.Columns.Add(Ui.Col("g", "lbl.resGuests", 0.7f, ColKind.Int, true));
             _grid.Columns.Add(Ui.Col("s", "col.resStatus", 0.9f, ColKind.Text, true));
             _grid.Columns.Add(Ui.Col("no", "lbl.notes", 2.0f, ColKind.Text, true));
             _grid.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e)
@@ -138,11 +138,11 @@ namespace Pelralin.App.EditionUi.Restaurant
             // the pick seats nothing.
             if (!tableId.HasValue)
             {
-                List<object[]> rows = new RestaurantService(S).Map().Where(delegate(TableState t) { return !t.Busy; })
+                List<object[]> rows = new RestaurantService(S).Map(null).Where(delegate(TableState t) { return !t.Busy; })
                     .Select(delegate(TableState t) { return new object[] { t.Table.Id, t.Table.Name, t.Table.Seats }; })
                     .ToList();
                 int picked = LookupDialog.Pick(this, L.T("btn.seat"), new string[] { "lbl.restTable", "col.seats" },
-                    new ColKind[] { ColKind.Text, ColKind.Count }, rows, "");
+                    new ColKind[] { ColKind.Text, ColKind.Int }, rows, "");
                 if (picked == 0) return;
                 tableId = picked;
             }

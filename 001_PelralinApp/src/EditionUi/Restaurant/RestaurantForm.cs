@@ -368,7 +368,7 @@ namespace Pelralin.App.EditionUi.Restaurant
                 .Select(o => new object[] { o.Id, L.T("lbl.orderNo", o.Label != "" ? o.Label : o.Id.ToString()), L.T("ot." + o.Reference), o.DocDate.ToString("HH:mm"), o.Total })
                 .ToList();
             var id = LookupDialog.Pick(this, L.T("btn.counterOrders"), new[] { "col.no", "col.type", "col.time", "col.total" },
-                new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money }, rows);
+                new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money }, rows, "");
             if (id != 0) OpenOrder(id);
         }
 
@@ -398,7 +398,7 @@ namespace Pelralin.App.EditionUi.Restaurant
                     && !_doc.Lines.Any(x => x.ParentKey == l.LineKey) && Rs.SentQty(_doc.Id, l.LineKey) == 0);
                 if (line != null)
                 {
-                    Rs.AdjustQty(_orderId, line.LineKey, 1);
+                    Rs.AdjustQty(_orderId, line.LineKey, 1, null);
                     _selKey = line.LineKey;
                     LoadOrder();
                     return;
@@ -514,7 +514,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             var rows = Rs.Map(null).Where(t => !t.Busy).Select(t => new object[] { t.Table.Id, areas.ContainsKey(t.Table.AreaId) ? areas[t.Table.AreaId] : "", t.Table.Name, t.Table.Seats }).ToList();
             if (rows.Count == 0) throw new BusinessException(L.T("err.noFreeTable"));
             var to = LookupDialog.Pick(this, L.T("btn.moveTable"), new[] { "lbl.restArea", "lbl.restTable", "col.seats" },
-                new[] { ColKind.Text, ColKind.Text, ColKind.Number }, rows);
+                new[] { ColKind.Text, ColKind.Text, ColKind.Int }, rows, "");
             if (to == 0) return;
             Rs.MoveTable(_orderId, to);
             _tableId = to;
@@ -536,7 +536,7 @@ namespace Pelralin.App.EditionUi.Restaurant
                 rows.Add(new object[] { o.Id, L.T("ot." + o.Reference) + " — " + L.T("lbl.orderNo", o.Label != "" ? o.Label : o.Id.ToString()), o.Total });
             if (rows.Count == 0) throw new BusinessException(L.T("err.noOtherOrder"));
             var from = LookupDialog.Pick(this, L.T("btn.mergeOrder"), new[] { "col.description", "col.total" },
-                new[] { ColKind.Text, ColKind.Money }, rows);
+                new[] { ColKind.Text, ColKind.Money }, rows, "");
             if (from == 0) return;
             // The label shown in the confirmation is taken from the same rows the dialog listed.
             var what = Convert.ToString(rows.First(r => (int)r[0] == from)[1]);

@@ -82,10 +82,10 @@ namespace Pelralin.App.EditionUi.Restaurant
             _tabs.TabPages.Add(KitchenPage());
             _tabs.TabPages.Add(GeneralPage());
 
-            _gA.Columns.Add(Ui.Col("n", "lbl.name", 3)); _gA.Columns.Add(Ui.Col("s", "lbl.sortNo", 1, ColKind.Number));
+            _gA.Columns.Add(Ui.Col("n", "lbl.name", 3)); _gA.Columns.Add(Ui.Col("s", "lbl.sortNo", 1, ColKind.Int));
             _gA.Columns.Add(Ui.Col("a", "col.active", 1));
             _gT.Columns.Add(Ui.Col("ar", "lbl.restArea", 2)); _gT.Columns.Add(Ui.Col("n", "lbl.restTable", 2));
-            _gT.Columns.Add(Ui.Col("se", "col.seats", 1, ColKind.Number)); _gT.Columns.Add(Ui.Col("s", "lbl.sortNo", 1, ColKind.Number));
+            _gT.Columns.Add(Ui.Col("se", "col.seats", 1, ColKind.Int)); _gT.Columns.Add(Ui.Col("s", "lbl.sortNo", 1, ColKind.Int));
             _gT.Columns.Add(Ui.Col("a", "col.active", 1));
             _gD.Columns.Add(Ui.Col("n", "lbl.name", 3)); _gD.Columns.Add(Ui.Col("p", "lbl.phone", 2));
             _gD.Columns.Add(Ui.Col("a", "col.active", 1));
