@@ -32,7 +32,7 @@ namespace Pelralin.App
             var boxes = new MasterService(S).CashBanks().Where(c => c.Kind == "B" && c.IsActive).ToList();
             Ui.Fill(_box, boxes.Select(c => new Ui.Opt(c.Id, c.Name(L.Arabic))), false);
             Ui.Fill(_to, boxes.Select(c => new Ui.Opt(c.Id, c.Name(L.Arabic))), false);
-            Ui.Fill(_kind, new[] { new Ui.Opt("K", L.T("cb.Kreditary")), new Ui.Opt("D", L.T("cb.Defective")) }, false);
+            Ui.Fill(_kind, new[] { new Ui.Opt("K", L.T("clr.K")), new Ui.Opt("D", L.T("clr.D")) }, false);
             _kind.SelectedIndex = 0;
             Ui.Fill(_feeAcc, new[] { new Ui.Opt(0, L.T("lbl.feeAccountAuto")) }
                 .Concat(new AccountService(S).All().Where(a => !a.IsGroup && a.IsActive && a.Nature == "X").Select(a => new Ui.Opt(a.Id, a.Code + " - " + a.Name(L.Arabic)))), false);

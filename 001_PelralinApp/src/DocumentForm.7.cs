@@ -268,7 +268,7 @@ namespace Pelralin.App
             List<DocTemplate> list = ts.List(_dt.Code);
             if (list.Count == 0)
             {
-                Ui.Info(L.T("msg.tplNoneAny"));
+                Ui.Info(L.T("msg.tplNone"));
                 return;
             }
             int tid = LookupDialog.Pick(this, L.T("frm.pickTemplate"), new[] { "col.name", "col.notes" },

@@ -39,7 +39,7 @@ namespace Pelralin.App
             bar.Controls.AddRange(new Control[] { newVoucher, del, Ui.Btn("btn.close", (s, e) => Close()) });
             var hint = new Label
             {
-                Text = L.T("hint.docTemplates"), AutoSize = true,
+                Text = L.T("lbl.tplHint"), AutoSize = true,
                 ForeColor = Color.DimGray, Dock = DockStyle.Top, Padding = new Padding(Ui.Px(6)), Name = "tplHint"
             };
             Action fitHint = () => hint.MaximumSize = new Size(Math.Max(Ui.Px(200), ClientSize.Width - Ui.Px(8)), 0);

@@ -16,6 +16,7 @@ namespace Pelralin.Core.Localization
             // second; keep that order in both languages, because swapping them shows each text in
             // the wrong language.
             A("err.required", "الحقل «{0}» مطلوب.", "The field \"{0}\" is required.");
+            A("err.missing", "«{0}» غير موجود.", "\"{0}\" is missing.");
             A("err.duplicateCode", "الرمز «{0}» مستخدم مسبقاً.", "The code \"{0}\" is already in use.");
             A("err.duplicateBarcode", "الباركود «{0}» مستخدم لصنف آخر.", "Barcode \"{0}\" is already used by another item.");
             A("err.permission", "ليست لديك صلاحية: {0}", "You do not have permission: {0}");
@@ -154,6 +155,8 @@ namespace Pelralin.Core.Localization
             A("lbl.totalPosted", "إجمالي المرحل", "Total posted");
             A("lbl.openingBalance", "الرصيد الافتتاحي", "Opening balance");
             A("lbl.closingBalance", "الرصيد الختامي", "Closing balance");
+            A("lbl.debitWord", "مدين", "debit");
+            A("lbl.creditWord", "دائن", "credit");
             // lbl.dr and lbl.cr are the short forms, and lbl.debit and lbl.credit further down are
             // the full words. Both pairs exist and are used separately.
             A("lbl.dr", "مدين", "Dr");
