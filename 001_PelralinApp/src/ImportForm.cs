@@ -125,5 +125,16 @@ namespace Pelralin.App
             _sum.Text = L.T("msg.importSummary", _preview.Rows.Count, _preview.Valid, _preview.Rows.Count - _preview.Valid,
                 Pelralin.Core.Domain.Money.F(_preview.OpeningTotal));
         }
+
+        /// <summary>Imports the valid rows of the last preview with the form's opening date and warehouse.</summary>
+        private void Commit()
+        {
+            if (_preview == null) { Ui.Info(L.T("msg.previewFirst")); return; }
+            if (!Ui.Confirm(L.T("msg.confirmImport", _preview.Valid))) return;
+            int n = new ImportService(S).Commit(_preview, _date.Value.Date, Ui.IntVal(_wh) ?? 0);
+            // One preview imports once; a second import needs a fresh preview.
+            _preview = null;
+            Ui.Info(L.T("msg.imported", n));
+        }
     }
 }
