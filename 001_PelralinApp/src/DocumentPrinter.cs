@@ -79,15 +79,19 @@ namespace Pelralin.App
             catch (Exception) { lab = null; }
             _p = PrintData.For(s.Db, _d, facts, lab, Perm.CanSeeAmounts(s, _d.DocType));
             _cols = _t.Columns.Where(c => c.Visible && TemplateConvert.BindingOf(c.Key) != null).ToList();
-            _logo = Img(_p.Logo);
-            _wm = _t.WatermarkEnabled ? Img(_t.WatermarkSource == "Custom" ? CompanyService.GetWatermark(s.Db) : _p.Logo) : null;
-            float size = _roll ? Math.Min(_t.FontSize, 8f) : _t.FontSize;
-            _f = new Font(_t.FontFamily, size);
-            _fb = new Font(_t.FontFamily, size, FontStyle.Bold);
-            _fn = _t.BoldTable ? _fb : _f;
-            _fh = new Font(_t.FontFamily, _roll ? Math.Min(_t.HeaderFontSize, 8.5f) : _t.HeaderFontSize);
-            _fhb = new Font(_fh, FontStyle.Bold);
-            _ft = new Font(_t.FontFamily, _roll ? Math.Min(_t.TitleSize, 11f) : _t.TitleSize, FontStyle.Bold);
+            // Images and fonts are made on the first run and kept for later runs (preview, then print).
+            if (_f == null)
+            {
+                _logo = Img(_p.Logo);
+                _wm = _t.WatermarkEnabled ? Img(_t.WatermarkSource == "Custom" ? CompanyService.GetWatermark(s.Db) : _p.Logo) : null;
+                float size = _roll ? Math.Min(_t.FontSize, 8f) : _t.FontSize;
+                _f = new Font(_t.FontFamily, size);
+                _fb = new Font(_t.FontFamily, size, FontStyle.Bold);
+                _fn = _t.BoldTable ? _fb : _f;
+                _fh = new Font(_t.FontFamily, _roll ? Math.Min(_t.HeaderFontSize, 8.5f) : _t.HeaderFontSize);
+                _fhb = new Font(_fh, FontStyle.Bold);
+                _ft = new Font(_t.FontFamily, _roll ? Math.Min(_t.TitleSize, 11f) : _t.TitleSize, FontStyle.Bold);
+            }
 
             // Only a printer or PDF send of a saved posting document counts; preview never does.
             string output = OutputIntent;
@@ -183,7 +187,8 @@ namespace Pelralin.App
             {
                 sf.LineAlignment = StringAlignment.Near;
                 float h = g.MeasureString(s, f, new SizeF(Math.Max(10, r.Width), 10000), sf).Height;
-                if (draw) g.DrawString(s, f, Brushes.Black, new RectangleF(r.X, r.Y, r.Width, h + 2), sf);
+                // A given height clips (a table cell); none lets the text take what it needs.
+                if (draw) g.DrawString(s, f, Brushes.Black, new RectangleF(r.X, r.Y, r.Width, r.Height > 0 ? Math.Min(h + 2, r.Height) : h + 2), sf);
                 return h;
             }
         }
@@ -264,7 +269,7 @@ namespace Pelralin.App
             StringAlignment a = c.Align == "Right" ? StringAlignment.Far : c.Align == "Left" ? StringAlignment.Near
                 : c.Align == "Center" || num ? StringAlignment.Center : StringAlignment.Near;
             bool? rtl = c.Align == "Right" || c.Align == "Left" ? false : (bool?)null;
-            return Put(g, _p.LineText(line, TemplateConvert.BindingOf(c.Key)), num ? _fn : _f, new RectangleF(x + 2, y + 3, w - 4, h), a, draw, rtl);
+            return Put(g, _p.LineText(line, TemplateConvert.BindingOf(c.Key)), num ? _fn : _f, new RectangleF(x + 2, y + 3, w - 4, h - 3), a, draw, rtl);
         }
 
         // Logo, company block, title, then the party and document fields; returns the y below them.
