@@ -421,7 +421,7 @@ namespace Pelralin.App
                     g.DrawString(L.T(_p.IsCancelled ? "prt.cancelled" : "prt.draft"), f, b, 0, 0, sf);
                 g.Restore(st);
             }
-            if (_copy != null) Put(g, _copy, _fb, new RectangleF(mb.Left, mb.Top - _fb.GetHeight(g) - 2, mb.Width, 0), StringAlignment.Far, true);
+            if (_copy != null) Put(g, _copy, _fb, new RectangleF(mb.Left, Math.Max(0, mb.Top - _fb.GetHeight(g) - 2), mb.Width, 0), StringAlignment.Far, true);
         }
     }
 }
