@@ -241,7 +241,7 @@ namespace Pelralin.App
             string opp = kind == "C" ? "S" : "C";
             var parties = ps.List(kind).Concat(ps.List(opp)).Where(p => p.IsActive).ToList();
             int id = LookupDialog.Pick(this, L.T("frm.pickParty"), new[] { "col.code", "col.name", "col.partyKind", "col.mobile", "col.balance" },
-                new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Number },
+                new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money },
                 parties.Select(p => new object[] { p.Id, p.Code, p.Name(L.Arabic), L.T(p.Kind == "C" ? "lbl.customer" : "lbl.supplier"), p.Mobile,
                     bal.ContainsKey(p.AccountId) ? bal[p.AccountId] : 0m }).ToList(), "");
             if (id <= 0) return;
@@ -268,7 +268,7 @@ namespace Pelralin.App
             List<DocTemplate> list = ts.List(_dt.Code);
             if (list.Count == 0)
             {
-                Ui.Info(L.T("msg.tplNoneAny"));
+                Ui.Info(L.T("msg.tplNone"));
                 return;
             }
             int tid = LookupDialog.Pick(this, L.T("frm.pickTemplate"), new[] { "col.name", "col.notes" },
@@ -371,7 +371,7 @@ namespace Pelralin.App
             if (Perm.PriceRightFor(want) != null) S.Demand(Perm.PriceRightFor(want));
             List<DocListRow> rows = Svc.List(new DocFilter { DocType = want, Status = "P", PartyId = _party.SelectedId });
             int id = LookupDialog.Pick(this, L.T("frm.pickInvoice"), new[] { "col.no", "col.date", "col.party", "col.payMode", "col.total" },
-                new[] { ColKind.Int, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Number },
+                new[] { ColKind.Int, ColKind.Date, ColKind.Text, ColKind.Text, ColKind.Money },
                 rows.Select(x => new object[] { x.Id, x.DocNo > 0 ? (object)x.DocNo : DocumentService.NoText(x.DocNo), x.DocDate,
                     x.PartyName, x.PayMode == "" ? "" : L.T("pay." + x.PayMode), x.Total }).ToList(), null);
             if (id <= 0) return;

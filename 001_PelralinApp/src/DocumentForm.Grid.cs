@@ -32,12 +32,12 @@ namespace Pelralin.App
                     FillWeight = 80, FlatStyle = FlatStyle.Flat, DisplayStyle = DataGridViewComboBoxDisplayStyle.DropDownButton });
                 if (_dt.Stock == StockEffect.Count)
                 {
-                    _grid.Columns.Add(Ui.Col("sys", "lbl.systemQty", 0.9f, ColKind.Num, true));
-                    _grid.Columns.Add(Ui.Col("counted", "col.counted", 0.9f, ColKind.Num, false));
-                    _grid.Columns.Add(Ui.Col("diff", "lbl.difference", 0.9f, ColKind.Num, true));
+                    _grid.Columns.Add(Ui.Col("sys", "lbl.systemQty", 0.9f, ColKind.Qty, true));
+                    _grid.Columns.Add(Ui.Col("counted", "col.counted", 0.9f, ColKind.Qty, false));
+                    _grid.Columns.Add(Ui.Col("diff", "lbl.difference", 0.9f, ColKind.Qty, true));
                 }
                 else
-                    _grid.Columns.Add(Ui.Col("qty", "col.qty", 0.8f, ColKind.Num, false));
+                    _grid.Columns.Add(Ui.Col("qty", "col.qty", 0.8f, ColKind.Qty, false));
                 if (HasPrices)
                 {
                     if (PriceEntryGrid)
@@ -46,7 +46,7 @@ namespace Pelralin.App
                     if (_dt.HasVat)
                     {
                         _grid.Columns.Add(Ui.Col("disc", "col.discount", 0.8f, ColKind.Money, false));
-                        _grid.Columns.Add(Ui.Col("rate", "col.vatRate", 0.5f, ColKind.Num, false));
+                        _grid.Columns.Add(Ui.Col("rate", "col.vatRate", 0.5f, ColKind.Qty, false));
                         _grid.Columns.Add(Ui.Col("net", "col.net", 1.0f, ColKind.Money, true));
                         _grid.Columns.Add(Ui.Col("vat", "col.vat", 0.9f, ColKind.Money, true));
                     }

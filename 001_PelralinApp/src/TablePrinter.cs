@@ -255,7 +255,7 @@ namespace Pelralin.App
             {
                 ColKind k = R.Columns[i].Kind;
                 string s = Printing.Cell(row[i], k);
-                bool num = k == ColKind.Money || k == ColKind.Number;
+                bool num = k == ColKind.Money || k == ColKind.Qty;
                 bool wrapThis = ColWrap != null && ColWrap[i];
                 StringAlignment al = ColAlign != null && ColAlign[i].HasValue ? ColAlign[i].Value : (num ? (Rtl ? StringAlignment.Near : StringAlignment.Far) : (k == ColKind.Date ? StringAlignment.Center : StringAlignment.Near));
                 bool dir = k == ColKind.Text && Rtl;

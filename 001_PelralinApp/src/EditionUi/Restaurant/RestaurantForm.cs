@@ -514,7 +514,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             var rows = Rs.Map(null).Where(t => !t.Busy).Select(t => new object[] { t.Table.Id, areas.ContainsKey(t.Table.AreaId) ? areas[t.Table.AreaId] : "", t.Table.Name, t.Table.Seats }).ToList();
             if (rows.Count == 0) throw new BusinessException(L.T("err.noFreeTable"));
             var to = LookupDialog.Pick(this, L.T("btn.moveTable"), new[] { "lbl.restArea", "lbl.restTable", "col.seats" },
-                new[] { ColKind.Text, ColKind.Text, ColKind.Number }, rows, "");
+                new[] { ColKind.Text, ColKind.Text, ColKind.Int }, rows, "");
             if (to == 0) return;
             Rs.MoveTable(_orderId, to);
             _tableId = to;
