@@ -17,9 +17,7 @@ namespace Pelralin.Core.Services
         /// <summary>تاريخ.</summary>
         Date = 3,
         /// <summary>عدد صحيح.</summary>
-        Int = 4,
-        // Older names used by the forms.
-        Number = Qty, Num = Qty, MoneyCol = Money
+        Int = 4
     }
 }
 
