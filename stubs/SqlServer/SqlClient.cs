@@ -184,14 +184,7 @@ namespace System.Data.SqlClient
             return n;
         }
         public override IEnumerator GetEnumerator() { return new DbEnumerator(this); }
-        public override DataTable GetSchemaTable()
-        {
-            var t = new DataTable("SchemaTable");
-            t.Columns.Add("ColumnName", typeof(string)); t.Columns.Add("ColumnOrdinal", typeof(int));
-            t.Columns.Add("DataType", typeof(Type)); t.Columns.Add("AllowDBNull", typeof(bool));
-            for (int i = 0; i < FieldCount; i++) t.Rows.Add(GetName(i), i, GetFieldType(i), true);
-            return t;
-        }
+        public override DataTable GetSchemaTable() { return null; }   // DataTable.Load then reads names and field types
     }
 
     [Flags]

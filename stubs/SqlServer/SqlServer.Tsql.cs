@@ -294,7 +294,7 @@ namespace System.Data.SqlClient
                 using (var src = OpenFile((string)row[2])) Exec(src, "VACUUM INTO @0", file);
                 using (var bak = OpenFile(file, false))
                 {
-                    Exec(bak, "PRAGMA journal_mode=DELETE; CREATE TABLE " + BakMeta + " (database_name, logical_name, backup_name, backup_date, server_version, physical_name)");
+                    Exec(bak, "CREATE TABLE " + BakMeta + " (database_name, logical_name, backup_name, backup_date, server_version, physical_name)");
                     Exec(bak, "INSERT INTO " + BakMeta + " VALUES (@0, @0, @1, @2, @3, @4)", row[0], set.Success ? Name(b, set.Groups[1].Value) : null, Bind(DateTime.Now), SqliteConnection.SQLiteVersion, row[2]);
                 }
             }
@@ -344,7 +344,7 @@ namespace System.Data.SqlClient
                 try
                 {
                     File.Copy(file, path + ".restoring", true);
-                    using (var c = OpenFile(path + ".restoring", false)) Exec(c, "DROP TABLE " + BakMeta + "; PRAGMA journal_mode=WAL");
+                    using (var c = OpenFile(path + ".restoring", false)) Exec(c, "DROP TABLE " + BakMeta);
                     if (row != null) DeleteFiles((string)row[2]);
                     DeleteFiles(path);
                     File.Move(path + ".restoring", path);

@@ -69,9 +69,9 @@ namespace System.Data.SqlClient
 
         static SqliteConnection OpenFile(string path, bool wal = true)
         {
-            var c = new SqliteConnection("Data Source=" + path + ";Version=3");
+            var c = new SqliteConnection("Data Source=" + path + ";Version=3;Journal Mode=" + (wal ? "WAL" : "Delete"));
             c.Open();
-            Exec(c, wal ? "PRAGMA busy_timeout=30000; PRAGMA journal_mode=WAL" : "PRAGMA busy_timeout=30000");
+            Exec(c, "PRAGMA busy_timeout=30000");
             return c;
         }
 
@@ -160,6 +160,7 @@ namespace System.Data.SqlClient
             string ds = b.DataSource ?? "";
             if (ds.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase)) CheckLocal(ds.Substring(4).Split(',')[0].Trim());
             string db = b.InitialCatalog;
+            Master().Dispose();
             if (b.IntegratedSecurity) { c.Login = Environment.UserDomainName + "\\" + Environment.UserName; c.SysAdmin = true; }
             else
             {
@@ -200,6 +201,7 @@ namespace System.Data.SqlClient
             lock (Gate)
                 if ((string)row[3] == "SINGLE_USER" && Sessions.Any(delegate(SqlConnection s) { return s != c && s.Db == name; }))
                     throw Err(924, "Database '" + name + "' is already open and can only have one user at a time.");
+            if (!File.Exists((string)row[2])) throw Err(945, "Database '" + name + "' cannot be opened due to inaccessible files or insufficient memory or disk space.");
             var lite = OpenFile((string)row[2]);
             if (c.Lite != null) c.Lite.Dispose();
             c.Lite = lite; c.Db = name;
