@@ -69,13 +69,13 @@ namespace System.Data.SqlClient
         public void Rollback() { End("ROLLBACK"); }
         public void Rollback(string savePoint) { SqlServer.Lite(Connection, "ROLLBACK TO [" + savePoint + "]"); }
         public void Save(string savePoint) { SqlServer.Lite(Connection, "SAVEPOINT [" + savePoint + "]"); }
-        public void Dispose() { if (Connection != null && Connection.Tx == this) { try { End("ROLLBACK"); } catch (SqlException) { } } }
+        public void Dispose() { if (Connection != null && Connection.Tx == this) { try { End("ROLLBACK"); } catch (SqlException) { } catch (InvalidOperationException) { } } }
         void End(string sql)
         {
             if (Connection == null || Connection.Tx != this) throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
             Connection.Tx = null;
             SqlServer.ReleaseLocks(this);
-            if (Connection.Lite != null) SqlServer.Lite(Connection, sql);
+            SqlServer.Lite(Connection, sql);
         }
     }
 

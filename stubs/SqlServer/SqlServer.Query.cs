@@ -14,6 +14,9 @@ namespace System.Data.SqlClient
     {
         static void Sql(Batch b, string s)
         {
+            // UPDLOCK/XLOCK inside a transaction: take the database's write lock before reading
+            if (b.C.Tx != null && Regex.IsMatch(s, @"\bWITH\s*\([^)]*\b(UPDLOCK|XLOCK)\b", I))
+                try { Exec(b.C.Lite, "PRAGMA user_version=" + Convert.ToInt64(Q(b.C.Lite, "PRAGMA user_version")[0][0])); } catch (SqliteException e) { throw Map(e, b.C); }
             s = Views(b, Rewrite(Funcs(b, s)));
             if (!b.C.SysAdmin) Check(b, s);
             using (var cmd = new SqliteCommand(Unmask(s, b.Lits), b.C.Lite))

@@ -71,7 +71,6 @@ namespace System.Data.SqlClient
         {
             var c = new SqliteConnection("Data Source=" + path + ";Version=3;Journal Mode=" + (wal ? "WAL" : "Delete"));
             c.Open();
-            Exec(c, "PRAGMA busy_timeout=30000");
             return c;
         }
 
