@@ -10,7 +10,7 @@ namespace System.Data.SqlClient
 {
     public sealed class SqlException : DbException
     {
-        public SqlException(int number, string message, Exception inner = null) : base(message, inner) { Number = number; }
+        internal SqlException(int number, string message, Exception inner = null) : base(message, inner) { Number = number; }
         public int Number { get; private set; }
     }
 
@@ -40,11 +40,9 @@ namespace System.Data.SqlClient
         internal int Spid;
         internal SqlTransaction Tx;
 
-        public SqlConnection() { }
         public SqlConnection(string connectionString) { ConnectionString = connectionString; }
         public string ConnectionString { get; set; }
         public string Database { get { return Db ?? new SqlConnectionStringBuilder(ConnectionString).InitialCatalog; } }
-        public string DataSource { get { return new SqlConnectionStringBuilder(ConnectionString).DataSource; } }
         public ConnectionState State { get { return Lite != null ? ConnectionState.Open : ConnectionState.Closed; } }
         public void Open() { SqlServer.Connect(this); }
         public void Close() { SqlServer.Disconnect(this); }
@@ -99,14 +97,12 @@ namespace System.Data.SqlClient
         public SqlParameter AddWithValue(string name, object value) { return Add(new SqlParameter(name, value)); }
         public void Clear() { _items.Clear(); }
         public int Count { get { return _items.Count; } }
-        public SqlParameter this[int i] { get { return _items[i]; } }
         public IEnumerator<SqlParameter> GetEnumerator() { return _items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
     }
 
     public sealed class SqlCommand : IDisposable
     {
-        public SqlCommand() { }
         public SqlCommand(string text, SqlConnection connection) : this(text, connection, null) { }
         public SqlCommand(string text, SqlConnection connection, SqlTransaction transaction) { CommandText = text; Connection = connection; Transaction = transaction; }
         public string CommandText { get; set; }

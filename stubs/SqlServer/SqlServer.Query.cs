@@ -94,6 +94,7 @@ namespace System.Data.SqlClient
             s = Regex.Replace(s, @"\b(GETUTCDATE|SYSUTCDATETIME)\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now')", I);
             s = Regex.Replace(s, @"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY", "last_insert_rowid()", I);
             s = Regex.Replace(s, @"\bISNULL\s*\(", "IFNULL(", I);
+            s = Regex.Replace(s, @"^(INSERT\s+INTO\s+\S+\s*\([^)]*\))\s*OUTPUT\s+INSERTED\.(\S+)\s+(VALUES\s*\(.*\))$", "$1 $3 RETURNING $2", I);
             // '+' next to a string literal joins strings
             s = Regex.Replace(s, "(\u0001\\d+\u0002)\\s*\\+", "$1 ||");
             s = Regex.Replace(s, "\\+\\s*(\u0001\\d+\u0002)", "|| $1");
@@ -179,7 +180,7 @@ namespace System.Data.SqlClient
                     return Q(c.Lite, "SELECT t.rowid, p.name, p.cid + 1 FROM (" + tables + ") t, pragma_table_info(t.name) p");
                 case "sys.dm_exec_sessions":
                     cols = new[] { "session_id", "login_name", "database_id", "host_name", "program_name", "status", "is_user_process" };
-                    lock (Gate) return Sessions.Select(x => new object[] { (long)x.Spid, x.Login, DbRow(x.Db)[1], x.Host, x.App, "sleeping", 1L }).ToList();
+                    lock (Gate) return Sessions.Select(x => new object[] { (long)x.Spid, x.Login, DbRow(x.Db)?[1], x.Host, x.App, "sleeping", 1L }).ToList();
                 case "sys.server_principals": case "sys.sql_logins":
                     cols = new[] { "name", "principal_id", "type", "is_disabled", "default_database_name" };
                     using (var m = Master()) return Q(m, "SELECT name, principal_id, kind, disabled, default_db FROM srv_logins" + (key == "sys.sql_logins" ? " WHERE kind='S'" : ""));
