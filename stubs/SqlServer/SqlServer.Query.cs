@@ -21,7 +21,7 @@ namespace System.Data.SqlClient
             if (!b.C.SysAdmin) Check(b, s);
             using (var cmd = new SqliteCommand(Unmask(s, b.Lits), b.C.Lite))
             {
-                cmd.CommandTimeout = b.Timeout;
+                cmd.CommandTimeout = b.Timeout > 0 ? b.Timeout : 86400;   // 0 waits without limit
                 var bound = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (Match p in Regex.Matches(s, @"@\w+"))
                 {

@@ -45,10 +45,12 @@ namespace System.Data.SqlClient
             public override void Step(object[] args, int step, ref object ctx)
             {
                 object v = args[0];
+                decimal d;
                 if (v == null || v is DBNull) return;
                 if (ctx == null) ctx = v is long ? (object)0L : 0m;
-                if (ctx is long && v is long) ctx = (long)ctx + (long)v;
-                else ctx = Convert.ToDecimal(ctx) + Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+                if (ctx is long && v is long) { ctx = (long)ctx + (long)v; return; }
+                if (!(v is long || v is double) && !decimal.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) v = 0m;
+                ctx = Convert.ToDecimal(ctx) + Convert.ToDecimal(v, CultureInfo.InvariantCulture);
             }
             public override object Final(object ctx) { return ctx == null ? DBNull.Value : ctx is long ? ctx : (object)(double)(decimal)ctx; }
         }
@@ -163,7 +165,7 @@ namespace System.Data.SqlClient
             if (b.IntegratedSecurity) { c.Login = Environment.UserDomainName + "\\" + Environment.UserName; c.SysAdmin = true; }
             else
             {
-                var r = (object[])null;
+                object[] r = null;
                 using (var m = Master()) { var rows = Q(m, "SELECT pwd, disabled, default_db, name FROM srv_logins WHERE name=@0 AND kind='S'", b.UserID); if (rows.Count > 0) r = rows[0]; }
                 if (r == null || (string)r[0] != Hash(b.Password)) throw Err(18456, "Login failed for user '" + b.UserID + "'.");
                 if (Convert.ToInt64(r[1]) != 0) throw Err(18470, "Login failed for user '" + b.UserID + "'. Reason: The account is disabled.");
