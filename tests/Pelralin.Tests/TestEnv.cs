@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Reflection;
+using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Licensing;
+using Pelralin.Core.Services;
+using Xunit;
 
 namespace Pelralin.Tests
 {
@@ -11,6 +14,7 @@ namespace Pelralin.Tests
     {
         static readonly object Lock = new object();
         static string _root;
+        static int _n;
 
         public static string Root
         {
@@ -31,19 +35,37 @@ namespace Pelralin.Tests
             }
         }
 
-        /// <summary>A valid main-device licence for the given company, set into LicenseGate's cache.</summary>
+        /// <summary>A valid licence for the given company, set into LicenseGate's cache.</summary>
         public static void LicenseFor(string companyName, string legalId, string role = null, string activity = null)
         {
             var req = new DeviceRequest { RequestId = Guid.NewGuid().ToString("D"), Signals = new System.Collections.Generic.Dictionary<string, string>() };
             var lf = new LicenseFile { Payload = LicenseFile.BuildPayload("T-1", "test", req, companyName, legalId, DateTime.UtcNow, null, null, role, null, activity) };
-            SetGate(new LicenseStatus { State = LicenseState.Valid, License = lf });
+            typeof(LicenseGate).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new LicenseStatus { State = LicenseState.Valid, License = lf });
         }
 
         public static void Unlicensed() { LicenseGate.Reset(); }
 
-        static void SetGate(LicenseStatus st)
+        /// <summary>A new VAT-registered company, created and opened as the program does, behind a licence for
+        /// it, logged in as its admin.</summary>
+        public static Session NewCompany(string activity = null)
         {
-            typeof(LicenseGate).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, st);
+            string root = Root;
+            int n = System.Threading.Interlocked.Increment(ref _n);
+            var req = new NewCompanyRequest
+            {
+                Code = "T" + n + Guid.NewGuid().ToString("N").Substring(0, 6), NameAr = "شركة اختبار " + n + root.Substring(root.Length - 8),
+                VatNo = "300000000000003", City = "الرياض", District = "العليا", Street = "العليا", BuildingNo = "1234", PostalCode = "12345",
+                AdminUser = "admin", AdminPassword = "secret123", AdminFullName = "admin", Activity = activity,
+            };
+            LicenseFor(req.NameAr, req.VatNo, null, activity);
+            string path = CompanyService.Create(AppPaths.CompaniesDir, req);
+            Db db = CompanyService.OpenCompany(path);
+            return new UserService(db).Login("admin", "secret123", CompanyService.Load(db));
         }
     }
+
+    /// <summary>Tests that set the licence cache or the environment run one at a time.</summary>
+    [CollectionDefinition("Company", DisableParallelization = true)]
+    public class CompanyCollection { }
 }
