@@ -91,7 +91,7 @@ namespace Pelralin.Core.Infrastructure
                 object conn = Call(cat, "Create", JetProvider + path + ";Jet OLEDB:Engine Type=5");
                 Call(conn, "Close");
             }
-            finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(cat); }
+            finally { if (System.Runtime.InteropServices.Marshal.IsComObject(cat)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(cat); }
         }
 
         /// <summary>Compacts a closed Jet file into a new file (JRO).</summary>
@@ -99,12 +99,15 @@ namespace Pelralin.Core.Infrastructure
         {
             object jro = Com("JRO.JetEngine");
             try { Call(jro, "CompactDatabase", JetProvider + sourceFile, JetProvider + destFile + ";Jet OLEDB:Engine Type=5"); }
-            finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(jro); }
+            finally { if (System.Runtime.InteropServices.Marshal.IsComObject(jro)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(jro); }
         }
 
         static object Com(string progId)
         {
-            return Activator.CreateInstance(Type.GetTypeFromProgID(progId, true));
+            Type t;
+            try { t = Type.GetTypeFromProgID(progId, true); }
+            catch (NotImplementedException) { t = Type.GetType(progId, true); } // Mono: no COM activation; the managed stand-in (stubs/Jet)
+            return Activator.CreateInstance(t);
         }
 
         static object Call(object o, string method, params object[] args)
