@@ -196,6 +196,9 @@ namespace Pelralin.Core.Services
                         var data = farSrc.Query("SELECT * FROM [" + t + "]");
                         foreach (DataColumn c in data.Columns)
                             if (!dstCols.Contains(c.ColumnName)) { log("✖ عمود غير معروف " + t + "." + c.ColumnName); res.Problems++; }
+                        // The rows Schema.Migrate seeded into the new database (settings) give way
+                        // to the source's own, which its upgrade wrote too.
+                        dst.Execute("DELETE FROM [" + t + "]");
                         // Empty tables skip the bulk copy but still get a row-count check in
                         // Reconcile.
                         if (data.Rows.Count == 0) continue;
