@@ -69,7 +69,7 @@ namespace System.Data.OleDb
                 using (var c = new SqliteCommand("PRAGMA busy_timeout=30000; SELECT COUNT(*) FROM sqlite_master", lite)) c.ExecuteScalar();
             }
             catch (SqliteException e) { lite.Dispose(); throw new OleDbException("Unrecognized database format '" + file + "'.", e); }
-            Inner = new SqlConnection { Lite = lite, Db = Path.GetFileNameWithoutExtension(file), SysAdmin = true };
+            Inner = new SqlConnection(ConnectionString) { Lite = lite, Db = Path.GetFileNameWithoutExtension(file), SysAdmin = true };
             _file = file;
             lock (Users)
             {
