@@ -6,6 +6,9 @@ using Pelralin.Core.Licensing;
 using Pelralin.Core.Services;
 using Xunit;
 
+// The tests share process-wide state (environment, licence cache, the stand-in server): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Pelralin.Tests
 {
     /// <summary>Points the program's data folders at a fresh temporary folder, once per test run, and lets a
