@@ -10,12 +10,12 @@ using Xunit;
 
 namespace Pelralin.Tests
 {
-    // The payment terminal (stubs/Terminal) through PaymentService, and the WhatsApp Cloud API
-    // provider against the stand-in in stubs/WhatsApp.
+    // The payment terminal (stubs/Terminal) through PaymentService as TerminalPayForm runs it, and a
+    // document sent through MessageService as WhatsAppSendForm does, against the stand-in in stubs/WhatsApp.
+    [Collection("Company")]
     public sealed class HostsTests : IDisposable
     {
         readonly string _root = TestEnv.Root;
-        Db _db;
 
         public HostsTests()
         {
@@ -24,33 +24,25 @@ namespace Pelralin.Tests
 
         public void Dispose()
         {
-            if (_db != null) _db.Dispose();
             TestEnv.Unlicensed();
             Environment.SetEnvironmentVariable("PELRALIN_TERMINAL_OUTCOME", null);
             Environment.SetEnvironmentVariable("PELRALIN_WHATSAPP_URL", null);
         }
 
-        // A test company behind a valid test licence, a clearing cash box, and a draft cash sales invoice of one service line.
-        Session Company(out int docId)
+        // A draft cash sales invoice of one 115.00 service line.
+        static int Draft(Session s)
         {
-            string name = "شركة اختبار " + Guid.NewGuid().ToString("N").Substring(0, 6), vat = "300000000000003";
-            TestEnv.LicenseFor(name, vat);
-            string path = CompanyService.Create(AppPaths.CompaniesDir, new NewCompanyRequest { NameAr = name, VatNo = vat, AdminUser = "admin", AdminPassword = "secret123", AdminFullName = "admin" });
-            _db = CompanyService.OpenCompany(path);
-            Session s = new UserService(_db).Login("admin", "secret123", CompanyService.Load(_db));
-            CompanyService.SetSetting(_db, PaymentService.ClearingSetting, _db.ScalarInt("SELECT MIN(Id) FROM CashBanks").ToString());
             int unit = new MasterService(s).Units()[0].Id;
-            Item it = new Item { Code = "S1", NameAr = "خدمة", NameEn = "Service", BaseUnitId = unit, ItemType = "V", VatRate = 15m, SalePrice = 100m };
+            Item it = new Item { Code = "S" + Guid.NewGuid().ToString("N").Substring(0, 6), NameAr = "خدمة", NameEn = "Service", BaseUnitId = unit, ItemType = "V", VatRate = 15m, SalePrice = 100m };
             it.Units.Add(new ItemUnit { UnitId = unit, Factor = 1, IsBase = true, SalePrice = 100m });
             int itemId = new ItemService(s).Save(it);
             DocumentService d = new DocumentService(s);
             Document si = d.NewDraft("SI"); si.PayMode = "C";
             si.Lines.Add(new DocLine { ItemId = itemId, UnitId = unit, Factor = 1, Qty = 1, GrossPrice = 115m, VatRate = 15 });
-            docId = d.SaveDraft(si);
-            return s;
+            return d.SaveDraft(si);
         }
 
-        PaymentAttempt Pay(Session s, int docId, string outcome, ITerminalAdapter t)
+        static PaymentAttempt Pay(Session s, int docId, string outcome, ITerminalAdapter t)
         {
             Environment.SetEnvironmentVariable("PELRALIN_TERMINAL_OUTCOME", outcome);
             PaymentService ps = new PaymentService(s);
@@ -59,40 +51,38 @@ namespace Pelralin.Tests
         }
 
         [Fact]
-        public void Terminal_Approved_PostsTheInvoice()
+        public void Terminal_approved_posts_declined_posts_nothing_lost_reply_is_recovered()
         {
-            int docId; Session s = Company(out docId);
-            PaymentAttempt a = Pay(s, docId, "approve", new SimulatedTerminal());
-            Assert.Equal(PayState.Approved, a.State);
-            Assert.NotNull(a.ReceiptDocId);
-            Assert.Equal("P", new DocumentService(s).Get(docId).Status);
-        }
+            Session s = TestEnv.NewCompany("restaurant");
+            CompanyService.SetSetting(s.Db, PaymentService.ClearingSetting, s.Db.ScalarInt("SELECT MIN(Id) FROM CashBanks").ToString());
+            ITerminalAdapter t = new SimulatedTerminal();
+            DocumentService ds = new DocumentService(s);
+            PaymentService ps = new PaymentService(s);
 
-        [Fact]
-        public void Terminal_Declined_PostsNothing()
-        {
-            int docId; Session s = Company(out docId);
-            PaymentAttempt a = Pay(s, docId, "decline", new SimulatedTerminal());
+            int approved = Draft(s);
+            PaymentAttempt a = Pay(s, approved, "approve", t);
+            Assert.Equal(PayState.Approved, a.State);
+            Assert.Equal(approved, a.ReceiptDocId);
+            Assert.Equal("P", ds.Get(approved).Status);
+
+            int declined = Draft(s);
+            a = Pay(s, declined, "decline", t);
             Assert.Equal(PayState.Declined, a.State);
             Assert.Null(a.ReceiptDocId);
-            Assert.Equal("D", new DocumentService(s).Get(docId).Status);
-        }
+            Assert.Equal("D", ds.Get(declined).Status);
 
-        [Fact]
-        public void Terminal_LostReply_IsRecoveredByInquiry()
-        {
-            int docId; Session s = Company(out docId);
-            ITerminalAdapter t = new SimulatedTerminal();
-            PaymentAttempt a = Pay(s, docId, "timeout", t);
+            int lost = Draft(s);
+            a = Pay(s, lost, "timeout", t);
             Assert.Equal(PayState.Timeout, a.State);
-            PaymentService ps = new PaymentService(s);
+            Assert.Throws<BusinessException>(delegate { Pay(s, lost, "approve", t); });   // no second charge while unresolved
             Assert.Contains(a.AttemptKey + ": inquiry → APPROVED", ps.Recover(t));
-            Assert.NotNull(ps.Get(a.Id).ReceiptDocId);
+            Assert.Equal(lost, ps.Get(a.Id).ReceiptDocId);
+            Assert.Equal("P", ds.Get(lost).Status);
             Assert.Empty(ps.NeedingAttention());
         }
 
         [Fact]
-        public void WhatsApp_SendDocument_ThroughTheStandIn()
+        public void WhatsApp_document_is_accepted_by_the_stand_in_and_recorded()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "WhatsApp"))) dir = Path.GetDirectoryName(dir);
@@ -101,21 +91,35 @@ namespace Pelralin.Tests
             if (!File.Exists(exe)) Process.Start(new ProcessStartInfo("dotnet", "build -c Release \"" + proj + "\"") { UseShellExecute = false }).WaitForExit();
             TcpListener free = new TcpListener(IPAddress.Loopback, 0); free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            string waDir = Path.Combine(_root, "whatsapp");
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " tok123 555") { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["PELRALIN_WHATSAPP_DIR"] = Path.Combine(_root, "whatsapp");
+            psi.EnvironmentVariables["PELRALIN_WHATSAPP_DIR"] = waDir;
+            Session s = TestEnv.NewCompany();
+            DocumentService ds = new DocumentService(s);
+            Document doc = ds.Get(Draft(s));
+            ds.SaveAndPost(doc);
+            doc = ds.Get(doc.Id);
+            string pdf = Path.Combine(_root, "doc.pdf");
+            File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
             using (Process server = Process.Start(psi))
             {
                 try
                 {
                     server.StandardOutput.ReadLine(); // listening
                     Environment.SetEnvironmentVariable("PELRALIN_WHATSAPP_URL", "http://127.0.0.1:" + port);
-                    string pdf = Path.Combine(_root, "doc.pdf");
-                    File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
                     WhatsAppCloudProvider p = new WhatsAppCloudProvider { PhoneNumberId = "555", Token = "tok123" };
-                    Assert.StartsWith("wamid.", p.SendDocument("966500000001", pdf, "INV-1.pdf", "فاتورة"));
-                    Assert.Contains("INV-1.pdf", File.ReadAllText(Path.Combine(_root, "wa", "messages.log")));
+                    MessageService ms = new MessageService(s);
+                    string file = MessageService.FileNameFor(doc), key = Guid.NewGuid().ToString("N");
+                    string wamid = ms.SendViaProvider(p, doc, "966500000001", pdf, file, "فاتورة", key);
+                    Assert.StartsWith("wamid.", wamid);
+                    Assert.Equal("ACCEPTED", s.Db.Scalar("SELECT State FROM MessageSends WHERE SendKey=?", key));
+                    Assert.Equal(wamid, s.Db.Scalar("SELECT ProviderId FROM MessageSends WHERE SendKey=?", key));
+                    Assert.Contains(wamid, File.ReadAllText(Path.Combine(waDir, "messages.log")));
+                    Assert.Throws<BusinessException>(delegate { ms.SendViaProvider(p, doc, "966500000001", pdf, file, null, key); });   // same send twice
                     p.Token = "wrong";
-                    Assert.Throws<BusinessException>(delegate { p.SendDocument("966500000001", pdf, "INV-1.pdf", null); });
+                    string key2 = Guid.NewGuid().ToString("N");
+                    Assert.Throws<BusinessException>(delegate { ms.SendViaProvider(p, doc, "966500000001", pdf, file, null, key2); });
+                    Assert.Equal("FAILED", s.Db.Scalar("SELECT State FROM MessageSends WHERE SendKey=?", key2));
                 }
                 finally { server.Kill(); }
             }
