@@ -43,16 +43,21 @@ namespace Pelralin.Tests
         {
             DeviceRequest req = DeviceRequest.Decode(DeviceRequest.ForThisComputer("شركة الاختبار", "300000000000003", "1.0.0").Encode());
             LicenseFile lf = new LicenseFile { Payload = LicenseFile.BuildPayload("L-1", keyId, req, req.CompanyName, req.CompanyLegalId, DateTime.UtcNow, null, null) };
+            lf.Signature = SignWithOwnKey(lf.Payload.Bytes());
+            string path = Path.Combine(_root, keyId + ".almolic");
+            File.WriteAllText(path, lf.Encode());
+            return path;
+        }
+
+        /// <summary>An ECDSA P-256 (SHA-256) signature by a fresh key: well formed, but not the publisher's.</summary>
+        internal static byte[] SignWithOwnKey(byte[] payload)
+        {
             ECKeyPairGenerator gen = new ECKeyPairGenerator();
             gen.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
             ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
             signer.Init(true, gen.GenerateKeyPair().Private);
-            byte[] payload = lf.Payload.Bytes();
             signer.BlockUpdate(payload, 0, payload.Length);
-            lf.Signature = signer.GenerateSignature();
-            string path = Path.Combine(_root, keyId + ".almolic");
-            File.WriteAllText(path, lf.Encode());
-            return path;
+            return signer.GenerateSignature();
         }
 
         [Fact]

@@ -24,7 +24,10 @@ namespace Pelralin.Core.Updates
         {
             if (!db.TableExists("AppUpdates") || !db.TableExists("Devices")
                 || db.ScalarInt("SELECT COUNT(*) FROM Devices WHERE RevokedAt IS NULL") == 0) return false;
-            string version = UpdateVersion.Text(UpdateManifest.Parse(text).Version);
+            // only a manifest signed by the publisher is kept, as UpdateFloor.Raise does
+            var a = UpdateVerifier.Authentic(text, DateTime.UtcNow, true);
+            if (!a.Ok) throw new Domain.BusinessException(a.Message);
+            string version = UpdateVersion.Text(a.Manifest.Version);
             db.InTransaction(() =>
             {
                 // only the newest update is kept
