@@ -10,6 +10,7 @@ using Org.BouncyCastle.Security;
 using Pelralin.App;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Licensing;
+using Pelralin.Core.Localization;
 using Xunit;
 
 namespace Pelralin.Tests
@@ -80,6 +81,8 @@ namespace Pelralin.Tests
             Ui.TestMode = true;
             using (ActivationForm f = new ActivationForm(null, null))
                 Assert.Contains(All(f), delegate(Control c) { return c.Text == "✖ غير مفعّل — البرنامج غير مفعّل على هذا الجهاز."; });
+            using (AboutForm f = new AboutForm())
+                Assert.Contains(All(f), delegate(Control c) { return c.Text == L.T("lbl.notActivated"); });
         }
 
         static System.Collections.Generic.IEnumerable<Control> All(Control c)
