@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -12,18 +15,22 @@ using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
+using Pelralin.Core.Licensing;
+using Pelralin.Core.Services;
 using Pelralin.Core.Zatca;
 using Xunit;
 
 namespace Pelralin.Tests
 {
+    [Collection("Company")]
     public class ZatcaTests
     {
         // ---------- Der ----------
 
         [Fact]
-        public void Der_encodes_oid_and_long_lengths()
+        public void Der_encodes_oid_and_long_lengths_and_reads_back()
         {
             Assert.Equal("06-08-2A-86-48-CE-3D-04-03-02", BitConverter.ToString(Der.Oid("1.2.840.10045.4.3.2")));
             Assert.Equal("06-0A-09-92-26-89-93-F2-2C-64-01-01", BitConverter.ToString(Der.Oid("0.9.2342.19200300.100.1.1")));
@@ -33,11 +40,7 @@ namespace Pelralin.Tests
             Assert.Equal(new byte[] { 0x03, 0x03, 0x00, 0xAB, 0xCD }, Der.Bits(new byte[] { 0xAB, 0xCD }));
             Assert.Equal(0xA4, Der.Context(4, true, new byte[0])[0]);
             Assert.Equal(0x80, Der.Context(0, false, new byte[0])[0]);
-        }
 
-        [Fact]
-        public void Der_reads_back_what_it_writes()
-        {
             byte[] seq = Der.Seq(Der.Oid("2.5.4.3"), Der.Set(Der.Printable("SA")), Der.Utf8(new string('y', 200)));
             Der.Node n = Der.Read(seq, 0);
             Assert.Equal(0x30, n.Tag);
@@ -128,175 +131,149 @@ namespace Pelralin.Tests
                 Assert.Equal(s.Qr, ZatcaSigner.QrOf(s.Xml));
                 Assert.Equal("", ZatcaSigner.QrOf(""));
                 Assert.Equal("", ZatcaSigner.QrOf(null));
-            }
-        }
 
-        [Fact]
-        public void Signer_hash_changes_with_the_invoice()
-        {
-            using (EgsKey key = EgsKey.Generate())
-            {
                 UblDoc d = KnownInvoice();
                 d.Lines[0].Net = 200m; d.Lines[0].Vat = 30m;
-                Assert.NotEqual(KnownHash, ZatcaSigner.Sign(d, key, CertFor(key), DateTime.UtcNow).InvoiceHash);
-            }
-        }
-
-        [Fact]
-        public void Key_survives_sec1_round_trip()
-        {
-            using (EgsKey key = EgsKey.Generate())
-            using (EgsKey back = EgsKey.FromSec1Base64(Convert.ToBase64String(key.ToSec1())))
-            {
-                Assert.Equal(key.PublicPoint(), back.PublicPoint());
-                Assert.Equal(65, key.PublicPoint().Length);
-                Assert.Equal(key.PublicPoint(), CertFor(key).PublicPoint);
+                Assert.NotEqual(KnownHash, ZatcaSigner.Sign(d, key, cert, DateTime.UtcNow).InvoiceHash);
             }
         }
 
         const string KnownHash = "nbHONKd+wzXkbRQywVqCPg7ettJKOakMcKEmH4jbvDY=";
 
-        // ---------- Outbox ----------
+        // ---------- Phase-2 gate, then onboarding, signing, reporting and clearance against the Fatoora stand-in ----------
 
-        sealed class FakeTransport : IZatcaTransport
+        sealed class Calls : IZatcaTransport
         {
-            public readonly Queue<HttpResult> Answers = new Queue<HttpResult>();
-            public readonly List<string> Urls = new List<string>();
-            public readonly List<IDictionary<string, string>> Headers = new List<IDictionary<string, string>>();
-            public HttpResult Send(string method, string url, IDictionary<string, string> headers, string body, int timeoutMs)
-            {
-                Urls.Add(url);
-                Headers.Add(headers);
-                return Answers.Count > 0 ? Answers.Dequeue() : new HttpResult { Status = 0, Error = "no answer" };
-            }
+            public int N;
+            public HttpResult Send(string method, string url, IDictionary<string, string> headers, string body, int timeoutMs) { N++; return new HttpResult(); }
         }
 
-        sealed class Box : IDisposable
+        static readonly string Pih0 = "NWZlY2ViNjZmZmM4NmYzOGQ5NTI3ODZjNmQ2OTZjNzljMmRiYzIzOWRkNGU5MWI0NjcyOWQ3M2EyN2ZiNTdlOQ==";
+
+        /// <summary>A draft cash (or, with a buyer, credit) sales invoice of one line, 100 + 15 VAT.</summary>
+        static int Draft(Session s, int? buyer)
         {
-            public string Dir = Path.Combine(Path.GetTempPath(), "zatca-" + Guid.NewGuid().ToString("N"));
-            public Db Db;
-            public int Egs;
-            public Box()
-            {
-                Directory.CreateDirectory(Dir);
-                Environment.SetEnvironmentVariable("PELRALIN_LICENSE_DIR", Path.Combine(Dir, "License"));
-                Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, "http://zatca.test/e-invoicing");
-                Db = Db.Open(Path.Combine(Dir, "zatca.amdb"));
-                Db.Execute("CREATE TABLE Company (Id COUNTER PRIMARY KEY, Code TEXT(20), NameAr TEXT(150) NOT NULL, NameEn TEXT(150), VatNo TEXT(30), CrNo TEXT(30), Address TEXT(255), Phone TEXT(50), CurrencyAr TEXT(30), CurrencyEn TEXT(30), VatRate CURRENCY NOT NULL, PricesIncludeVat BIT, FiscalYearStart DATETIME, LockDate DATETIME, AllowNegativeStock BIT, CreatedAt DATETIME, CompanyUid TEXT(40))");
-                Db.Execute("CREATE TABLE ZatcaEgs (Id COUNTER PRIMARY KEY, Env TEXT(12) NOT NULL, Device TEXT(60) NOT NULL, Status TEXT(12) NOT NULL, CommonName TEXT(64) NOT NULL, SerialNumber TEXT(120) NOT NULL, OrgUnit TEXT(64), InvoiceTypes TEXT(4) NOT NULL, Location TEXT(120), Industry TEXT(60), Icv LONG NOT NULL, LastHash TEXT(100) NOT NULL, KeyFile TEXT(120), ComplianceRequestId TEXT(64), ComplianceCert MEMO, ProductionCert MEMO, CertExpires DATETIME, CreatedAt DATETIME, ActivatedAt DATETIME, CreatedBy LONG, AuthId TEXT(60))");
-                Db.Execute("CREATE TABLE ZatcaDocs (DocumentId LONG NOT NULL PRIMARY KEY, EgsId LONG NOT NULL, Env TEXT(12) NOT NULL, Icv LONG NOT NULL, Uuid TEXT(36) NOT NULL, InvoiceHash TEXT(100) NOT NULL, Pih TEXT(100) NOT NULL, Kind TEXT(12) NOT NULL, SignedXml MEMO NOT NULL, Qr MEMO NOT NULL, Status TEXT(12) NOT NULL, Attempts LONG NOT NULL, NextAttemptAt DATETIME, LastAttemptAt DATETIME, LastHttp LONG, LastResponse MEMO, ClearedXml MEMO, CreatedAt DATETIME, SentAt DATETIME, LockedUntil DATETIME)");
-                Db.Insert("Company", new Row().Set("NameAr", "شركة").Set("VatRate", 15m).Set("CompanyUid", "uid-1"));
-                Egs = Db.Insert("ZatcaEgs", new Row().Set("Env", "SIMULATION").Set("Device", "PC1").Set("Status", "ACTIVE")
-                    .Set("CommonName", "EGS").Set("SerialNumber", "1-a|2-b|3-c").Set("InvoiceTypes", "1100").Set("Icv", 2).Set("LastHash", ""));
-                ZatcaSecrets.Save("uid-1", Egs, "SIMULATION", new ZatcaSecrets.Bag { Key = "k", ProductionToken = "tok", ProductionSecret = "sec" });
-            }
-            public void Doc(int id, string kind, DateTime created)
-            {
-                Db.Insert("ZatcaDocs", new Row().Set("DocumentId", id).Set("EgsId", Egs).Set("Env", "SIMULATION").Set("Icv", id)
-                    .Set("Uuid", "uuid-" + id).Set("InvoiceHash", "hash" + id).Set("Pih", "p").Set("Kind", kind)
-                    .Set("SignedXml", "<Invoice/>").Set("Qr", "q").Set("Status", "PENDING").Set("Attempts", 0)
-                    .Set("NextAttemptAt", created).Set("CreatedAt", created));
-            }
-            public string Status(int id) { return Db.Query("SELECT Status FROM ZatcaDocs WHERE DocumentId=?", r => Db.S(r, "Status"), id)[0]; }
-            public int Attempts(int id) { return Db.ScalarInt("SELECT Attempts FROM ZatcaDocs WHERE DocumentId=?", id); }
-            public void Dispose() { Db.Dispose(); try { Directory.Delete(Dir, true); } catch (IOException) { } }
+            int unit = new MasterService(s).Units()[0].Id;
+            Item it = new Item { Code = "S" + Guid.NewGuid().ToString("N").Substring(0, 6), NameAr = "خدمة", NameEn = "Service", BaseUnitId = unit, ItemType = "V", VatRate = 15m, SalePrice = 100m };
+            it.Units.Add(new ItemUnit { UnitId = unit, Factor = 1, IsBase = true, SalePrice = 100m });
+            int item = new ItemService(s).Save(it);
+            DocumentService d = new DocumentService(s);
+            Document si = d.NewDraft("SI"); si.PayMode = buyer == null ? "C" : "R"; si.PartyId = buyer;
+            si.Lines.Add(new DocLine { ItemId = item, UnitId = unit, Factor = 1, Qty = 1, GrossPrice = 115m, VatRate = 15 });
+            return d.SaveDraft(si);
         }
 
-        static HttpResult Answer(int status, string json) { return new HttpResult { Status = status, Body = json }; }
-
-        [Fact]
-        public void Outbox_clears_standard_and_reports_simplified()
+        static EgsUnit ActiveUnit(Session s, string complianceCert, string productionCert)
         {
-            using (var b = new Box())
-            {
-                DateTime now = DateTime.Now;
-                b.Doc(1, "standard", now.AddMinutes(-1));
-                b.Doc(2, "simplified", now.AddMinutes(-1));
-                var t = new FakeTransport();
-                string cleared = Convert.ToBase64String(Encoding.UTF8.GetBytes("<Invoice>cleared</Invoice>"));
-                t.Answers.Enqueue(Answer(200, "{\"validationResults\":{\"warningMessages\":[],\"errorMessages\":[],\"status\":\"PASS\"},\"clearanceStatus\":\"CLEARED\",\"clearedInvoice\":\"" + cleared + "\"}"));
-                t.Answers.Enqueue(Answer(202, "{\"validationResults\":{\"warningMessages\":[{\"code\":\"BR-KSA-98\",\"message\":\"late\"}],\"errorMessages\":[],\"status\":\"WARNING\"},\"reportingStatus\":\"REPORTED\"}"));
-
-                ZatcaOutbox.Round r = ZatcaOutbox.SendDue(b.Db, t, now, 50);
-
-                Assert.Equal(2, r.Sent); Assert.Equal(2, r.Accepted); Assert.Equal(0, r.Rejected); Assert.Equal(0, r.Deferred);
-                Assert.Equal("http://zatca.test/e-invoicing/invoices/clearance/single", t.Urls[0]);
-                Assert.Equal("http://zatca.test/e-invoicing/invoices/reporting/single", t.Urls[1]);
-                Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("tok:sec")), t.Headers[0]["Authorization"]);
-                Assert.Equal("CLEARED", b.Status(1));
-                Assert.Equal("WARNING", b.Status(2));
-                Assert.Contains("BR-KSA-98: late", r.Messages);
-                Assert.Equal("<Invoice>cleared</Invoice>", b.Db.Query("SELECT ClearedXml FROM ZatcaDocs WHERE DocumentId=?", x => Db.S(x, "ClearedXml"), 1)[0]);
-                Assert.Equal(new[] { 0, 0, 0 }, ZatcaOutbox.Counts(b.Db, now));
-            }
+            return EgsUnit.Get(s.Db, s.Db.Insert("ZatcaEgs", new Row().Set("Env", "SIMULATION").Set("Device", s.Db.DeviceName).Set("Status", "ACTIVE")
+                .Set("CommonName", "EGS").Set("SerialNumber", "1-a|2-b|3-c").Set("InvoiceTypes", "1100").Set("Icv", 0).Set("LastHash", "")
+                .Set("ComplianceCert", complianceCert).Set("ProductionCert", productionCert).Set("CreatedAt", DateTime.Now)));
         }
 
         [Fact]
-        public void Outbox_defers_without_answer_and_retries_later()
+        public void Wizard_steps_and_issuing_are_refused_without_phase2_entitlement()
         {
-            using (var b = new Box())
-            {
-                DateTime now = DateTime.Now;
-                b.Doc(1, "simplified", now.AddMinutes(-1));
-                var t = new FakeTransport();
+            Session s = TestEnv.NewCompany();
+            Assert.False(Phase2.Status(s.Db, s.Company).Active);
+            var t = new Calls();
+            Assert.Throws<LicenseRequiredException>(() => ZatcaOnboarding.Start(s, "", ZatcaOnboarding.Suggested(s, "1.0"), "123456", t));
+            Assert.Throws<LicenseRequiredException>(() => ZatcaOnboarding.RunChecks(s, 1, t));
+            Assert.Throws<LicenseRequiredException>(() => ZatcaOnboarding.Activate(s, 1, t));
+            Assert.Equal(0, t.N);
+            Assert.Equal(0, s.Db.ScalarInt("SELECT COUNT(*) FROM ZatcaEgs"));
 
-                ZatcaOutbox.Round r = ZatcaOutbox.SendDue(b.Db, t, now, 50);
-                Assert.Equal(1, r.Deferred); Assert.Equal(0, r.Accepted);
-                Assert.Equal("PENDING", b.Status(1));
-                Assert.Equal(1, b.Attempts(1));
-                Assert.NotEmpty(r.Messages);
-
-                // Not due yet for the timer; a user-initiated send goes at once.
-                Assert.Equal(0, ZatcaOutbox.SendDue(b.Db, t, now.AddMinutes(1), 50).Sent);
-                t.Answers.Enqueue(Answer(503, "{\"message\":\"busy\"}"));
-                r = ZatcaOutbox.SendDue(b.Db, t, now.AddMinutes(1), 50, true);
-                Assert.Equal(1, r.Deferred);
-                Assert.Equal(2, b.Attempts(1));
-
-                // Once due, the timer sends it again.
-                t.Answers.Enqueue(Answer(200, "{\"validationResults\":{\"warningMessages\":[],\"errorMessages\":[],\"status\":\"PASS\"},\"reportingStatus\":\"REPORTED\"}"));
-                r = ZatcaOutbox.SendDue(b.Db, t, now.AddHours(7), 50);
-                Assert.Equal(1, r.Accepted);
-                Assert.Equal("REPORTED", b.Status(1));
-                Assert.Equal(3, t.Urls.Count);
-            }
+            // An active unit without a valid entitlement stops tax invoices from being issued.
+            ActiveUnit(s, "", "");
+            int id = Draft(s, null);
+            Assert.StartsWith("تفعيل الربط مع فاتورة (المرحلة الثانية) غير صالح", Assert.Throws<BusinessException>(() => new DocumentService(s).Post(id)).Message);
+            Assert.Equal("D", new DocumentService(s).Get(id).Status);
         }
 
         [Fact]
-        public void Outbox_marks_rejected_and_counts()
+        public void Unit_is_onboarded_and_invoices_are_reported_cleared_or_rejected_through_the_stand_in()
         {
-            using (var b = new Box())
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "Fatoora"))) dir = Path.GetDirectoryName(dir);
+            string exe = Path.Combine(dir, "stubs", "Fatoora", "bin", "Release", "net48", "Fatoora.exe");
+            if (!File.Exists(exe)) Process.Start(new ProcessStartInfo("dotnet", "build -c Release \"" + Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(exe)))) + "\"") { UseShellExecute = false }).WaitForExit();
+            var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, "http://127.0.0.1:" + port + "/e-invoicing/simulation");
+            Session s = TestEnv.NewCompany();
+            Db db = s.Db;
+            int buyer = new PartyService(s).Save(new Party { Kind = "C", NameAr = "عميل", VatNo = "311111111100003", Country = "SA", City = "الرياض",
+                District = "الملز", Street = "الستين", BuildingNo = "2222", PostalCode = "12629" });
+            var docs = new List<int> { Draft(s, null), Draft(s, buyer), Draft(s, null) };   // simplified, standard, simplified (tampered)
+            foreach (int id in docs) new DocumentService(s).Post(id);   // no unit yet: posting has no Phase-2 effect
+            Assert.Equal(0, db.ScalarInt("SELECT COUNT(*) FROM ZatcaDocs"));
+
+            Process server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            try
             {
-                DateTime now = DateTime.Now;
-                b.Doc(1, "standard", now.AddMinutes(-1));
-                b.Doc(2, "simplified", now.AddDays(-2));
-                b.Doc(3, "simplified", now.AddMinutes(-1));
-                var t = new FakeTransport();
-                t.Answers.Enqueue(Answer(400, "{\"validationResults\":{\"warningMessages\":[],\"errorMessages\":[{\"code\":\"BR-KSA-37\",\"message\":\"bad seller\"}],\"status\":\"ERROR\"},\"clearanceStatus\":\"NOT_CLEARED\"}"));
+                server.StandardOutput.ReadLine();   // listening
+                // Onboarding below the gate: the wizard's steps through ZatcaCsr/ZatcaApi/ZatcaSigner.
+                CsrInfo info = ZatcaOnboarding.Suggested(s, "1.0");
+                var api = new ZatcaApi("SIMULATION", null);
+                using (EgsKey key = EgsKey.Generate())
+                {
+                    Assert.Throws<BusinessException>(() => api.ComplianceCsid(ZatcaCsr.ForApi(ZatcaCsr.Build(info, key, "SIMULATION")), "12"));
+                    Csid cc = api.ComplianceCsid(ZatcaCsr.ForApi(ZatcaCsr.Build(info, key, "SIMULATION")), "123456");
+                    var comp = new Csid { Token = ZatcaOnboarding.Token(cc.CertificateBase64), Secret = cc.Secret, RequestId = cc.RequestId };
+                    long icv = 1; string pih = Pih0;
+                    foreach (bool simplified in new[] { false, true })
+                        foreach (string type in new[] { "388", "381", "383" })
+                        {
+                            UblDoc sample = ZatcaOnboarding.Sample(s, type, simplified, icv++, pih);
+                            SignedUbl su = ZatcaSigner.Sign(sample, key, ZatcaCert.FromBase64(cc.CertificateBase64), DateTime.UtcNow);
+                            SubmitResult r = api.ComplianceInvoice(comp, su.InvoiceHash, sample.Uuid, su.Xml);
+                            Assert.True(r.Accepted, type + " " + simplified + ": " + string.Join("; ", r.Errors));
+                            pih = su.InvoiceHash;
+                        }
+                    Csid prod = api.ProductionCsid(comp);
+                    Assert.Equal(key.PublicPoint(), ZatcaCert.FromBase64(prod.CertificateBase64).PublicPoint);
+                    EgsUnit u = ActiveUnit(s, cc.CertificateBase64, prod.CertificateBase64);
+                    string uid = s.Company.CompanyUid;
+                    ZatcaSecrets.Save(uid, u.Id, u.Env, new ZatcaSecrets.Bag { Key = Convert.ToBase64String(key.ToSec1()), ProductionToken = prod.Token, ProductionSecret = "wrong" });
 
-                ZatcaOutbox.Round r = ZatcaOutbox.SendDue(b.Db, t, now, 1);
+                    // The posted invoices are signed and queued as ZatcaIssuer does once Phase 2 is entitled.
+                    pih = Pih0; icv = 1;
+                    foreach (int id in docs)
+                    {
+                        IssuedInvoice inv = TaxInvoiceService.Get(db, id);
+                        UblDoc x = ZatcaDocFactory.Build(db, new DocumentService(s).Get(id), inv);
+                        Assert.Empty(UblWriter.Problems(x));
+                        x.Icv = icv; x.Pih = pih; x.Uuid = Guid.NewGuid().ToString();
+                        SignedUbl su = ZatcaSigner.Sign(x, key, ZatcaCert.FromBase64(u.ProductionCert), DateTime.UtcNow);
+                        db.Insert("ZatcaDocs", new Row().Set("DocumentId", id).Set("EgsId", u.Id).Set("Env", u.Env).Set("Icv", (int)icv++).Set("Uuid", x.Uuid)
+                            .Set("InvoiceHash", su.InvoiceHash).Set("Pih", pih).Set("Kind", inv.Kind).Set("Qr", su.Qr).Set("Status", "PENDING").Set("Attempts", 0)
+                            .Set("SignedXml", id == docs[2] ? su.Xml.Replace(">100.00<", ">10.00<") : su.Xml).Set("NextAttemptAt", DateTime.Now).Set("CreatedAt", DateTime.Now));
+                        pih = su.InvoiceHash;
+                    }
+                    Assert.Equal(new[] { "simplified", "standard", "simplified" }, docs.Select(id => TaxInvoiceService.Get(db, id).Kind));
 
-                Assert.Equal(1, r.Sent); Assert.Equal(1, r.Rejected);
-                Assert.Equal("REJECTED", b.Status(1));
-                Assert.Contains("BR-KSA-37: bad seller", r.Messages);
-                Assert.Equal(new[] { 2, 1, 1 }, ZatcaOutbox.Counts(b.Db, now));
+                    // No answer, then refused credentials: deferred and retried once due; a user's send goes at once.
+                    string url = Environment.GetEnvironmentVariable(ZatcaEnv.UrlVariable);
+                    Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, "http://127.0.0.1:1/e-invoicing/simulation");
+                    DateTime now = DateTime.Now;
+                    ZatcaOutbox.Round round = ZatcaOutbox.SendDue(db, null, now, 50);
+                    Assert.Equal(3, round.Deferred);
+                    Assert.StartsWith("لم تُرسل", round.Messages[0]);
+                    Assert.Equal(new[] { 3, 3, 0 }, ZatcaOutbox.Counts(db, now.AddDays(2)));
+                    Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, url);
+                    Assert.Equal(0, ZatcaOutbox.SendDue(db, null, now, 50).Sent);
+                    round = ZatcaOutbox.SendDue(db, null, now, 50, true);
+                    Assert.Equal(3, round.Deferred);
+                    Assert.Contains("HTTP 401: Unauthorized", round.Messages);
+                    ZatcaSecrets.Save(uid, u.Id, u.Env, new ZatcaSecrets.Bag { Key = Convert.ToBase64String(key.ToSec1()), ProductionToken = prod.Token, ProductionSecret = prod.Secret });
+                    round = ZatcaOutbox.SendDue(db, null, now.AddHours(1), 50);
+                    Assert.Equal(3, round.Sent); Assert.Equal(2, round.Accepted); Assert.Equal(1, round.Rejected);
+                    Assert.Contains(round.Messages, m => m.StartsWith("invalid-invoice-hash"));
+                    Assert.Equal(new[] { "REPORTED", "CLEARED", "REJECTED" }, docs.Select(id => TaxInvoiceService.Get(db, id).Phase2Status));
+                    Assert.Equal(new[] { 0, 0, 1 }, ZatcaOutbox.Counts(db, now));
+                    Assert.Equal(db.Scalar("SELECT Qr FROM ZatcaDocs WHERE DocumentId=?", docs[1]), TaxInvoiceService.Get(db, docs[1]).QrPayload);
+                }
             }
-        }
-
-        [Fact]
-        public void Outbox_defers_refused_credentials()
-        {
-            using (var b = new Box())
-            {
-                DateTime now = DateTime.Now;
-                b.Doc(1, "standard", now.AddMinutes(-1));
-                var t = new FakeTransport();
-                t.Answers.Enqueue(Answer(401, "{\"message\":\"Unauthorized\"}"));
-                ZatcaOutbox.Round r = ZatcaOutbox.SendDue(b.Db, t, now, 50);
-                Assert.Equal(1, r.Deferred);
-                Assert.Equal("PENDING", b.Status(1));
-                Assert.Contains("HTTP 401: Unauthorized", r.Messages);
-            }
+            finally { server.Kill(); Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, null); }
         }
     }
 }
