@@ -138,6 +138,7 @@ namespace Pelralin.Tests
             }
         }
 
+        // Inclusive C14N of the invoice without UBLExtensions, cac:Signature and the QR reference, SHA-256 (checked apart from the signer).
         const string KnownHash = "nbHONKd+wzXkbRQywVqCPg7ettJKOakMcKEmH4jbvDY=";
 
         // ---------- Phase-2 gate, then onboarding, signing, reporting and clearance against the Fatoora stand-in ----------
@@ -270,7 +271,15 @@ namespace Pelralin.Tests
                     Assert.Contains(round.Messages, m => m.StartsWith("invalid-invoice-hash"));
                     Assert.Equal(new[] { "REPORTED", "CLEARED", "REJECTED" }, docs.Select(id => TaxInvoiceService.Get(db, id).Phase2Status));
                     Assert.Equal(new[] { 0, 0, 1 }, ZatcaOutbox.Counts(db, now));
-                    Assert.Equal(db.Scalar("SELECT Qr FROM ZatcaDocs WHERE DocumentId=?", docs[1]), TaxInvoiceService.Get(db, docs[1]).QrPayload);
+                    Pelralin.App.AppState.Session = s;
+                    using (var f = new Pelralin.App.ZatcaStatusForm())
+                    {
+                        Assert.Contains("بانتظار الإرسال: 0   متأخر أكثر من 24 ساعة: 0   مرفوض: 1", f.Controls.Find("summary", true)[0].Text);
+                        Assert.Equal(3, ((System.Windows.Forms.DataGridView)f.Controls.Find("docs", true)[0]).RowCount);
+                    }
+                    Pelralin.App.AppState.Session = null;
+                    Assert.Equal(db.Scalar("SELECT SignedXml FROM ZatcaDocs WHERE DocumentId=?", docs[1]), db.Scalar("SELECT ClearedXml FROM ZatcaDocs WHERE DocumentId=?", docs[1]));
+                    Assert.Equal(3, db.ScalarInt("SELECT Attempts FROM ZatcaDocs WHERE DocumentId=?", docs[0]));
                 }
             }
             finally { server.Kill(); Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, null); }
