@@ -195,8 +195,8 @@ namespace Pelralin.Tests
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "Fatoora"))) dir = Path.GetDirectoryName(dir);
-            string exe = Path.Combine(dir, "stubs", "Fatoora", "bin", "Release", "net48", "Fatoora.exe");
-            if (!File.Exists(exe)) Process.Start(new ProcessStartInfo("dotnet", "build -c Release \"" + Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(exe)))) + "\"") { UseShellExecute = false }).WaitForExit();
+            string proj = Path.Combine(dir, "stubs", "Fatoora"), exe = Path.Combine(proj, "bin", "Release", "net48", "Fatoora.exe");
+            if (!File.Exists(exe)) Process.Start(new ProcessStartInfo("dotnet", "build -c Release \"" + proj + "\"") { UseShellExecute = false }).WaitForExit();
             var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
             Environment.SetEnvironmentVariable(ZatcaEnv.UrlVariable, "http://127.0.0.1:" + port + "/e-invoicing/simulation");
