@@ -161,6 +161,9 @@ namespace System.Data.SqlClient
             string ds = b.DataSource ?? "";
             if (ds.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase)) CheckLocal(ds.Substring(4).Split(',')[0].Trim());
             string db = b.InitialCatalog;
+            if (ds.StartsWith("lpc:", StringComparison.OrdinalIgnoreCase) && !File.Exists(MasterFile)) Install(ds.Substring(4));
+            if (Directory.Exists(Root) && Directory.GetFiles(Root, "service.MSSQL$*").Length > 0)
+                throw Err(2, "A network-related or instance-specific error occurred while establishing a connection to SQL Server. The server was not found or was not accessible (the service is stopped: net start).");
             Master().Dispose();
             if (b.IntegratedSecurity) { c.Login = Environment.UserDomainName + "\\" + Environment.UserName; c.SysAdmin = true; }
             else
@@ -175,6 +178,22 @@ namespace System.Data.SqlClient
             c.Host = Environment.MachineName; c.App = b.ApplicationName; c.Killed = false;
             OpenDb(c, string.IsNullOrEmpty(db) ? "master" : db, 4060);
             lock (Gate) { c.Spid = ++_spid; Sessions.Add(c); }
+        }
+
+        /// <summary>Setup of a new instance (first connect to a new master), as SQL Server's installer leaves it: the
+        /// instance keys in (Mono's) registry, Windows authentication only, TCP off. DeviceService reads and changes
+        /// them. Without the right to write HKLM (not root, no MONO_REGISTRY_PATH) the keys stay unwritten.</summary>
+        static void Install(string instance)
+        {
+            string inst = instance.Substring(instance.IndexOf('\\') + 1), key = @"SOFTWARE\Microsoft\Microsoft SQL Server\MSSQL16." + inst + @"\MSSQLServer";
+            var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+            try
+            {
+                using (var k = hklm.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL")) k.SetValue(inst, "MSSQL16." + inst);
+                using (var k = hklm.CreateSubKey(key)) k.SetValue("LoginMode", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                using (var k = hklm.CreateSubKey(key + @"\SuperSocketNetLib\Tcp")) k.SetValue("Enabled", 0, Microsoft.Win32.RegistryValueKind.DWord);
+            }
+            catch (System.Security.SecurityException) { }
         }
 
         /// <summary>A tcp: data source must be this machine: the files are here and nothing goes over the network.</summary>
