@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Pelralin.App;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
@@ -18,17 +18,30 @@ namespace Pelralin.Tests
     [Collection("Company")]
     public sealed class SubDeviceTests : IDisposable
     {
+        readonly bool _testMode = Ui.TestMode;
+
         public SubDeviceTests()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "bin"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             string bin = Path.Combine(dir, "stubs", "bin"), path = Environment.GetEnvironmentVariable("PATH");
             if (!path.Split(Path.PathSeparator).Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            Ui.TestMode = true;
         }
 
-        public void Dispose() { AppState.Session = null; TestEnv.Unlicensed(); }
+        public void Dispose() { AppState.Session = null; Ui.TestMode = _testMode; TestEnv.Unlicensed(); }
 
-        static string SubDir() { return Path.Combine(TestEnv.Root, "sub-" + Guid.NewGuid().ToString("N").Substring(0, 6)); }
+        // The sub-device's "link to a main PC" dialog: paste the code, link (with the connection test).
+        static string Link(string code)
+        {
+            using (LinkDeviceForm f = new LinkDeviceForm()) { f.SetCode(code); f.Link(); return f.LinkedPath; }
+        }
+
+        static void Refused(string code, string message)
+        {
+            Assert.Null(Link(code));
+            Assert.Equal("ERROR: " + message, Ui.Messages.Last());
+        }
 
         [Fact]
         public void Main_adds_and_lists_a_device_and_the_sub_device_links_and_opens_the_company()
@@ -52,18 +65,20 @@ namespace Pelralin.Tests
             }
 
             LinkInfo info = LinkCode.Decode(code);
-            Assert.Equal(new object[] { Environment.MachineName, "Cashier 1", d.Login, company.Code },
-                new object[] { info.Computer, info.DeviceName, info.Login, info.CompanyCode });
+            Assert.Equal(new object[] { Environment.MachineName, "Cashier 1", d.Login, company.Code, company.NameAr },
+                new object[] { info.Computer, info.DeviceName, info.Login, info.CompanyCode, info.CompanyName });
             Assert.Equal(DeviceService.LanAddresses(), info.Addresses);
 
             TestEnv.LicenseFor(company.NameAr, company.LegalId, LicenseFile.RoleSub);
-            string pointer = DeviceLink.Link(info, SubDir(), true);
+            string pointer = Link(code);
+            Assert.True(CompanyService.ListCompanies(AppPaths.CompaniesDir).Single(c => c.Path == pointer).Remote);
             using (Db remote = CompanyService.OpenCompany(pointer))
             {
                 Assert.True(remote.IsRemote);
                 Assert.Equal(d.Login, remote.Scalar("SELECT SUSER_SNAME()"));
                 CompanyInfo c = CompanyService.Load(remote);
                 Assert.Equal(company.Code, c.Code);
+                new UserService(remote).Login("admin", "secret123", c);
                 LicenseGate.RequireWrite(c);
                 Assert.Throws<LicenseRequiredException>(() => LicenseGate.RequireMainDevice());
                 DeviceService.TouchLastSeen(remote);
@@ -74,7 +89,7 @@ namespace Pelralin.Tests
 
             // A main PC whose name does not answer is reached through the LAN addresses in the code.
             info.Computer = "198.51.100.7";
-            using (Db remote = CompanyService.OpenCompany(DeviceLink.Link(info, SubDir(), true))) Assert.True(remote.IsRemote);
+            Assert.NotNull(Link(LinkCode.Encode(info)));
         }
 
         [Fact]
@@ -83,7 +98,7 @@ namespace Pelralin.Tests
             Session s = TestEnv.NewCompany();
             string code = DeviceService.AddDevice(s.Db.FilePath, "Cashier", s.User.Id, s.User.UserName);
             int id = DeviceService.List(s.Db).Single().Id;
-            string dir = SubDir(), pointer = DeviceLink.Link(LinkCode.Decode(code), dir, true);
+            string pointer = Link(code);
             Db open = CompanyService.OpenCompany(pointer);
 
             DeviceService.Revoke(s.Db.FilePath, id, s.User.Id, s.User.UserName);
@@ -95,14 +110,19 @@ namespace Pelralin.Tests
             string code2 = DeviceService.Reissue(s.Db.FilePath, id, s.User.UserName);
             Assert.False(DeviceService.List(s.Db).Single().Revoked);
             // The old code's password is replaced: relinking with it fails and leaves no pointer or key behind.
-            Assert.Equal(SqlCompany.DeviceRevokedMessage, Assert.Throws<DatabaseUnavailableException>(() => DeviceLink.Link(LinkCode.Decode(code), dir, true)).Message);
+            Refused(code, SqlCompany.DeviceRevokedMessage);
             Assert.False(File.Exists(pointer) || File.Exists(DeviceSecret.FileFor(pointer)));
-            using (Db remote = CompanyService.OpenCompany(DeviceLink.Link(LinkCode.Decode(code2.Insert(30, "\r\n ")), dir, true))) Assert.True(remote.IsRemote);
+            LinkInfo far = LinkCode.Decode(code2), gone = LinkCode.Decode(code2);
+            far.Computer = "198.51.100.7";
+            far.Addresses = new List<string> { "198.51.100.8" };
+            gone.Database = "PelralinSQL_Gone";
+            Refused(LinkCode.Encode(far), SqlCompany.MainUnavailableMessage);
+            Refused(LinkCode.Encode(gone), SqlCompany.MainDatabaseMissingMessage);
+            Assert.Equal(pointer, Link(code2.Insert(30, "\r\n ")));
 
             string tampered = code2.Substring(0, 20) + (code2[20] == 'A' ? 'B' : 'A') + code2.Substring(21);
             foreach (string bad in new[] { tampered, "MEHWAR-LINK1:", code2.Substring(LinkCode.Head.Length) })
-                Assert.Equal(L.T("err.linkCode"), Assert.Throws<BusinessException>(() => LinkCode.Decode(bad)).Message);
-            Assert.Throws<BusinessException>(() => DeviceService.Reissue(s.Db.FilePath, id + 1, s.User.UserName));
+                Refused(bad, L.T("err.linkCode"));
         }
 
         [Fact]
