@@ -41,7 +41,7 @@ namespace Pelralin.App
                 body.Controls.Add(Ui.Lbl("lbl.firstRunHeading", true));
                 body.Controls.Add(Ui.Lbl("lbl.firstRunHint"));
                 if (!st.Ok) { Label na = Ui.Lbl("lbl.firstRunNotActivated"); na.ForeColor = Ui.Warn; body.Controls.Add(na); }
-                var choices = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true };
+                var choices = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };
                 choices.Controls.Add(Ui.Btn("btn.activateLicence", delegate { Activate(); }));
                 choices.Controls.Add(Ui.Btn("btn.newCompany", delegate { NewCompany(); }));
                 choices.Controls.Add(Ui.Btn("frm.recovery", delegate { Restore(); }));
