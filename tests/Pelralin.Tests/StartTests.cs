@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Pelralin.App;
+using Pelralin.Core.Licensing;
+using Pelralin.Core.Services;
+using Xunit;
+
+namespace Pelralin.Tests
+{
+    [Collection("Company")]
+    public class StartTests
+    {
+        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+
+        static ToolStripMenuItem Menu(ToolStripItemCollection items, string key)
+        {
+            foreach (ToolStripMenuItem mi in items.OfType<ToolStripMenuItem>())
+            {
+                if ((mi.Tag as string) == key) return mi;
+                ToolStripMenuItem sub = Menu(mi.DropDownItems, key);
+                if (sub != null) return sub;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void Login_opens_the_main_window_as_admin_and_logout_returns_to_the_login()
+        {
+            Ui.TestMode = true;
+            Session s = TestEnv.NewCompany();
+            string path = s.Db.FilePath;
+            s.Db.Dispose();
+            using (var login = new LoginForm())
+            {
+                login.Show();
+                Ui.Select(All(login).OfType<ComboBox>().First(), path);
+                TextBox pwd = All(login).OfType<TextBox>().First(t => t.UseSystemPasswordChar);
+                Button go = All(login).OfType<Button>().First(b => b.Name == "btn.login");
+                pwd.Text = "wrong-pass";
+                go.PerformClick();
+                Assert.Null(AppState.Session);
+                Assert.Contains(Ui.Messages, m => m.StartsWith("ERROR:"));
+                pwd.Text = "secret123";
+                go.PerformClick();
+                Assert.Equal(DialogResult.OK, login.DialogResult);
+            }
+            Assert.True(AppState.Session.IsAdmin);
+            var main = new MainForm();
+            main.Show();
+            Application.DoEvents();
+            Menu(main.MainMenuStrip.Items, "mnu.logout").PerformClick();
+            Assert.True(main.LogoutRequested);
+            AppState.CloseCompany();
+            Assert.Null(AppState.Session);
+        }
+
+        [Fact]
+        public void Unlicensed_new_company_is_refused_with_the_licence_message()
+        {
+            string root = TestEnv.Root;
+            TestEnv.Unlicensed();
+            var req = new NewCompanyRequest { Code = "NL1", NameAr = "شركة غير مرخصة", AdminUser = "admin", AdminPassword = "secret123" };
+            var ex = Assert.Throws<LicenseRequiredException>(() => AdminOps.Run("create-company", new Dictionary<string, string> {
+                { "dir", AppPaths.CompaniesDir }, { "request", new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(req) } }));
+            Assert.Equal(LicenseGate.Status.Message, ex.Message);
+        }
+    }
+}
