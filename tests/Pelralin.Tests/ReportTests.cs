@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Pelralin.App;
+using Pelralin.Core.Domain;
+using Pelralin.Core.Infrastructure;
+using Pelralin.Core.Services;
+using Xunit;
+
+namespace Pelralin.Tests
+{
+    /// <summary>One company with opening stock and balances, a purchase, a sale, a receipt, a payment and a
+    /// journal voucher, all posted through DocumentService as the document form does.</summary>
+    public sealed class ReportCompany
+    {
+        public readonly Session S;
+        public readonly DateTime D0 = DateTime.Today.AddDays(-100), AsOf = DateTime.Today;
+        public readonly int Stock, Svc, Cust, Sup, CustAcc, SupAcc, Rent, Rep;
+        public readonly Document Si, Pi, Rv, Pv, Jv;
+
+        public ReportCompany()
+        {
+            S = TestEnv.NewCompany();
+            var ms = new MasterService(S);
+            int piece = ms.Units().Find(u => u.NameEn == "Piece").Id;
+            var isv = new ItemService(S);
+            Func<string, string, decimal, int> item = (code, type, price) =>
+            {
+                var it = new Item { Code = code, NameAr = "صنف " + code, NameEn = "Item " + code, BaseUnitId = piece, ItemType = type, VatRate = 15, SalePrice = price };
+                it.Units.Add(new ItemUnit { UnitId = piece, Factor = 1, IsBase = true, SalePrice = price });
+                return isv.Save(it);
+            };
+            Stock = item("R1", "S", 20); Svc = item("R2", "V", 100);
+            var ps = new PartyService(S);
+            Cust = ps.Save(new Party { Kind = "C", NameAr = "عميل التقارير", NameEn = "Report customer", Mobile = "0500000001" });
+            Sup = ps.Save(new Party { Kind = "S", NameAr = "مورد التقارير", NameEn = "Report supplier", Mobile = "0500000002", VatNo = "310000000000003" });
+            CustAcc = S.Db.ScalarInt("SELECT AccountId FROM Parties WHERE Id=?", Cust);
+            SupAcc = S.Db.ScalarInt("SELECT AccountId FROM Parties WHERE Id=?", Sup);
+            Rent = S.Db.ScalarInt("SELECT Id FROM Accounts WHERE Code=?", "33002001");
+            var rep = new SalesRep { NameAr = "مندوب" }; new SalesRepService(S).Save(rep); Rep = rep.Id;
+
+            var d = new DocumentService(S);
+            Func<string, int, Document> draft = (t, day) => { Document x = d.NewDraft(t); x.DocDate = D0.AddDays(day); x.PricesIncVat = false; return x; };
+            Document os = draft("OS", 0);
+            os.Lines.Add(new DocLine { ItemId = Stock, UnitId = piece, Qty = 10, UnitPrice = 5 });
+            d.SaveAndPost(os);
+            Document ob = draft("OB", 0);
+            ob.Lines.Add(new DocLine { PartyId = Cust, Debit = 1000 });
+            ob.Lines.Add(new DocLine { AccountId = new AccountService(S).BySystemKey("CASH").Id, Debit = 500 });
+            d.SaveAndPost(ob);
+            Pi = draft("PI", 10); Pi.PartyId = Sup; Pi.PayMode = "R"; Pi.EvidenceKind = "T"; Pi.SupplierInvNo = "S-1"; Pi.SupplierInvDate = Pi.DocDate;
+            Pi.Lines.Add(new DocLine { ItemId = Stock, UnitId = piece, Qty = 10, UnitPrice = 7, VatRate = 15 });
+            d.SaveAndPost(Pi);
+            Si = draft("SI", 20); Si.PartyId = Cust; Si.PayMode = "R";
+            Si.Lines.Add(new DocLine { ItemId = Stock, UnitId = piece, Qty = 4, UnitPrice = 20, VatRate = 15 });
+            Si.Lines.Add(new DocLine { ItemId = Svc, UnitId = piece, Qty = 1, UnitPrice = 100, VatRate = 15 });
+            d.SaveAndPost(Si);
+            Rv = draft("RV", 30); Rv.Lines.Add(new DocLine { PartyId = Cust, Credit = 300 }); d.SaveAndPost(Rv);
+            Pv = draft("PV", 30); Pv.Lines.Add(new DocLine { PartyId = Sup, Debit = 50 }); d.SaveAndPost(Pv);
+            Jv = draft("JV", 30);
+            Jv.Lines.Add(new DocLine { AccountId = Rent, Debit = 40 });
+            Jv.Lines.Add(new DocLine { AccountId = new AccountService(S).BySystemKey("CASH").Id, Credit = 40 });
+            d.SaveAndPost(Jv);
+        }
+
+        public ReportService R { get { return new ReportService(S); } }
+        public decimal Ledger(string where, params object[] args) { return S.Db.ScalarDec("SELECT SUM(j.Debit-j.Credit) FROM JournalEntries j INNER JOIN Accounts a ON a.Id=j.AccountId WHERE " + where, args); }
+    }
+
+    [Collection("Company")]
+    public class ReportTests : IClassFixture<ReportCompany>
+    {
+        readonly ReportCompany c;
+        public ReportTests(ReportCompany c) { this.c = c; }
+
+        static decimal M(object v) { return v == null ? 0m : Convert.ToDecimal(v); }
+
+        [Fact]
+        public void Trial_balance_balances_and_matches_the_ledger()
+        {
+            ReportResult r = c.R.TrialBalance(c.D0.AddDays(15), c.AsOf, 4, true);
+            object[] t = r.Totals;
+            Assert.Equal(M(t[2]) - M(t[3]) + M(t[4]) - M(t[5]), M(t[6]) - M(t[7]));
+            Assert.Equal(M(t[4]), M(t[5]));
+            Assert.Equal(M(t[6]), M(t[7]));
+            int row = r.Links.FindIndex(l => l.Kind == RowLinkKind.Account && l.Id == c.CustAcc);
+            Assert.Equal(1000m, M(r.Rows[row][2]));
+            Assert.Equal(907m, M(r.Rows[row][6]));
+        }
+
+        [Fact]
+        public void Account_statement_runs_the_balance_and_links_each_row_to_its_document()
+        {
+            ReportResult r = c.R.AccountStatement(c.CustAcc, c.D0.AddDays(15), c.AsOf);
+            Assert.Equal(new[] { 1000m, 1207m, 907m }, r.Rows.Select(x => M(x[6])).ToArray());
+            Assert.Equal(new[] { 0, c.Si.Id, c.Rv.Id }, r.Links.Select(l => l.Id).ToArray());
+            Assert.Equal(RowLinkKind.Document, r.Links[1].Kind);
+            Assert.Equal(907m, r.Figures["Closing"]);
+            Assert.Equal(c.Ledger("j.AccountId=?", c.CustAcc), r.Figures["Closing"]);
+        }
+
+        [Fact]
+        public void Income_statement_and_balance_sheet_agree_with_the_ledger()
+        {
+            decimal profit = -c.Ledger("(a.Nature='R' OR a.Nature='X')");
+            ReportResult inc = c.R.IncomeStatement(c.D0, c.AsOf);
+            Assert.Equal(profit, M(inc.Totals[3]));
+            Assert.Equal(180m - 24m - 40m, profit);
+            ReportResult bs = c.R.BalanceSheet(c.AsOf);
+            decimal assets = c.Ledger("a.Nature='A'");
+            Assert.Equal(assets, M(bs.Totals[3]));
+            Assert.EndsWith("✓", bs.FooterLines[0]);
+        }
+
+        [Fact]
+        public void Stock_balance_and_valuation_match_the_stock_moves()
+        {
+            decimal q = c.S.Db.ScalarDec("SELECT SUM(QtyIn-QtyOut) FROM StockMoves WHERE ItemId=?", c.Stock);
+            Assert.Equal(16m, q);
+            ReportResult sb = c.R.StockBalance(null, c.AsOf, false);
+            int i = sb.Links.FindIndex(l => l.Kind == RowLinkKind.Item && l.Id == c.Stock);
+            Assert.Equal(q, M(sb.Rows[i][3]));
+            Assert.Equal(96m, M(sb.Rows[i][5]));
+            ReportResult v = c.R.InventoryValuation();
+            Assert.Equal(new[] { 16m, 6m, 96m, 96m }, v.Rows.Single().Skip(2).Select(M).ToArray());
+            Assert.EndsWith("✓", v.FooterLines[0]);
+            Assert.Equal(96m, c.Ledger("a.SystemKey='INVENTORY'"));
+        }
+
+        [Fact]
+        public void Party_balances_and_aging_match_the_party_accounts()
+        {
+            ReportResult cb = c.R.PartyBalances("C", c.AsOf);
+            Assert.Equal(907m, M(cb.Rows.Single()[5]));
+            ReportResult sb = c.R.PartyBalances("S", c.AsOf);
+            Assert.Equal(-30.5m, M(sb.Rows.Single()[5]));
+            ReportResult ag = c.R.Aging("C", c.AsOf);
+            Assert.Equal(new[] { 0m, 0m, 207m, 700m, 907m }, ag.Rows.Single().Skip(2).Select(M).ToArray());
+            Assert.Equal(RowLink.ToAccount(c.CustAcc).Id, ag.Links[0].Id);
+            ReportResult sa = c.R.Aging("S", c.AsOf);
+            Assert.Equal(30.5m, M(sa.Rows.Single()[6]));
+        }
+
+        [Fact]
+        public void Vat_summary_and_return_boxes_match_the_taxed_documents()
+        {
+            ReportResult v = c.R.VatSummary(c.D0, c.AsOf);
+            Assert.Equal(27m - 10.5m, M(v.Totals[2]));
+            Assert.EndsWith("✓", v.FooterLines[0]);
+            VatReturnFigures f = new VatReturnService(c.S).Compute(c.D0, c.AsOf);
+            Assert.Equal(180m, f.Box[1].Amount); Assert.Equal(27m, f.Box[1].Vat);
+            Assert.Equal(70m, f.Box[7].Amount); Assert.Equal(10.5m, f.Box[7].Vat);
+            Assert.Equal(27m, f.OutputVat); Assert.Equal(10.5m, f.InputVat);
+            Assert.Contains(c.Si.Id, f.Box[1].DocIds);
+            ReportResult reg = c.R.InvoiceRegister("SI", c.D0, c.AsOf, null);
+            Assert.Equal(c.Si.Id, reg.Links.Single().Id);
+        }
+
+        [Fact]
+        public void Every_report_definition_runs_with_its_declared_columns()
+        {
+            AppState.Session = c.S;
+            var p = new ReportParams { From = c.D0, To = c.AsOf, AccountId = c.CustAcc, ItemId = c.Stock, RepId = c.Rep, PartyId = null };
+            p.Sales = new SalesTableFilter { From = p.From, To = p.To, Kind = SalesTableKind.All };
+            foreach (FieldInfo fi in typeof(ReportDefs).GetFields(BindingFlags.Public | BindingFlags.Static))
+            {
+                var def = (ReportDef)fi.GetValue(null);
+                ReportResult r;
+                try { r = def.Run(new ReportService(c.S), p); }
+                catch (Exception e) { throw new Exception(def.Id + ": " + e.Message, e); }
+                Assert.True(r.Columns.Count > 0, def.Id);
+                Assert.All(r.Rows, x => Assert.True(x.Length <= r.Columns.Count, def.Id));
+                Assert.True(r.Totals == null || r.Totals.Length == r.Columns.Count, def.Id);
+            }
+        }
+    }
+}
