@@ -4,6 +4,7 @@ using System.Reflection;
 using Pelralin.App;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
+using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace Pelralin.Tests
         public readonly Session S;
         public readonly DateTime D0 = DateTime.Today.AddDays(-100), AsOf = DateTime.Today;
         public readonly int Stock, Svc, Cust, Sup, CustAcc, SupAcc, Rent, Rep;
-        public readonly Document Si, Pi, Rv, Pv, Jv;
+        public readonly Document Si, Pi, Rv, Pv, Jv, VatAdj, VatPaid;
 
         public ReportCompany()
         {
@@ -61,6 +62,17 @@ namespace Pelralin.Tests
             Jv.Lines.Add(new DocLine { AccountId = Rent, Debit = 40 });
             Jv.Lines.Add(new DocLine { AccountId = new AccountService(S).BySystemKey("CASH").Id, Credit = 40 });
             d.SaveAndPost(Jv);
+            // Later: input VAT booked by a journal (cancelled today) and output VAT paid from cash.
+            int cash = new AccountService(S).BySystemKey("CASH").Id;
+            VatAdj = draft("JV", 60);
+            VatAdj.Lines.Add(new DocLine { AccountId = new AccountService(S).BySystemKey("VAT_IN").Id, Debit = 6 });
+            VatAdj.Lines.Add(new DocLine { AccountId = cash, Credit = 6 });
+            d.SaveAndPost(VatAdj);
+            d.Cancel(VatAdj.Id, AsOf, "test");
+            VatPaid = draft("JV", 61);
+            VatPaid.Lines.Add(new DocLine { AccountId = new AccountService(S).BySystemKey("VAT_OUT").Id, Debit = 27 });
+            VatPaid.Lines.Add(new DocLine { AccountId = cash, Credit = 27 });
+            d.SaveAndPost(VatPaid);
         }
 
         public ReportService R { get { return new ReportService(S); } }
@@ -144,16 +156,50 @@ namespace Pelralin.Tests
         [Fact]
         public void Vat_summary_and_return_boxes_match_the_taxed_documents()
         {
-            ReportResult v = c.R.VatSummary(c.D0, c.AsOf);
+            DateTime to = c.D0.AddDays(40);
+            ReportResult v = c.R.VatSummary(c.D0, to);
             Assert.Equal(27m - 10.5m, M(v.Totals[2]));
             Assert.EndsWith("✓", v.FooterLines[0]);
-            VatReturnFigures f = new VatReturnService(c.S).Compute(c.D0, c.AsOf);
+            VatReturnService vr = new VatReturnService(c.S);
+            VatReturnFigures f = vr.Compute(c.D0, to);
             Assert.Equal(180m, f.Box[1].Amount); Assert.Equal(27m, f.Box[1].Vat);
             Assert.Equal(70m, f.Box[7].Amount); Assert.Equal(10.5m, f.Box[7].Vat);
             Assert.Equal(27m, f.OutputVat); Assert.Equal(10.5m, f.InputVat);
-            Assert.Contains(c.Si.Id, f.Box[1].DocIds);
-            ReportResult reg = c.R.InvoiceRegister("SI", c.D0, c.AsOf, null);
-            Assert.Equal(c.Si.Id, reg.Links.Single().Id);
+            Assert.Equal(16.5m, f.Box[13].Vat);
+            Assert.Equal(c.Si.Id, vr.BoxDocuments(f, 1).Links.Single().Id);
+            Assert.Equal(c.Pi.Id, vr.BoxDocuments(f, 7).Links.Single().Id);
+        }
+
+        [Fact]
+        public void Vat_journals_count_adjustments_skip_settlements_and_net_out_a_cancellation()
+        {
+            DateTime from = c.D0.AddDays(50), before = c.AsOf.AddDays(-1);
+            ReportResult v = c.R.VatSummary(from, before);
+            Assert.Equal(-6m, M(v.Totals[2]));
+            Assert.Contains(L.T("vat.jvCounted") + " " + c.VatAdj.DocNo, v.FooterLines);
+            Assert.Contains(L.T("vat.jvSkipped") + " " + c.VatPaid.DocNo, v.FooterLines);
+            Assert.EndsWith("✓", v.FooterLines[0]);
+            VatReturnFigures f = new VatReturnService(c.S).Compute(from, before);
+            Assert.Equal(6m, f.Box[7].Vat); Assert.Equal(40m, f.Box[7].Amount);
+            Assert.Equal(new[] { c.VatAdj.DocNo }, f.ImpliedJvNos);
+            Assert.Equal(new[] { c.VatAdj.Id }, f.Box[7].DocIds);
+            // the cancellation's reversal (dated today) takes the adjustment back out
+            Assert.Equal(0m, M(c.R.VatSummary(from, c.AsOf).Totals[2]));
+            Assert.Equal(0m, new VatReturnService(c.S).Compute(from, c.AsOf).Box[7].Vat);
+        }
+
+        [Fact]
+        public void Register_rows_link_to_their_documents_and_days()
+        {
+            Assert.Equal(c.Si.Id, c.R.InvoiceRegister("SI", c.D0, c.AsOf, null).Links.Single().Id);
+            Assert.Equal(c.Pi.Id, c.R.InvoiceRegister("PI", c.D0, c.AsOf, null).Links.Single().Id);
+            Assert.Equal(c.Rv.Id, c.R.VoucherRegister("RV", c.D0, c.AsOf).Links.Single().Id);
+            Assert.Contains(c.Jv.Id, c.R.VoucherRegister("JV", c.D0, c.AsOf).Links.Select(l => l.Id));
+            RowLink day = c.R.DailySales(c.D0, c.AsOf).Links.Single();
+            Assert.Equal(RowLinkKind.SalesDay, day.Kind); Assert.Equal(c.Si.DocDate, day.Day);
+            ReportResult j = c.R.JournalDetail(c.D0, c.AsOf);
+            Assert.Equal(M(j.Totals[6]), M(j.Totals[7]));
+            Assert.All(j.Links, l => Assert.Equal(RowLinkKind.Document, l.Kind));
         }
 
         [Fact]
