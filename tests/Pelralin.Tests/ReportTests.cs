@@ -140,6 +140,21 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Stock_balance_drops_the_cost_columns_without_the_cost_right()
+        {
+            var us = new UserService(c.S.Db);
+            int role = us.CreateRole(c.S, "مشاهد", "Viewer", false);
+            us.SetRolePermissions(c.S, role, new[] { "reports.view" });
+            us.CreateUser(c.S, "viewer", "viewer", "secret123", role);
+            Session v = us.Login("viewer", "secret123", c.S.Company);
+            us.SetPassword(v, v.User.Id, "secret456");
+            ReportResult r = new ReportService(v).StockBalance(null, c.AsOf, false);
+            Assert.Equal(4, r.Columns.Count);
+            Assert.Equal(new object[] { "R1", 16m }, new[] { r.Rows.Single()[0], r.Rows.Single()[3] });
+            Assert.Equal(4, r.Rows.Single().Length); Assert.Equal(4, r.Totals.Length);
+        }
+
+        [Fact]
         public void Party_balances_and_aging_match_the_party_accounts()
         {
             ReportResult cb = c.R.PartyBalances("C", c.AsOf);
