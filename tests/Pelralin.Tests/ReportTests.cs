@@ -232,6 +232,8 @@ namespace Pelralin.Tests
                 Assert.True(r.Columns.Count > 0, def.Id);
                 Assert.All(r.Rows, x => Assert.True(x.Length <= r.Columns.Count, def.Id));
                 Assert.True(r.Totals == null || r.Totals.Length == r.Columns.Count, def.Id);
+                // the grid's sorted, filtered view (as shown, printed and exported)
+                Assert.Equal(r.Columns.Count(x => !x.DefaultHidden), ReportView.Apply(r, new ReportViewState { SortColumn = 0, FilterText = "1" }).Columns.Count);
             }
         }
     }
