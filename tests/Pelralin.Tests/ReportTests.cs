@@ -137,6 +137,10 @@ namespace Pelralin.Tests
             Assert.Equal(new[] { 16m, 6m, 96m, 96m }, v.Rows.Single().Skip(2).Select(M).ToArray());
             Assert.EndsWith("✓", v.FooterLines[0]);
             Assert.Equal(96m, c.Ledger("a.SystemKey='INVENTORY'"));
+            ReportResult card = c.R.ItemCard(c.Stock, null, c.D0.AddDays(5), c.AsOf);
+            Assert.Equal(new[] { 10m, 20m, 16m }, card.Rows.Select(x => M(x[7])).ToArray());
+            Assert.Equal(new[] { 0, c.Pi.Id, c.Si.Id }, card.Links.Select(l => l.Id).ToArray());
+            Assert.Equal(96m, M(card.Totals[11]));
         }
 
         [Fact]
