@@ -16,7 +16,7 @@ namespace Pelralin.Tests
     {
         public readonly Session S;
         public readonly DateTime D0 = DateTime.Today.AddDays(-100), AsOf = DateTime.Today;
-        public readonly int Stock, Svc, Cust, Sup, CustAcc, SupAcc, Rent, Rep;
+        public readonly int Stock, Svc, Cust, Sup, CustAcc, SupAcc, Rent, Rep, Cc;
         public readonly Document Si, Pi, Rv, Pv, Jv, VatAdj, VatPaid;
 
         public ReportCompany()
@@ -38,6 +38,7 @@ namespace Pelralin.Tests
             CustAcc = S.Db.ScalarInt("SELECT AccountId FROM Parties WHERE Id=?", Cust);
             SupAcc = S.Db.ScalarInt("SELECT AccountId FROM Parties WHERE Id=?", Sup);
             Rent = S.Db.ScalarInt("SELECT Id FROM Accounts WHERE Code=?", "33002001");
+            Cc = new CostCenterService(S).Save(new CostCenter { Code = "C1", NameAr = "فرع", NameEn = "Branch" });
             var rep = new SalesRep { NameAr = "مندوب" }; new SalesRepService(S).Save(rep); Rep = rep.Id;
 
             var d = new DocumentService(S);
@@ -59,7 +60,7 @@ namespace Pelralin.Tests
             Rv = draft("RV", 30); Rv.Lines.Add(new DocLine { PartyId = Cust, Credit = 300 }); d.SaveAndPost(Rv);
             Pv = draft("PV", 30); Pv.Lines.Add(new DocLine { PartyId = Sup, Debit = 50 }); d.SaveAndPost(Pv);
             Jv = draft("JV", 30);
-            Jv.Lines.Add(new DocLine { AccountId = Rent, Debit = 40 });
+            Jv.Lines.Add(new DocLine { AccountId = Rent, Debit = 40, CostCenterId = Cc });
             Jv.Lines.Add(new DocLine { AccountId = new AccountService(S).BySystemKey("CASH").Id, Credit = 40 });
             d.SaveAndPost(Jv);
             // Later: input VAT booked by a journal (cancelled today) and output VAT paid from cash.
@@ -122,6 +123,17 @@ namespace Pelralin.Tests
             decimal assets = c.Ledger("a.Nature='A'");
             Assert.Equal(assets, M(bs.Totals[3]));
             Assert.EndsWith("✓", bs.FooterLines[0]);
+        }
+
+        [Fact]
+        public void Cost_centre_reports_carry_the_tagged_lines()
+        {
+            Assert.Equal(-40m, M(c.R.IncomeStatement(c.D0, c.AsOf, c.Cc, null).Totals[3]));
+            ReportResult sum = c.R.CostCenterSummary(c.D0, c.AsOf);
+            int i = sum.Links.FindIndex(l => l.Kind == RowLinkKind.CostCenter && l.Id == c.Cc);
+            Assert.Equal(new[] { 0m, 40m, -40m }, sum.Rows[i].Skip(2).Select(M).ToArray());
+            ReportResult st = c.R.CostCenterStatement(c.Cc, c.D0, c.AsOf, null, null);
+            Assert.Contains(c.Jv.Id, st.Links.Select(l => l.Id));
         }
 
         [Fact]
