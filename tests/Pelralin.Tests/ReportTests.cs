@@ -199,6 +199,10 @@ namespace Pelralin.Tests
             Assert.Equal(16.5m, f.Box[13].Vat);
             Assert.Equal(c.Si.Id, vr.BoxDocuments(f, 1).Links.Single().Id);
             Assert.Equal(c.Pi.Id, vr.BoxDocuments(f, 7).Links.Single().Id);
+            ReportResult form = vr.ToReport(f, false);
+            object[] box1 = form.Rows.Single(x => "1".Equals(x[0]));
+            Assert.Equal(new[] { 180m, 27m }, new[] { M(box1[form.ColIndex("amount")]), M(box1[form.ColIndex("vat")]) });
+            Assert.Equal(16.5m, form.Figures["box13"]);
         }
 
         [Fact]
