@@ -93,9 +93,7 @@ namespace Pelralin.Tests
         {
             ReportResult r = c.R.TrialBalance(c.D0.AddDays(15), c.AsOf, 4, true);
             object[] t = r.Totals;
-            Assert.Equal(M(t[2]) - M(t[3]) + M(t[4]) - M(t[5]), M(t[6]) - M(t[7]));
-            Assert.Equal(M(t[4]), M(t[5]));
-            Assert.Equal(M(t[6]), M(t[7]));
+            Assert.Equal(new[] { t[2], t[4], t[6] }.Select(M), new[] { t[3], t[5], t[7] }.Select(M));
             int row = r.Links.FindIndex(l => l.Kind == RowLinkKind.Account && l.Id == c.CustAcc);
             Assert.Equal(1000m, M(r.Rows[row][2]));
             Assert.Equal(907m, M(r.Rows[row][6]));
@@ -179,7 +177,7 @@ namespace Pelralin.Tests
             Assert.Equal(-30.5m, M(sb.Rows.Single()[5]));
             ReportResult ag = c.R.Aging("C", c.AsOf);
             Assert.Equal(new[] { 0m, 0m, 207m, 700m, 907m }, ag.Rows.Single().Skip(2).Select(M).ToArray());
-            Assert.Equal(RowLink.ToAccount(c.CustAcc).Id, ag.Links[0].Id);
+            Assert.Equal(c.CustAcc, ag.Links[0].Id);
             ReportResult sa = c.R.Aging("S", c.AsOf);
             Assert.Equal(30.5m, M(sa.Rows.Single()[6]));
         }
