@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using Pelralin.Core.Domain;
+using Pelralin.Core.Infrastructure;
+using Pelralin.Core.Printing;
+using Pelralin.Core.Services;
+using Xunit;
+
+namespace Pelralin.Tests
+{
+    [Collection("Company")]
+    public class DocumentTests
+    {
+        // ---- masters and documents built as the forms build them ----
+
+        internal static int Unit(Session s) { return new MasterService(s).Units()[0].Id; }
+
+        internal static int Item(Session s, decimal price)
+        {
+            return new ItemService(s).Save(new Item { NameAr = "صنف " + Guid.NewGuid().ToString("N").Substring(0, 6), BaseUnitId = Unit(s), VatRate = 15, SalePrice = price });
+        }
+
+        internal static int Party(Session s, string kind, string vatNo = null)
+        {
+            return new PartyService(s).Save(new Party { Kind = kind, NameAr = (kind == "C" ? "عميل " : "مورد ") + Guid.NewGuid().ToString("N").Substring(0, 6), VatNo = vatNo });
+        }
+
+        internal static DocLine Line(Session s, int item, decimal qty, decimal price)
+        {
+            return new DocLine { ItemId = item, UnitId = Unit(s), Factor = 1, Qty = qty, UnitPrice = price, VatRate = 15 };
+        }
+
+        internal static Document Doc(Session s, string type, int? party, params DocLine[] lines)
+        {
+            Document d = new DocumentService(s).NewDraft(type);
+            d.PartyId = party;
+            // The price typed goes where the form puts it (DocumentForm.5).
+            foreach (DocLine l in lines) if (d.PricesIncVat && l.ItemId != null) { l.GrossPrice = l.UnitPrice; l.UnitPrice = 0; }
+            d.Lines.AddRange(lines);
+            return d;
+        }
+
+        /// <summary>A posted purchase of qty units of a new item at the given VAT-inclusive price: stock to sell from.</summary>
+        internal static int Stocked(Session s, decimal qty, decimal cost)
+        {
+            int item = Item(s, cost * 2);
+            Document pi = Doc(s, "PI", Party(s, "S", "300000000000003"), Line(s, item, qty, cost));
+            pi.EvidenceKind = "T"; pi.SupplierInvNo = "INV-" + item; pi.SupplierInvDate = DateTime.Today;
+            new DocumentService(s).SaveAndPost(pi);
+            return item;
+        }
+
+        static decimal Sum(Db db, string col, int docId, string key)
+        {
+            return db.ScalarDec("SELECT SUM(j." + col + ") FROM JournalEntries j INNER JOIN Accounts a ON a.Id=j.AccountId WHERE j.DocumentId=? AND a.SystemKey=?", docId, key);
+        }
+
+        static decimal OnHand(Session s, int item, int wh) { return new InventoryService(s).OnHand(item, wh); }
+
+        // ---- one test per document family ----
+
+        [Fact]
+        public void Purchase_sale_and_return_post_stock_cost_revenue_and_vat()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int item = Stocked(s, 10, 4.6m);
+            int wh = new MasterService(s).Warehouses()[0].Id;
+            int pi = s.Db.ScalarInt("SELECT MAX(Id) FROM Documents WHERE DocType='PI'");
+            Assert.Equal(40m, Sum(s.Db, "Debit", pi, "INVENTORY"));
+            Assert.Equal(6m, Sum(s.Db, "Debit", pi, "VAT_IN"));
+            Assert.Equal(10m, OnHand(s, item, wh));
+
+            Document si = Doc(s, "SI", Party(s, "C"), Line(s, item, 3, 9.99m));
+            int siId = svc.SaveAndPost(si);
+            Assert.True(si.DocNo > 0);
+            Assert.Equal(29.97m, si.Total);
+            Assert.Equal(26.06m, Sum(s.Db, "Credit", siId, "SALES"));
+            Assert.Equal(3.91m, Sum(s.Db, "Credit", siId, "VAT_OUT"));
+            Assert.Equal(12m, Sum(s.Db, "Debit", siId, "COGS"));
+            Assert.Equal(29.97m, Sum(s.Db, "Debit", siId, "CASH"));
+            Assert.Equal(7m, OnHand(s, item, wh));
+
+            Document sr = svc.NewReturnFrom(siId);
+            sr.Lines[0].Qty = 1;
+            int srId = svc.SaveAndPost(sr);
+            Assert.Equal(8.69m, Sum(s.Db, "Debit", srId, "SALES_RET"));
+            Assert.Equal(4m, Sum(s.Db, "Debit", srId, "INVENTORY"));
+            Assert.Equal(8m, OnHand(s, item, wh));
+            // More than is left to return is refused.
+            Document sr2 = svc.NewReturnFrom(siId);
+            sr2.Lines[0].Qty = 3;
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(sr2));
+        }
+
+        [Fact]
+        public void Receipt_and_journal_vouchers_post_their_lines_and_refuse_imbalance()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int cust = Party(s, "C");
+            Document rv = Doc(s, "RV", null, new DocLine { PartyId = cust, Credit = 250.25m });
+            int rvId = svc.SaveAndPost(rv);
+            Assert.Equal(250.25m, rv.Total);
+            Assert.Equal(250.25m, Sum(s.Db, "Debit", rvId, "CASH"));
+            int custAcc = new PartyService(s).Get(cust).AccountId;
+            Assert.Equal(250.25m, s.Db.ScalarDec("SELECT SUM(Credit) FROM JournalEntries WHERE DocumentId=? AND AccountId=? AND PartyId=?", rvId, custAcc, cust));
+
+            int cash = new AccountService(s).BySystemKey("CASH").Id;
+            int misc = s.Db.ScalarInt("SELECT Id FROM Accounts WHERE Code=?", "33002003");
+            Document jv = Doc(s, "JV", null, new DocLine { AccountId = misc, Debit = 80.10m }, new DocLine { AccountId = cash, Credit = 80.01m });
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(jv));
+            Assert.Equal(0, jv.Id);
+            jv.Lines[1].Credit = 80.10m;
+            int jvId = svc.SaveAndPost(jv);
+            Assert.Equal(80.10m, s.Db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries WHERE DocumentId=? AND AccountId=?", jvId, misc));
+            Assert.Equal(80.10m, Sum(s.Db, "Credit", jvId, "CASH"));
+            // The inventory account takes no manual journal.
+            int inv = new AccountService(s).BySystemKey("INVENTORY").Id;
+            Document bad = Doc(s, "JV", null, new DocLine { AccountId = inv, Debit = 5 }, new DocLine { AccountId = cash, Credit = 5 });
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(bad));
+        }
+
+        [Fact]
+        public void Transfer_and_stocktake_move_stock_and_refuse_what_is_not_there()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int item = Stocked(s, 10, 2.3m);
+            int wh1 = new MasterService(s).Warehouses()[0].Id;
+            int wh2 = new MasterService(s).SaveSimple("Warehouses", new SimpleEntity { NameAr = "فرع", Code = "2" });
+
+            Document tr = Doc(s, "TR", null, Line(s, item, 4, 0));
+            tr.ToWarehouseId = wh2;
+            int trId = svc.SaveAndPost(tr);
+            Assert.Equal(6m, OnHand(s, item, wh1));
+            Assert.Equal(4m, OnHand(s, item, wh2));
+            Assert.Equal(0, s.Db.ScalarInt("SELECT COUNT(*) FROM JournalEntries WHERE DocumentId=?", trId));
+            Document tr2 = Doc(s, "TR", null, Line(s, item, 7, 0));
+            tr2.ToWarehouseId = wh2;
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(tr2));
+            Assert.Equal(6m, OnHand(s, item, wh1));
+
+            Document sc = Doc(s, "SC", null, new DocLine { ItemId = item, UnitId = Unit(s), Factor = 1, CountedQty = 5 });
+            int scId = svc.SaveAndPost(sc);
+            Assert.Equal(5m, OnHand(s, item, wh1));
+            Assert.Equal(2m, Sum(s.Db, "Debit", scId, "INV_ADJ"));
+            Assert.Equal(2m, Sum(s.Db, "Credit", scId, "INVENTORY"));
+
+            // A sale of more than is on hand is refused and leaves nothing behind.
+            Document si = Doc(s, "SI", null, Line(s, item, 6, 5));
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(si));
+            Assert.Equal(0, si.Id);
+            Assert.Equal(0, s.Db.ScalarInt("SELECT COUNT(*) FROM Documents WHERE DocType='SI'"));
+        }
+
+        [Fact]
+        public void Locked_period_refuses_posting_but_keeps_drafts()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int misc = s.Db.ScalarInt("SELECT Id FROM Accounts WHERE Code=?", "33002003");
+            int cash = new AccountService(s).BySystemKey("CASH").Id;
+            CompanyService.SetLockDate(s, DateTime.Today.AddDays(-1));
+            Document jv = Doc(s, "JV", null, new DocLine { AccountId = misc, Debit = 10 }, new DocLine { AccountId = cash, Credit = 10 });
+            jv.DocDate = DateTime.Today.AddDays(-1);
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(jv));
+            int id = svc.SaveDraft(jv);
+            Assert.Throws<BusinessException>(() => svc.Post(id));
+            Assert.Equal("D", svc.Get(id).Status);
+            jv = svc.Get(id);
+            jv.DocDate = DateTime.Today;
+            svc.SaveDraft(jv);
+            svc.Post(id);
+            Assert.Equal("P", svc.Get(id).Status);
+        }
+
+        [Fact]
+        public void Cost_centre_rule_splits_a_voucher_line_onto_the_ledger()
+        {
+            Session s = TestEnv.NewCompany();
+            var cc = new CostCenterService(s);
+            int a = cc.Save(new CostCenter { NameAr = "الإدارة", Code = "A" });
+            int b = cc.Save(new CostCenter { NameAr = "المبيعات", Code = "B" });
+            var rule = new AllocRule { NameAr = "ثلث وثلثان", Code = "R1" };
+            rule.Lines.Add(new AllocShare(a, 33.33m, false));
+            rule.Lines.Add(new AllocShare(b, 66.67m, false));
+            cc.SaveRule(rule);
+            int misc = s.Db.ScalarInt("SELECT Id FROM Accounts WHERE Code=?", "33002003");
+            int cash = new AccountService(s).BySystemKey("CASH").Id;
+
+            List<DocLine> split = cc.ApplyRule(new DocLine { AccountId = misc, Debit = 100.01m }, rule.Id);
+            Assert.Equal(new[] { 33.33m, 66.68m }, split.ConvertAll(l => l.Debit).ToArray());
+            Document jv = Doc(s, "JV", null, split.ToArray());
+            jv.Lines.Add(new DocLine { AccountId = cash, Credit = 100.01m });
+            int id = new DocumentService(s).SaveAndPost(jv);
+            Assert.Equal(33.33m, s.Db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries WHERE DocumentId=? AND CostCenterId=?", id, a));
+            Assert.Equal(66.68m, s.Db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries WHERE DocumentId=? AND CostCenterId=?", id, b));
+            Assert.Equal(rule.Id, new DocumentService(s).Get(id).Lines[0].AllocRuleId);
+            // A rule over one centre, or shares not totalling 100 %, are refused.
+            rule.Lines.RemoveAt(1);
+            Assert.Throws<BusinessException>(() => cc.SaveRule(rule));
+            rule.Lines.Add(new AllocShare(b, 60m, false));
+            Assert.Throws<BusinessException>(() => cc.SaveRule(rule));
+        }
+
+        [Fact]
+        public void Printed_invoice_has_its_amount_in_words_and_qr_state()
+        {
+            Session s = TestEnv.NewCompany();
+            int item = Stocked(s, 5, 10m);
+            Document si = Doc(s, "SI", null, Line(s, item, 1, 115m));
+            Document draft = Doc(s, "SI", null, Line(s, item, 1, 100m));
+            int id = new DocumentService(s).SaveAndPost(si);
+            PrintData p = PrintEdit.RealData(s, new DocumentService(s).Get(id));
+            Assert.Equal("فقط مائة وخمسة عشر ريالاً لا غير", p.Get("Totals.AmountWordsAr"));
+            Assert.Equal(QrState.Code, p.Qr);
+            Assert.Contains("300000000000003", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(p.QrPayload)));
+            new DocumentService(s).SaveDraft(draft);
+            Assert.Equal(QrState.Pending, PrintEdit.RealData(s, new DocumentService(s).Get(draft.Id)).Qr);
+        }
+    }
+}
