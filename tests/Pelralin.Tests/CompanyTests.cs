@@ -1,0 +1,51 @@
+using System.IO;
+using System.IO.Compression;
+using Pelralin.Core.Domain;
+using Pelralin.Core.Infrastructure;
+using Pelralin.Core.Services;
+using Xunit;
+
+namespace Pelralin.Tests
+{
+    [Collection("Company")]
+    public class CompanyTests
+    {
+        [Fact]
+        public void Company_is_created_posts_exactly_backs_up_restores_as_new_and_drops()
+        {
+            Session s = TestEnv.NewCompany();
+            Db db = s.Db;
+            Assert.Equal(Schema.CurrentVersion, Schema.GetVersion(db));
+            Assert.False(Schema.NeedsUpgrade(db));
+
+            // Amounts whose binary fractions drift when summed as floating point.
+            int item = DocumentTests.Stocked(s, 100, 0.1m);
+            Document si = DocumentTests.Doc(s, "SI", null, DocumentTests.Line(s, item, 7, 0.1m), DocumentTests.Line(s, item, 3, 0.7m),
+                DocumentTests.Line(s, item, 11, 1.01m), DocumentTests.Line(s, item, 1, 33.33m), DocumentTests.Line(s, item, 13, 0.3m));
+            int id = new DocumentService(s).SaveAndPost(si);
+            Assert.Equal(51.14m, si.Total);
+            Assert.Equal(db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries"), db.ScalarDec("SELECT SUM(Credit) FROM JournalEntries"));
+            Assert.Equal(si.Total, db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries WHERE DocumentId=? AND AccountId=?", id, new AccountService(s).BySystemKey("CASH").Id));
+            Assert.Equal(si.Total, db.ScalarDec("SELECT SUM(Credit) FROM JournalEntries WHERE DocumentId=? AND IsReversal=? AND AccountId IN (SELECT Id FROM Accounts WHERE SystemKey IN ('SALES','VAT_OUT'))", id, false));
+
+            string dest = Path.Combine(TestEnv.Root, "backups");
+            BackupInfo b = SqlBackup.Create(db, dest, "admin", "1.0");
+            Assert.True(File.Exists(b.Path));
+            Assert.Equal("sha256+sqlverify", SqlBackup.Verify(b.Path, db).VerifyLevel);
+
+            string copy = SqlBackup.RestoreAsNew(b.Path, AppPaths.CompaniesDir);
+            string name = SqlCompany.ReadPointer(copy).Database;
+            Assert.NotEqual(db.Database, name);
+            using (Db c = CompanyService.OpenCompany(copy))
+                Assert.Equal(si.Total, c.ScalarDec("SELECT Total FROM Documents WHERE DocType=? AND DocNo=? AND Status=?", "SI", si.DocNo, "P"));
+            SqlCompany.DropDatabase(name);
+            var gone = Assert.Throws<DatabaseUnavailableException>(() => SqlCompany.Open(copy));
+            Assert.StartsWith("تعذّر فتح قاعدة بيانات الشركة", gone.Message); // SQL error 4060 as SqlCompany.Describe words it
+
+            // A backup whose database no longer matches its fingerprint is refused.
+            using (ZipArchive z = ZipFile.Open(b.Path, ZipArchiveMode.Update))
+            using (Stream e = z.GetEntry("database.bak").Open()) { e.Seek(0, SeekOrigin.End); e.WriteByte(1); }
+            Assert.Throws<BusinessException>(() => SqlBackup.Verify(b.Path, db));
+        }
+    }
+}
