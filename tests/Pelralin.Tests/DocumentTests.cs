@@ -70,6 +70,9 @@ namespace Pelralin.Tests
             Assert.Equal(40m, Sum(s.Db, "Debit", pi, "INVENTORY"));
             Assert.Equal(6m, Sum(s.Db, "Debit", pi, "VAT_IN"));
             Assert.Equal(10m, OnHand(s, item, wh));
+            // Input VAT is not claimed without the supplier's evidence.
+            Document bare = Doc(s, "PI", Party(s, "S", "300000000000003"), Line(s, item, 1, 4.6m));
+            Assert.Throws<EvidenceMissingException>(() => svc.SaveAndPost(bare));
 
             Document si = Doc(s, "SI", Party(s, "C"), Line(s, item, 3, 9.99m));
             int siId = svc.SaveAndPost(si);
@@ -91,6 +94,34 @@ namespace Pelralin.Tests
             Document sr2 = svc.NewReturnFrom(siId);
             sr2.Lines[0].Qty = 3;
             Assert.Throws<BusinessException>(() => svc.SaveAndPost(sr2));
+        }
+
+        [Fact]
+        public void Credit_sale_is_owed_until_a_receipt_settles_it_and_stops_at_the_credit_limit()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            var ps = new PartyService(s);
+            int item = Stocked(s, 10, 4.6m);
+            Party c = ps.Get(Party(s, "C"));
+            c.CreditLimit = 50;
+            ps.Save(c);
+            Document si = Doc(s, "SI", c.Id, Line(s, item, 3, 9.99m));
+            si.PayMode = "R";
+            int id = svc.SaveAndPost(si);
+            Assert.Equal(29.97m, ps.Balance(c.Id));
+            Assert.Equal(29.97m, svc.OpenAmount(id));
+            Document more = Doc(s, "SI", c.Id, Line(s, item, 3, 9.99m));
+            more.PayMode = "R";
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(more));
+
+            int rv = svc.SaveAndPost(Doc(s, "RV", null, new DocLine { PartyId = c.Id, Credit = 20 }));
+            Assert.Equal(20m, svc.AutoAllocate(rv));
+            Assert.Equal(9.97m, svc.OpenAmount(id));
+            Assert.Equal(9.97m, ps.Balance(c.Id));
+            Assert.Throws<BusinessException>(() => svc.Allocate(rv, id, 0.01m));
+            svc.SaveAndPost(more);
+            Assert.Equal(39.94m, ps.Balance(c.Id));
         }
 
         [Fact]
