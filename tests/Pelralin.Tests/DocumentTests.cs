@@ -186,6 +186,30 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Cancel_reverses_stock_and_ledger_and_an_issued_invoice_is_undone_only_by_credit_note()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int item = Stocked(s, 10, 4.6m);
+            int wh = new MasterService(s).Warehouses()[0].Id;
+            int pi = s.Db.ScalarInt("SELECT MAX(Id) FROM Documents WHERE DocType='PI'");
+            int si = svc.SaveAndPost(Doc(s, "SI", null, Line(s, item, 4, 11.5m)));
+            Assert.Throws<BusinessException>(() => svc.Cancel(si, DateTime.Today, "x"));
+            Assert.Throws<BusinessException>(() => svc.Cancel(pi, DateTime.Today, "x"));
+            int cn = svc.CancelByCreditNote(si, DateTime.Today, "خطأ");
+            Assert.Equal(46m, svc.Get(cn).Total);
+            Assert.Equal(10m, OnHand(s, item, wh));
+            Assert.Equal(16m, Sum(s.Db, "Credit", cn, "COGS"));
+            Assert.Throws<BusinessException>(() => svc.CancelByCreditNote(si, DateTime.Today, null));
+
+            svc.Cancel(pi, DateTime.Today, "x");
+            Assert.Equal("C", svc.Get(pi).Status);
+            Assert.Equal(0m, OnHand(s, item, wh));
+            Assert.Equal(0m, Sum(s.Db, "Debit", pi, "INVENTORY") - Sum(s.Db, "Credit", pi, "INVENTORY"));
+            Assert.Equal(0m, s.Db.ScalarDec("SELECT SUM(Debit-Credit) FROM JournalEntries WHERE DocumentId=? AND AccountId IN (SELECT Id FROM Accounts WHERE SystemKey='VAT_IN')", pi));
+        }
+
+        [Fact]
         public void Locked_period_refuses_posting_but_keeps_drafts()
         {
             Session s = TestEnv.NewCompany();
