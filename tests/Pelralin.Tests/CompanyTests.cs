@@ -33,6 +33,10 @@ namespace Pelralin.Tests
             Assert.True(File.Exists(b.Path));
             Assert.Equal("sha256+sqlverify", SqlBackup.Verify(b.Path, db).VerifyLevel);
 
+            // Another company's licence restores nothing.
+            TestEnv.LicenseFor("شركة أخرى", "300000000000011");
+            Assert.Throws<Pelralin.Core.Licensing.LicenseRequiredException>(() => SqlBackup.RestoreAsNew(b.Path, AppPaths.CompaniesDir));
+            TestEnv.LicenseFor(s.Company.NameAr, "300000000000003");
             string copy = SqlBackup.RestoreAsNew(b.Path, AppPaths.CompaniesDir);
             string name = SqlCompany.ReadPointer(copy).Database;
             Assert.NotEqual(db.Database, name);

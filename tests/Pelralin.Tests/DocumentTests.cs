@@ -237,6 +237,7 @@ namespace Pelralin.Tests
             var cc = new CostCenterService(s);
             int a = cc.Save(new CostCenter { NameAr = "الإدارة", Code = "A" });
             int b = cc.Save(new CostCenter { NameAr = "المبيعات", Code = "B" });
+            int c = cc.Save(new CostCenter { NameAr = "الفرع", Code = "C", IsDefault = true });
             var rule = new AllocRule { NameAr = "ثلث وثلثان", Code = "R1" };
             rule.Lines.Add(new AllocShare(a, 33.33m, false));
             rule.Lines.Add(new AllocShare(b, 66.67m, false));
@@ -247,8 +248,10 @@ namespace Pelralin.Tests
             List<DocLine> split = cc.ApplyRule(new DocLine { AccountId = misc, Debit = 100.01m }, rule.Id);
             Assert.Equal(new[] { 33.33m, 66.68m }, split.ConvertAll(l => l.Debit).ToArray());
             Document jv = Doc(s, "JV", null, split.ToArray());
+            Assert.Equal(c, jv.CostCenterId);
             jv.Lines.Add(new DocLine { AccountId = cash, Credit = 100.01m });
             int id = new DocumentService(s).SaveAndPost(jv);
+            Assert.Equal(100.01m, s.Db.ScalarDec("SELECT SUM(Credit) FROM JournalEntries WHERE DocumentId=? AND CostCenterId=?", id, c));
             Assert.Equal(33.33m, s.Db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries WHERE DocumentId=? AND CostCenterId=?", id, a));
             Assert.Equal(66.68m, s.Db.ScalarDec("SELECT SUM(Debit) FROM JournalEntries WHERE DocumentId=? AND CostCenterId=?", id, b));
             Assert.Equal(rule.Id, new DocumentService(s).Get(id).Lines[0].AllocRuleId);
@@ -257,6 +260,12 @@ namespace Pelralin.Tests
             Assert.Throws<BusinessException>(() => cc.SaveRule(rule));
             rule.Lines.Add(new AllocShare(b, 60m, false));
             Assert.Throws<BusinessException>(() => cc.SaveRule(rule));
+            // A centre that gains a sub-centre becomes a group: no longer the default, and it takes no posting.
+            cc.Save(new CostCenter { NameAr = "قسم", Code = "C1", ParentId = c });
+            Document jv2 = Doc(s, "JV", null, new DocLine { AccountId = misc, Debit = 1 }, new DocLine { AccountId = cash, Credit = 1 });
+            Assert.Null(jv2.CostCenterId);
+            jv2.CostCenterId = c;
+            Assert.Throws<BusinessException>(() => new DocumentService(s).SaveAndPost(jv2));
         }
 
         [Fact]
