@@ -51,5 +51,28 @@ namespace Pelralin.Tests
             using (Stream e = z.GetEntry("database.bak").Open()) { e.Seek(0, SeekOrigin.End); e.WriteByte(1); }
             Assert.Throws<BusinessException>(() => SqlBackup.Verify(b.Path, db));
         }
+
+        [Fact]
+        public void Failed_creation_leaves_no_database_or_pointer_and_a_second_company_of_the_same_code_is_refused()
+        {
+            var req = new NewCompanyRequest
+            {
+                Code = "F" + System.Guid.NewGuid().ToString("N").Substring(0, 8), NameAr = "شركة فاشلة " + TestEnv.Root, VatNo = "300000000000003",
+                City = "الرياض", District = "العليا", Street = "العليا", BuildingNo = "1234", PostalCode = "12345", AdminUser = "admin", AdminPassword = "secret123",
+            };
+            TestEnv.LicenseFor(req.NameAr, req.VatNo);
+            CompanyService.FailurePoint = "create.afterActivity";
+            try { Assert.Throws<System.InvalidOperationException>(() => CompanyService.Create(AppPaths.CompaniesDir, req)); }
+            finally { CompanyService.FailurePoint = null; }
+            Assert.False(File.Exists(Path.Combine(AppPaths.CompaniesDir, req.Code + AppPaths.CompanyExt)));
+            using (Db master = SqlCompany.OpenMaster())
+                Assert.False(SqlCompany.DatabaseExists(master, SqlCompany.DatabaseNameFor(req.Code)));
+
+            string path = CompanyService.Create(AppPaths.CompaniesDir, req);
+            using (Db db = CompanyService.OpenCompany(path)) Assert.Equal(req.Code, CompanyService.Load(db).Code);
+            req.NameAr += " 2";
+            TestEnv.LicenseFor(req.NameAr, req.VatNo);
+            Assert.Contains(req.Code, Assert.Throws<BusinessException>(() => CompanyService.Create(AppPaths.CompaniesDir, req)).Message);
+        }
     }
 }
