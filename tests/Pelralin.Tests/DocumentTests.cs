@@ -125,6 +125,29 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Mixed_tender_sale_lands_in_each_box_and_must_add_up()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int item = Stocked(s, 10, 4.6m);
+            List<SimpleEntity> boxes = new MasterService(s).CashBanks();
+            int cash = boxes.Find(b => b.Kind == "C").Id, bank = boxes.Find(b => b.Kind == "B").Id;
+            Document si = Doc(s, "SI", null, Line(s, item, 2, 25.25m));
+            si.PayMode = "M";
+            si.Payments.Add(new DocPayment { PayMode = "C", CashBankId = cash, Amount = 20 });
+            si.Payments.Add(new DocPayment { PayMode = "K", CashBankId = bank, Amount = 30 });
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(si));
+            si.Payments[1].Amount = 30.50m;
+            int id = svc.SaveAndPost(si);
+            Assert.Equal(20m, Sum(s.Db, "Debit", id, "CASH"));
+            Assert.Equal(30.50m, Sum(s.Db, "Debit", id, "BANK"));
+            // Its full credit note pays back through the same boxes.
+            int cn = svc.CancelByCreditNote(id, DateTime.Today, null);
+            Assert.Equal(20m, Sum(s.Db, "Credit", cn, "CASH"));
+            Assert.Equal(30.50m, Sum(s.Db, "Credit", cn, "BANK"));
+        }
+
+        [Fact]
         public void Receipt_and_journal_vouchers_post_their_lines_and_refuse_imbalance()
         {
             Session s = TestEnv.NewCompany();
@@ -178,10 +201,13 @@ namespace Pelralin.Tests
             Assert.Equal(2m, Sum(s.Db, "Debit", scId, "INV_ADJ"));
             Assert.Equal(2m, Sum(s.Db, "Credit", scId, "INVENTORY"));
 
-            // A sale of more than is on hand is refused and leaves nothing behind.
+            // A sale of more than is on hand is refused and leaves nothing behind; so is one dated before the stock came in.
             Document si = Doc(s, "SI", null, Line(s, item, 6, 5));
             Assert.Throws<BusinessException>(() => svc.SaveAndPost(si));
             Assert.Equal(0, si.Id);
+            si.Lines[0].Qty = 1;
+            si.DocDate = DateTime.Today.AddDays(-1);
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(si));
             Assert.Equal(0, s.Db.ScalarInt("SELECT COUNT(*) FROM Documents WHERE DocType='SI'"));
         }
 
