@@ -22,7 +22,7 @@ namespace Pelralin.Tests
 
         internal static int Party(Session s, string kind, string vatNo = null)
         {
-            return new PartyService(s).Save(new Party { Kind = kind, NameAr = (kind == "C" ? "عميل " : "مورد ") + Guid.NewGuid().ToString("N").Substring(0, 6), VatNo = vatNo });
+            return new PartyService(s).Save(new Party { Kind = kind, NameAr = (kind == "C" ? "عميل " : "مورد ") + Guid.NewGuid().ToString("N").Substring(0, 6), VatNo = vatNo, Address = "الرياض" });
         }
 
         internal static DocLine Line(Session s, int item, decimal qty, decimal price)
@@ -295,19 +295,31 @@ namespace Pelralin.Tests
         }
 
         [Fact]
-        public void Printed_invoice_has_its_amount_in_words_and_qr_state()
+        public void Printed_documents_carry_amount_in_words_tax_rows_and_qr_state()
         {
             Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
             int item = Stocked(s, 5, 10m);
-            Document si = Doc(s, "SI", null, Line(s, item, 1, 115m));
-            Document draft = Doc(s, "SI", null, Line(s, item, 1, 100m));
-            int id = new DocumentService(s).SaveAndPost(si);
-            PrintData p = PrintEdit.RealData(s, new DocumentService(s).Get(id));
+            int buyer = Party(s, "C", "311111111111113");
+            int id = svc.SaveAndPost(Doc(s, "SI", buyer, Line(s, item, 2, 57.5m)));
+            PrintData p = PrintEdit.RealData(s, svc.Get(id));
             Assert.Equal("فقط مائة وخمسة عشر ريالاً لا غير", p.Get("Totals.AmountWordsAr"));
             Assert.Equal(QrState.Code, p.Qr);
             Assert.Contains("300000000000003", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(p.QrPayload)));
-            new DocumentService(s).SaveDraft(draft);
-            Assert.Equal(QrState.Pending, PrintEdit.RealData(s, new DocumentService(s).Get(draft.Id)).Qr);
+            Assert.True(p.Fiscal && p.Standard && p.HasBuyer && p.BuyerHasVat);
+            Assert.Equal(50m, p.Lines[0]["Line.Price"]);
+            TaxRow t = Assert.Single(p.TaxRows);
+            Assert.Equal(new object[] { "S", 15m, 100m, 15m }, new object[] { t.Category, t.Rate, t.Taxable, t.Vat });
+
+            // The credit note prints the invoice it adjusts; a draft shows the QR as pending.
+            PrintData cn = PrintEdit.RealData(s, svc.Get(svc.CancelByCreditNote(id, DateTime.Today, null)));
+            Assert.True(cn.IsNote);
+            Assert.Equal(DocumentService.NoText(svc.Get(id).DocNo), cn.Text("Doc.SourceNo"));
+            Document draft = Doc(s, "SI", null, Line(s, item, 1, 100m));
+            svc.SaveDraft(draft);
+            Assert.Equal(QrState.Pending, PrintEdit.RealData(s, svc.Get(draft.Id)).Qr);
+            int rv = svc.SaveAndPost(Doc(s, "RV", null, new DocLine { PartyId = buyer, Credit = 250.25m }));
+            Assert.Equal("فقط مئتان وخمسون ريالاً وخمسة وعشرون هللة لا غير", PrintEdit.RealData(s, svc.Get(rv)).Get("Totals.AmountWordsAr"));
         }
     }
 }
