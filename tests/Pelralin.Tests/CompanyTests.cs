@@ -41,7 +41,11 @@ namespace Pelralin.Tests
             string name = SqlCompany.ReadPointer(copy).Database;
             Assert.NotEqual(db.Database, name);
             using (Db c = CompanyService.OpenCompany(copy))
+            {
                 Assert.Equal(si.Total, c.ScalarDec("SELECT Total FROM Documents WHERE DocType=? AND DocNo=? AND Status=?", "SI", si.DocNo, "P"));
+                Assert.True(c.ArchiveCopy); // the company itself is still here: its restored copy is view-only
+            }
+            Assert.True(CompanyService.ListCompanies(AppPaths.CompaniesDir).Find(x => x.Path == copy).IsRestoredCopy);
             SqlCompany.DropDatabase(name);
             var gone = Assert.Throws<DatabaseUnavailableException>(() => SqlCompany.Open(copy));
             Assert.StartsWith("تعذّر فتح قاعدة بيانات الشركة", gone.Message); // SQL error 4060 as SqlCompany.Describe words it
@@ -53,7 +57,7 @@ namespace Pelralin.Tests
         }
 
         [Fact]
-        public void Failed_creation_leaves_no_database_or_pointer_and_a_second_company_of_the_same_code_is_refused()
+        public void Failed_creation_leaves_nothing_and_the_same_company_or_code_is_not_created_twice()
         {
             var req = new NewCompanyRequest
             {
@@ -70,6 +74,10 @@ namespace Pelralin.Tests
 
             string path = CompanyService.Create(AppPaths.CompaniesDir, req);
             using (Db db = CompanyService.OpenCompany(path)) Assert.Equal(req.Code, CompanyService.Load(db).Code);
+            string code = req.Code;
+            req.Code = "G" + code;
+            Assert.Contains(req.NameAr, Assert.Throws<BusinessException>(() => CompanyService.Create(AppPaths.CompaniesDir, req)).Message);
+            req.Code = code;
             req.NameAr += " 2";
             TestEnv.LicenseFor(req.NameAr, req.VatNo);
             Assert.Contains(req.Code, Assert.Throws<BusinessException>(() => CompanyService.Create(AppPaths.CompaniesDir, req)).Message);

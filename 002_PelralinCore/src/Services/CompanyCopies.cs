@@ -75,7 +75,7 @@ namespace Pelralin.Core.Services
             var seen = new HashSet<string>();
             // Folders are normalised and de-duplicated, so passing the same folder twice, or a
             // null or empty entry, scans each real folder once.
-            foreach (var dir in dirs.Where(d => !string.IsNullOrEmpty(d)).Select(d => Path.GetFullPath(d).TrimEnd('\\').ToUpperInvariant()).Distinct())
+            foreach (var dir in dirs.Where(d => !string.IsNullOrEmpty(d)).Select(d => Path.GetFullPath(d).TrimEnd('\\')).Distinct(StringComparer.OrdinalIgnoreCase))
                 foreach (var c in CompanyService.ListCompanies(dir))
                 {
                     if (c.Remote) continue;
