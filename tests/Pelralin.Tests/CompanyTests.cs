@@ -57,6 +57,21 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Restore_over_the_live_company_keeps_a_safety_backup_that_rolls_it_back()
+        {
+            Session s = TestEnv.NewCompany();
+            string ptr = s.Db.FilePath;
+            DocumentTests.Stocked(s, 10, 1m);
+            BackupInfo b = SqlBackup.Create(s.Db, Path.Combine(TestEnv.Root, "backups"), "admin", "1.0");
+            DocumentTests.Stocked(s, 5, 1m);
+            s.Db.Dispose();
+            string safety = SqlBackup.RestoreReplace(b.Path, ptr, Path.Combine(TestEnv.Root, "safety"), "admin", "1.0");
+            using (Db c = CompanyService.OpenCompany(ptr)) Assert.Equal(1, c.ScalarInt("SELECT COUNT(*) FROM Documents"));
+            SqlBackup.RestoreSafetyBackup(safety, SqlCompany.ReadPointer(ptr).Database);
+            using (Db c = CompanyService.OpenCompany(ptr)) Assert.Equal(2, c.ScalarInt("SELECT COUNT(*) FROM Documents"));
+        }
+
+        [Fact]
         public void Failed_creation_leaves_nothing_and_the_same_company_or_code_is_not_created_twice()
         {
             var req = new NewCompanyRequest
