@@ -236,7 +236,7 @@ namespace Pelralin.Tests
         }
 
         [Fact]
-        public void Locked_period_refuses_posting_but_keeps_drafts()
+        public void Locked_period_refuses_posting_but_keeps_drafts_and_only_posting_numbers()
         {
             Session s = TestEnv.NewCompany();
             var svc = new DocumentService(s);
@@ -249,11 +249,19 @@ namespace Pelralin.Tests
             int id = svc.SaveDraft(jv);
             Assert.Throws<BusinessException>(() => svc.Post(id));
             Assert.Equal("D", svc.Get(id).Status);
+            // Drafts carry no fiscal number; a deleted draft consumes none, posting takes the next.
+            Document other = Doc(s, "JV", null, new DocLine { AccountId = misc, Debit = 5 }, new DocLine { AccountId = cash, Credit = 5 });
+            svc.SaveDraft(other);
+            Assert.True(other.DocNo < 0 && svc.Get(id).DocNo < 0);
+            svc.DeleteDraft(other.Id);
+            Assert.Null(svc.Get(other.Id));
             jv = svc.Get(id);
             jv.DocDate = DateTime.Today;
             svc.SaveDraft(jv);
             svc.Post(id);
             Assert.Equal("P", svc.Get(id).Status);
+            Assert.Equal(1, svc.Get(id).DocNo);
+            Assert.Equal(2, svc.Get(svc.SaveAndPost(Doc(s, "JV", null, new DocLine { AccountId = misc, Debit = 5 }, new DocLine { AccountId = cash, Credit = 5 }))).DocNo);
         }
 
         [Fact]
