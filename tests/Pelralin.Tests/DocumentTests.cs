@@ -94,6 +94,16 @@ namespace Pelralin.Tests
             Document sr2 = svc.NewReturnFrom(siId);
             sr2.Lines[0].Qty = 3;
             Assert.Throws<BusinessException>(() => svc.SaveAndPost(sr2));
+            // The same supplier invoice twice is stopped until the accountant confirms it.
+            bare.EvidenceKind = "T"; bare.SupplierInvNo = "INV-" + item; bare.SupplierInvDate = DateTime.Today;
+            Assert.Throws<EvidenceDuplicateException>(() => svc.SaveAndPost(bare));
+            bare.EvidenceDuplicateConfirmed = true;
+            // Confirmed, its VAT and the first's may not pass the invoice's own VAT.
+            bare.SupplierInvVat = 6m;
+            Assert.Throws<BusinessException>(() => svc.SaveAndPost(bare));
+            bare.SupplierInvVat = 6.6m;
+            svc.SaveAndPost(bare);
+            Assert.Equal(9m, OnHand(s, item, wh));
         }
 
         [Fact]
