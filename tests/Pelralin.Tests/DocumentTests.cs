@@ -107,6 +107,27 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Purchase_return_leaves_at_average_cost_and_books_the_difference_to_cost_of_sales()
+        {
+            Session s = TestEnv.NewCompany();
+            var svc = new DocumentService(s);
+            int item = Stocked(s, 10, 4.6m);
+            Document pi = Doc(s, "PI", Party(s, "S", "300000000000003"), Line(s, item, 10, 6.9m));
+            pi.EvidenceKind = "T"; pi.SupplierInvNo = "B-2"; pi.SupplierInvDate = DateTime.Today;
+            int piId = svc.SaveAndPost(pi);
+            Assert.Equal(5m, new InventoryService(s).AvgCost(item));
+            Document pr = svc.NewReturnFrom(piId);
+            pr.Lines[0].Qty = 1;
+            int prId = svc.SaveAndPost(pr);
+            Assert.Equal(6.9m, Sum(s.Db, "Debit", prId, "CASH"));
+            Assert.Equal(0.9m, Sum(s.Db, "Credit", prId, "VAT_IN"));
+            Assert.Equal(5m, Sum(s.Db, "Credit", prId, "INVENTORY"));
+            Assert.Equal(1m, Sum(s.Db, "Credit", prId, "COGS"));
+            Assert.Equal(19m, OnHand(s, item, pr.WarehouseId.Value));
+            Assert.Equal(5m, new InventoryService(s).AvgCost(item));
+        }
+
+        [Fact]
         public void Credit_sale_is_owed_until_a_receipt_settles_it_and_stops_at_the_credit_limit()
         {
             Session s = TestEnv.NewCompany();
