@@ -42,7 +42,7 @@ namespace Pelralin.App
                 body.Controls.Add(Ui.Lbl("lbl.firstRunHint"));
                 if (!st.Ok) { Label na = Ui.Lbl("lbl.firstRunNotActivated"); na.ForeColor = Ui.Warn; body.Controls.Add(na); }
                 var choices = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };
-                choices.Controls.Add(Ui.Btn("btn.activateLicence", delegate { Activate(); }));
+                choices.Controls.Add(Ui.Btn("btn.activateLicence", delegate { ActivateLicence(); }));
                 choices.Controls.Add(Ui.Btn("btn.newCompany", delegate { NewCompany(); }));
                 choices.Controls.Add(Ui.Btn("frm.recovery", delegate { Restore(); }));
                 choices.Controls.Add(Ui.Btn("btn.migrateOld", delegate { Migrate(); }));
@@ -127,7 +127,7 @@ namespace Pelralin.App
         void Options()
         {
             var m = new ContextMenuStrip { RightToLeft = RightToLeft };
-            m.Items.Add(L.T("mnu.activation"), null, delegate { Activate(); });
+            m.Items.Add(L.T("mnu.activation"), null, delegate { ActivateLicence(); });
             m.Items.Add(L.T("btn.newCompany"), null, delegate { NewCompany(); });
             m.Items.Add(L.T("frm.recovery"), null, delegate { Restore(); });
             m.Items.Add(L.T("btn.migrateOld"), null, delegate { Migrate(); });
@@ -139,7 +139,7 @@ namespace Pelralin.App
             m.Show(this, PointToClient(Cursor.Position));
         }
 
-        void Activate()
+        void ActivateLicence()
         {
             CompanyFile c = _companies.FirstOrDefault(x => x.Path == Ui.StrVal(_company));
             string legal = null;
