@@ -31,6 +31,17 @@ namespace Pelralin.Tests
             Session s = TestEnv.NewCompany();
             string path = s.Db.FilePath;
             s.Db.Dispose();
+            string lang = AppState.Language;
+            Pelralin.Core.Localization.L.Arabic = lang != "en";   // as Main sets it
+            using (var login = new LoginForm())
+            {
+                login.Show();
+                All(login).OfType<Button>().First(b => b.Name == "btn.english" || b.Name == "btn.arabic").PerformClick();
+                Assert.Equal(DialogResult.Retry, login.DialogResult);   // the login opens again in the other language
+                Assert.NotEqual(lang, AppState.Language);
+                AppState.Language = lang;
+            }
+            Pelralin.Core.Localization.L.Arabic = false;   // the tests read the English texts
             using (var login = new LoginForm())
             {
                 login.Show();
