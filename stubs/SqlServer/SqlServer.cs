@@ -36,7 +36,41 @@ namespace System.Data.SqlClient
         static int _spid = 50;
         static string _ready;
 
-        static SqlServer() { SqliteFunction.RegisterFunction(typeof(DecimalSum)); }
+        static SqlServer() { SqliteFunction.RegisterFunction(typeof(DecimalSum)); SqliteFunction.RegisterFunction(typeof(TsqlLike)); }
+
+        /// <summary>LIKE as SQL Server has it: case-insensitive, with [set], [^set] and [a-z] classes.</summary>
+        [SqliteFunction(Name = "LIKE", Arguments = 2, FuncType = FunctionType.Scalar)]
+        sealed class TsqlLike : SqliteFunction
+        {
+            static readonly Dictionary<string, Regex> Cache = new Dictionary<string, Regex>();
+            public override object Invoke(object[] args)
+            {
+                if (args[0] == null || args[0] is DBNull || args[1] == null || args[1] is DBNull) return DBNull.Value;
+                string p = Convert.ToString(args[0], CultureInfo.InvariantCulture);
+                Regex re;
+                lock (Cache)
+                    if (!Cache.TryGetValue(p, out re))
+                    {
+                        var sb = new StringBuilder("^");
+                        for (int i = 0; i < p.Length; i++)
+                        {
+                            int close = p[i] == '[' ? p.IndexOf(']', i + 2) : -1;
+                            if (p[i] == '%') sb.Append(".*");
+                            else if (p[i] == '_') sb.Append('.');
+                            else if (close < 0) sb.Append(Regex.Escape(p[i].ToString()));
+                            else
+                            {
+                                string set = p.Substring(i + 1, close - i - 1);
+                                bool not = set.StartsWith("^");
+                                sb.Append(not ? "[^" : "[").Append(Regex.Escape(not ? set.Substring(1) : set)).Append(']');
+                                i = close;
+                            }
+                        }
+                        Cache[p] = re = new Regex(sb.Append('$').ToString(), I | RegexOptions.CultureInvariant);
+                    }
+                return re.IsMatch(Convert.ToString(args[1], CultureInfo.InvariantCulture)) ? 1L : 0L;
+            }
+        }
 
         /// <summary>SUM adds exactly (decimal), so money columns stored as REAL do not drift.</summary>
         [SqliteFunction(Name = "SUM", Arguments = 1, FuncType = FunctionType.Aggregate)]

@@ -220,5 +220,284 @@ namespace Pelralin.Tests
                 Assert.NotEmpty(Run(RestaurantReports.IngredientMovement, s).Rows);
             }
         }
+            // ---------------------------------------------------------------- pharmacy
+
+        [Fact]
+        public void Pharmacy_finds_a_drug_by_name_and_by_barcode_with_its_alternatives_and_batches()
+        {
+            Session s = Open(Editions.Pharmacy);
+            using (s.Db)
+            {
+                var ph = new PharmacyService(s);
+                int d001 = ItemOf(s, "D001");
+                Assert.Equal(new[] { "D001", "D002", "D003" }, ph.Search("paracetamol").Select(d => d.Code).OrderBy(c => c).ToArray());
+                Assert.Contains(ph.Search("مسكن ألم"), d => d.ItemId == d001);
+                ItemUnit unit;
+                Assert.Equal(d001, new ItemService(s).FindByCodeOrBarcode("62800000011", out unit).Id);
+                DrugRow row = ph.Search("62800000011").Single();
+                Assert.Equal(d001, row.ItemId);
+                Assert.Equal(38m, row.Valid);                         // 40 valid less the demo's 2 sold
+                Assert.Equal(6m, row.Expired);
+                Assert.Equal(new[] { "D002", "D003" }, ph.Alternatives(d001).Select(d => d.Code).OrderBy(c => c).ToArray());
+            }
+        }
+
+        [Fact]
+        public void Pharmacy_rx_drug_asks_for_the_prescription_and_sells_only_at_the_counter()
+        {
+            Session s = Open(Editions.Pharmacy);
+            using (s.Db)
+            {
+                var ph = new PharmacyService(s);
+                int d004 = ItemOf(s, "D004");
+                Assert.True(ph.NeedsPrescription(new[] { ItemOf(s, "D001"), d004 }));
+                Assert.False(ph.NeedsPrescription(new[] { ItemOf(s, "D001") }));
+                var sale = new PharmSale { PayMode = "C", CashBankId = Box(s, "C"), Lines = { new PharmLine { ItemId = d004 } } };
+                Assert.Throws<BusinessException>(delegate { ph.Sell(sale); });
+                sale.Rx = new Prescription { RxNo = "RX-7", Doctor = "د. سالم", Patient = "مريض", RxDate = DateTime.Today };
+                sale.PayMode = "R";
+                Assert.Throws<BusinessException>(delegate { ph.Sell(sale); });   // no credit at the counter
+                sale.PayMode = "C";
+                int id = ph.Sell(sale);
+                Document inv = new DocumentService(s).Get(id);
+                Assert.Equal("P", inv.Status);
+                Assert.Equal("Rx RX-7", inv.Reference);
+                Assert.Equal("د. سالم", ph.PrescriptionOf(id).Doctor);
+
+                Document plain = ph.Quote(new PharmSale { Lines = { new PharmLine { ItemId = d004 } } });
+                plain.PayMode = "C"; plain.CashBankId = Box(s, "C");
+                Assert.Throws<BusinessException>(delegate { new DocumentService(s).SaveAndPost(plain); });   // an ordinary sales invoice
+            }
+        }
+
+        [Fact]
+        public void Pharmacy_refuses_to_sell_from_an_expired_batch()
+        {
+            Session s = Open(Editions.Pharmacy);
+            using (s.Db)
+            {
+                var ph = new PharmacyService(s);
+                int d001 = ItemOf(s, "D001");
+                // Demo stock of D001: 40 valid less 2 sold = 38, plus 6 past expiry.
+                Func<decimal, int> sell = delegate(decimal q)
+                {
+                    return ph.Sell(new PharmSale { PayMode = "C", CashBankId = Box(s, "C"), Lines = { new PharmLine { ItemId = d001, Qty = q } } });
+                };
+                Assert.Throws<BusinessException>(delegate { sell(39); });
+                Assert.Equal("P", new DocumentService(s).Get(sell(38)).Status);
+                Assert.Equal(0m, ph.Row(d001).Valid);
+            }
+        }
+
+        [Fact]
+        public void Pharmacy_drug_card_and_setup_save()
+        {
+            Session s = Open(Editions.Pharmacy);
+            using (s.Db)
+            {
+                var ph = new PharmacyService(s);
+                int cream = ItemOf(s, "C002");
+                Assert.Null(ph.Get(cream));
+                Assert.Throws<BusinessException>(delegate { ph.SaveDrug(new DrugCard { ItemId = cream, ScientificName = " " }); });
+                ph.SaveDrug(new DrugCard { ItemId = cream, ScientificName = "Glycerin", Controlled = true, ZeroRated = true, Shelf = "B-1" });
+                DrugCard card = ph.Get(cream);
+                Assert.True(card.RxOnly && card.Controlled && card.ZeroRated);
+                Item it = new ItemService(s).Get(cream);
+                Assert.True(it.TrackExpiry);
+                Assert.Equal("Z", it.TaxCategory);
+
+                Assert.Equal(9m, ph.Row(ItemOf(s, "D008")).Soon);   // its batch expires in 45 days, within 90
+                ph.SaveWarnDays(30);
+                Assert.Equal(30, ph.WarnDays);
+                Assert.Equal(0m, ph.Row(ItemOf(s, "D008")).Soon);
+                Assert.Throws<BusinessException>(delegate { ph.SaveWarnDays(0); });
+                CompanyService.SetSetting(s.Db, Pelralin.Core.Zatca.ZatcaVatex.SettingKey("Z"), "");
+                ph.SetZeroReasonMedicines();
+                Assert.True(ph.ZeroReasonIsMedicines);
+            }
+        }
+
+        [Fact]
+        public void Pharmacy_reports_run()
+        {
+            Session s = Open(Editions.Pharmacy);
+            using (s.Db)
+            {
+                List<string> attention = Run(PharmacyReports.Attention, s).Rows.Select(r => (string)r[0]).ToList();
+                Assert.Contains("D001", attention);                  // expired batch
+                Assert.Contains("D008", attention);                  // near expiry
+                Assert.Contains(Run(PharmacyReports.Rx, s).Rows, r => (string)r[4] == "RX-1001");
+                Assert.Empty(Run(PharmacyReports.Controlled, s).Rows);
+                Assert.NotEmpty(Run(ReportDefs.Expiry, s).Rows);
+            }
+        }
+
+        // ---------------------------------------------------------------- laundry
+
+        static IntakeLine Piece(LaundryService ls, string garment, decimal qty, string note = null)
+        {
+            int service = ls.Services().First().Id;                  // wash & iron
+            return new IntakeLine { ItemId = ls.Garments().First(g => g.Code != null && g.Name == garment).ItemId, ServiceId = service, Qty = qty, Note = note };
+        }
+
+        [Fact]
+        public void Laundry_express_intake_is_received_with_invoice_receipt_and_tags()
+        {
+            Session s = Open(Editions.Laundry);
+            using (s.Db)
+            {
+                var ls = new LaundryService(s);
+                var lines = new List<IntakeLine> { Piece(ls, "Thobe", 2), Piece(ls, "Shirt", 1, "بقعة") };
+                decimal normal = ls.Quote(new Intake { Lines = lines }).Total;
+                Document quote = ls.Quote(new Intake { Lines = lines, Express = true });
+                Assert.Equal(Money.R2(normal * 1.5m), quote.Total);  // 50 % express surcharge
+                int o = ls.Receive(new Intake { Phone = "055 123 4567", CustomerName = "زبون المغسلة", Express = true, PayMode = "C",
+                    CashBankId = Box(s, "C"), ExpectedTotal = quote.Total, Lines = lines });
+                LaundryOrder order = ls.Get(o);
+                Assert.Equal(3, order.Pieces);
+                Assert.True(order.Express);
+                Assert.Equal(LaundryStatus.Received, order.Status);
+                Assert.Equal(quote.Total, order.Paid);
+                Document inv = new DocumentService(s).Get(order.DocumentId);
+                Assert.Equal("P", inv.Status);
+                Assert.Equal("L-" + order.TicketNo, inv.Reference);
+                Assert.Equal(order.PartyId, ls.FindCustomer("0551234567").Id);
+
+                string tags = LaundryForm.Tags(order).AllText;
+                Assert.Contains(order.TicketNo + " — 3/3", tags);
+                Assert.Contains("** بقعة", tags);
+                var receipt = DocPrint.Create(inv, true);
+                receipt.PrintController = new System.Drawing.Printing.PreviewPrintController();
+                receipt.Print();
+                Assert.NotEmpty(((System.Drawing.Printing.PreviewPrintController)receipt.PrintController).GetPreviewPageInfo());
+            }
+        }
+
+        [Fact]
+        public void Laundry_order_moves_through_the_board_and_is_delivered_paid_or_unpaid()
+        {
+            Session s = Open(Editions.Laundry);
+            using (s.Db)
+            {
+                var ls = new LaundryService(s);
+                Func<int> receive = delegate
+                {
+                    return ls.Receive(new Intake { Phone = "0559876543", PayMode = "R", Deposit = 5, DepositMode = "C", DepositBoxId = Box(s, "C"),
+                        Lines = { Piece(ls, "Thobe", 2) } });
+                };
+                int paid = receive(), unpaid = receive();
+                LaundryOrder o = ls.Get(paid);
+                Assert.Equal(o.Total - 5, o.Open);
+                Assert.Throws<BusinessException>(delegate { ls.Deliver(paid, "C", Box(s, "C")); });   // not ready
+                ls.SetStatus(paid, LaundryStatus.InProcess);
+                Assert.Throws<BusinessException>(delegate { ls.SetStatus(paid, LaundryStatus.Received); });
+                ls.SetStatus(paid, LaundryStatus.Ready);
+                ls.SetStatus(unpaid, LaundryStatus.Ready);
+                Assert.Equal(2, ls.Board("open", "0559876543").Count);
+                Assert.True(ls.Counts()[LaundryStatus.Ready] >= 2);
+
+                ls.Deliver(paid, "C", Box(s, "C"));
+                o = ls.Get(paid);
+                Assert.Equal(LaundryStatus.Delivered, o.Status);
+                Assert.Equal(0m, o.Open);
+                ls.Deliver(unpaid, null, null);
+                o = ls.Get(unpaid);
+                Assert.Equal(LaundryStatus.Delivered, o.Status);
+                Assert.Equal(o.Total - 5, o.Open);
+                ls.Pay(unpaid, 1, "C", Box(s, "C"));
+                Assert.Equal(o.Open - 1, ls.Get(unpaid).Open);
+                Assert.Throws<BusinessException>(delegate { ls.Pay(unpaid, o.Open, "C", Box(s, "C")); });   // more than is open
+                Assert.Equal(3, ls.History(unpaid).Count);             // received, ready, delivered
+            }
+        }
+
+        [Fact]
+        public void Laundry_receipt_is_cancelled_by_a_credit_note()
+        {
+            Session s = Open(Editions.Laundry);
+            using (s.Db)
+            {
+                var ls = new LaundryService(s);
+                int o = ls.Receive(new Intake { PayMode = "C", CashBankId = Box(s, "C"), Lines = { Piece(ls, "Shirt", 1) } });
+                Assert.Throws<BusinessException>(delegate { ls.Cancel(o, " "); });
+                Document cn = new DocumentService(s).Get(ls.Cancel(o, "طلب الزبون"));
+                Assert.Equal("P", cn.Status);
+                Assert.Equal(ls.Get(o).DocumentId, cn.SourceDocId);
+                Assert.Equal(LaundryStatus.Cancelled, ls.Get(o).Status);
+                Assert.Throws<BusinessException>(delegate { ls.Cancel(o, "مرة أخرى"); });
+            }
+        }
+
+        [Fact]
+        public void Laundry_setup_saves_services_prices_and_express_settings()
+        {
+            Session s = Open(Editions.Laundry);
+            using (s.Db)
+            {
+                var ls = new LaundryService(s);
+                int svc = ls.SaveService(new LaundryServiceDef { NameAr = "تعقيم", NameEn = "Sanitise", SortNo = 9 });
+                Assert.Throws<BusinessException>(delegate { ls.SaveService(new LaundryServiceDef { NameAr = "تعقيم" }); });
+                int pillow = ls.CreateGarment("وسادة", "Pillow", null);
+                ls.SetPrice(pillow, svc, 11.5m);
+                Assert.Equal(11.5m, ls.Garments().Single(g => g.ItemId == pillow).Prices[svc]);
+                ls.SetPrice(pillow, svc, null);
+                Assert.DoesNotContain(ls.Garments(), g => g.ItemId == pillow);
+
+                ls.SaveSettings(30, 48, 6);
+                Assert.Equal(30m, ls.ExpressPct);
+                Assert.InRange(ls.DefaultPromise(true), DateTime.Now.AddHours(5.9), DateTime.Now.AddHours(6));
+                Assert.Throws<BusinessException>(delegate { ls.SaveSettings(30, 4, 6); });   // express slower than normal
+            }
+        }
+
+        [Fact]
+        public void Laundry_reports_run()
+        {
+            Session s = Open(Editions.Laundry);
+            using (s.Db)
+            {
+                Assert.NotEmpty(Run(LaundryReports.Pending, s).Rows);      // the demo's ready and late orders
+                ReportResult daily = Run(LaundryReports.Daily, s);
+                Assert.True((int)daily.Totals[1] > 0);
+                Assert.NotEmpty(Run(LaundryReports.ByService, s).Rows);
+            }
+        }
+
+        // ---------------------------------------------------------------- licence and screens
+
+        [Fact]
+        public void Edition_services_refuse_when_the_licence_is_for_another_edition()
+        {
+            Session s = Open(Editions.Restaurant);
+            using (s.Db)
+            {
+                Assert.NotEmpty(new RestaurantService(s).Menu());
+                TestEnv.LicenseFor(s.Company.NameAr, "300000000000003", null, Editions.Laundry);
+                Assert.False(Editions.AllowsModule("touch-pos"));
+                Assert.Throws<BusinessException>(delegate { new RestaurantService(s).Menu(); });
+                Assert.Throws<BusinessException>(delegate { new LaundryService(s).Services(); });   // not this company's activity
+                Assert.Throws<BusinessException>(delegate { new PharmacyService(s).Search("x"); });
+            }
+        }
+
+        [Fact]
+        public void Edition_main_screens_open_and_close()
+        {
+            foreach (string edition in new[] { Editions.Restaurant, Editions.Pharmacy, Editions.Laundry })
+            {
+                Session s = Open(edition);
+                using (s.Db)
+                {
+                    Ui.Messages.Clear();
+                    System.Windows.Forms.Form f = edition == Editions.Restaurant ? new RestaurantForm()
+                        : edition == Editions.Pharmacy ? (System.Windows.Forms.Form)new PharmacyForm() : new LaundryForm();
+                    f.Show();
+                    System.Windows.Forms.Application.DoEvents();
+                    f.Close();
+                    f.Dispose();
+                    Assert.DoesNotContain(Ui.Messages, m => m.StartsWith("ERROR"));
+                }
+            }
+        }
     }
 }
