@@ -140,6 +140,49 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Restaurant_delivery_order_carries_the_fee_and_its_driver_into_the_pre_bill_and_report()
+        {
+            Session s = Open(Editions.Restaurant);
+            using (s.Db)
+            {
+                var rs = new RestaurantService(s);
+                int fee = rs.DeliveryItem();
+                int order = rs.AddItem(0, null, "L", ItemOf(s, "M03"), 1, null, null, out _);
+                Assert.Contains(rs.GetOrder(order).Lines, l => l.ItemId == fee);
+                rs.SetDelivery(order, null, rs.Drivers().Single().Id);
+                Assert.Contains(rs.OpenCounterOrders(), o => o.Id == order);
+                Document d = rs.GetOrder(order);
+                Assert.Equal(1, d.Lines.Count(l => l.ItemId == fee));
+                string bill = RestaurantSlips.PreBill(d, rs.Menu().ToDictionary(m => m.Id), "delivery").AllText;
+                Assert.Contains(Money.F(d.Total), bill);
+                rs.Pay(order, "C", Box(s, "C"), d.Total);
+                ReportResult rep = Run(RestaurantReports.Delivery, s);
+                Assert.Equal(d.Total, rep.Totals[5]);
+                Assert.Equal(rs.Drivers().Single().Name, rep.Rows.Single()[0]);
+            }
+        }
+
+        [Fact]
+        public void Restaurant_discount_needs_a_reason_and_merged_orders_keep_every_line()
+        {
+            Session s = Open(Editions.Restaurant);
+            using (s.Db)
+            {
+                var rs = new RestaurantService(s);
+                int a = rs.AddItem(0, null, "T", ItemOf(s, "M01"), 1, null, null, out _);
+                int b = rs.AddItem(0, null, "T", ItemOf(s, "M04"), 2, null, null, out _);
+                decimal before = rs.GetOrder(b).Total;
+                Assert.Throws<BusinessException>(delegate { rs.SetDiscount(b, null, 10, " "); });
+                Assert.Throws<BusinessException>(delegate { rs.SetMaxDiscount(150); });
+                rs.SetDiscount(b, null, 10, "زبون دائم");
+                Assert.Equal(Money.R2(before * 0.9m), rs.GetOrder(b).Total);
+                rs.Merge(a, b);
+                Assert.Throws<BusinessException>(delegate { rs.GetOrder(a); });
+                Assert.Equal(2, rs.GetOrder(b).Lines.Count);
+            }
+        }
+
+        [Fact]
         public void Restaurant_void_of_sent_food_needs_a_reason_tells_the_kitchen_and_becomes_waste_once()
         {
             Session s = Open(Editions.Restaurant);
