@@ -82,9 +82,9 @@ namespace Pelralin.Tests
                 Assert.True(cheese.IsAddon && juice.CategoryId.HasValue);
                 rs.SetRoute(juice.CategoryId.Value, "Bar");
                 int table = rs.Map(null).First(t => !t.Busy).Table.Id;
-                string key, addonKey;
+                string key;
                 int order = rs.AddItem(0, table, "D", burger.Id, 1, null, null, out key);
-                rs.AddItem(order, null, null, cheese.Id, 1, null, key, out addonKey);
+                rs.AddItem(order, null, null, cheese.Id, 1, null, key, out _);
                 rs.SetNote(order, key, "بدون بصل");
                 rs.AddItem(order, null, null, juice.Id, 2, null, null, out _);
                 Assert.Equal(order, rs.OpenOrderOf(table));
@@ -98,9 +98,14 @@ namespace Pelralin.Tests
                 Assert.DoesNotContain(juice.Name, kitchen);
                 Assert.Equal(1m, rs.SentQty(order, key));
                 Assert.Empty(SendKitchen(rs, order));
+                rs.SetNote(order, key, "مستوي جيداً");              // a note changed after sending reaches that kitchen
+                SlipPrinter notice = PrintNotices(rs, order).Single();
+                Assert.Equal("Kitchen", notice.Printer);
+                Assert.Contains("مستوي جيداً", notice.AllText);
             }
         }
-            [Fact]
+
+        [Fact]
         public void Restaurant_order_is_moved_split_and_paid_into_posted_invoices()
         {
             Session s = Open(Editions.Restaurant);
@@ -536,6 +541,16 @@ namespace Pelralin.Tests
                         : edition == Editions.Pharmacy ? (System.Windows.Forms.Form)new PharmacyForm() : new LaundryForm();
                     f.Show();
                     System.Windows.Forms.Application.DoEvents();
+                    var rf = f as RestaurantForm;
+                    if (rf != null)
+                    {
+                        CompanyService.SetSetting(s.Db, RestaurantService.KeyDefaultPrinter, "Kitchen");
+                        rf.StartCounter("T");
+                        rf.AddItem(ItemOf(s, "M01"));
+                        rf.SendKitchen();
+                        rf.PayWith("C", Box(s, "C"));
+                        Assert.Equal("P", new DocumentService(s).Get(rf.LastPaid).Status);
+                    }
                     f.Close();
                     f.Dispose();
                     Assert.DoesNotContain(Ui.Messages, m => m.StartsWith("ERROR"));
