@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using Pelralin.App;
 using Pelralin.App.EditionUi.Laundry;
 using Pelralin.App.EditionUi.Pharmacy;
@@ -529,7 +530,7 @@ namespace Pelralin.Tests
         }
 
         [Fact]
-        public void Edition_main_screens_open_and_close()
+        public void Edition_screens_open_and_close()
         {
             foreach (string edition in new[] { Editions.Restaurant, Editions.Pharmacy, Editions.Laundry })
             {
@@ -537,22 +538,27 @@ namespace Pelralin.Tests
                 using (s.Db)
                 {
                     Ui.Messages.Clear();
-                    System.Windows.Forms.Form f = edition == Editions.Restaurant ? new RestaurantForm()
-                        : edition == Editions.Pharmacy ? (System.Windows.Forms.Form)new PharmacyForm() : new LaundryForm();
-                    f.Show();
-                    System.Windows.Forms.Application.DoEvents();
-                    var rf = f as RestaurantForm;
-                    if (rf != null)
+                    Form[] screens = edition == Editions.Restaurant
+                        ? new Form[] { new RestaurantForm(), new RestaurantSetupForm(), new ReservationsForm(), new WasteForm(), new RecipeForm(ItemOf(s, "M01")) }
+                        : edition == Editions.Pharmacy ? new Form[] { new PharmacyForm(), new PharmacySetupForm(), new DrugCardForm(ItemOf(s, "D001")) }
+                        : new Form[] { new LaundryForm(), new LaundrySetupForm() };
+                    foreach (Form f in screens)
                     {
-                        CompanyService.SetSetting(s.Db, RestaurantService.KeyDefaultPrinter, "Kitchen");
-                        rf.StartCounter("T");
-                        rf.AddItem(ItemOf(s, "M01"));
-                        rf.SendKitchen();
-                        rf.PayWith("C", Box(s, "C"));
-                        Assert.Equal("P", new DocumentService(s).Get(rf.LastPaid).Status);
+                        f.Show();
+                        Application.DoEvents();
+                        var rf = f as RestaurantForm;
+                        if (rf != null)
+                        {
+                            CompanyService.SetSetting(s.Db, RestaurantService.KeyDefaultPrinter, "Kitchen");
+                            rf.StartCounter("T");
+                            rf.AddItem(ItemOf(s, "M01"));
+                            rf.SendKitchen();
+                            rf.PayWith("C", Box(s, "C"));
+                            Assert.Equal("P", new DocumentService(s).Get(rf.LastPaid).Status);
+                        }
+                        f.Close();
+                        f.Dispose();
                     }
-                    f.Close();
-                    f.Dispose();
                     Assert.DoesNotContain(Ui.Messages, m => m.StartsWith("ERROR"));
                 }
             }
