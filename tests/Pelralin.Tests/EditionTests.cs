@@ -107,6 +107,30 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Restaurant_ticket_that_fails_to_print_is_released_and_sent_again()
+        {
+            Session s = Open(Editions.Restaurant);
+            using (s.Db)
+            {
+                var rs = new RestaurantService(s);
+                CompanyService.SetSetting(s.Db, RestaurantService.KeyDefaultPrinter, "Kitchen");
+                string key;
+                int order = rs.AddItem(0, null, "T", ItemOf(s, "M02"), 3, null, null, out key);
+                SlipPrinter.TestFail = delegate(string printer) { return printer == "Kitchen"; };
+                try
+                {
+                    KitchenTicket t = rs.ClaimTickets(order).Single();
+                    Assert.Throws<InvalidOperationException>(delegate { SlipPrinter.PrintTo(RestaurantSlips.Kitchen(t), t.Printer); });
+                    rs.ReleaseTicket(t);
+                }
+                finally { SlipPrinter.TestFail = null; }
+                Assert.Equal(0m, rs.SentQty(order, key));
+                Assert.Contains("3 × ", SendKitchen(rs, order).Single().AllText);
+                Assert.Equal(3m, rs.SentQty(order, key));
+            }
+        }
+
+        [Fact]
         public void Restaurant_order_is_moved_split_and_paid_into_posted_invoices()
         {
             Session s = Open(Editions.Restaurant);
@@ -423,6 +447,23 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Laundry_intake_refuses_credit_without_a_customer_a_short_phone_a_cash_deposit_and_a_past_promise()
+        {
+            Session s = Open(Editions.Laundry);
+            using (s.Db)
+            {
+                var ls = new LaundryService(s);
+                Func<Intake, Intake> with = delegate(Intake x) { x.Lines.Add(Piece(ls, "Shirt", 1)); return x; };
+                Assert.Throws<BusinessException>(delegate { ls.Receive(with(new Intake { PayMode = "R" })); });
+                Assert.Throws<BusinessException>(delegate { ls.Receive(with(new Intake { Phone = "0551", PayMode = "C", CashBankId = Box(s, "C") })); });
+                Assert.Throws<BusinessException>(delegate { ls.Receive(with(new Intake { PayMode = "C", CashBankId = Box(s, "C"), Deposit = 5 })); });
+                Assert.Throws<BusinessException>(delegate { ls.Receive(with(new Intake { PayMode = "C", CashBankId = Box(s, "C"), PromisedAt = DateTime.Now.AddHours(-1) })); });
+                Assert.Throws<BusinessException>(delegate { ls.Receive(with(new Intake { Phone = "0551112223", PayMode = "R", Deposit = 1000 })); });   // deposit not below the total
+                Assert.Null(ls.FindCustomer("0551112223"));           // the customer made for it is rolled back
+            }
+        }
+
+        [Fact]
         public void Laundry_order_moves_through_the_board_and_is_delivered_paid_or_unpaid()
         {
             Session s = Open(Editions.Laundry);
@@ -556,6 +597,8 @@ namespace Pelralin.Tests
                             rf.PayWith("C", Box(s, "C"));
                             Assert.Equal("P", new DocumentService(s).Get(rf.LastPaid).Status);
                         }
+                        if (f is PharmacyForm) ((PharmacyForm)f).AddItem(ItemOf(s, "D004"));
+                        if (f is LaundryForm) ((LaundryForm)f).AddPiece(new LaundryService(s).Garments().First().ItemId);
                         f.Close();
                         f.Dispose();
                     }
