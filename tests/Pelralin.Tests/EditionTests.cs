@@ -236,6 +236,9 @@ namespace Pelralin.Tests
                 Assert.Equal(0.3m, ao.Lines.Single(l => l.ItemId == ItemOf(s, "I02")).Qty);   // 2 × 0.15 kg mince
                 Assert.Equal(2m, ao.Lines.Single(l => l.ItemId == ItemOf(s, "I01")).Qty);
                 Assert.Equal(0, rs.WasteDraft(DateTime.Today, DateTime.Today));
+                object[] station = Run(RestaurantReports.Kitchen, s).Rows.Single();
+                Assert.Equal(new object[] { "Kitchen", 2m, 2m, 0m }, new[] { station[0], station[2], station[3], station[4] });
+                Assert.Contains("احترق", (string)Run(RestaurantReports.Voids, s).Rows.Single()[3]);
             }
         }
 
@@ -567,6 +570,8 @@ namespace Pelralin.Tests
                 Assert.Throws<BusinessException>(delegate { new RestaurantService(s).Menu(); });
                 Assert.Throws<BusinessException>(delegate { new LaundryService(s).Services(); });   // not this company's activity
                 Assert.Throws<BusinessException>(delegate { new PharmacyService(s).Search("x"); });
+                TestEnv.Unlicensed();
+                Assert.Throws<Pelralin.Core.Licensing.LicenseRequiredException>(delegate { new RestaurantService(s).Menu(); });
             }
         }
 
