@@ -52,6 +52,14 @@ namespace Pelralin.Tests
             return def.Run(new ReportService(s), new ReportParams { From = DateTime.Today.AddDays(-1), To = DateTime.Today });
         }
 
+        /// <summary>The edition's fields in the print data of a document.</summary>
+        static Dictionary<string, object> PrintValues(Session s, Document d)
+        {
+            var p = new Pelralin.Core.Printing.PrintData();
+            EditionRegistry.FillPrintData(s.Db, d, p);
+            return p.Values;
+        }
+
         // ---------------------------------------------------------------- restaurant
 
         /// <summary>Kitchen slips as SendKitchen prints them: one per claimed ticket, to its printer.</summary>
@@ -339,6 +347,7 @@ namespace Pelralin.Tests
                 Assert.Equal("P", inv.Status);
                 Assert.Equal("Rx RX-7", inv.Reference);
                 Assert.Equal("د. سالم", ph.PrescriptionOf(id).Doctor);
+                Assert.Equal("RX-7", PrintValues(s, inv)["Pharm.RxNo"]);   // the prescription prints with the invoice
 
                 Document plain = ph.Quote(new PharmSale { Lines = { new PharmLine { ItemId = d004 } } });
                 plain.PayMode = "C"; plain.CashBankId = Box(s, "C");
@@ -439,6 +448,9 @@ namespace Pelralin.Tests
                 Assert.Equal("L-" + order.TicketNo, inv.Reference);
                 Assert.Equal(order.PartyId, ls.FindCustomer("0551234567").Id);
 
+                Dictionary<string, object> printed = PrintValues(s, inv);
+                Assert.Equal(order.TicketNo.ToString(), printed["Laundry.ReceiptNo"]);
+                Assert.Equal(3m, printed["Laundry.Tags"]);
                 string tags = LaundryForm.Tags(order).AllText;
                 Assert.Contains(order.TicketNo + " — 3/3", tags);
                 Assert.Contains("** بقعة", tags);
