@@ -268,6 +268,9 @@ namespace Pelralin.Tests
                 int order = rs.AddItem(0, table, "D", ItemOf(s, "M02"), 1, null, null, out _);
                 Assert.Equal(4, rs.GetOrder(order).GuestCount);
                 Assert.Equal(order, res.Get(id).OrderId);
+                int other = res.Save(new Reservation { CustomerName = "لن يحضر", At = at, Guests = 2 });
+                res.Close(other, ReservationStatus.Cancelled);
+                Assert.Equal(ReservationStatus.Cancelled, res.Day(at).Single(r => r.Id == other).Status);
             }
         }
 
