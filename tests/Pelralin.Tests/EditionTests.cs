@@ -292,6 +292,27 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Restaurant_setup_saves_areas_tables_drivers_and_limits()
+        {
+            Session s = Open(Editions.Restaurant);
+            using (s.Db)
+            {
+                var rs = new RestaurantService(s);
+                int area = rs.SaveArea(new RestArea { Name = "التراس", SortNo = 3 });
+                int table = rs.SaveTable(new RestTable { AreaId = area, Name = "T1", Seats = 2 });
+                Assert.Throws<BusinessException>(delegate { rs.SaveTable(new RestTable { AreaId = area, Name = "T1" }); });
+                Assert.Equal(new[] { table }, rs.Tables(area).Select(t => t.Id).ToArray());
+                TableState busy = rs.Map(null).First(t => t.Busy);
+                Assert.Throws<BusinessException>(delegate { rs.SaveTable(new RestTable { Id = busy.Table.Id, AreaId = busy.Table.AreaId, Name = busy.Table.Name, IsActive = false }); });
+                rs.SaveDriver(new RestDriver { Name = "سائق", Phone = "0500000002" });
+                Assert.Equal(2, rs.Drivers().Count);
+                Assert.Throws<BusinessException>(delegate { rs.SetDeliveryItem(ItemOf(s, "I01")); });   // a stock item cannot be the fee
+                rs.SetMaxDiscount(15);
+                Assert.Equal(15m, rs.MaxDiscount());
+            }
+        }
+
+        [Fact]
         public void Restaurant_reports_run()
         {
             Session s = Open(Editions.Restaurant);
