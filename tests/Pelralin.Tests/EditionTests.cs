@@ -523,6 +523,8 @@ namespace Pelralin.Tests
                 ls.SetStatus(paid, LaundryStatus.Ready);
                 ls.SetStatus(unpaid, LaundryStatus.Ready);
                 Assert.Equal(2, ls.Board("open", "0559876543").Count);
+                Assert.Equal(LaundryStatus.Ready, ls.Board("open", "ام ساره").Single().Status);   // «أم سارة»: alef and taa marbuta fold
+                Assert.Single(ls.Board("late", null));                // the demo's overdue order
                 Assert.True(ls.Counts()[LaundryStatus.Ready] >= 2);
 
                 ls.Deliver(paid, "C", Box(s, "C"));
