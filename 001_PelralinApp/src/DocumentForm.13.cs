@@ -12,8 +12,8 @@ namespace Pelralin.App
             /// Index i must be valid for both lists; bases and rem are read in parallel at the same
             /// index.
             /// </summary>
-            public List<decimal> bases;
-            public decimal[] rem;
+            public List<decimal> bases = new List<decimal>();
+            public decimal[] rem = new decimal[0];
 
             /// <summary>
             /// A zero or negative base counts as no base, so such a line takes no share.

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using Pelralin.Core;
 using Pelralin.Core.Domain;
+using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 using Pelralin.Core.Zatca;
 
@@ -23,50 +25,51 @@ namespace Pelralin.App
         bool _dirty, _loading;
 
         // header controls
-        readonly Label _banner, _no;
-        readonly DateTimePicker _date;
-        readonly PartyPicker _party;
+        readonly Label _banner = new Label { Dock = DockStyle.Top, Height = Ui.Px(26), Font = Ui.BoldFont, ForeColor = Color.White, TextAlign = ContentAlignment.MiddleCenter, UseMnemonic = false },
+                       _no = new Label { AutoSize = true, Font = Ui.BoldFont, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };
+        readonly DateTimePicker _date = Ui.Date();
+        readonly PartyPicker _party = new PartyPicker { Width = Ui.Px(320) };
         Party _partyCard;
         DateTime _lastCommand = DateTime.Now;
-        readonly ComboBox _pay;                // how it is paid
-        readonly ComboBox _cb;                 // which treasury the cash comes in at / goes out of
-        readonly ComboBox _wh, _wh2;           // our store - what goes out, or what comes in
-        readonly ComboBox _ccb;                // which cost centre
+        readonly ComboBox _pay = Ui.Combo(140);                // how it is paid
+        readonly ComboBox _cb = Ui.Combo(240);                 // which treasury the cash comes in at / goes out of
+        readonly ComboBox _wh = Ui.Combo(220), _wh2 = Ui.Combo(220);           // our store - what goes out, or what comes in
+        readonly ComboBox _ccb = Ui.Combo(220);                // which cost centre
         bool _useCc;
         bool _usePj;         // does this document bill a project?
-        readonly ComboBox _pjb;                // which project
+        readonly ComboBox _pjb = Ui.Combo(220);                // which project
         Button _bSplit;
         bool _useRep;           // does this sale have a salesperson?
-        readonly ComboBox _repb;                // which salesperson made it
-        readonly TextBox _ref, _notes;
+        readonly ComboBox _repb = Ui.Combo(220);                // which salesperson made it
+        readonly TextBox _ref = Ui.Txt(180), _notes = Ui.Txt(420);
         // cheque detail - shown only when payment is by cheque
-        readonly TextBox _chqNo, _chqBank;
-        readonly DateTimePicker _chqDue;
+        readonly TextBox _chqNo = Ui.Txt(140), _chqBank = Ui.Txt(200);
+        readonly DateTimePicker _chqDue = Ui.Date();
         bool _useChq;
         readonly Dictionary<int, string> _cbKind = new Dictionary<int, string>();
         bool _useExpiry;     // does this document track expiry?
         // Q25 - the landed side of an import receipt
-        readonly TextBox _landed;
-        readonly ComboBox _landedAcc;
-        readonly ComboBox _imp;
+        readonly TextBox _landed = Ui.Num(120);
+        readonly ComboBox _landedAcc = Ui.SearchCombo(300);
+        readonly ComboBox _imp = Ui.Combo(220);
         readonly ToolTip _tips = new ToolTip();
         // Q26 - the customs declaration an import receipt has to carry to be deductible
-        readonly TextBox _declNo, _impBase, _impVat;
-        readonly DateTimePicker _declDate, _paidDate;
+        readonly TextBox _declNo = Ui.Txt(160), _impBase = Ui.Num(120), _impVat = Ui.Num(120);
+        readonly DateTimePicker _declDate = Ui.Date(), _paidDate = Ui.Date();
         Label _lPaidDate;
-        readonly ComboBox _impAcc;                    // which account holds this clearing
+        readonly ComboBox _impAcc = Ui.SearchCombo(300);                    // which account holds this clearing
         Label _lDeclNo, _lDeclDate, _lImpBase, _lImpVat, _lImpAcc;
         string _impPrev;
-        readonly ComboBox _reason;                    // Q46 - why a note, dropdown of the coded reasons
-        readonly ComboBox _zr, _er;                   // Q38 tax reason, zero-rate or exempt
+        readonly ComboBox _reason = new ComboBox { Width = Ui.Px(420), DropDownStyle = ComboBoxStyle.DropDown, Margin = new Padding(3) };                    // Q46 - why a note, dropdown of the coded reasons
+        readonly ComboBox _zr = Ui.Combo(300), _er = Ui.Combo(300);                   // Q38 tax reason, zero-rate or exempt
         Label _lZr, _lEr;
-        readonly CheckBox _inc;                       // Q13 - are these prices inclusive of VAT?
-        readonly CheckBox _nonRec;                   // is this purchase input the business can't reclaim?
-        readonly Label _partyInfo;
-        readonly Label _source;
-        readonly EntryGrid _grid;
-        readonly Label _totals;
-        readonly FlowLayoutPanel _buttons;
+        readonly CheckBox _inc = new CheckBox { Text = L.T("lbl.pricesIncVat"), AutoSize = true };                       // Q13 - are these prices inclusive of VAT?
+        readonly CheckBox _nonRec = new CheckBox { Text = L.T("lbl.vatNonRecoverable"), AutoSize = true };                   // is this purchase input the business can't reclaim?
+        readonly Label _partyInfo = new Label { AutoSize = true, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };
+        readonly Label _source = new Label { AutoSize = true, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };
+        readonly EntryGrid _grid = new EntryGrid { Dock = DockStyle.Fill };
+        readonly Label _totals = new Label { AutoSize = true, Font = Ui.BoldFont, Margin = new Padding(Ui.Px(8)), UseMnemonic = false };
+        readonly FlowLayoutPanel _buttons = Ui.Bar();
         internal static LineClip Clip;
         Button _bSave, _bSavePrint, _bRemoveLine, _bPost, _bCancel, _bDelete,
                _bReturn, _bConvert, _bAlloc, _bFromInv, _bPrint;
@@ -104,10 +107,10 @@ namespace Pelralin.App
         // command slots - built once, shown/hidden per editing state
         Button _bXml, _bAdv, _bCc, _bPartyLine, _bFromTpl, _bSaveTpl;
         Label _headLbl;
-        readonly TextBox _poNo;                 // quote -> order leg: the customer's own PO reference
-        readonly DateTimePicker _due;            // due date
+        readonly TextBox _poNo = Ui.Txt(160);                 // quote -> order leg: the customer's own PO reference
+        readonly DateTimePicker _due = Ui.Date();            // due date
         Label _lDue;
-        readonly Label _hijri;                  // the date in the Hijri calendar
+        readonly Label _hijri = new Label { AutoSize = true, ForeColor = Color.DimGray, UseMnemonic = false };                  // the date in the Hijri calendar
         /// <summary>
         /// Zero means the document has not been saved yet, because _doc stays null until the first
         /// save.
@@ -119,11 +122,11 @@ namespace Pelralin.App
         /// </summary>
         public bool IsDirty => _dirty && _doc != null && _doc.IsDraft;
         public string DocTypeCode => _dt.Code;
-        readonly Label _invKind;            // which kind of invoice this is
-        readonly TextBox _qAttn, _qPhone, _qEmail, _qSubject;   // the layout's own fields
-        readonly DateTimePicker _qValid, _qDelivery;
-        readonly TextBox _tSign, _tSupply, _tDelivery;      // terms
-        readonly Label _qStatus;                                   // quote status
+        readonly Label _invKind = new Label { AutoSize = true, Font = Ui.BoldFont, UseMnemonic = false };            // which kind of invoice this is
+        readonly TextBox _qAttn = Ui.Txt(200), _qPhone = Ui.Txt(140), _qEmail = Ui.Txt(200), _qSubject = Ui.Txt(420);   // the layout's own fields
+        readonly DateTimePicker _qValid = Ui.Date(), _qDelivery = Ui.Date();
+        readonly TextBox _tSign = Ui.Num(50), _tSupply = Ui.Num(50), _tDelivery = Ui.Num(50);      // terms
+        readonly Label _qStatus = new Label { AutoSize = true, Font = Ui.BoldFont, UseMnemonic = false };                                   // quote status
         Button _bCustInv, _bStatement, _bProfit, _bMore;
         /// <summary>
         /// Import customs and landed-cost fields apply only to purchase invoices (PI) and purchase
@@ -156,7 +159,7 @@ namespace Pelralin.App
         bool HasPrices => _dt.Lines == LineKind.Items && _dt.Stock != StockEffect.Transfer
                           && _dt.Stock != StockEffect.Count && _dt.Code != "AO";
         ToolStripMenuItem _bFind, _bDebit, _bToQuote, _bOpenQuotes, _bFromPurchase,
-                          _bInvDisc, _bExcel; readonly ContextMenuStrip _moreMenu;
+                          _bInvDisc, _bExcel; readonly ContextMenuStrip _moreMenu = new ContextMenuStrip();
         // the side panel - live totals
         Panel _side;
         Label _sPrice, _sTotal, _sStock, _sProfit, _sGross, _sDisc, _sNet, _sVat, _sGrand,
@@ -178,10 +181,10 @@ namespace Pelralin.App
         bool _dueSetting;        // refreshing the forecast, not the user
         ContextMenuStrip _lineMenu;
         Button _bHold;
-        readonly TextBox _supName, _supVat, _supInvNo, _supInvVat, _evNote, _evPayRef,
-                         _supNoteNo;
-        readonly ComboBox _evKind;
-        readonly DateTimePicker _supInvDate, _supSupplyDate, _supNoteDate;
+        readonly TextBox _supName = Ui.Txt(260), _supVat = Ui.Txt(160), _supInvNo = Ui.Txt(160), _supInvVat = Ui.Num(110), _evNote = Ui.Txt(300), _evPayRef = Ui.Txt(200),
+                         _supNoteNo = Ui.Txt(160);
+        readonly ComboBox _evKind = Ui.Combo(240);
+        readonly DateTimePicker _supInvDate = Ui.Date(), _supSupplyDate = Ui.Date(), _supNoteDate = Ui.Date();
         Label _lSupName, _lSupVat, _lEvKind, _lSupInvNo, _lSupInvDate, _lSupSupplyDate,
               _lSupInvVat, _lEvNote, _lEvPayRef, _lSupNoteNo, _lSupNoteDate;
         Button _bEvidence;
