@@ -21,9 +21,9 @@ namespace Pelralin.Tests
             try
             {
                 var windows = new List<Func<Form>>();
-                foreach (string type in new[] { "SI", "PI", "SR", "RV", "JV", "ST" })
+                foreach (string type in new[] { "SI", "PI", "SR", "RV", "JV", "TR" })
                     windows.Add(() => new DocumentForm(type, 0));
-                windows.Add(() => new DocumentListForm("sales"));
+                windows.Add(() => new DocumentListForm("SI"));
                 windows.Add(() => new PartyCardForm("C", 0));
                 windows.Add(() => new ReportForm(ReportDefs.Journal));
                 foreach (Type t in typeof(MainForm).Assembly.GetTypes()
