@@ -31,16 +31,16 @@ namespace Pelralin.App
         readonly PartyPicker _party = new PartyPicker { Width = Ui.Px(320) };
         Party _partyCard;
         DateTime _lastCommand = DateTime.Now;
-        readonly ComboBox _pay = Ui.Combo(140);                // how it is paid
-        readonly ComboBox _cb = Ui.Combo(240);                 // which treasury the cash comes in at / goes out of
-        readonly ComboBox _wh = Ui.Combo(220), _wh2 = Ui.Combo(220);           // our store - what goes out, or what comes in
-        readonly ComboBox _ccb = Ui.Combo(220);                // which cost centre
+        readonly ComboBox _pay = Ui.Combo(140);   // how it is paid
+        readonly ComboBox _cb = Ui.Combo(240);   // which treasury the cash comes in at / goes out of
+        readonly ComboBox _wh = Ui.Combo(220), _wh2 = Ui.Combo(220);   // our store - what goes out, or what comes in
+        readonly ComboBox _ccb = Ui.Combo(220);   // which cost centre
         bool _useCc;
         bool _usePj;         // does this document bill a project?
-        readonly ComboBox _pjb = Ui.Combo(220);                // which project
+        readonly ComboBox _pjb = Ui.Combo(220);   // which project
         Button _bSplit;
         bool _useRep;           // does this sale have a salesperson?
-        readonly ComboBox _repb = Ui.Combo(220);                // which salesperson made it
+        readonly ComboBox _repb = Ui.Combo(220);   // which salesperson made it
         readonly TextBox _ref = Ui.Txt(180), _notes = Ui.Txt(420);
         // cheque detail - shown only when payment is by cheque
         readonly TextBox _chqNo = Ui.Txt(140), _chqBank = Ui.Txt(200);
@@ -57,14 +57,14 @@ namespace Pelralin.App
         readonly TextBox _declNo = Ui.Txt(160), _impBase = Ui.Num(120), _impVat = Ui.Num(120);
         readonly DateTimePicker _declDate = Ui.Date(), _paidDate = Ui.Date();
         Label _lPaidDate;
-        readonly ComboBox _impAcc = Ui.SearchCombo(300);                    // which account holds this clearing
+        readonly ComboBox _impAcc = Ui.SearchCombo(300);   // which account holds this clearing
         Label _lDeclNo, _lDeclDate, _lImpBase, _lImpVat, _lImpAcc;
         string _impPrev;
-        readonly ComboBox _reason = new ComboBox { Width = Ui.Px(420), DropDownStyle = ComboBoxStyle.DropDown, Margin = new Padding(3) };                    // Q46 - why a note, dropdown of the coded reasons
-        readonly ComboBox _zr = Ui.Combo(300), _er = Ui.Combo(300);                   // Q38 tax reason, zero-rate or exempt
+        readonly ComboBox _reason = new ComboBox { Width = Ui.Px(420), DropDownStyle = ComboBoxStyle.DropDown, Margin = new Padding(3) };   // Q46 - why a note, dropdown of the coded reasons
+        readonly ComboBox _zr = Ui.Combo(300), _er = Ui.Combo(300);   // Q38 tax reason, zero-rate or exempt
         Label _lZr, _lEr;
-        readonly CheckBox _inc = new CheckBox { Text = L.T("lbl.pricesIncVat"), AutoSize = true };                       // Q13 - are these prices inclusive of VAT?
-        readonly CheckBox _nonRec = new CheckBox { Text = L.T("lbl.vatNonRecoverable"), AutoSize = true };                   // is this purchase input the business can't reclaim?
+        readonly CheckBox _inc = new CheckBox { Text = L.T("lbl.pricesIncVat"), AutoSize = true };   // Q13 - are these prices inclusive of VAT?
+        readonly CheckBox _nonRec = new CheckBox { Text = L.T("lbl.vatNonRecoverable"), AutoSize = true };   // is this purchase input the business can't reclaim?
         readonly Label _partyInfo = new Label { AutoSize = true, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };
         readonly Label _source = new Label { AutoSize = true, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };
         readonly EntryGrid _grid = new EntryGrid { Dock = DockStyle.Fill };
@@ -107,10 +107,10 @@ namespace Pelralin.App
         // command slots - built once, shown/hidden per editing state
         Button _bXml, _bAdv, _bCc, _bPartyLine, _bFromTpl, _bSaveTpl;
         Label _headLbl;
-        readonly TextBox _poNo = Ui.Txt(160);                 // quote -> order leg: the customer's own PO reference
-        readonly DateTimePicker _due = Ui.Date();            // due date
+        readonly TextBox _poNo = Ui.Txt(160);   // quote -> order leg: the customer's own PO reference
+        readonly DateTimePicker _due = Ui.Date();   // due date
         Label _lDue;
-        readonly Label _hijri = new Label { AutoSize = true, ForeColor = Color.DimGray, UseMnemonic = false };                  // the date in the Hijri calendar
+        readonly Label _hijri = new Label { AutoSize = true, ForeColor = Color.DimGray, UseMnemonic = false };   // the date in the Hijri calendar
         /// <summary>
         /// Zero means the document has not been saved yet, because _doc stays null until the first
         /// save.
@@ -122,11 +122,11 @@ namespace Pelralin.App
         /// </summary>
         public bool IsDirty => _dirty && _doc != null && _doc.IsDraft;
         public string DocTypeCode => _dt.Code;
-        readonly Label _invKind = new Label { AutoSize = true, Font = Ui.BoldFont, UseMnemonic = false };            // which kind of invoice this is
+        readonly Label _invKind = new Label { AutoSize = true, Font = Ui.BoldFont, UseMnemonic = false };   // which kind of invoice this is
         readonly TextBox _qAttn = Ui.Txt(200), _qPhone = Ui.Txt(140), _qEmail = Ui.Txt(200), _qSubject = Ui.Txt(420);   // the layout's own fields
         readonly DateTimePicker _qValid = Ui.Date(), _qDelivery = Ui.Date();
-        readonly TextBox _tSign = Ui.Num(50), _tSupply = Ui.Num(50), _tDelivery = Ui.Num(50);      // terms
-        readonly Label _qStatus = new Label { AutoSize = true, Font = Ui.BoldFont, UseMnemonic = false };                                   // quote status
+        readonly TextBox _tSign = Ui.Num(50), _tSupply = Ui.Num(50), _tDelivery = Ui.Num(50);   // terms
+        readonly Label _qStatus = new Label { AutoSize = true, Font = Ui.BoldFont, UseMnemonic = false };   // quote status
         Button _bCustInv, _bStatement, _bProfit, _bMore;
         /// <summary>
         /// Import customs and landed-cost fields apply only to purchase invoices (PI) and purchase
