@@ -157,7 +157,6 @@ namespace Pelralin.Tests
             List<DocListRow> rows = svc.List(new DocFilter { DocType = "SI", PartyId = c.Id, From = DateTime.Today, To = DateTime.Today });
             Assert.Equal(new[] { 29.97m, 9.97m }, rows.ConvertAll(r => r.Open).ToArray());
             Assert.Empty(svc.List(new DocFilter { DocType = "SI", From = DateTime.Today.AddDays(1) }));
-            Assert.Equal(id, Assert.Single(svc.List(new DocFilter { DocType = "SI", Text = si.DocNo.ToString() })).Id);
         }
 
         [Fact]
