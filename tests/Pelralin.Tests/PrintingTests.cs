@@ -13,9 +13,6 @@ using ZXing;
 
 namespace Pelralin.Tests
 {
-    [CollectionDefinition("Company", DisableParallelization = true)]
-    public class CompanyCollection { }
-
     /// <summary>A trading demo company (posted sales invoices, items with barcodes) opened once as its admin.</summary>
     public sealed class PrintCompany : IDisposable
     {
