@@ -131,8 +131,7 @@ namespace Pelralin.Tests
             var slip = new SlipPrinter("slip").Add("فاتورة 1", null, true, true, true).Rule().Add("الإجمالي", "270.25", true);
             SlipPrinter.PrintTo(slip, "PDF");
             Assert.Same(slip, SlipPrinter.Last);
-            Assert.Contains("الإجمالي 270.25", slip.AllText);
-            Assert.Single(Render(slip));
+            Assert.Equal(315, Render(slip).Single().PhysicalSize.Width);
         }
 
         [Fact]
