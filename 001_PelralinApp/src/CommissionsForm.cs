@@ -81,7 +81,7 @@ namespace Pelralin.App
                 Ui.Fill(_ccb, new MasterService(S).CostCenters(true).Select(delegate(SimpleEntity x) { return new Ui.Opt(x.Id, x.Code + " - " + x.Name(L.Arabic)); }), true);
             }
             Ui.Add(head, "lbl.notes", _notes);
-            while (head.Controls.Count % head.ColumnCount != 0) head.Controls.Add(new Label());   // the summary starts a row
+            Ui.MakeRoom(head, 6);
             head.Controls.Add(_summary);
             head.SetColumnSpan(_summary, 6);
 

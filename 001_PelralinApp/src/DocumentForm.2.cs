@@ -210,16 +210,16 @@ namespace Pelralin.App
                 _reason.Items.AddRange(new object[] {
                     L.T("reason.goodsReturned"), L.T("reason.supplyCancelled"),
                     L.T("reason.valueChanged"), L.T("reason.natureChanged"), L.T("reason.dataError")});
-                while (p.Controls.Cast<Control>().Sum(c => p.GetColumnSpan(c)) % p.ColumnCount + 4 > p.ColumnCount) p.Controls.Add(new Label());   // Mono does not wrap a span
+                Ui.MakeRoom(p, 4);
                 Ui.Add(p, "lbl.noteReason", _reason);
                 p.SetColumnSpan(_reason, 3);
                 _reason.TextChanged += (s, e) => Dirty();
             }
             BuildSales320Header(p);
-            while (p.Controls.Cast<Control>().Sum(c => p.GetColumnSpan(c)) % p.ColumnCount + 4 > p.ColumnCount) p.Controls.Add(new Label());   // Mono does not wrap a span
+            Ui.MakeRoom(p, 4);
             Ui.Add(p, "lbl.notes", _notes);
             p.SetColumnSpan(_notes, 3);
-            while (p.Controls.Cast<Control>().Sum(c => p.GetColumnSpan(c)) % p.ColumnCount + 4 > p.ColumnCount) p.Controls.Add(new Label());   // Mono does not wrap a span
+            Ui.MakeRoom(p, 4);
             p.Controls.Add(new Label());
             p.Controls.Add(_partyInfo);
             p.SetColumnSpan(_partyInfo, 3);

@@ -196,7 +196,7 @@ namespace Pelralin.App
                 _qDelivery.Name = "deliveryDate";
                 Ui.Add(f, "lbl.deliveryDate", _qDelivery);
                 _qDelivery.ValueChanged += (s, e) => Dirty();
-                while (f.Controls.Cast<Control>().Sum(c => f.GetColumnSpan(c)) % f.ColumnCount + (_dt.Code == "QT" ? 4 : 2) > f.ColumnCount) f.Controls.Add(new Label());   // Mono does not wrap a span
+                Ui.MakeRoom(f, _dt.Code == "QT" ? 4 : 2);
                 Ui.Add(f, "lbl.qtSubject", _qSubject);
                 f.SetColumnSpan(_qSubject, _dt.Code == "QT" ? 3 : 1);
                 var terms = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new System.Windows.Forms.Padding(0), Name = "paymentTerms" };
@@ -209,7 +209,7 @@ namespace Pelralin.App
                     terms.Controls.Add(pct);
                     trm.B.TextChanged += (s, e) => Dirty();
                 }
-                while (f.Controls.Cast<Control>().Sum(c => f.GetColumnSpan(c)) % f.ColumnCount + (_dt.Code == "QT" ? 6 : 4) > f.ColumnCount) f.Controls.Add(new Label());   // Mono does not wrap a span
+                Ui.MakeRoom(f, _dt.Code == "QT" ? 6 : 4);
                 f.Controls.Add(Ui.Lbl("lbl.paymentTerms"));
                 f.Controls.Add(terms);
                 f.SetColumnSpan(terms, _dt.Code == "QT" ? 5 : 3);

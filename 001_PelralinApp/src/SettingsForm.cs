@@ -99,9 +99,10 @@ namespace Pelralin.App
             Ui.Add(p, "lbl.postalCode", _postal);
             Ui.Add(p, "lbl.addressOther", _addr);     // Req 32: free text, may stay empty
 
-            // Empty labels finish the row (nine pairs leave it half full) and fill the first column,
-            // so the warning starts under the input column of the two-column grid.
-            p.Controls.Add(new Label()); p.Controls.Add(new Label()); p.Controls.Add(new Label());
+            // An empty label fills the first column so the warning starts under the input column
+            // of the two-column grid.
+            Ui.MakeRoom(p, p.ColumnCount);
+            p.Controls.Add(new Label());
             p.Controls.Add(_addrWarn); p.SetColumnSpan(_addrWarn, 3);
             // The national address warning is checked only when a VAT number is stored. Its out
             // parameter prob is not used here, and the warning reflects the stored record, not

@@ -78,7 +78,7 @@ namespace Pelralin.App
                 Text = L.T("msg.settleHint"), AutoSize = true, MaximumSize = new Size(Ui.Px(900), 0),
                 ForeColor = Color.DimGray, Margin = new Padding(6, 4, 6, 6), UseMnemonic = false
             };
-            form.Controls.Add(new Label()); form.Controls.Add(new Label());   // finish the row: seven pairs leave it half full
+            Ui.MakeRoom(form, 4);
             form.Controls.Add(hint); form.SetColumnSpan(hint, 4);
 
             var bar = Ui.Bar(DockStyle.Bottom);

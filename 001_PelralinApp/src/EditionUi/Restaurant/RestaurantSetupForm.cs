@@ -178,7 +178,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             batch.Controls.Add(add);
             _tFrom.Name = "tablesFrom"; _tTo.Name = "tablesTo";
             _tFrom.Text = ""; _tTo.Text = "";
-            t.Controls.Add(new Label()); t.Controls.Add(new Label());   // the batch row starts a row of its own (Mono does not wrap a span)
+            Ui.MakeRoom(t, t.ColumnCount);
             t.Controls.Add(batch);
             t.SetColumnSpan(batch, t.ColumnCount);
             return t;
