@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security;
 using System.Text;
 using Pelralin.Core.Localization;
@@ -28,9 +29,7 @@ namespace Pelralin.App
             XRow(sd, ref n, r, new object[] { r.Title }, true);
             if (!string.IsNullOrEmpty(r.Subtitle)) XRow(sd, ref n, r, new object[] { r.Subtitle }, false);
             n++;
-            object[] heads = new object[r.Columns.Count];
-            for (int i = 0; i < heads.Length; i++) heads[i] = r.Columns[i].Header;
-            XRow(sd, ref n, r, heads, true);
+            XRow(sd, ref n, r, r.Columns.Select(c => (object)c.Header).ToArray(), true);
             foreach (object[] row in r.Rows) XRow(sd, ref n, r, row, false);
             if (r.Totals != null) XRow(sd, ref n, r, r.Totals, true);
             if (r.FooterLines.Count > 0) n++;
@@ -75,8 +74,7 @@ namespace Pelralin.App
         public static void ToCsv(ReportResult r, string path)
         {
             StringBuilder sb = new StringBuilder();
-            object[] heads = new object[r.Columns.Count];
-            for (int i = 0; i < heads.Length; i++) heads[i] = r.Columns[i].Header;
+            object[] heads = r.Columns.Select(c => (object)c.Header).ToArray();
             CRow(sb, heads, heads.Length);
             foreach (object[] row in r.Rows) CRow(sb, row, heads.Length);
             if (r.Totals != null) CRow(sb, r.Totals, heads.Length);
@@ -124,9 +122,7 @@ namespace Pelralin.App
             {
                 if (i > 0) sb.Append(',');
                 object v = i < cells.Length ? cells[i] : null;
-                string s = v is DateTime ? ((DateTime)v).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
-                if (s.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0) s = "\"" + s.Replace("\"", "\"\"") + "\"";
-                sb.Append(s);
+                sb.Append(Csv.Esc(v is DateTime ? ((DateTime)v).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture)));
             }
             sb.Append("\r\n");
         }
