@@ -31,7 +31,6 @@ namespace Pelralin.App
         {
             Ui.Prepare(this, "frm.login");
             StartPosition = FormStartPosition.CenterScreen;
-            KeyPreview = true;
             LicenseStatus st = LicenseGate.Status;
 
             var body = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(Ui.Px(10)) };
@@ -55,9 +54,7 @@ namespace Pelralin.App
             {
                 body.Controls.Add(Ui.Lbl("lbl.loginSubtitle"));
                 var g = Ui.Form2(1);
-                _company.DisplayMember = "Text";
-                foreach (CompanyFile c in _companies)
-                    _company.Items.Add(new Ui.Opt(c.Path, (L.Arabic ? c.NameAr : (c.NameEn ?? c.NameAr)) + (c.Note == "" ? "" : "  " + c.Note)));
+                _company.Fill(_companies.Select(c => new Ui.Opt(c.Path, (L.Arabic ? c.NameAr : (c.NameEn ?? c.NameAr)) + (c.Note == "" ? "" : "  " + c.Note))));
                 _company.SelectedIndex = Math.Max(0, _companies.FindIndex(c => c.Path == _nextPath));
                 _user.Text = _nextUser ?? "admin";
                 _password.Text = _nextPassword ?? "";

@@ -32,17 +32,17 @@ namespace Pelralin.App
             // "--after-update" (the relaunch after an install) starts as usual.
             while (true)
             {
-                L.Arabic = AppState.Language != "en";
                 using (var login = new LoginForm())
                 {
                     DialogResult r = login.ShowDialog();
-                    if (r == DialogResult.Retry) continue;       // language switched
+                    // Shown again: in the language just chosen, or with a new company listed.
+                    if (r == DialogResult.Retry) { L.Arabic = AppState.Language != "en"; continue; }
                     if (r != DialogResult.OK) return 0;
                 }
                 var main = new MainForm();
                 Application.Run(main);
-                if (main.ClosingForUpdate || !main.LogoutRequested) { AppState.CloseCompany(); return 0; }
                 AppState.CloseCompany();
+                if (main.ClosingForUpdate || !main.LogoutRequested) return 0;
             }
         }
     }
