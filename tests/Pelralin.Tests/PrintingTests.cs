@@ -170,6 +170,20 @@ namespace Pelralin.Tests
         }
 
         [Fact]
+        public void Carton_and_piece_labels_carry_each_unit_own_price()
+        {
+            var units = new MasterService(_c.S).Units();
+            int piece = units[0].Id, carton = units[1].Id;
+            int id = new ItemService(_c.S).Save(new Item { Code = "L" + Guid.NewGuid().ToString("N").Substring(0, 6), NameAr = "علبة", BaseUnitId = piece, ItemType = "S", VatRate = 15, SalePrice = 9.5m,
+                Units = { new ItemUnit { UnitId = piece, Factor = 1, IsBase = true, SalePrice = 9.5m },
+                          new ItemUnit { UnitId = carton, Factor = 12, SalePrice = 110.40m } } });
+            LabelTemplate t = LabelService.Default(_c.S.Db);
+            t.PriceIncludesVat = false;
+            var data = LabelService.Resolve(_c.S, new[] { new LabelRequest { ItemId = id, UnitId = carton }, new LabelRequest { ItemId = id, UnitId = piece } }, t);
+            Assert.Equal(new[] { 110.40m, 9.5m }, data.Select(x => x.Price));
+        }
+
+        [Fact]
         public void Gallery_and_designer_previews_lay_out_and_paint_sample_pages()
         {
             using (var gallery = new PrintGalleryForm())

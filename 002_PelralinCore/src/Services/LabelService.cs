@@ -183,9 +183,7 @@ namespace Pelralin.Core.Services
                 };
                 ld.UnitName = u != null && units.ContainsKey(u.UnitId) ? units[u.UnitId].NameAr : "";
                 ld.Barcode = u == null ? "" : (u.Barcode ?? "");
-                decimal factor = u == null ? 1m : u.Factor;
-                decimal per = u == null ? t.PriceType == "Min" && it.MinSalePrice > 0 ? it.MinSalePrice : it.SalePrice : PriceService.SalePrice(it, u, t.PriceType);
-                decimal unitPrice = per * factor;
+                decimal unitPrice = u == null ? t.PriceType == "Min" && it.MinSalePrice > 0 ? it.MinSalePrice : it.SalePrice : PriceService.SalePrice(it, u, t.PriceType);
                 ld.Price = t.PriceIncludesVat ? Math.Round(unitPrice * (1 + it.VatRate / 100m), 2, MidpointRounding.AwayFromZero)
                     : Math.Round(unitPrice, 2, MidpointRounding.AwayFromZero);
                 ld.PriceText = Money.F(ld.Price) + " " + (string.IsNullOrEmpty(c.CurrencyAr) || c.CurrencyEn == "SAR" ? "ر.س" : c.CurrencyAr);
