@@ -188,7 +188,7 @@ namespace Pelralin.Tests
             DateTime to = c.D0.AddDays(40);
             ReportResult v = c.R.VatSummary(c.D0, to);
             Assert.Equal(27m - 10.5m, M(v.Totals[2]));
-            Assert.EndsWith("✓", v.FooterLines[0]);
+            Assert.Equal(L.T("lbl.vatGl") + ": " + Money.F(16.5m) + "  ✓", v.FooterLines[0]);
             VatReturnService vr = new VatReturnService(c.S);
             VatReturnFigures f = vr.Compute(c.D0, to);
             Assert.Equal(180m, f.Box[1].Amount); Assert.Equal(27m, f.Box[1].Vat);

@@ -112,7 +112,7 @@ namespace Pelralin.Core.Services
             var dueJ = jv.Out - jv.In - Db.ScalarDec(
                 "SELECT SUM(j.Debit-j.Credit) FROM JournalEntries j INNER JOIN Documents d ON d.Id=j.DocumentId WHERE (j.AccountId=? OR j.AccountId=?) AND (d.DocType IN ('SI','SR','SD','PI','PR') OR d.Id IN (SELECT b.DocumentId FROM BankCharges b WHERE b.FeeVat<>0)) AND j.EntryDate>=? AND j.EntryDate<=?",
                 outAcc, inAcc, from.Date, to.Date);
-            r.FooterLines.Add(L.T("") + ": " + Money.F(dueJ) + (dueJ == due ? "  ✓" : "  ≠ " + Money.F(due)));
+            r.FooterLines.Add(L.T("lbl.vatGl") + ": " + Money.F(dueJ) + (dueJ == due ? "  ✓" : "  ≠ " + Money.F(due)));
             if (jv.Counted.Count > 0) r.FooterLines.Add(L.T("vat.jvCounted") + " " + NoList(jv.Counted));
             if (jv.Skipped.Count > 0) r.FooterLines.Add(L.T("vat.jvSkipped") + " " + NoList(jv.Skipped));
             if (jv.OtherOut != 0 || jv.OtherIn != 0) r.FooterLines.Add(L.T("vat.otherVouchers", Money.F(jv.OtherOut), Money.F(jv.OtherIn)));
