@@ -74,7 +74,7 @@ namespace Pelralin.App
             tabs.TabPages.Add(tb1); tabs.TabPages.Add(tb2);
             // Each row's Tag holds the asset Id set in Reload; the asset is fetched again from the
             // service so the form edits the stored state, not the grid values.
-            _grid.SelectionChanged += (s, e) => { int r = Ui.SelectedRow(_grid); if (r >= 0) Show(new FixedAssetService(S).Get((int)_grid.Rows[r].Tag)); };
+            _grid.SelectionChanged += (s, e) => { int r = Ui.SelectedRow(_grid); if (r >= 0 && _grid.Rows[r].Tag != null) Show(new FixedAssetService(S).Get((int)_grid.Rows[r].Tag)); };
             Controls.Add(_grid); Controls.Add(tabs); Controls.Add(bar);
             Controls.Add(Ui.Header(L.T("frm.fixedAssets")));
             KeyDown += (s, e) =>

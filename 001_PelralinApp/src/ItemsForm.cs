@@ -92,7 +92,7 @@ namespace Pelralin.App
             _list.Columns.Add(Ui.Col("name", "col.name", 2.6f));
             _list.Columns.Add(Ui.Col("price", "col.salePrice", 1, ColKind.Money));
             _list.Columns.Add(Ui.Col("qty", "col.onHand", 0.9f, ColKind.Qty));
-            _list.SelectionChanged += (s, e) => { int r = Ui.SelectedRow(_list); if (r >= 0 && _list.Rows[r].Tag != null) Show((Item)_list.Rows[r].Tag); };
+            _list.SelectionChanged += (s, e) => { int r = Ui.SelectedRow(_list); if (r >= 0 && _list.Rows[r].Tag != null && !Disposing) Show((Item)_list.Rows[r].Tag); };
             var menu = new ContextMenuStrip();
             menu.Items.Add(L.T("mnu.itemCard"), null, (s, e) => Card());
             menu.Items.Add(L.T("btn.delete"), null, (s, e) => Delete());

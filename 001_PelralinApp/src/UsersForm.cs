@@ -240,9 +240,9 @@ namespace Pelralin.App
             _matrix.EndEdit();
             DataGridViewRow r = _matrix.Rows[row];
             bool allOn = true;
-            for (int c = 1; c < r.Cells.Count; c++)
+            for (int c = 1; c < _matrix.ColumnCount; c++)
                 if (Applicable(r.Cells[c]) && !On(r.Cells[c])) allOn = false;
-            for (int c = 1; c < r.Cells.Count; c++)
+            for (int c = 1; c < _matrix.ColumnCount; c++)
                 if (Applicable(r.Cells[c])) r.Cells[c].Value = !allOn;
         }
 
@@ -251,7 +251,7 @@ namespace Pelralin.App
             if (_locked) return;
             _matrix.EndEdit();
             foreach (DataGridViewRow row in _matrix.Rows)
-                for (int c = 1; c < row.Cells.Count; c++)
+                for (int c = 1; c < _matrix.ColumnCount; c++)
                     if (Applicable(row.Cells[c])) row.Cells[c].Value = on;
             // Select-all and select-none set the policy flags too, not only the matrix.
             foreach (CheckBox cb in _policy.Values) cb.Checked = on;
