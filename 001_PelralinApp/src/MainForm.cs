@@ -1628,7 +1628,7 @@ namespace Pelralin.App
         {
             try
             {
-                if (S.Db.IsRemote || !S.Can("backup.run")) return;
+                if (S == null || S.Db.IsRemote || !S.Can("backup.run")) return;
                 if (CompanyService.GetSetting(S.Db, "backup.onExit", "1") != "1") return;
                 string dir = CompanyService.GetSetting(S.Db, "backup.dir", AppPaths.DefaultBackupDir());
                 int keep; int.TryParse(CompanyService.GetSetting(S.Db, "backup.keep", "30"), out keep);

@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Pelralin.App;
+using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Licensing;
+using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 using Xunit;
 
@@ -64,6 +67,37 @@ namespace Pelralin.Tests
             Assert.True(main.LogoutRequested);
             AppState.CloseCompany();
             Assert.Null(AppState.Session);
+        }
+
+        [Fact]
+        public void Restore_over_the_open_company_from_the_backup_window_logs_out_with_its_own_message_only()
+        {
+            bool testMode = Ui.TestMode;
+            Ui.TestMode = true;
+            Session s = TestEnv.NewCompany();
+            string dir = Path.Combine(TestEnv.Root, "backups-" + s.Company.Code);
+            CompanyService.SetSetting(s.Db, "backup.dir", dir);
+            DocumentTests.Stocked(s, 10, 1m);
+            SqlBackup.Create(s.Db, dir, "admin", "1.0");
+            DocumentTests.Stocked(s, 5, 1m);
+            AppState.Session = s;
+            AppState.CompanyPath = s.Db.FilePath;
+            try
+            {
+                var main = new MainForm();
+                main.Show();
+                Application.DoEvents();
+                Menu(main.MainMenuStrip.Items, "mnu.backup").PerformClick();
+                BackupForm f = main.MdiChildren.OfType<BackupForm>().Single();
+                DataGridView grid = All(f).OfType<DataGridView>().Single();
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Ui.Messages.Clear();
+                All(f).OfType<Button>().First(b => b.Name == "btn.restoreReplace").PerformClick();
+                Assert.True(main.LogoutRequested);
+                Assert.Equal("INFO: " + L.T("msg.restoredReplace", Directory.GetFiles(Path.Combine(dir, "safety")).Single()), Ui.Messages.Last());
+                using (Db db = CompanyService.OpenCompany(AppState.CompanyPath)) Assert.Equal(1, db.ScalarInt("SELECT COUNT(*) FROM Documents"));
+            }
+            finally { AppState.CloseCompany(); Ui.TestMode = testMode; }
         }
 
         [Fact]
