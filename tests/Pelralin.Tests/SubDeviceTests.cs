@@ -81,7 +81,6 @@ namespace Pelralin.Tests
                 new UserService(remote).Login("admin", "secret123", c);
                 LicenseGate.RequireWrite(c);
                 Assert.Throws<LicenseRequiredException>(() => LicenseGate.RequireMainDevice());
-                DeviceService.TouchLastSeen(remote);
             }
             d = DeviceService.List(s.Db).Single();
             Assert.True(d.LastSeenAt.HasValue);

@@ -179,6 +179,7 @@ namespace Pelralin.Core.Infrastructure
                     var db = Db.OpenSql(RemoteConnectionString(p, host, password), p.Database, pointerFile);
                     db.IsRemote = true;
                     db.DeviceName = p.DeviceName;
+                    Services.DeviceService.TouchLastSeen(db);
                     return db;
                 }
                 catch (SqlException e)
