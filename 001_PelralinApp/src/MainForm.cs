@@ -255,8 +255,8 @@ namespace Pelralin.App
 
         private void StartBackupSchedule()
         {
-            if (!S.Db.IsSql || !S.Can("backup.run")) return;
-            _backupTimer.Tick += (s, e) => BackupIfDue();
+            if (!S.Db.IsSql || !S.Db.IsRemote && !S.Can("backup.run")) return;
+            _backupTimer.Tick += (s, e) => { DeviceService.TouchLastSeen(S == null ? null : S.Db); BackupIfDue(); };
             FormClosed += (s, e) => _backupTimer.Stop();
             _backupTimer.Start();
         }
