@@ -149,6 +149,11 @@ namespace Pelralin.App
                     }
                     catch (Exception) { }
                 }
+                Ui.Run(() =>
+                {
+                    var recovered = new PaymentService(S).Recover(PaymentAdapters.Configured());
+                    if (recovered.Count > 0) Ui.Info(string.Join(Environment.NewLine, recovered));
+                });
                 DocPrint.FallbackNotice += OnPrintFallback;
                 ReportPrint.FallbackNotice += OnPrintFallback;
                 FormClosed += (s2, e2) => { DocPrint.FallbackNotice -= OnPrintFallback; ReportPrint.FallbackNotice -= OnPrintFallback; };

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
+using Pelralin.App;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Services;
@@ -10,12 +12,13 @@ using Xunit;
 
 namespace Pelralin.Tests
 {
-    // The payment terminal (stubs/Terminal) through PaymentService as TerminalPayForm runs it, and a
+    // The payment terminal (stubs/Terminal) through PaymentService as TerminalPayForm and the start run it, and a
     // document sent through MessageService as WhatsAppSendForm does, against the stand-in in stubs/WhatsApp.
     [Collection("Company")]
     public sealed class HostsTests : IDisposable
     {
         readonly string _root = TestEnv.Root;
+        readonly bool _testMode = Ui.TestMode;
 
         public HostsTests()
         {
@@ -24,6 +27,8 @@ namespace Pelralin.Tests
 
         public void Dispose()
         {
+            AppState.Session = null;
+            Ui.TestMode = _testMode;
             TestEnv.Unlicensed();
             Environment.SetEnvironmentVariable("PELRALIN_TERMINAL_OUTCOME", null);
             Environment.SetEnvironmentVariable("PELRALIN_WHATSAPP_URL", null);
@@ -51,7 +56,7 @@ namespace Pelralin.Tests
         }
 
         [Fact]
-        public void Terminal_approved_posts_declined_posts_nothing_lost_reply_is_recovered()
+        public void Terminal_approved_posts_declined_posts_nothing_lost_reply_is_recovered_at_the_next_start()
         {
             Session s = TestEnv.NewCompany("restaurant");
             CompanyService.SetSetting(s.Db, PaymentService.ClearingSetting, s.Db.ScalarInt("SELECT MIN(Id) FROM CashBanks").ToString());
@@ -75,7 +80,13 @@ namespace Pelralin.Tests
             a = Pay(s, lost, "timeout", t);
             Assert.Equal(PayState.Timeout, a.State);
             Assert.Throws<BusinessException>(delegate { Pay(s, lost, "approve", t); });   // no second charge while unresolved
-            Assert.Contains(a.AttemptKey + ": inquiry → APPROVED", ps.Recover(t));
+            Ui.TestMode = true;
+            AppState.Session = s;
+            AppState.CompanyPath = s.Db.FilePath;
+            new MainForm().Show();
+            Application.DoEvents();
+            Assert.Contains("INFO: " + a.AttemptKey + ": inquiry → APPROVED", Ui.Messages);
+            Assert.Equal(t.Inquire(a.AttemptKey).ApprovalCode, ps.Get(a.Id).ApprovalCode);
             Assert.Equal(lost, ps.Get(a.Id).ReceiptDocId);
             Assert.Equal("P", ds.Get(lost).Status);
             Assert.Empty(ps.NeedingAttention());
