@@ -149,6 +149,11 @@ namespace Pelralin.App
                     }
                     catch (Exception) { }
                 }
+                Ui.Run(() =>
+                {
+                    var recovered = new PaymentService(S).Recover(PaymentAdapters.Configured());
+                    if (recovered.Count > 0) Ui.Info(string.Join(Environment.NewLine, recovered));
+                });
                 DocPrint.FallbackNotice += OnPrintFallback;
                 ReportPrint.FallbackNotice += OnPrintFallback;
                 FormClosed += (s2, e2) => { DocPrint.FallbackNotice -= OnPrintFallback; ReportPrint.FallbackNotice -= OnPrintFallback; };
@@ -255,8 +260,8 @@ namespace Pelralin.App
 
         private void StartBackupSchedule()
         {
-            if (!S.Db.IsSql || !S.Can("backup.run")) return;
-            _backupTimer.Tick += (s, e) => BackupIfDue();
+            if (!S.Db.IsSql || !S.Db.IsRemote && !S.Can("backup.run")) return;
+            _backupTimer.Tick += (s, e) => { DeviceService.TouchLastSeen(S == null ? null : S.Db); BackupIfDue(); };
             FormClosed += (s, e) => _backupTimer.Stop();
             _backupTimer.Start();
         }
@@ -1628,7 +1633,7 @@ namespace Pelralin.App
         {
             try
             {
-                if (S.Db.IsRemote || !S.Can("backup.run")) return;
+                if (S == null || S.Db.IsRemote || !S.Can("backup.run")) return;
                 if (CompanyService.GetSetting(S.Db, "backup.onExit", "1") != "1") return;
                 string dir = CompanyService.GetSetting(S.Db, "backup.dir", AppPaths.DefaultBackupDir());
                 int keep; int.TryParse(CompanyService.GetSetting(S.Db, "backup.keep", "30"), out keep);
