@@ -83,13 +83,16 @@ namespace Pelralin.Tests
             Ui.TestMode = true;
             AppState.Session = s;
             AppState.CompanyPath = s.Db.FilePath;
-            new MainForm().Show();
+            MainForm main = new MainForm();
+            main.Show();
             Application.DoEvents();
             Assert.Contains("INFO: " + a.AttemptKey + ": inquiry → APPROVED", Ui.Messages);
             Assert.Equal(t.Inquire(a.AttemptKey).ApprovalCode, ps.Get(a.Id).ApprovalCode);
             Assert.Equal(lost, ps.Get(a.Id).ReceiptDocId);
             Assert.Equal("P", ds.Get(lost).Status);
             Assert.Empty(ps.NeedingAttention());
+            main.LogoutRequested = true;
+            main.Close();
         }
 
         [Fact]
