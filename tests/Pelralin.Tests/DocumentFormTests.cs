@@ -12,7 +12,6 @@ namespace Pelralin.Tests
     [Collection("Company")]
     public class DocumentFormTests
     {
-        static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (Control y in All(x)) yield return y; } }
 
         /// <summary>Types into a cell as the user does: edit, text, leave (a row added first, as the lookup does).</summary>
         static void Type(DataGridView g, int row, string col, string text)
@@ -39,19 +38,19 @@ namespace Pelralin.Tests
                 {
                     f.Show();
                     Application.DoEvents();
-                    All(f).OfType<PartyPicker>().Single().SelectedId = cust;
-                    DataGridView g = All(f).OfType<EntryGrid>().Single();
+                    TestEnv.All(f).OfType<PartyPicker>().Single().SelectedId = cust;
+                    DataGridView g = TestEnv.All(f).OfType<EntryGrid>().Single();
                     Type(g, 0, "code", new ItemService(s).Get(item).Code);
                     Type(g, 0, "qty", "2");
                     Type(g, 0, "price", "11.50");
-                    All(f).OfType<Button>().Single(b => b.Name == "btn.saveDraftF9").PerformClick();
+                    TestEnv.All(f).OfType<Button>().Single(b => b.Name == "btn.saveDraftF9").PerformClick();
                     Document d = new DocumentService(s).Get(f.DocId);
                     Assert.True(d.IsDraft);
                     Assert.Equal(cust, d.PartyId);
                     Assert.Equal(new[] { 2m }, d.Lines.Select(l => l.Qty));
                     Assert.Equal(23m, d.Total);
 
-                    All(f).OfType<Button>().Single(b => b.Name == "btn.postF10").PerformClick();
+                    TestEnv.All(f).OfType<Button>().Single(b => b.Name == "btn.postF10").PerformClick();
                     d = new DocumentService(s).Get(f.DocId);
                     Assert.Equal("P", d.Status);
                     Assert.Equal(3m, d.VatTotal);

@@ -16,9 +16,7 @@ namespace Pelralin.Tests
         [Fact]
         public void Every_window_that_MainForm_opens_shows_on_a_session()
         {
-            Ui.TestMode = true;
-            AppState.Session = TestEnv.NewCompany();
-            AppState.CompanyPath = AppState.Session.Db.FilePath;
+            Open();
             var failures = new List<string>();
             try
             {
@@ -56,8 +54,7 @@ namespace Pelralin.Tests
             Assert.True(failures.Count == 0, string.Join("\n\n", failures));
         }
 
-        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
-        static Button Btn(Control c, string key) { return All(c).OfType<Button>().First(b => b.Name == key); }
+        static Button Btn(Control c, string key) { return TestEnv.All(c).OfType<Button>().First(b => b.Name == key); }
         static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
 
         /// <summary>Answers the next dialog of type T once its own message loop shows it.</summary>
@@ -134,7 +131,7 @@ namespace Pelralin.Tests
                         Field<ComboBox>(f, "_expAcc").SelectedIndex = 0;
                         Btn(f, "btn.saveF9").PerformClick();
                     }
-                    All(f).OfType<TabControl>().Single().SelectedIndex = 1;
+                    TestEnv.All(f).OfType<TabControl>().Single().SelectedIndex = 1;
                     Btn(f, "btn.depreciate").PerformClick();
                     DataGridView g = Field<DataGridView>(f, "_grid");
                     Assert.Equal(new[] { 60000m, 4800m }, g.Rows.Cast<DataGridViewRow>().Select(r => (decimal)r.Cells["cost"].Value));

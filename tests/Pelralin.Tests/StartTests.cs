@@ -14,7 +14,6 @@ namespace Pelralin.Tests
     [Collection("Company")]
     public class StartTests
     {
-        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
 
         static ToolStripMenuItem Menu(ToolStripItemCollection items, string key)
         {
@@ -39,7 +38,7 @@ namespace Pelralin.Tests
             using (var login = new LoginForm())
             {
                 login.Show();
-                All(login).OfType<Button>().First(b => b.Name == "btn.english" || b.Name == "btn.arabic").PerformClick();
+                TestEnv.All(login).OfType<Button>().First(b => b.Name == "btn.english" || b.Name == "btn.arabic").PerformClick();
                 Assert.Equal(DialogResult.Retry, login.DialogResult);   // the login opens again in the other language
                 Assert.NotEqual(lang, AppState.Language);
                 AppState.Language = lang;
@@ -48,9 +47,9 @@ namespace Pelralin.Tests
             using (var login = new LoginForm())
             {
                 login.Show();
-                Ui.Select(All(login).OfType<ComboBox>().First(), path);
-                TextBox pwd = All(login).OfType<TextBox>().First(t => t.UseSystemPasswordChar);
-                Button go = All(login).OfType<Button>().First(b => b.Name == "btn.login");
+                Ui.Select(TestEnv.All(login).OfType<ComboBox>().First(), path);
+                TextBox pwd = TestEnv.All(login).OfType<TextBox>().First(t => t.UseSystemPasswordChar);
+                Button go = TestEnv.All(login).OfType<Button>().First(b => b.Name == "btn.login");
                 pwd.Text = "wrong-pass";
                 go.PerformClick();
                 Assert.Null(AppState.Session);
@@ -89,10 +88,10 @@ namespace Pelralin.Tests
                 Application.DoEvents();
                 Menu(main.MainMenuStrip.Items, "mnu.backup").PerformClick();
                 BackupForm f = main.MdiChildren.OfType<BackupForm>().Single();
-                DataGridView grid = All(f).OfType<DataGridView>().Single();
+                DataGridView grid = TestEnv.All(f).OfType<DataGridView>().Single();
                 grid.CurrentCell = grid.Rows[0].Cells[0];
                 Ui.Messages.Clear();
-                All(f).OfType<Button>().First(b => b.Name == "btn.restoreReplace").PerformClick();
+                TestEnv.All(f).OfType<Button>().First(b => b.Name == "btn.restoreReplace").PerformClick();
                 Assert.True(main.LogoutRequested);
                 Assert.Equal("INFO: " + L.T("msg.restoredReplace", Directory.GetFiles(Path.Combine(dir, "safety")).Single()), Ui.Messages.Last());
                 using (Db db = CompanyService.OpenCompany(AppState.CompanyPath)) Assert.Equal(1, db.ScalarInt("SELECT COUNT(*) FROM Documents"));

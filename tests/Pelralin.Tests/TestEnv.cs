@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Licensing;
 using Pelralin.Core.Services;
@@ -48,6 +51,9 @@ namespace Pelralin.Tests
         }
 
         public static void Unlicensed() { LicenseGate.Reset(); }
+
+        /// <summary>A window's controls, nested ones included.</summary>
+        public static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
 
         /// <summary>A new VAT-registered company, created and opened as the program does, behind a licence for
         /// it, logged in as its admin.</summary>
