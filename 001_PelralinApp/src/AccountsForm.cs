@@ -110,7 +110,7 @@ namespace Pelralin.App
             Ui.Select(_nature, a.Nature);
             _group.Checked = a.IsGroup; _active.Checked = a.IsActive;
             decimal bal = a.Id > 0 ? new Pelralin.Core.Services.AccountService(S).Balance(a.Id, null) : 0;
-            _balance.Text = Money.F(Math.Abs(bal)) + " " + (bal >= 0 ? L.T("") : L.T(""));
+            _balance.Text = Money.F(Math.Abs(bal)) + " " + (bal >= 0 ? L.T("lbl.dr") : L.T("lbl.cr"));
             _sys.Text = string.IsNullOrEmpty(a.SystemKey) ? "" : L.T("msg.systemAccount");
             _code.ReadOnly = !string.IsNullOrEmpty(a.SystemKey);
             _group.Enabled = string.IsNullOrEmpty(a.SystemKey);

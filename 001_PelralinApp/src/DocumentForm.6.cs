@@ -327,7 +327,7 @@ namespace Pelralin.App
             var p = new PartyService(S).Get(id.Value);
             decimal b = new PartyService(S).Balance(p.Id);
             _partyInfo.Text = L.T("lbl.balance") + ": " + Money.F(Math.Abs(b))
-                + " " + (b >= 0 ? L.T("") : L.T(""))
+                + " " + (b >= 0 ? L.T("lbl.dr") : L.T("lbl.cr"))
                 + (string.IsNullOrEmpty(p.VatNo) ? "" : "    " + L.T("lbl.vatNo") + ": " + p.VatNo)
                 + (p.CreditLimit > 0 ? "    " + L.T("lbl.creditLimit") + ": " + Money.F(p.CreditLimit) : "");
             _partyInfo.ForeColor = p.CreditLimit > 0 && b > p.CreditLimit ? Ui.Warn : Color.DimGray;

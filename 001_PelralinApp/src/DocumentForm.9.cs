@@ -119,7 +119,7 @@ namespace Pelralin.App {
                     var u = RowUnit(r);
                     weight += LineQty(r) * (u == null ? 1m : u.Factor) * ir.Item.Weight;
                 }
-                _sWeight.Text = Money.Q(Money.R4(weight)) + " " + L.T("");
+                _sWeight.Text = Money.Q(Money.R4(weight)) + " " + L.T("lbl.kg");
             }
             if (_sProfit != null && _sProfit.Visible) ShowProfitText(d);
             ShowCurrentLine();

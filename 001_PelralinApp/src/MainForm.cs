@@ -740,7 +740,7 @@ namespace Pelralin.App
                             });
                         }
                     }
-                    grps.Add(SectionRibbon.G("rb.grpMain", L.T(""), cmds.ToArray()));
+                    grps.Add(SectionRibbon.G("rb.grpMain", L.T("rb.grpMain"), cmds.ToArray()));
                     if (cmdForms.Count > 0)
                         grps.Add(SectionRibbon.G("rb.grpEditionReports", L.T("rb.grpEditionReports"), cmdForms.ToArray()));
                     r.AddSection(Convert.ToString(menu.Tag), menu.Text.Replace("&&", "&"), grps.ToArray());

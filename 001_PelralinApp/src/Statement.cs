@@ -139,7 +139,7 @@ namespace Pelralin.App
             AcceptButton = ok;
             CancelButton = cancel;
 
-            Ui.Dialog(this, Ui.Header(L.T("")), grid, bar, new System.Drawing.Size(560, 300));
+            Ui.Dialog(this, Ui.Header(L.T("frm.stmtLine")), grid, bar, new System.Drawing.Size(560, 300));
         }
 
         public static bool Ask(IWin32Window owner, BankStatement st,

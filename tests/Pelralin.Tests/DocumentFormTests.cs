@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Pelralin.App;
 using Pelralin.Core.Domain;
+using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 using Xunit;
 
@@ -39,6 +40,7 @@ namespace Pelralin.Tests
                     f.Show();
                     Application.DoEvents();
                     TestEnv.All(f).OfType<PartyPicker>().Single().SelectedId = cust;
+                    Assert.Contains(TestEnv.All(f).OfType<Label>(), l => l.Text == L.T("lbl.balance") + ": " + Money.F(0) + " " + L.T("lbl.dr"));
                     DataGridView g = TestEnv.All(f).OfType<EntryGrid>().Single();
                     Type(g, 0, "code", new ItemService(s).Get(item).Code);
                     Type(g, 0, "qty", "2");

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Pelralin.App;
 using Pelralin.Core.Domain;
+using Pelralin.Core.Localization;
 using Pelralin.Core.Services;
 using Xunit;
 
@@ -99,12 +100,14 @@ namespace Pelralin.Tests
                     Assert.True(Btn(f, "btn.stmtNew").Enabled);
                     When<StatementDialog>(x => { Field<TextBox>(x, "_closing").Text = "500"; Btn(x, "btn.ok").PerformClick(); });
                     Btn(f, "btn.stmtNew").PerformClick();
-                    When<StatementLineDialog>(x => { Ui.Select(Field<ComboBox>(x, "_dir"), "+"); Field<TextBox>(x, "_amt").Text = "500"; Btn(x, "btn.ok").PerformClick(); });
+                    bool titled = false;
+                    When<StatementLineDialog>(x => { titled = TestEnv.All(x).OfType<Label>().Any(l => l.Text == L.T("frm.stmtLine")); Ui.Select(Field<ComboBox>(x, "_dir"), "+"); Field<TextBox>(x, "_amt").Text = "500"; Btn(x, "btn.ok").PerformClick(); });
                     Btn(f, "btn.stmtAddLine").PerformClick();
                     Field<DataGridView>(f, "_lines").Rows[0].Selected = true;
                     Field<DataGridView>(f, "_entries").Rows[0].Selected = true;
                     Btn(f, "btn.match").PerformClick();
                     Btn(f, "btn.stmtClose").PerformClick();
+                    Assert.True(titled);
                 }
                 Assert.Empty(Ui.Messages);
                 Assert.False(new BankReconService(s).Statements(bank).Single().IsOpen);

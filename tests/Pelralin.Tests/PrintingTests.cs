@@ -157,6 +157,7 @@ namespace Pelralin.Tests
             Assert.Equal(3, lp.LabelCount);
             Assert.Equal(lp.PageCount, pages.Length);
             Assert.Empty(lp.Problems);
+            Assert.Contains(L.T("lbl.tplSheet") + " A4 3×8 (70×37)", LabelService.Names(_c.S.Db));
             // The label's bars as the printer lays and draws them, on a 100-dpi grid (one unit a dot).
             using (var bmp = new Bitmap(400, 200))
             using (var g = Graphics.FromImage(bmp))

@@ -68,7 +68,7 @@ namespace Pelralin.Core.Services {
             CheckType(t.DocType);
             _s.Demand(Perm.DocCreate(t.DocType)); // a template is applied as a new record — its permission is the one to rule
             t.Name = (t.Name ?? "").Trim(); t.Notes = (t.Notes ?? "").Trim();
-            if (t.Name.Length == 0) throw new BusinessException(L.T("err.required", L.T("")));
+            if (t.Name.Length == 0) throw new BusinessException(L.T("err.required", L.T("lbl.tplName")));
             if (t.Name.Length > 100) t.Name = t.Name.Substring(0, 100);
             if (t.Notes.Length > 255) t.Notes = t.Notes.Substring(0, 255);
             if (t.Lines.Count == 0) throw new BusinessException(L.T("err.tplNoLines"));

@@ -32,8 +32,8 @@ namespace Pelralin.Core.Services
                 mk(L.T("lbl.tplThermal") + " 40×30", "Thermal", 40, 30, 38, 28, 1, 1, 1, 1, 0, 0),
                 mk(L.T("lbl.tplThermal") + " 38×25", "Thermal", 38, 25, 36, 23, 1, 1, 1, 1, 0, 0),
                 mk(L.T("lbl.tplThermal") + " 58×40", "Thermal", 58, 40, 56, 38, 1, 1, 1, 1, 0, 0),
-                mk(L.T("") + " A4 3×8 (70×37)", "Sheet", 210, 297, 70, 37, 3, 8, 0.5f, 0, 0, 0),
-                mk(L.T("") + " A4 4×10 (48.5×25.4)", "Sheet", 210, 297, 48.5f, 25.4f, 4, 10, 21.5f, 8, 0, 0)
+                mk(L.T("lbl.tplSheet") + " A4 3×8 (70×37)", "Sheet", 210, 297, 70, 37, 3, 8, 0.5f, 0, 0, 0),
+                mk(L.T("lbl.tplSheet") + " A4 4×10 (48.5×25.4)", "Sheet", 210, 297, 48.5f, 25.4f, 4, 10, 21.5f, 8, 0, 0)
             };
             LabelTemplate twentyFive = list[3];
             twentyFive.NameFontSize = 9;
