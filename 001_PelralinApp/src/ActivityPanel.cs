@@ -187,8 +187,9 @@ namespace Pelralin.App
             var p = Profile ?? ActivityProfiles.LegacyProfile;
             var sel = SelectedModules;
             var eff = ActivityService.Effective(p, ActivityService.OverridesFor(p, sel));
-            foreach (var m in new List<string>(sel))
+            for (var i = 0; i < sel.Count; i++)
             {
+                var m = sel[i];
                 foreach (var r in Modules.Get(m).Requires)
                 {
                     if (!sel.Contains(r) && Modules.Get(r).Available)
