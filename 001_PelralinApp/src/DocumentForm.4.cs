@@ -44,7 +44,7 @@ namespace Pelralin.App
             {
                 _chqNo.Text = d.ChequeNo ?? "";
                 _chqBank.Text = d.ChequeBank ?? "";
-                _chqDue.Value = d.ChequeDue ?? d.DocDate;
+                _chqDue.Value = d.ChequeDue ?? (d.DocDate < _chqDue.MinDate ? DateTime.Today : d.DocDate);
             }
             if (_dt.Code == "PI") { _landed.Text = d.LandedCost == 0 ? "" : d.LandedCost.ToString("0.##"); Ui.Select(_landedAcc, d.LandedAccountId); }
             if (UseImport)
