@@ -627,8 +627,8 @@ namespace Pelralin.App
                     if (Printing.Print(lp, this))
                     {
                         LabelService.RememberPrinter(S.Db, t, lp.PrinterSettings.PrinterName);
-                        // This copies the template's stored name, not the printer just chosen.
-                        _cur.PrinterName = t.PrinterName;
+                        // This copies the printer just chosen into the loaded template.
+                        _cur.PrinterName = lp.PrinterSettings.PrinterName;
                     }
                     return;
                 }
