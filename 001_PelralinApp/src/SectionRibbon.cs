@@ -737,7 +737,7 @@ namespace Pelralin.App {
                 // In RTL, the menu is anchored at the button's right edge and opens towards the
                 // left side.
                 _menu.Show(this, new Point(RightToLeft == RightToLeft.Yes ? Width : 0, Height),
-                    RightToLeft == RightToLeft.Yes ? ToolStripDropDownDirection.BelowRight : ToolStripDropDownDirection.BelowLeft);
+                    RightToLeft == RightToLeft.Yes ? ToolStripDropDownDirection.BelowLeft : ToolStripDropDownDirection.BelowRight);
             }
 
             protected override void Dispose(bool disposing) {
