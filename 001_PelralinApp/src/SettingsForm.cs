@@ -230,7 +230,7 @@ namespace Pelralin.App
                 if (b == null) return null;
                 // The Bitmap is made while the stream is open, and unreadable bytes give an empty
                 // preview instead of an exception.
-                try { using (var ms = new MemoryStream(b)) return new Bitmap(ms); }
+                try { using (var ms = new MemoryStream(b)) using (var tmp = new Bitmap(ms)) return new Bitmap(tmp); }
                 catch { return null; }
             };
             var logo = CompanyService.GetLogo(S.Db);
