@@ -218,7 +218,7 @@ namespace Pelralin.App
                 // When the end material does not fit below the last row, a further page is
                 // produced that holds only the header and the end material; if it could not fit on
                 // an empty page either, it is drawn here and allowed to overflow.
-                if (y + endNeed > bottom && endNeed < bottom - mb.Top) lastPage = false;
+                if (y + endNeed > bottom && endNeed < bottom - mb.Top && !topSlot) lastPage = false;
                 else
                 {
                     if (R.Totals != null) { if (draw) { g.DrawLine(Pens.Black, mb.Left, y, mb.Right, y); DrawRow(g, (object[])R.Totals, y, lh + 2, FB, false); } y += lh + 2; }
