@@ -148,9 +148,9 @@ namespace Pelralin.App {
             try {
                 Ui.Fill(_period, opts, false);
                 int index = 0;
-                // Picks the period whose start equals the requested date exactly. When nothing
+                // Picks the period whose range contains the requested date. When nothing
                 // matches, index stays 0 and the first period of the year is selected.
-                if (select != null) for (int i = 0; i < opts.Count; i++) if ((DateTime)((DateTime[])opts[i].Value)[0] == select.Value) index = i;
+                if (select != null) for (int i = 0; i < opts.Count; i++) { var p = (DateTime[])opts[i].Value; if (p[0] <= select.Value.Date && select.Value.Date <= p[1]) index = i; }
                 if (_period.Items.Count > 0) _period.SelectedIndex = index;
             } finally { _suspend = prev; }
             // Runs only when no caller has suppressed reloads. Setting SelectedIndex above did not
