@@ -37,9 +37,9 @@ namespace Pelralin.Core.Domain
         public static string Dt(this DateTime d)
         {
             // Inside right-to-left Arabic text the embedding marks keep the digits and dashes of
-            // yyyy-MM-dd in left-to-right order. The date pattern uses the current culture's
-            // calendar, because no culture is passed.
-            return "\x202A" + d.ToString("yyyy-MM-dd") + "\x202C";
+            // yyyy-MM-dd in left-to-right order. The date pattern uses the invariant culture's
+            // Gregorian calendar, whatever the machine locale.
+            return "\x202A" + d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "\x202C";
         }
     }
 
