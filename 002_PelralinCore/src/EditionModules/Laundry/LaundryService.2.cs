@@ -411,9 +411,14 @@ namespace Pelralin.Core.EditionModules.Laundry
                     };
                 },
                 "%" + tail + "%", "%" + tail + "%", "%" + Spaced(tail) + "%", "%" + Spaced(tail) + "%")
-                .Where(x => x.M == phone || x.P == phone)
+                .Where(x => x.M == phone || x.P == phone || PhoneTail(x.M) == tail || PhoneTail(x.P) == tail)
                 .OrderBy(x => x.A ? 0 : 1).ThenBy(x => x.Id).ToList();
             return m.Count == 0 ? null : new PartyService(_s).Get(m[0].Id);
+        }
+
+        static string PhoneTail(string p)
+        {
+            return p.Length > 9 ? p.Substring(p.Length - 9) : p;
         }
 
         // الشكل المفصول: 50 123 4567 — الأرقام المحفوظة بمسافات تمنع المطابقة المباشرة.
