@@ -116,7 +116,7 @@ namespace Pelralin.Core.EditionModules.Pharmacy
                         // its prices by the ratio of the two rates.
                         decimal oldRate = it.TaxCategory == "S" ? it.VatRate : 0, newRate = newCat == "S" ? _s.Company.VatRate : 0;
                         it.TaxCategory = newCat;
-                        if (newCat == "S") { it.VatRate = this._s.Company.VatRate; }  // never keep a stale rate
+                        it.VatRate = newRate;  // never keep a stale rate
                         // On a net-price company, or when both rates are equal, prices are left as
                         // stored.
                         if (_s.Company.PricesIncludeVat && oldRate != newRate)
