@@ -215,7 +215,7 @@ namespace Pelralin.Core.EditionModules.Restaurant
             List<dc<int, string, string, decimal, decimal>> rows = Db.Query<dc<int, string, string, decimal, decimal>>(
                 "SELECT m.ItemId, i.Code, i.NameAr, i.NameEn, SUM(m.QtyOut-m.QtyIn) AS Q, SUM(IIF(m.QtyOut>0,m.CostAmount,-m.CostAmount)) AS C " +
                 "FROM ((StockMoves m INNER JOIN DocLines l ON l.Id=m.LineId) INNER JOIN Documents d ON d.Id=m.DocumentId) INNER JOIN Items i ON i.Id=m.ItemId " +
-                "WHERE d.DocType='SI' AND l.ItemId<>m.ItemId AND m.MoveDate>=? AND m.MoveDate<=? GROUP BY m.ItemId, i.Code, i.NameAr, i.NameEn ORDER BY i.Code",
+                "WHERE (d.DocType='SI' OR d.DocType='SR') AND l.ItemId<>m.ItemId AND m.MoveDate>=? AND m.MoveDate<=? GROUP BY m.ItemId, i.Code, i.NameAr, i.NameEn ORDER BY i.Code",
                 delegate(System.Data.IDataRecord x) { return new dc<int, string, string, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "Code"), L.Arabic || Db.S(x, "NameEn") == "" ? Db.S(x, "NameAr") : Db.S(x, "NameEn"), Db.D(x, "Q"), Db.D(x, "C")); }, from.Date, to.Date);
             // Rows netting to zero in both quantity and cost are hidden, but the total still sums
             // all rows.
