@@ -222,7 +222,7 @@ namespace Pelralin.Core.Printing
         {
             if (v == null) return "";
             // Dates ignore the time part and always print as year-month-day.
-            if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd");
+            if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (v is decimal) return k == ColKind.Qty ? Money.Q((decimal)v) : Money.F((decimal)v);
             return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
