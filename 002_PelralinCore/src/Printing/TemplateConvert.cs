@@ -177,7 +177,7 @@ namespace Pelralin.Core.Printing
                 /* Catalogue columns without a parametric counterpart sit at the
                    end of the order in catalogue order without visibility change —
                    conversion does not hide data that was available (§3.4). */
-                foreach (TplColumn c in lt.Columns.Where(delegate (TplColumn c) { return !pt.Columns.Any(delegate (PrintColumn pc) { return BindingOf(pc.Key) == c.Binding; }); }).ToList())
+                foreach (TplColumn c in lt.Columns.Where(delegate (TplColumn c) { return !pt.Columns.Any(delegate (PrintColumn pc) { return BindingOf(pc.Key) == c.Binding || fam == "Voucher" && pc.Visible && c.Binding == "Line.Amount" && (pc.Key == "debit" || pc.Key == "credit"); }); }).ToList())
                 {
                     n++;
                     string tid = lt.Id, bb = c.Binding; int o = n;
