@@ -150,14 +150,14 @@ namespace Pelralin.Core.Services
                             log("هذه النسخة المصدر مُرحَّلة مسبقاً إلى " + dbName + " — لا شيء لتكراره.");
                             return Finish(res, reportDir, src);
                         }
-                        // A database that has a company pointer or holds posted
-                        // documents is real work and is never dropped here; one
-                        // that cannot be read is treated the same way.
+                        // A database that has a company pointer, or was stamped as a finished
+                        // migration and holds posted documents, is real work and is never dropped
+                        // here; one that cannot be read is treated the same way.
                         int posted = 0;
                         try
                         {
                             using (var d = Db.OpenSql(SqlCompany.ConnectionString(dbName), dbName))
-                                posted = d.TableExists("Documents")
+                                posted = prior != "" && d.TableExists("Documents")
                                     ? d.ScalarInt("SELECT COUNT(*) FROM Documents WHERE Status='P'") : 0;
                         }
                         catch { posted = 1; /* unreadable ≠ expendable */ }
@@ -229,7 +229,7 @@ namespace Pelralin.Core.Services
 
                 res.Database = dbName;
                 // With problems, no pointer is written. The database stays for inspection and,
-                // having no posted documents, may be dropped on the next run.
+                // having no source stamp, may be dropped on the next run.
                 if (res.Problems == 0)
                 {
                     var code = (src.Code ?? "C") + "_MIG";
