@@ -210,13 +210,22 @@ namespace Pelralin.Core.Services
             {
                 // Approved attempts without a receipt are posted without querying the terminal
                 // again.
-                if ((a.State == PayState.Approved || a.State == PayState.Reconciled) && a.ReceiptDocId == null) { PostOnce(a); report.Add(a.AttemptKey + ": approval posted after restart"); continue; }
+                if ((a.State == PayState.Approved || a.State == PayState.Reconciled) && a.ReceiptDocId == null)
+                {
+                    try { PostOnce(a); report.Add(a.AttemptKey + ": approval posted after restart"); }
+                    catch (Exception e) { report.Add(a.AttemptKey + ": approval not posted (" + e.Message + ")"); }
+                    continue;
+                }
                 // An inquiry goes only to the adapter of the provider that ran the attempt. Other
                 // attempts are reported for manual handling.
                 if (adapter != null && adapter.SupportsInquiry && adapter.Provider == a.Provider)
                 {
-                    Apply(a, adapter.Inquire(a.AttemptKey), "inquiry");
-                    report.Add(a.AttemptKey + ": inquiry → " + a.State);
+                    try
+                    {
+                        Apply(a, adapter.Inquire(a.AttemptKey), "inquiry");
+                        report.Add(a.AttemptKey + ": inquiry → " + a.State);
+                    }
+                    catch (Exception e) { report.Add(a.AttemptKey + ": inquiry failed (" + e.Message + "), state " + a.State); }
                 }
                 else report.Add(a.AttemptKey + ": needs manual resolution (" + a.State + ")");
             }
