@@ -82,7 +82,8 @@ namespace Pelralin.Core.Services
                     var ordered = idx.Select((i, pos) => new { i, pos }).ToList();
                     ordered.Sort((p, q) =>
                     {
-                        int k = Compare(r.Rows[p.i][c], r.Rows[q.i][c]);
+                        int k = Compare(c < r.Rows[p.i].Length ? r.Rows[p.i][c] : null,
+                                        c < r.Rows[q.i].Length ? r.Rows[q.i][c] : null);
                         // Descending only negates the key comparison, so tied rows still keep
                         // their original order.
                         if (v.SortDescending) k = -k;
