@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Pelralin.Core.Domain;
 using Pelralin.Core.Infrastructure;
 using Pelralin.Core.Services;
@@ -35,9 +36,9 @@ namespace Pelralin.Core.Zatca
         public static string FileName(string vatNo, DateTime date, string docType, int docNo)
         {
             // Example: VAT "300000000000003", 5 March 2024, type "SR", number 12 gives
-            // "300000000000003_20240305_SR-12.xml". The date format uses the current culture's
-            // calendar.
-            return (vatNo ?? "") + "_" + date.ToString("yyyyMMdd") + "_" + docType + "-" + docNo + ".xml";
+            // "300000000000003_20240305_SR-12.xml". The date format uses the Gregorian calendar
+            // of the invariant culture.
+            return (vatNo ?? "") + "_" + date.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "_" + docType + "-" + docNo + ".xml";
         }
     }
 }
