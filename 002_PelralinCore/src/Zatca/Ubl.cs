@@ -262,10 +262,10 @@ namespace Pelralin.Core.Zatca
                     x.Append("\n        <cac:AllowanceCharge>\n            <cbc:ChargeIndicator>false</cbc:ChargeIndicator>\n            <cbc:AllowanceChargeReasonCode>95</cbc:AllowanceChargeReasonCode>\n            <cbc:AllowanceChargeReason>discount</cbc:AllowanceChargeReason>\n            <cbc:Amount currencyID=\"SAR\">")
                      .Append(A(l.Allowance)).Append("</cbc:Amount>\n        </cac:AllowanceCharge>");
                 }
-                // RoundingAmount holds the line total including VAT, formatted from the unrounded
-                // sum of net and VAT.
+                // RoundingAmount holds the line total including VAT, formatted from the sum of the
+                // net and VAT each rounded to two places.
                 x.Append("\n        <cac:TaxTotal>\n            <cbc:TaxAmount currencyID=\"SAR\">").Append(A(l.Vat)).Append("</cbc:TaxAmount>")
-                 .Append("\n            <cbc:RoundingAmount currencyID=\"SAR\">").Append(A(l.Net + l.Vat)).Append("</cbc:RoundingAmount>\n        </cac:TaxTotal>");
+                 .Append("\n            <cbc:RoundingAmount currencyID=\"SAR\">").Append(A(Math.Round(l.Net, 2, MidpointRounding.AwayFromZero) + Math.Round(l.Vat, 2, MidpointRounding.AwayFromZero))).Append("</cbc:RoundingAmount>\n        </cac:TaxTotal>");
                 x.Append("\n        <cac:Item>\n            <cbc:Name>").Append(E(l.Name)).Append("</cbc:Name>")
                  .Append("\n            <cac:ClassifiedTaxCategory>\n                <cbc:ID>").Append(l.Category).Append("</cbc:ID>\n                <cbc:Percent>").Append(Pct(l.VatRate)).Append("</cbc:Percent>\n                <cac:TaxScheme>\n                    <cbc:ID>VAT</cbc:ID>\n                </cac:TaxScheme>\n            </cac:ClassifiedTaxCategory>\n        </cac:Item>");
                 x.Append("\n        <cac:Price>\n            <cbc:PriceAmount currencyID=\"SAR\">").Append(P(l.NetPrice)).Append("</cbc:PriceAmount>\n        </cac:Price>\n    </cac:InvoiceLine>");
