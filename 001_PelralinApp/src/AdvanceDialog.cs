@@ -24,7 +24,7 @@ namespace Pelralin.App
             Ui.Prepare(this, "btn.deductAdvance");
             _open = open; _doc = doc;
             Ui.Fill(_adv, open.Select(o => new Ui.Opt(o.DocId,
-                L.T("lbl.no") + " " + o.DocNo + "  —  " + o.DocDate.ToString("yyyy-MM-dd")
+                L.T("lbl.no") + " " + o.DocNo + "  —  " + o.DocDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
                 + "  —  " + L.T("col.remaining") + ": " + Money.F(o.Remaining))));
             var layout = Ui.Form2(1);
             Ui.Add(layout, "mnu.advanceInvoice", _adv);

@@ -76,8 +76,8 @@ namespace Pelralin.App
             _grid.Rows.Clear();
             foreach (var d in _rows)
                 _grid.Rows.Add(d.Name, d.MachineName,
-                    d.CreatedAt.HasValue ? d.CreatedAt.Value.ToString("yyyy-MM-dd") : "",
-                    d.LastSeenAt.HasValue ? d.LastSeenAt.Value.ToString("yyyy-MM-dd HH:mm") : L.T("lbl.never"),
+                    d.CreatedAt.HasValue ? d.CreatedAt.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "",
+                    d.LastSeenAt.HasValue ? d.LastSeenAt.Value.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) : L.T("lbl.never"),
                     L.T(d.Revoked ? "lbl.deviceStopped" : "lbl.deviceActive"));
 
             bool on = false;

@@ -122,7 +122,7 @@ namespace Pelralin.App
             if (_bFromInv != null) _bFromInv.Enabled = !locked;
 
             _banner.Text = L.T("status." + d.Status)
-                         + (d.Status == "C" ? "  —  " + L.T("lbl.cancelDate") + ": " + (d.CancelDate.HasValue ? d.CancelDate.Value.ToString("yyyy-MM-dd") : "")
+                         + (d.Status == "C" ? "  —  " + L.T("lbl.cancelDate") + ": " + (d.CancelDate.HasValue ? d.CancelDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "")
                                               + "  " + d.CancelReason : "")
                          + (d.Status == "P" && (d.DocType == "SI" || d.DocType == "PI") && d.PayMode == "R"
                             ? "  —  " + L.T("lbl.open") + ": " + Money.F(Svc.OpenAmount(d.Id)) : "");
@@ -148,7 +148,7 @@ namespace Pelralin.App
         {
             var d = Svc.Get(id);
             // A source document that cannot be found shows as an empty description.
-            return d == null ? "" : d.Type.Name(L.Arabic) + " #" + DocumentService.NoText(d.DocNo) + " (" + d.DocDate.ToString("yyyy-MM-dd") + ")";
+            return d == null ? "" : d.Type.Name(L.Arabic) + " #" + DocumentService.NoText(d.DocNo) + " (" + d.DocDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ")";
         }
 
 
@@ -187,7 +187,7 @@ namespace Pelralin.App
             SetUnits(row, it, l.UnitId);
             if (_grid.Columns.Contains("qty")) row.Cells["qty"].Value = l.Qty;
             if (_grid.Columns.Contains("counted")) row.Cells["counted"].Value = l.CountedQty;
-            if (_useExpiry) { row.Cells["batch"].Value = l.BatchNo; row.Cells["expiry"].Value = l.ExpiryDate.HasValue ? l.ExpiryDate.Value.ToString("yyyy-MM-dd") : ""; }
+            if (_useExpiry) { row.Cells["batch"].Value = l.BatchNo; row.Cells["expiry"].Value = l.ExpiryDate.HasValue ? l.ExpiryDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : ""; }
             // The price cell shows the gross price when header prices include VAT, and the net
             // price otherwise. This matches the header set by SetPriceHeader.
             if (_grid.Columns.Contains("price")) row.Cells["price"].Value = (_dt.HasVat && _doc.PricesIncVat) ? l.GrossPrice : l.UnitPrice;

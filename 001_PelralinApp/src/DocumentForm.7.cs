@@ -209,7 +209,7 @@ namespace Pelralin.App
             if (_doc.DocType == "SI" && _doc.Status == "P"
                 && TaxInvoiceService.Get(AppState.Session.Db, _doc.Id) != null)
             {
-                if (!Ui.Confirm(L.T("msg.cancelByCreditNote", date.ToString("yyyy-MM-dd")))) return;
+                if (!Ui.Confirm(L.T("msg.cancelByCreditNote", date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)))) return;
                 MainForm main = MdiParent as MainForm;
                 Ui.Run(delegate
                 {

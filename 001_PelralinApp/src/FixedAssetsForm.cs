@@ -97,7 +97,7 @@ namespace Pelralin.App
                 // here is cost minus everything posted so far.
                 decimal acc = svc.Accumulated(a.Id, null);
                 int rr = _grid.Rows.Add(a.Code,
-                    a.Name(L.Arabic) + (a.DisposedOn.HasValue ? " (" + L.T("lbl.assetDisposal") + " " + a.DisposedOn.Value.ToString("yyyy-MM-dd") + ")" : ""),
+                    a.Name(L.Arabic) + (a.DisposedOn.HasValue ? " (" + L.T("lbl.assetDisposal") + " " + a.DisposedOn.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ")" : ""),
                     a.StartDate, a.Cost, acc, a.Cost - acc);
                 _grid.Rows[rr].Tag = a.Id;
             }

@@ -114,7 +114,7 @@ namespace Pelralin.App
 
             _timer.Tick += (s, e) =>
             {
-                _clock.Text = DateTime.Now.ToString("yyyy-MM-dd  HH:mm");
+                _clock.Text = DateTime.Now.ToString("yyyy-MM-dd  HH:mm", CultureInfo.InvariantCulture);
                 RefreshStatus();
                 RefreshTabCaptions();
             };
@@ -122,7 +122,7 @@ namespace Pelralin.App
             FormClosing += OnClosing;
             Shown += (s, e) =>
             {
-                _clock.Text = DateTime.Now.ToString("yyyy-MM-dd  HH:mm");
+                _clock.Text = DateTime.Now.ToString("yyyy-MM-dd  HH:mm", CultureInfo.InvariantCulture);
                 if (S.User.MustChangePwd)
                 {
                     Ui.Info(L.T("msg.mustChangePwdFirst"));

@@ -143,7 +143,7 @@ namespace Pelralin.App
         {
             // The date is confirmed before anything else because closing posts one entry and then
             // locks the period.
-            if (!Ui.Confirm("سيتم إقفال السنة المنتهية في " + _d.Value.ToString("yyyy-MM-dd") + " وقفل الفترة. متابعة؟")) return;
+            if (!Ui.Confirm("سيتم إقفال السنة المنتهية في " + _d.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " وقفل الفترة. متابعة؟")) return;
             // تنبيه عند وجود فترات ضريبية تغطي السنة ولم تُعتمد (لا يمنع الإقفال)
             if (AppState.Session.Can("vat.return.view"))
             {

@@ -755,7 +755,7 @@ namespace Pelralin.App {
                     string ext = mode == 2 ? "xlsx" : mode == 3 ? "csv" : "pdf";
                     using (var sv = new SaveFileDialog {
                         Filter = ext.ToUpperInvariant() + "|*." + ext,
-                        FileName = AppPaths.SafeFileName(rep.Title) + "_" + DateTime.Now.ToString("yyyyMMdd") + "." + ext
+                        FileName = AppPaths.SafeFileName(rep.Title) + "_" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "." + ext
                     }) {
                         // return leaves only this delegate, so cancelling the dialog writes
                         // nothing and shows no message.

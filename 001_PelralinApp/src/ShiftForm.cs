@@ -111,7 +111,7 @@ namespace Pelralin.App
         {
             if (!S.Can("shift.view")) return;
             Ui.Fill(_others, new ShiftService(S).OthersOpen()
-                .Select(x => new Ui.Opt(x.Id, x.UserName + " — " + x.Device + " — " + x.OpenedAt.ToString("yyyy-MM-dd HH:mm"))), true);
+                .Select(x => new Ui.Opt(x.Id, x.UserName + " — " + x.Device + " — " + x.OpenedAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture))), true);
         }
 
         public void Reload()
@@ -145,7 +145,7 @@ namespace Pelralin.App
             var box = _box.Items.Cast<Ui.Opt>().Where(o => (int)o.Value == _cur.CashBankId)
                 .Select(o => o.Text).FirstOrDefault() ?? "";
             _status.Text = (viewing.HasValue ? _cur.UserName + " — " + _cur.Device + ": " : "")
-                + L.T("lbl.shiftOpenSince", _cur.OpenedAt.ToString("yyyy-MM-dd HH:mm"), box, Money.F(_cur.OpeningCash));
+                + L.T("lbl.shiftOpenSince", _cur.OpenedAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture), box, Money.F(_cur.OpeningCash));
 
             var r = svc.Report(_cur.Id);
             // Each report row holds a description in row[0] and an amount in row[1], matching the

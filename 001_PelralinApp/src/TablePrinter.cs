@@ -239,7 +239,7 @@ namespace Pelralin.App
                 g.DrawString(pg, FS, Brushes.DimGray, new RectangleF(mb.Left, mb.Bottom - lh, mb.Width, lh), Printing.Fmt(StringAlignment.Center, Rtl, false));
                 // The date is wrapped in left-to-right embedding marks so it stays in order inside
                 // right-to-left text, and it is placed opposite the page number's reading side.
-                g.DrawString(L.T("lbl.printedAt") + " \u202A" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\u202C", FS, Brushes.DimGray, new RectangleF(mb.Left, mb.Bottom - lh, mb.Width, lh), Printing.Fmt(Rtl ? StringAlignment.Near : StringAlignment.Far, false, false));
+                g.DrawString(L.T("lbl.printedAt") + " \u202A" + DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "\u202C", FS, Brushes.DimGray, new RectangleF(mb.Left, mb.Bottom - lh, mb.Width, lh), Printing.Fmt(Rtl ? StringAlignment.Near : StringAlignment.Far, false, false));
             }
 
             if (_row == int.MaxValue) return false;

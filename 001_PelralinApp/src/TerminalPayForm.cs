@@ -61,7 +61,7 @@ namespace Pelralin.App
                 رمز_الموافقة = a.ApprovalCode,
                 البطاقة = a.MaskedCard,
                 سند = a.ReceiptDocId.HasValue ? a.ReceiptDocId.Value.ToString() : "",
-                التاريخ = a.CreatedAt.ToString("yyyy-MM-dd HH:mm")
+                التاريخ = a.CreatedAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)
             }).ToList();
         }
 

@@ -228,12 +228,12 @@ namespace Pelralin.App {
                 // must be filled in the same order.
                 _corrItems.Clear();
                 foreach (var c in _f.Corrections) {
-                    _corrections.Items.Add(L.T("vr.corrLine", c.ForFrom.ToString("yyyy-MM-dd") + " – " + c.ForTo.ToString("yyyy-MM-dd"),
+                    _corrections.Items.Add(L.T("vr.corrLine", c.ForFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " – " + c.ForTo.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                         Money.F(c.OutputDiff), Money.F(c.InputDiff), c.Reason) + (c.ReturnId == null ? "  (" + L.T("vr.pending") + ")" : ""));
                     _corrItems.Add(c);
                 }
                 foreach (var s in _f.Suggestions) {
-                    _corrections.Items.Add("💡 " + L.T("vr.sugg", s.ForFrom.ToString("yyyy-MM-dd") + " – " + s.ForTo.ToString("yyyy-MM-dd"),
+                    _corrections.Items.Add("💡 " + L.T("vr.sugg", s.ForFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " – " + s.ForTo.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                         Money.F(s.OutputDiff), Money.F(s.InputDiff)));
                     _corrItems.Add(s);
                 }
@@ -352,7 +352,7 @@ namespace Pelralin.App {
                 var rr = Svc.ToReport(_f, false);
                 // The file name is the title made safe for file names plus the period start, for
                 // example Title_20240101.xlsx.
-                using (var dlg = new SaveFileDialog { Filter = "XLSX|*.xlsx", FileName = AppPaths.SafeFileName(L.T("vr.title")) + "_" + _f.From.ToString("yyyyMMdd") + ".xlsx" }) {
+                using (var dlg = new SaveFileDialog { Filter = "XLSX|*.xlsx", FileName = AppPaths.SafeFileName(L.T("vr.title")) + "_" + _f.From.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".xlsx" }) {
                     if (dlg.ShowDialog(this) != DialogResult.OK) return;
                     Exporter.ToXlsx(rr, dlg.FileName);
                     Ui.Info(L.T("msg.exported", dlg.FileName));

@@ -60,7 +60,7 @@ namespace Pelralin.App
             int[] c = ZatcaOutbox.Counts(S.Db, DateTime.Now);
             EgsUnit u = EgsUnit.ActiveFor(S.Db, S.Db.DeviceName);
             _summary.Text = (u == null ? "هذا الجهاز غير مربوط بالهيئة." :
-                "مربوط في " + ZatcaEnv.Arabic(u.Env) + " — آخر عداد " + u.Icv + (u.CertExpires == null ? "" : " — الشهادة حتى " + u.CertExpires.Value.ToString("yyyy-MM-dd")))
+                "مربوط في " + ZatcaEnv.Arabic(u.Env) + " — آخر عداد " + u.Icv + (u.CertExpires == null ? "" : " — الشهادة حتى " + u.CertExpires.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)))
                 + Environment.NewLine + "بانتظار الإرسال: " + c[0] + "   متأخر أكثر من 24 ساعة: " + c[1] + "   مرفوض: " + c[2];
             // Warning colour when anything is overdue (c[1]) or rejected (c[2]); pending alone
             // stays green.

@@ -160,7 +160,7 @@ namespace Pelralin.Core.Services
                 if (src.Count == 0 || src[0].Item1 != "SI" || !src[0].Item6 || src[0].Item4 != "P" || src[0].Item5 != d.PartyId)
                     throw new BusinessException(L.T("err.advSource"));
                 // An advance can only be deducted on or after its own date.
-                if (d.DocDate.Date < src[0].Item3.Date) throw new BusinessException(L.T("err.advDate", src[0].Item2, src[0].Item3.ToString("yyyy-MM-dd")));
+                if (d.DocDate.Date < src[0].Item3.Date) throw new BusinessException(L.T("err.advDate", src[0].Item2, src[0].Item3.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
                 var remaining = Remaining(g.Key, d.Id);
                 foreach (var a in g)
                 {

@@ -106,7 +106,7 @@ namespace Pelralin.Core.Services
                 // 2) zip it safely (temp file then rename, so an interrupted backup never
                 //    leaves a half-written file in the backup folder)
                 string name = AppPaths.SafeFileName(string.IsNullOrEmpty(man.CompanyCode) ? "company" : man.CompanyCode)
-                              + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + Ext;
+                              + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + Ext;
                 string final = Path.Combine(destDir, name);
                 // A name clash within the same second gets a suffix, e.g.
                 // X_20240101_120000_1.ambak, then _2.
@@ -270,7 +270,7 @@ namespace Pelralin.Core.Services
             string baseCode = info.Manifest.CompanyCode ?? "C";
             // The code is cut to 6 characters before the "-R" and timestamp suffix is added.
             if (baseCode.Length > 6) baseCode = baseCode.Substring(0, 6);
-            string stem = AppPaths.SafeFileName(baseCode + "-R" + DateTime.Now.ToString("yyMMddHHmmss"));
+            string stem = AppPaths.SafeFileName(baseCode + "-R" + DateTime.Now.ToString("yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture));
             string dest = Path.Combine(companiesDir, stem + AppPaths.CompanyExt);
             int n = 2;
             while (File.Exists(dest)) dest = Path.Combine(companiesDir, stem + "_" + (n++) + AppPaths.CompanyExt);

@@ -301,7 +301,7 @@ namespace Pelralin.Core.Services {
             // The amount is formatted with invariant culture and text is clipped the same way it
             // is stored. This keeps parsed rows and stored lines comparable. For example,
             // 2024-03-05, -12.5, "Fee", "" gives "20240305|-12.50|Fee|".
-            return d.ToString("yyyyMMdd") + "|" + a.ToString("0.00", CultureInfo.InvariantCulture) + "|" + Clip(desc, 255) + "|" + Clip(reference, 60);
+            return d.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "|" + a.ToString("0.00", CultureInfo.InvariantCulture) + "|" + Clip(desc, 255) + "|" + Clip(reference, 60);
         }
 
         // ---------------- المطابقة ----------------

@@ -130,7 +130,7 @@ namespace Pelralin.Core.Services
                 if (c.IsRestoredCopy)
                 {
                     c.Note = L.T("lbl.restoredCopy",
-                        c.Created == DateTime.MinValue ? c.Code.Substring(c.Code.Length - 12) : c.Created.ToString("yyyy-MM-dd HH:mm"));
+                        c.Created == DateTime.MinValue ? c.Code.Substring(c.Code.Length - 12) : c.Created.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 if (c.ArchiveCopy)
                 {
@@ -256,7 +256,7 @@ namespace Pelralin.Core.Services
             // Only the date is kept, so a lock at any time of day covers the whole day; null
             // removes the lock.
             s.Db.Execute("UPDATE Company SET LockDate=? WHERE Id=?", Db.N(lockDate == null ? (DateTime?)null : lockDate.Value.Date), s.Company.Id);
-            new AuditService(s.Db).Log(s.User, "lock", "Company", s.Company.Id, lockDate == null ? "unlocked" : lockDate.Value.ToString("yyyy-MM-dd"));
+            new AuditService(s.Db).Log(s.User, "lock", "Company", s.Company.Id, lockDate == null ? "unlocked" : lockDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             s.Company = Load(s.Db);
         }
 
@@ -567,7 +567,7 @@ namespace Pelralin.Core.Services
                 // A generated code is "C" plus 12 timestamp digits, 13 characters, inside the
                 // 20-character limit below; its last 12 characters are what Distinguish shows for
                 // a restored copy with no date.
-                req.Code = "C" + DateTime.Now.ToString("yyMMddHHmmss");
+                req.Code = "C" + DateTime.Now.ToString("yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
             }
             if (req.Code.Length > 20)
             {

@@ -318,7 +318,7 @@ namespace Pelralin.Core.Services
                 // this document's date; with no open invoices nothing is blocked.
                 DateTime? oldest = OpenInvoices(p.Id).Where(x => x.DocType == "SI").Min(x => (DateTime?)x.DocDate);
                 if (oldest.HasValue && (d.DocDate.Date - oldest.Value.Date).TotalDays > p.OverdueDays)
-                    throw new BusinessException(L.T("err.overdueBlock", p.Name(L.Arabic), p.OverdueDays, oldest.Value.ToString("yyyy-MM-dd")));
+                    throw new BusinessException(L.T("err.overdueBlock", p.Name(L.Arabic), p.OverdueDays, oldest.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             }
         }
 

@@ -310,7 +310,7 @@ namespace Pelralin.Core.Services
             var ci = CompanyService.Load(Db);
             // The lock date is inclusive, and only dates are compared.
             if (ci.LockDate != null && date.Date <= ci.LockDate.Value.Date)
-                throw new BusinessException(L.T("err.periodLocked", ci.LockDate.Value.ToString("yyyy-MM-dd"), date.ToString("yyyy-MM-dd")));
+                throw new BusinessException(L.T("err.periodLocked", ci.LockDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
         }
     }
 }

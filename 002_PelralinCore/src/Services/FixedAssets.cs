@@ -194,7 +194,7 @@ namespace Pelralin.Core.Services
             var jv = docs.NewDraft("JV");
             jv.CostCenterId = null;
             jv.DocDate = periodEnd.Date;
-            jv.Notes = L.T("lbl.depreciationRun") + " " + periodEnd.ToString("yyyy-MM");
+            jv.Notes = L.T("lbl.depreciationRun") + " " + periodEnd.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
             foreach (var kv in due)
             {
                 string note = L.T("lbl.depreciationOf") + " " + kv.Key.Code + " " + kv.Key.Name(L.Arabic);
@@ -210,7 +210,7 @@ namespace Pelralin.Core.Services
                 foreach (var kv in due)
                     Db.Insert("AssetDepreciation", new Row().Set("AssetId", kv.Key.Id).Set("PeriodEnd", periodEnd.Date)
                         .Set("Amount", kv.Value).Set("DocumentId", id));
-                new AuditService(Db).Log(_s.User, "depreciate", "FixedAsset", null, periodEnd.ToString("yyyy-MM-dd") + " JV #" + jv.DocNo);
+                new AuditService(Db).Log(_s.User, "depreciate", "FixedAsset", null, periodEnd.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " JV #" + jv.DocNo);
                 return id;
             });
         }
@@ -275,7 +275,7 @@ namespace Pelralin.Core.Services
         public ReportResult Schedule(DateTime asOf)
         {
             _s.Demand("reports.financial");
-            var r = new ReportResult { Title = L.T("rpt.assetSchedule"), Subtitle = L.T("lbl.asOf") + " " + asOf.ToString("yyyy-MM-dd") };
+            var r = new ReportResult { Title = L.T("rpt.assetSchedule"), Subtitle = L.T("lbl.asOf") + " " + asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) };
             r.Col(L.T("col.code"), ColKind.Text, 0.8f).Col(L.T("col.name"), ColKind.Text, 2.5f).Col(L.T("lbl.startDate"), ColKind.Date, 1f)
              .Col(L.T("lbl.assetCost"), ColKind.Money, 1.1f).Col(L.T("lbl.accumDep"), ColKind.Money, 1.1f).Col(L.T("lbl.bookValue"), ColKind.Money, 1.1f);
             decimal tc = 0, ta = 0;

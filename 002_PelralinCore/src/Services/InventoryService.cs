@@ -124,7 +124,7 @@ namespace Pelralin.Core.Services {
             }
             // The lowest balance on or after the date must cover the quantity. The message reports
             // that balance and the day it occurs.
-            if (minimum < qty) throw new BusinessException(L.T("err.insufficientStockDated", ItemName(itemId), WarehouseName(whId), asOf.Value.ToString("yyyy-MM-dd"), Money.Q(minimum), minimumAt.ToString("yyyy-MM-dd"), Money.Q(qty)));
+            if (minimum < qty) throw new BusinessException(L.T("err.insufficientStockDated", ItemName(itemId), WarehouseName(whId), asOf.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), Money.Q(minimum), minimumAt.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), Money.Q(qty)));
         }
         private string ItemName(int itemId) { return Convert.ToString(Db.Scalar("SELECT " + (L.Arabic ? "NameAr" : "IIF(NameEn='',NameAr,NameEn)") + " FROM Items WHERE Id=?", itemId)); }
         private string WarehouseName(int whId) { return Convert.ToString(Db.Scalar("SELECT " + (L.Arabic ? "NameAr" : "IIF(NameEn='',NameAr,NameEn)") + " FROM Warehouses WHERE Id=?", whId)); }

@@ -323,9 +323,9 @@ namespace Pelralin.Core.Services
             // The timestamp down to the second keeps reports from separate runs from overwriting
             // each other.
             res.ReportFile = Path.Combine(reportDir, "تقرير-الترحيل-" + AppPaths.SafeFileName(c.Code ?? "company")
-                           + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
+                           + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt");
             File.WriteAllText(res.ReportFile,
-                "تقرير ترحيل المتحدون إلى SQL Server\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") +
+                "تقرير ترحيل المتحدون إلى SQL Server\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) +
                 "\r\n\r\n" + string.Join("\r\n", res.Lines) +
                 "\r\n\r\nملاحظة: الإصداران لا يتزامنان تلقائياً؛ أي عمليات تُسجَّل في الإصدار السابق بعد هذه النسخة " +
                 "لا تنتقل إلا بترحيل جديد.\r\n", new UTF8Encoding(true));

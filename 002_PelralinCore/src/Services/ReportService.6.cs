@@ -147,7 +147,7 @@ namespace Pelralin.Core.Services
         public ReportResult ExpiryReport(DateTime asOf, int warnDays)
         {
             _s.Demand("reports.view");
-            var r = new ReportResult { Title = L.T("rpt.expiry"), Subtitle = L.T("lbl.asOf") + " " + asOf.ToString("yyyy-MM-dd") };
+            var r = new ReportResult { Title = L.T("rpt.expiry"), Subtitle = L.T("lbl.asOf") + " " + asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) };
             r.Col(L.T("col.code"), ColKind.Text, .9f).Col(L.T("col.item"), ColKind.Text, 2.4f).Col(L.T("lbl.warehouse"), ColKind.Text, 1.2f)
              .Col(L.T("lbl.batchNo"), ColKind.Text, 1).Col(L.T("lbl.expiryDate"), ColKind.Date, 1).Col(L.T("col.qty"), ColKind.Qty, .8f)
              .Col(L.T("lbl.daysLeft"), ColKind.Int, .7f).Col(L.T("lbl.state"), ColKind.Text, 1);

@@ -62,7 +62,7 @@ namespace Pelralin.Core.Services
                 "SELECT * FROM AuditLog WHERE LoggedAt>=? AND LoggedAt<? ORDER BY Id DESC",
                 x => new object[]
                 {
-                    Db.T(x, "LoggedAt").ToString("yyyy-MM-dd HH:mm:ss"), Db.S(x, "UserName"), L.T("audit." + Db.S(x, "ActionCode")),
+                    Db.T(x, "LoggedAt").ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), Db.S(x, "UserName"), L.T("audit." + Db.S(x, "ActionCode")),
                     Db.S(x, "Entity"), Db.I(x, "EntityId"), Db.S(x, "Details"),
                 }, from.Date, to.Date.AddDays(1)))
             {

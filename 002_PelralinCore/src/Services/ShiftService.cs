@@ -325,8 +325,8 @@ namespace Pelralin.Core.Services
             decimal diffs = 0;
             foreach (var x in List(from, to))
             {
-                rep.Add(0, x.Id, x.UserName, x.Device, x.OpenedAt.ToString("yyyy-MM-dd HH:mm"),
-                    !x.ClosedAt.HasValue ? L.T("lbl.shiftStillOpen") : x.ClosedAt.Value.ToString("yyyy-MM-dd HH:mm"),
+                rep.Add(0, x.Id, x.UserName, x.Device, x.OpenedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
+                    !x.ClosedAt.HasValue ? L.T("lbl.shiftStillOpen") : x.ClosedAt.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
                     x.OpeningCash, x.IsOpen ? null : (object)x.ExpectedCash, x.IsOpen ? null : (object)x.CountedCash, x.IsOpen ? null : (object)x.Difference);
                 // Open shifts have no stored difference yet, so they are left out of the total.
                 if (!x.IsOpen) diffs += x.Difference;
@@ -343,7 +343,7 @@ namespace Pelralin.Core.Services
             var rep = new ReportResult
             {
                 Title = L.T("rpt.shift") + " #" + sh.Id + " — " + sh.UserName,
-                Subtitle = L.T("lbl.from") + " " + sh.OpenedAt.ToString("yyyy-MM-dd HH:mm") + "  " + L.T("lbl.to") + " " + (!sh.ClosedAt.HasValue ? L.T("lbl.shiftStillOpen") : sh.ClosedAt.Value.ToString("yyyy-MM-dd HH:mm"))
+                Subtitle = L.T("lbl.from") + " " + sh.OpenedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + "  " + L.T("lbl.to") + " " + (!sh.ClosedAt.HasValue ? L.T("lbl.shiftStillOpen") : sh.ClosedAt.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
             };
             rep.Col(L.T("col.description"), ColKind.Text, 3).Col(L.T("col.amount"), ColKind.Money, 1.3f);
             Action<string, decimal> line = (k, v) => rep.Add(0, L.T(k), v);

@@ -121,7 +121,7 @@ namespace Pelralin.Core.Services
 
                 // Readable name: CompanyCode_YYYYMMDD_HHmmss.
                 var fileName = AppPaths.SafeFileName(string.IsNullOrEmpty(info.Code) ? "company" : info.Code)
-                             + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + Ext;
+                             + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + Ext;
                 var dir = destDir;
                 var target = Path.Combine(dir, fileName);
                 var n = 1;
@@ -269,7 +269,7 @@ namespace Pelralin.Core.Services
                 // The code is cut to at most 6 characters before the "-R" and timestamp suffix are
                 // added, so the resulting name stays short.
                 var folder = m.CompanyCode ?? "C"; if (folder.Length > 6) folder = folder.Substring(0, 6);
-                var code = AppPaths.SafeFileName(folder + "-R" + DateTime.Now.ToString("yyMMddHHmmss"));
+                var code = AppPaths.SafeFileName(folder + "-R" + DateTime.Now.ToString("yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture));
                 string db;
                 using (var master = SqlCompany.OpenMaster())
                 {

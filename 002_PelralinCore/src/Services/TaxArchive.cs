@@ -101,8 +101,8 @@ namespace Pelralin.Core.Services
             // The audit entry is written only when the loop finishes; an exception from a file
             // write ends the export with no audit line.
             new AuditService(s.Db).Log(s.User, "archiveExport", "Document", null,
-                r.Documents + " issued documents " + from.ToString("yyyy-MM-dd") + ".."
-                + to.ToString("yyyy-MM-dd") + " → " + folder);
+                r.Documents + " issued documents " + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".."
+                + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " → " + folder);
             return r;
         }
         /// <summary>

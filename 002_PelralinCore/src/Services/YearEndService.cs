@@ -27,7 +27,7 @@ public sealed class YearEndService
         // The duplicate check matches the exact date and posted status only. A posted YC on a
         // different date does not block this one.
         if (Db.ScalarInt("SELECT COUNT(*) FROM Documents WHERE DocType='YC' AND Status='P' AND DocDate=?", cut) > 0)
-            throw new BusinessException("تم إقفال السنة المنتهية في " + cut.ToString("yyyy-MM-dd") + " مسبقاً.");
+            throw new BusinessException("تم إقفال السنة المنتهية في " + cut.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " مسبقاً.");
         // Drafts of the listed types dated on or before the cut-off block the close, because
         // posting them later would change closed balances.
         if (Db.ScalarInt("SELECT COUNT(*) FROM Documents WHERE Status='D' AND DocDate<=? AND DocType IN ('SI','SR','SD','PI','PR','RV','PV','JV','OB','OS','AI','AO','TR','SC')", cut) > 0)
@@ -41,12 +41,12 @@ public sealed class YearEndService
         // Accounts already at zero get no line, and the close is refused if nothing remains.
         var open = sums.Where(x => x.B != 0).ToList();
         if (open.Count == 0)
-            throw new BusinessException("لا توجد أرصدة إيرادات أو مصروفات لإقفالها حتى " + cut.ToString("yyyy-MM-dd") + ".");
+            throw new BusinessException("لا توجد أرصدة إيرادات أو مصروفات لإقفالها حتى " + cut.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".");
 
         var docs = new DocumentService(_s);
         var d = docs.NewDraft("YC");
         d.DocDate = cut;
-        d.Notes = "إقفال السنة المالية المنتهية في " + cut.ToString("yyyy-MM-dd");
+        d.Notes = "إقفال السنة المالية المنتهية في " + cut.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         decimal netIncome = 0;
         foreach (var x in open)   // zero each: a debit-balance account is CREDITED, a credit one DEBITED
         {

@@ -388,7 +388,7 @@ namespace Pelralin.App.EditionUi.Laundry
             Ui.Run(() => PrintReceipt(saved));
             if (wantTags) Ui.Run(() => PrintTags(saved));
             Ui.Run(() => PrintTicket(saved));
-            Ui.Info(L.T("msg.laundryReceived", new object[] { saved.TicketNo, N(saved.PromisedAt.ToString("yyyy-MM-dd HH:mm")) }));
+            Ui.Info(L.T("msg.laundryReceived", new object[] { saved.TicketNo, N(saved.PromisedAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)) }));
             return id;
         }
 
@@ -407,7 +407,7 @@ namespace Pelralin.App.EditionUi.Laundry
             SlipPrinter sp = new SlipPrinter(L.T("lbl.laundryTags"));
             sp.Add(L.T("col.laundryTicket") + "  " + o.TicketNo, null, true, true, true);
             sp.Add(o.Customer + (String.IsNullOrEmpty(o.Phone) ? "" : "  " + o.Phone), null, false, false, true);
-            sp.Add(L.T("lbl.laundryPromise") + ": " + N(o.PromisedAt.ToString("yyyy-MM-dd HH:mm")) + (o.Express ? "  — " + L.T("lbl.laundryExpress") : ""), null, true, false, true);
+            sp.Add(L.T("lbl.laundryPromise") + ": " + N(o.PromisedAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)) + (o.Express ? "  — " + L.T("lbl.laundryExpress") : ""), null, true, false, true);
             sp.Rule();
             // Each line prints one tag per piece, numbered across the whole order; e.g. lines of 2
             // and 1 give 1/3, 2/3, 3/3.
@@ -498,7 +498,7 @@ namespace Pelralin.App.EditionUi.Laundry
             _board.Rows.Clear();
             foreach (LaundryOrder o in _rows)
             {
-                int i = _board.Rows.Add(o.TicketNo, o.Customer, N(o.Phone), o.Pieces, N(o.ReceivedAt.ToString("MM-dd HH:mm")), N(o.PromisedAt.ToString("MM-dd HH:mm")), L.T("ls." + o.Status) + (o.Late ? " — " + L.T("lbl.laundryLate") : ""), Money.F(o.Total), Money.F(o.Open));
+                int i = _board.Rows.Add(o.TicketNo, o.Customer, N(o.Phone), o.Pieces, N(o.ReceivedAt.ToString("MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)), N(o.PromisedAt.ToString("MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)), L.T("ls." + o.Status) + (o.Late ? " — " + L.T("lbl.laundryLate") : ""), Money.F(o.Total), Money.F(o.Open));
                 DataGridViewRow row = _board.Rows[i];
                 // Grid rows map to _rows by index; Selected and SelectTicket rely on the grid
                 // keeping that order.

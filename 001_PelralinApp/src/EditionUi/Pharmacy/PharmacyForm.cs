@@ -201,7 +201,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
                 _known[d.ItemId] = d;
                 int i = _found.Rows.Add(d.Name, d.Scientific, d.Strength, Money.F(d.Price), Money.Q(d.Valid),
                     d.Expired > 0 ? Money.Q(d.Expired) : "",
-                    d.NearestExpiry.HasValue ? N(d.NearestExpiry.Value.ToString("yyyy-MM-dd")) : "",
+                    d.NearestExpiry.HasValue ? N(d.NearestExpiry.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) : "",
                     Flags(d), d.Shelf);
                 var row = _found.Rows[i];
                 // Rows with nothing valid in stock are greyed out. Rows with stock expiring soon
@@ -273,7 +273,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
             // The warnings come after the line has already been added. An item with no valid stock
             // is still put in the cart, and only the message reports it.
             if (d.Valid <= 0 && d.TrackExpiry) Ui.Error(L.T("msg.pharmNoValid", d.Name));
-            else if (d.Soon > 0 && d.NearestExpiry.HasValue) Ui.Info(L.T("msg.pharmSoon", d.Name, N(d.NearestExpiry.Value.ToString("yyyy-MM-dd"))));
+            else if (d.Soon > 0 && d.NearestExpiry.HasValue) Ui.Info(L.T("msg.pharmSoon", d.Name, N(d.NearestExpiry.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
             Recalc();
         }
 

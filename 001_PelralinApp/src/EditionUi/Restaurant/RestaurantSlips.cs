@@ -70,7 +70,7 @@ namespace Pelralin.App.EditionUi.Restaurant
             // A null title prints one empty centred row; each newline in the title gives its own
             // row.
             foreach (string x in (title ?? "").Split('\n')) sp.Add(x.Trim(), null, false, false, true, 0);
-            sp.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm"), null, false, false, true, 0);
+            sp.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture), null, false, false, true, 0);
             sp.Rule();
             foreach (DocLine l in d.Lines)
             {

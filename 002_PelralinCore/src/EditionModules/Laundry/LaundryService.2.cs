@@ -846,7 +846,7 @@ namespace Pelralin.Core.EditionModules.Laundry
             return Db.Query(
                 "SELECT g.Status, g.LoggedAt, g.LogNote, u.UserName FROM LaundryStatusLog g"
                 + " LEFT JOIN Users u ON u.Id=g.UserId WHERE g.OrderId=? ORDER BY g.Id",
-                r => new[] { L.T("ls." + Db.S(r, "Status")), Db.T(r, "LoggedAt").ToString("yyyy-MM-dd HH:mm"),
+                r => new[] { L.T("ls." + Db.S(r, "Status")), Db.T(r, "LoggedAt").ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
                     Db.S(r, "UserName"), Db.S(r, "LogNote") }, orderId);
         }
 
@@ -856,7 +856,7 @@ namespace Pelralin.Core.EditionModules.Laundry
 
         static string Period(DateTime from, DateTime to)
         {
-            return L.T("lbl.period", from.ToString("yyyy-MM-dd"), to.ToString("yyyy-MM-dd"));
+            return L.T("lbl.period", from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
 
         public ReportResult ByService(DateTime from, DateTime to)
@@ -914,7 +914,7 @@ namespace Pelralin.Core.EditionModules.Laundry
                 if (recv.Count == 0 && dv == 0 && cnc == 0) continue;
                 decimal tot = recv.Sum(x => x.T);
                 int pc = recv.Sum(x => x.P);
-                r.Add(0, day.ToString("yyyy-MM-dd"), recv.Count, pc, tot, dv, cnc);
+                r.Add(0, day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), recv.Count, pc, tot, dv, cnc);
                 a += recv.Count; b += pc; t += tot; c += dv; cx += cnc;
             }
             r.Totals = new object[] { L.T("lbl.total"), a, b, t, c, cx };
@@ -925,7 +925,7 @@ namespace Pelralin.Core.EditionModules.Laundry
         {
             RequireReports();
             ReportResult r = new ReportResult { Title = L.T("rpt.laundryPending"),
-                Subtitle = DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
+                Subtitle = DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) };
             r.Col(L.T("col.laundryTicket"), ColKind.Int, .7f).Col(L.T("col.laundryCustomer"), ColKind.Text, 1.8f)
                 .Col(L.T("col.phone"), ColKind.Text, 1.1f).Col(L.T("col.status"), ColKind.Text, 1f)
                 .Col(L.T("col.laundryPromised"), ColKind.Text, 1.2f).Col(L.T("col.laundryPieces"), ColKind.Int, .6f)
@@ -937,7 +937,7 @@ namespace Pelralin.Core.EditionModules.Laundry
             {
                 r.Add(x.DocumentId, x.TicketNo, x.Customer, x.Phone,
                     L.T("ls." + x.Status) + (x.Late ? " — " + L.T("lbl.laundryLate") : ""),
-                    x.PromisedAt.ToString("yyyy-MM-dd HH:mm"), x.Pieces, x.Total, x.Open);
+                    x.PromisedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), x.Pieces, x.Total, x.Open);
                 t += x.Total; o += x.Open;
             }
             r.Totals = new object[] { L.T("lbl.total"), null, null, null, null, null, t, o };

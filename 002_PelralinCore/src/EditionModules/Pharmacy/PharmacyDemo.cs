@@ -63,7 +63,7 @@ internal static class PharmacyDemo
         // The batch number is derived from the expiry month, so two lines of one item with the
         // same expiry month share a batch number.
         Action<string, decimal, decimal, DateTime?> line = (code, q, c, exp) => os.Lines.Add(new DocLine
-        { ItemId = made[code], UnitId = box, Factor = 1, Qty = q, UnitPrice = c, ExpiryDate = exp, BatchNo = exp.HasValue ? "B" + exp.Value.ToString("yyMM") : "" });
+        { ItemId = made[code], UnitId = box, Factor = 1, Qty = q, UnitPrice = c, ExpiryDate = exp, BatchNo = exp.HasValue ? "B" + exp.Value.ToString("yyMM", System.Globalization.CultureInfo.InvariantCulture) : "" });
         // The value is 18 months ahead, not one year.
         DateTime inOneYear = DateTime.Today.AddMonths(18);
         // This D001 batch is already 20 days past expiry, next to a later batch of the same drug,

@@ -471,7 +471,7 @@ namespace Pelralin.Core.EditionModules.Pharmacy
         /// <summary>
         /// Dates are printed as yyyy-MM-dd whatever the UI culture.
         /// </summary>
-        private static string Period(DateTime from, DateTime to) { return L.T("lbl.period", from.ToString("yyyy-MM-dd"), to.ToString("yyyy-MM-dd")); }
+        private static string Period(DateTime from, DateTime to) { return L.T("lbl.period", from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)); }
         public ReportResult RxRegister(DateTime from, DateTime to, bool controlledOnly)
         {
             this.RequireReports();
@@ -503,7 +503,7 @@ namespace Pelralin.Core.EditionModules.Pharmacy
                 }, "P", from.Date, to.Date);
             foreach (var x in rows.Where(z => !controlledOnly || z.C))
             {
-                r.Add(x.Id, x.D.ToString("yyyy-MM-dd"), x.No, x.N, x.Q, x.Rx, x.Dr, x.Pt, x.Ph);
+                r.Add(x.Id, x.D.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), x.No, x.N, x.Q, x.Rx, x.Dr, x.Pt, x.Ph);
             }
             // The total repeats the same filter so it matches the rows shown.
             r.Totals = new object[] { L.T("lbl.total"), null, null, rows.Where(z => !controlledOnly || z.C).Sum(z => z.Q), null, null, null, null };
@@ -517,7 +517,7 @@ namespace Pelralin.Core.EditionModules.Pharmacy
             var r = new ReportResult
             {
                 Title = L.T("rpt.pharmAttention"),
-                Subtitle = DateTime.Today.ToString("yyyy-MM-dd") + " — " + L.T("lbl.pharmWarnDaysOf", this.WarnDays),
+                Subtitle = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " — " + L.T("lbl.pharmWarnDaysOf", this.WarnDays),
                 Landscape = true
             };
             r.Col(L.T("col.code"), ColKind.Text, 0.8f).Col(L.T("col.pharmDrug"), ColKind.Text, 2)
@@ -536,7 +536,7 @@ namespace Pelralin.Core.EditionModules.Pharmacy
                 // spaces, and count only cards with valid stock. Linked alternatives are not
                 // counted.
                 int alt = cards.Count(delegate(DrugRow a) { return a.ItemId != d.ItemId && a.Valid > 0 && string.Equals(a.Scientific.Trim(), d.Scientific.Trim(), StringComparison.OrdinalIgnoreCase); });
-                r.Add(RowLink.ToItem(d.ItemId), d.Code, d.Name, d.Scientific, d.Valid, d.Expired, d.Soon, d.Unknown, d.NearestExpiry == null ? "" : d.NearestExpiry.Value.ToString("yyyy-MM-dd"), alt);
+                r.Add(RowLink.ToItem(d.ItemId), d.Code, d.Name, d.Scientific, d.Valid, d.Expired, d.Soon, d.Unknown, d.NearestExpiry == null ? "" : d.NearestExpiry.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), alt);
             }
             return r;
         }

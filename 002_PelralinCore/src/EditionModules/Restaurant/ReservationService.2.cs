@@ -92,7 +92,7 @@ namespace Pelralin.Core.EditionModules.Restaurant
                     r.Id = Db.Insert("RestReservations", row);
                 }
                 else Db.Update("RestReservations", row, "Id=?", r.Id);
-                new AuditService(Db).Log(_s.User, "reservation", "RestReservation", r.Id, r.At.ToString("yyyy-MM-dd HH:mm") + " " + r.CustomerName);
+                new AuditService(Db).Log(_s.User, "reservation", "RestReservation", r.Id, r.At.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " " + r.CustomerName);
                 return r.Id;
             });
         }

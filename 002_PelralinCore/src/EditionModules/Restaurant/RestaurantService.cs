@@ -1355,7 +1355,7 @@ namespace Pelralin.Core.EditionModules.Restaurant
                 r => new { At = Db.T(r,"LoggedAt"), U = Db.S(r,"UserName"), Id = Db.I(r,"EntityId"), D = Db.S(r,"Details") },
                 from.Date, to.Date.AddDays(1));
             foreach (var x in rows)
-                rep.Add(x.Id, x.At.ToString("yyyy-MM-dd HH:mm"), x.U, x.Id, x.D);
+                rep.Add(x.Id, x.At.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), x.U, x.Id, x.D);
             rep.Totals = new object[] { L.T("lbl.total"), null, rows.Count, null };
             return rep;
         }
