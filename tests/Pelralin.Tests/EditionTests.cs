@@ -471,6 +471,7 @@ namespace Pelralin.Tests
                 Assert.Equal("P", inv.Status);
                 Assert.Equal("L-" + order.TicketNo, inv.Reference);
                 Assert.Equal(order.PartyId, ls.FindCustomer("0551234567").Id);
+                Assert.Equal(order.PartyId, ls.FindCustomer("55 123 4567").Id);   // the same number without its leading zero
 
                 Dictionary<string, object> printed = PrintValues(s, inv);
                 Assert.Equal(order.TicketNo.ToString(), printed["Laundry.ReceiptNo"]);

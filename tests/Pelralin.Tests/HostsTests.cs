@@ -76,6 +76,13 @@ namespace Pelralin.Tests
             Assert.Null(a.ReceiptDocId);
             Assert.Equal("D", ds.Get(declined).Status);
 
+            // An approval whose draft total moved is left for a person; it does not stop the recovery of the others.
+            int changed = Draft(s);
+            Environment.SetEnvironmentVariable("PELRALIN_TERMINAL_OUTCOME", "approve");
+            PaymentAttempt moved = ps.Begin(changed, 115m, t, "");
+            Document cd = ds.Get(changed); cd.Lines[0].GrossPrice = 230m; ds.SaveDraft(cd);
+            string why = Assert.Throws<BusinessException>(delegate { ps.Execute(moved, t); }).Message;
+
             int lost = Draft(s);
             a = Pay(s, lost, "timeout", t);
             Assert.Equal(PayState.Timeout, a.State);
@@ -86,11 +93,11 @@ namespace Pelralin.Tests
             MainForm main = new MainForm();
             main.Show();
             Application.DoEvents();
-            Assert.Contains("INFO: " + a.AttemptKey + ": inquiry → APPROVED", Ui.Messages);
+            Assert.Contains("INFO: " + moved.AttemptKey + ": approval not posted (" + why + ")" + Environment.NewLine + a.AttemptKey + ": inquiry → APPROVED", Ui.Messages);
             Assert.Equal(t.Inquire(a.AttemptKey).ApprovalCode, ps.Get(a.Id).ApprovalCode);
             Assert.Equal(lost, ps.Get(a.Id).ReceiptDocId);
             Assert.Equal("P", ds.Get(lost).Status);
-            Assert.Empty(ps.NeedingAttention());
+            Assert.Equal(moved.Id, Assert.Single(ps.NeedingAttention()).Id);
             main.LogoutRequested = true;
             main.Close();
         }

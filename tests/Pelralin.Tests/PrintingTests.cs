@@ -145,6 +145,19 @@ namespace Pelralin.Tests
             string text = Texts(doc.Layout);
             Assert.Contains(view.Title, text);
             Assert.Contains(Convert.ToString(view.Rows[0][1]), text);
+
+            // Footer lines that fit an empty page but not below a later page's headings end on a page of their own.
+            int plain = Render(new TablePrinter(view)).Length;
+            for (int k = 1; k <= 60; k++)
+            {
+                view.FooterLines.Clear();
+                view.FooterLines.AddRange(Enumerable.Repeat("—", k));
+                var grid = new TablePrinter(view);
+                int pages = 0;
+                grid.PrintPage += (s, e) => { if (++pages > plain + 5) e.Cancel = true; };
+                Render(grid);
+                Assert.True(pages <= plain + 2, k + " footer lines, " + pages + " pages");
+            }
         }
 
         [Fact]

@@ -118,6 +118,10 @@ namespace Pelralin.Tests
             Assert.Equal(profit, M(inc.Totals[3]));
             Assert.Equal(180m - 24m - 40m, profit);
             ReportResult bs = c.R.BalanceSheet(c.AsOf);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ar-SA");   // a Hijri calendar by default
+            try { Assert.Contains(c.AsOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), c.R.BalanceSheet(c.AsOf).Subtitle); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             decimal assets = c.Ledger("a.Nature='A'");
             Assert.Equal(assets, M(bs.Totals[3]));
             Assert.EndsWith("✓", bs.FooterLines[0]);
