@@ -18,10 +18,10 @@ namespace Pelralin.Core.Localization
               "الكمية غير كافية للصنف «{0}» في المستودع «{1}» بتاريخ المستند {2}: أقل رصيد من هذا التاريخ فما بعد هو {3} (في {4}) والمطلوب {5}. لا يجوز أن يجعل مستند بتاريخ سابق رصيد المخزون سالبًا.",
               "Insufficient stock of \"{0}\" in \"{1}\" for document date {2}: the lowest balance from that date on is {3} (on {4}), required {5}. A back-dated document may not make stock negative.");
 
-            // §2 — فرق تكلفة المخزون
+            // فرق تكلفة المخزون
             A("lbl.costVariance", "فرق تكلفة مخزون", "Inventory cost variance");
 
-            // ── الأبعاد التحليلية (مرحلة 46) ──
+            // ── الأبعاد التحليلية ──
             A("lbl.costCenter", "مركز التكلفة", "Cost centre");
             A("lbl.noCostCenter", "بدون مركز تكلفة", "No cost centre");
             A("frm.masters.CostCenters", "مراكز التكلفة", "Cost centres");
@@ -30,7 +30,7 @@ namespace Pelralin.Core.Localization
             A("rpt.incomeByCostCenter", "قائمة الدخل لمركز تكلفة", "Income statement of a cost centre");
             A("err.costCenterInactive", "مركز التكلفة المحدد غير موجود أو موقوف.", "The selected cost centre does not exist or is inactive.");
 
-            // ── صندوق الشيكات الواردة والصادرة + إرجاع الشيكات (مرحلة 48) ──
+            // ── صندوق الشيكات الواردة والصادرة + إرجاع الشيكات ──
             A("cb.R", "شيكات واردة تحت التحصيل", "Cheques received (under collection)");
             A("cb.P", "شيكات صادرة", "Cheques issued");
             A("lbl.chequeNo", "رقم الشيك", "Cheque no.");
@@ -61,13 +61,13 @@ namespace Pelralin.Core.Localization
             A("err.notCheque", "المستند المحدد ليس سند شيك مرحّلًا.", "The selected document is not a posted cheque voucher.");
             A("err.chequeBankBox", "اختر بنكًا أو صندوقًا نقديًا (وليس صندوق شيكات).", "Choose a bank or cash box (not a cheque box).");
 
-            // ── إشعار دائن بتخفيض القيمة دون إرجاع بضاعة (مرحلة 52) ──
+            // ── إشعار دائن بتخفيض القيمة دون إرجاع بضاعة ──
             A("btn.valueCredit", "تخفيض قيمة فاتورة", "Reduce invoice value");
             A("lbl.valueOnly", "إشعار دائن بتخفيض القيمة (بدون إرجاع بضاعة)", "Credit note for a value reduction (no goods returned)");
             A("reason.priceReduced", "تخفيض في قيمة التوريد بعد إصدار الفاتورة", "Reduction of the supply value after the invoice was issued");
             A("err.valueCreditAmount", "أدخل مبلغ التخفيض في سطر واحد على الأقل.", "Enter the reduction on at least one line.");
 
-            // ── الأصول الثابتة والإهلاك §99 ──
+            // ── الأصول الثابتة والإهلاك ──
             A("frm.fixedAssets", "الأصول الثابتة", "Fixed assets");
             A("mnu.fixedAssets", "الأصول الثابتة والإهلاك", "Fixed assets and depreciation");
             A("rpt.assetSchedule", "جدول الأصول الثابتة", "Fixed asset schedule");
@@ -100,14 +100,14 @@ namespace Pelralin.Core.Localization
             A("err.assetHasDepreciation", "تم احتساب إهلاك لهذا الأصل؛ لا يمكن تغيير التكلفة أو العمر أو التاريخ أو الحسابات. ألغِ قيود الإهلاك أولًا.", "Depreciation was booked for this asset; cost, life, date and accounts cannot change. Cancel the depreciation journals first.");
             A("err.assetDisposed", "الأصل غير موجود أو تم استبعاده.", "The asset does not exist or was already disposed of.");
 
-            // ── مصاريف الشراء المحمّلة على تكلفة الصنف §125.3 ──
+            // ── مصاريف الشراء المحمّلة على تكلفة الصنف ──
             A("lbl.landedCost", "مصاريف الشراء المحمّلة على الأصناف", "Purchase costs added to items");
             A("lbl.landedAccount", "حساب مصاريف الشراء (الدائن)", "Purchase costs account (credit)");
             A("err.landedCost", "مصاريف الشراء تُحمَّل في فاتورة المشتريات فقط وبمبلغ موجب.", "Purchase costs apply to purchase invoices only, as a positive amount.");
             A("err.landedAccount", "اختر حسابًا فرعيًا يُقيَّد عليه مبلغ مصاريف الشراء (الصندوق أو المورد أو مصاريف مستحقة).", "Choose the leaf account credited with the purchase costs (cash, a supplier or accrued expenses).");
             A("err.landedNoStock", "لا توجد أصناف مخزنية في الفاتورة لتحميل مصاريف الشراء عليها.", "The invoice has no stock items to carry the purchase costs.");
 
-            // ── تاريخ الصلاحية والتشغيلة §128 ──
+            // ── تاريخ الصلاحية والتشغيلة ──
             A("err.expiryRequired", "السطر {0}: الصنف يتتبع تاريخ الصلاحية؛ أدخل تاريخ الانتهاء.", "Line {0}: the item tracks expiry; enter the expiry date.");
             A("lbl.trackExpiry", "تتبع تاريخ الصلاحية والتشغيلة", "Track expiry date and batch");
             A("lbl.batchNo", "رقم التشغيلة", "Batch no.");
@@ -159,7 +159,7 @@ namespace Pelralin.Core.Localization
             A("lbl.priceType.L4", "سعر الموزع", "Distributor price");
             A("lbl.priceType.L5", "سعر التصدير", "Export price");
 
-            // ── التنقل العرضي من داخل الشاشات §43..§62 ──
+            // ── التنقل العرضي من داخل الشاشات ──
             A("btn.openStatement", "فتح كشف الحساب", "Open account statement");
             A("btn.openItemCard", "فتح كارت الصنف", "Open item card");
             A("btn.openCostCenterIncome", "فتح قائمة دخل مركز التكلفة", "Open cost-centre income statement");
@@ -181,7 +181,7 @@ namespace Pelralin.Core.Localization
               "بعد انتهاء الفترة التجريبية يصبح البرنامج للعرض والتقارير والنسخ الاحتياطي فقط، وتبقى بياناتك محفوظة. للتفعيل الدائم تواصل مع مالك البرنامج.",
               "When the trial ends the program becomes view, reports and backup only; your data stays safe. Contact the program owner for a permanent licence.");
 
-            // ── العنوان الوطني للمنشأة (v22): مطلوب على الفاتورة الضريبية ──
+            // ── العنوان الوطني للمنشأة: مطلوب على الفاتورة الضريبية ──
             A("lbl.nationalAddress", "العنوان الوطني للمنشأة", "National address of the establishment");
             // {0} is the name of the missing field, inserted inside « ».
             A("err.natAddrRequired", "العنوان الوطني مطلوب للمنشأة المسجلة في ضريبة القيمة المضافة: أدخل «{0}».", "The national address is required for a VAT-registered establishment: enter «{0}».");
@@ -219,7 +219,7 @@ namespace Pelralin.Core.Localization
             // as UTC, so the value passed for {2} should be UTC.
             A("msg.p2AuthOk", "ملف التفويض صالح لعملية «{0}» في بيئة «{1}» حتى {2} (UTC)، ويُستخدم مرة واحدة عند تنفيذ العملية.", "The authorisation is valid for «{0}» in «{1}» until {2} (UTC) and is used once when the operation runs.");
 
-            // ── أرشفة الفواتير الصادرة (v26): تصدير ضريبي للقرص الخارجي/النظام ──
+            // ── أرشفة الفواتير الصادرة: تصدير ضريبي للقرص الخارجي/النظام ──
             A("mnu.taxArchive", "تصدير أرشيف الفواتير الصادرة", "Export issued invoices archive");
             A("frm.taxArchive", "تصدير أرشيف الفواتير والإشعارات الصادرة", "Export issued invoices and notes archive");
             A("lbl.archivePdf", "مع نسخة PDF من كل فاتورة (أبطأ)", "With a PDF of every invoice (slower)");
@@ -245,7 +245,7 @@ namespace Pelralin.Core.Localization
             A("msg.archiveDone", "تم تصدير {0} فاتورة/إشعار إلى: {1}", "{0} invoices/notes exported to: {1}");
             A("lbl.onMainPc", "على الجهاز الرئيسي {0}", "on main PC {0}");
 
-            // ── الأجهزة الفرعية / نقاط البيع المتصلة بجهاز رئيسي (المرحلة ٢٩) ──
+            // ── الأجهزة الفرعية / نقاط البيع المتصلة بجهاز رئيسي ──
             A("mnu.devices", "الأجهزة الفرعية (نقاط البيع)", "Sub-devices (points of sale)");
             A("frm.devices", "الأجهزة الفرعية المتصلة بهذا الجهاز الرئيسي", "Sub-devices connected to this main PC");
             A("lbl.deviceName", "اسم الجهاز", "Device name");
@@ -310,7 +310,7 @@ namespace Pelralin.Core.Localization
             A("err.linkCode", "كود الربط غير صحيح أو ناقص. انسخه كاملًا من شاشة «الأجهزة الفرعية» على الجهاز الرئيسي (يبدأ بـ MEHWAR-LINK1:) أو افتح ملف الكود المحفوظ.",
               "The link code is wrong or incomplete. Copy it whole from «Sub-devices» on the main PC (it starts with MEHWAR-LINK1:) or open the saved code file.");
 
-            // ── استعادة جهاز جديد/لوحة أم جديدة: التفعيل أولًا ثم الاستعادة (v31) ──
+            // ── استعادة جهاز جديد/لوحة أم جديدة: التفعيل أولًا ثم الاستعادة ──
             A("msg.activateBeforeRestore",
               "هذه النسخة لمنشأة «{0}»، وهذا الجهاز غير مفعّل لها بعد (جهاز جديد أو لوحة أم جديدة). الاستعادة تحتاج التفعيل أولًا، لذلك ستفتح الآن شاشة التفعيل بالاسم والرقم المكتوبين في النسخة: اضغط «إنشاء رمز الطلب» وأرسله إلى مالك البرنامج، ثم «استيراد ملف الترخيص» الذي يرسله لك. بعد الاستيراد تكتمل الاستعادة مباشرة.",
               "This backup belongs to «{0}» and this computer is not activated for it yet (new computer or new motherboard). Restoring needs activation first, so the activation screen opens now with the name and number recorded in the backup: press «Create request code» and send it to the program owner, then «Import licence file» with the file he sends. The restore then completes immediately.");
@@ -326,7 +326,7 @@ namespace Pelralin.Core.Localization
               "تمت استعادة بيانات «{0}». هذا الجهاز غير مفعّل لهذه المنشأة بعد، لذلك ستفتح الآن شاشة التفعيل: أنشئ رمز الطلب وأرسله إلى مالك البرنامج، ثم استورد ملف الترخيص الذي يرسله. حتى ذلك الحين يمكنك الاطلاع على البيانات والتقارير وأخذ نسخة احتياطية.",
               "The data of «{0}» has been restored. This computer is not yet activated for this establishment, so the activation screen opens now: create the request code and send it to the program owner, then import the licence file he sends. Until then you can view data and reports and take backups.");
 
-            // ── الربط مع فاتورة v33: بيئة التطوير والمعالج ولوحة الحالة ──
+            // ── الربط مع فاتورة: بيئة التطوير والمعالج ولوحة الحالة ──
             A("err.valueCreditExceeds", "مبلغ الإشعار {0} أكبر من المتبقي من قيمة الفاتورة بعد الإشعارات السابقة ({1}).",
               "The note amount {0} exceeds what is left of the invoice after earlier notes ({1}).");
             A("p2env.DEVELOPER", "بيئة المطورين (تجريبية بالكامل)", "Developer sandbox (test only)");
@@ -379,7 +379,7 @@ namespace Pelralin.Core.Localization
             A("msg.p2QueueWarn", "تنبيه فاتورة: {0} مستند بانتظار الإرسال منذ أكثر من 24 ساعة، و{1} مستند مرفوض. افتح «حالة الفواتير الإلكترونية».",
               "FATOORA warning: {0} document(s) pending for more than 24 hours and {1} rejected. Open «E-invoice status».");
 
-            // ── شجرة الأقسام §127 ──
+            // ── شجرة الأقسام ──
             A("btn.sectionMain", "قسم رئيسي", "Main section");
             A("btn.sectionSub", "قسم فرعي", "Sub-section");
             A("btn.sectionRename", "تعديل القسم", "Rename section");

@@ -128,7 +128,7 @@ namespace Pelralin.Core.Localization
               "Analytic report by cost centre / project — the general ledger and the full trial balance are unchanged");
             A("status.stopped", "موقوف", "stopped");
 
-            // ---- قائمة التدفقات النقدية (REPORTS30 — غير مباشرة) ----
+            // ---- قائمة التدفقات النقدية (غير مباشرة) ----
             A("cf.disposalNote", "الأرصدة الافتتاحية داخل الفترة تُضاف لرصيد أول الفترة. بيع أصل: يظهر صافي قيمته الدفترية في الاستثمار والربح أو الخسارة ضمن صافي الربح.",
               "Opening balances dated inside the period are part of the opening position. Asset sale: its book value shows under investing, the gain or loss within net profit.");
 
@@ -140,7 +140,7 @@ namespace Pelralin.Core.Localization
             // be appended after it.
             A("shift.diffPostFailed", "تعذّر ترحيل فرق الوردية:", "The shift difference could not be booked:");
 
-            // ZATCALINK4 — رابط XML المشتري
+            // رابط XML المشتري
             A("btn.buyerXml", "XML للمشتري", "XML for the buyer");
             // Two causes are given for a missing buyer XML: the company is not onboarded to Phase
             // 2, or the document is not issued yet.
@@ -207,7 +207,7 @@ namespace Pelralin.Core.Localization
             A("lbl.reclass", "إعادة تصنيف", "Reclassification");
             A("lbl.reversal", "عكس", "Reversal");
 
-            // ---- AINV2 الدفعات المقدمة ----
+            // ---- الدفعات المقدمة ----
             A("err.advExceeds", "المبلغ المخصوم {0} أكبر من المتبقي من الدفعة المقدمة ({1}).", "The amount deducted {0} exceeds what is left of the advance ({1}).");
             A("err.advNoParty", "فاتورة الدفعة المقدمة وخصمها يحتاجان عميلاً محدداً.", "An advance invoice and its deduction need a customer.");
             // Advances can be deducted only on a final sales invoice, never on another advance
@@ -260,7 +260,7 @@ namespace Pelralin.Core.Localization
 
         private static void LoadUi312()
         {
-            // ---- AINVUX30: الشريط الأساسي السياقي (تبويبات → أقسام → عناصر) ----
+            // ---- الشريط الأساسي السياقي (تبويبات → أقسام → عناصر) ----
             A("rb.secItems", "الأصناف والعملاء والموردين", "Items & parties");
             A("rb.secInvoices", "فواتير المبيعات والمشتريات", "Sales & purchases");
             A("rb.secStock", "المخزون والمستودعات", "Stock & warehouses");

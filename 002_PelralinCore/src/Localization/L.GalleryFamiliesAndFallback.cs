@@ -9,7 +9,6 @@ namespace Pelralin.Core.Localization
         /// </summary>
         private static void LoadUi3291()
         {
-            // 3.29.1
             A("scr.printReprintOther", "نماذج الطباعة: إعادة الطباعة بالنموذج الحالي", "Print templates: reprint with the current template");
             A("perm.print.reprint.other", "إعادة طباعة مستند بالنموذج الحالي بدل نموذج طباعته الأولى", "Reprint a document with the current template instead of its original one");
             // These hold the same texts as gal.familySales, gal.familyQuote and gal.familyPurchase
@@ -22,7 +21,6 @@ namespace Pelralin.Core.Localization
             A("gal.family.Journal", "القيود", "Journal entries");
             A("gal.family.StockDoc", "مستندات المخزون", "Stock documents");
 
-            // 3.29.2
             A("mnu.printGallery", "تصميم نماذج الطباعة", "Print template designer");
             A("frm.printGallery", "تصميم نماذج الطباعة — المعرض والمصمّم", "Print template designer — gallery and designer");
             A("mnu.printSetup", "تصميم نماذج الطباعة", "Print template designer");
@@ -48,7 +46,6 @@ namespace Pelralin.Core.Localization
             A("gal.scopeUser", "أنا فقط ({0})", "Only me ({0})");
             A("prt2.manyParties", "متعددون (انظر السطور)", "Several (see the lines)");
 
-            // 3.29.3
             A("des.accentInvalid", "لون غير صحيح — اكتبه مثل \u200E#1F4E79\u200E أو اختر من «…».", "Invalid colour — type it like #1F4E79 or pick with «…».");
             A("des.pickColour", "…", "…");
             A("gal.scopeUserOf", "المستخدم {0}", "User {0}");
@@ -60,7 +57,6 @@ namespace Pelralin.Core.Localization
             A("btn.templateGallery", "تصميم نماذج الطباعة…", "Print template designer…");
             A("btn.printCurrentTemplate", "طباعة بالنموذج الحالي…", "Print with the current template…");
 
-            // 3.30.1
             A("des.settings", "إعدادات النموذج…", "Template settings…");
             // These keys (des.font, des.baseSize, des.accent, des.language, des.langAr,
             // des.langArEn) are also registered in LoadUi329, some with different wording. The

@@ -133,7 +133,7 @@ namespace Pelralin.Core.Localization
 
         private static void LoadUi3311()
         {
-            // v3.31.11 — الموقع الرسمي: قائمة المساعدة + سطر حالة التحديث
+            // الموقع الرسمي: قائمة المساعدة + سطر حالة التحديث
             A("mnu.website", "موقع المحور المحاسبي (آخر إصدار والجديد)", "Mehwar ERP website (latest version, what's new)");
             A("lbl.website", "الموقع", "Website");
             A("upd.needsSetup", "يتوفر الإصدار {0} ويحتاج تثبيت ملف الإعداد الكامل — «تعليمات ← التحقق من التحديثات» للتفاصيل", "Version {0} is available and needs the full setup — «Help → Check for updates» for details");
