@@ -9,7 +9,7 @@ namespace Pelralin.Core.Localization
         /// English text, so a key's two texts must keep the same placeholders with the same
         /// numbers.
         /// </summary>
-        private static void LoadUi30()
+        private static void LoadChequeAssetFatooraAndDeviceTexts()
         {
             // Six placeholders in fixed order: item, warehouse, document date, lowest balance, the
             // date of that balance, required quantity. Both texts must keep all six, or a format

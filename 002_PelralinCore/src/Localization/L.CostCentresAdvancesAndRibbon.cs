@@ -8,7 +8,7 @@ namespace Pelralin.Core.Localization
         /// Every entry pairs a key with an Arabic text and then an English text. Keys are looked up
         /// by exact string, so a renamed key leaves its callers without the text.
         /// </summary>
-        private static void LoadUi310()
+        private static void LoadCostCentreAndAdvanceTexts()
         {
             // ---- مراكز التكلفة والمشاريع ----
             A("err.ccCycle", "لا يمكن وضع المركز تحت نفسه أو تحت أحد مراكزه الفرعية.",
@@ -258,7 +258,7 @@ namespace Pelralin.Core.Localization
             A("rpt.prepaidNote", "الإجمالي = قيمة الفاتورة شاملة الضريبة. منها دفعات مقدمة مخصومة:", "Total = invoice value with VAT. Of which advances deducted:");
         }
 
-        private static void LoadUi312()
+        private static void LoadRibbonTexts()
         {
             // ---- الشريط الأساسي السياقي (تبويبات → أقسام → عناصر) ----
             A("rb.secItems", "الأصناف والعملاء والموردين", "Items & parties");

@@ -7,7 +7,7 @@ namespace Pelralin.Core.Localization {
         /// key, the Arabic text and the English text, in that order. Some keys in this method are
         /// registered twice, so the text shown for those depends on how A treats a repeated key.
         /// </summary>
-        static void LoadUi3292() {
+        static void LoadDesignerSavingTexts() {
             A("des.save", "حفظ (Ctrl+S)", "Save (Ctrl+S)");
             A("des.rows", "الحقول (☑ ظاهر)", "Fields (☑ shown)");
             A("lay.originalNote", "إعدادات «الشكل الأصلي»: بيها يُطبع أي مستند ما اتختارلوش نموذج.",
@@ -213,7 +213,7 @@ namespace Pelralin.Core.Localization {
         /// Strings for adding pictures (stamp, signature, second logo, background) to templates,
         /// and the errors raised about them.
         /// </summary>
-        static void LoadUi3293() {
+        static void LoadTemplateImageTexts() {
             A("err.tplImageType", "اختر صورة PNG أو JPG سليمة (مثل صورة الختم الممسوحة أو المصوّرة بالجوال).",
                 "Choose a valid PNG or JPG picture (e.g. a scanned or phone photo of the stamp).");
             // {0} is the size limit in kilobytes, supplied by the caller. Compare
@@ -269,7 +269,7 @@ namespace Pelralin.Core.Localization {
         /// Strings for report print looks (frames), customer/supplier statements and the per-report
         /// print-look dialog.
         /// </summary>
-        static void LoadUi330() {
+        static void LoadReportFrameTexts() {
             A("gal.tab.ReportFrame", "أشكال التقارير", "Report looks");
             A("gal.family.ReportFrame", "أشكال طباعة التقارير", "Report print looks");
             A("gal.tab.Statement", "كشف الحساب", "Statement");

@@ -5,9 +5,9 @@ namespace Pelralin.Core.Localization
         /// <summary>
         /// Registers the texts for the reprint permission, the document families, the gallery and
         /// designer entry points, and the fallback settings. It also registers more designer
-        /// settings, some under keys that LoadUi329 registers too.
+        /// settings, some under keys that LoadTemplateDesignerTexts registers too.
         /// </summary>
-        private static void LoadUi3291()
+        private static void LoadGalleryFamilyAndFallbackTexts()
         {
             A("scr.printReprintOther", "نماذج الطباعة: إعادة الطباعة بالنموذج الحالي", "Print templates: reprint with the current template");
             A("perm.print.reprint.other", "إعادة طباعة مستند بالنموذج الحالي بدل نموذج طباعته الأولى", "Reprint a document with the current template instead of its original one");
@@ -51,7 +51,7 @@ namespace Pelralin.Core.Localization
             A("gal.scopeUserOf", "المستخدم {0}", "User {0}");
             A("lint.paper", "مقاس الورق «{0}» غير مسموح لهذا النوع من المستندات.", "Paper «{0}» is not allowed for this kind of document.");
             A("lint.digits", "الأرقام إما لاتينية أو هندية في المستند كله.", "Digits are either Latin or Hindi in the whole document.");
-            // This key is also registered in LoadUi329 with a different version number. Which text
+            // This key is also registered in LoadTemplateDesignerTexts with a different version number. Which text
             // is shown depends on how A handles a repeated key and on which loader runs last.
             A("err.tplImagesLater", "الملف يحتوي على صور — الصور داخل النماذج تأتي في الإصدار 3.29.2.", "The file carries images — template images arrive with version 3.29.2.");
             A("btn.templateGallery", "تصميم نماذج الطباعة…", "Print template designer…");
@@ -59,7 +59,7 @@ namespace Pelralin.Core.Localization
 
             A("des.settings", "إعدادات النموذج…", "Template settings…");
             // These keys (des.font, des.baseSize, des.accent, des.language, des.langAr,
-            // des.langArEn) are also registered in LoadUi329, some with different wording. The
+            // des.langArEn) are also registered in LoadTemplateDesignerTexts, some with different wording. The
             // same dependency on A and load order applies.
             A("des.font", "الخط", "Font");
             A("des.baseSize", "حجم الخط الأساسي (نقطة)", "Base font size (pt)");

@@ -23,7 +23,7 @@ namespace Pelralin.Core.Localization
         /// and quotation layouts, print-style options and barcode labels. Every call passes the
         /// key, then the Arabic text, then the English text.
         /// </summary>
-        private static void LoadUi3()
+        private static void LoadInvoicePrintingAndLabelTexts()
         {
             A("lbl.sellerName", "اسم البائع", "Seller name");
 

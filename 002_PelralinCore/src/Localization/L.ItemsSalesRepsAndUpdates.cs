@@ -12,7 +12,7 @@ namespace Pelralin.Core.Localization
         /// keep the same {n} placeholders, because the same format arguments are used whichever
         /// language is shown.
         /// </summary>
-        private static void LoadUi316()
+        private static void LoadItemFormAndPriceChangeTexts()
         {
             // ---- تطوير نماذج الأصناف: موقع الصنف، المنشأ، الخصم، العروض، الصور ----
             A("lbl.tabItemMain", "البيانات الأساسية", "Main data");
@@ -128,7 +128,7 @@ namespace Pelralin.Core.Localization
             A("lbl.offerOff", "غير ساري", "Not active");
         }
 
-        private static void LoadUi317()
+        private static void LoadSalesRepTexts()
         {
             // ---- مندوبو المبيعات والعمولات ----
             A("mnu.salesReps", "دليل المناديب", "Sales reps");
@@ -237,7 +237,7 @@ namespace Pelralin.Core.Localization
             A("comm.cancelled", "إلغاء تشغيلة عمولة", "Commission run cancelled");
         }
 
-        private static void LoadUi318()
+        private static void LoadUpdateTexts()
         {
             // ---- نظام تحديث مُطوّر منشورًا آمنًا ----
             A("mnu.checkUpdates", "التحقق من التحديثات", "Check for updates");

@@ -12,7 +12,7 @@ namespace Pelralin.Core.Localization
         /// buttons, lbl labels, msg and err messages, hint field hints, flt file-dialog filters,
         /// tab tabs, col and pcol grid and print columns, align, paper and tpl layout options.
         /// </summary>
-        private static void LoadUi2()
+        private static void LoadMenuAndFormTexts()
         {
             // Menu keys are kept in the same order as the menus they caption, so a menu and its
             // items can be found together here.

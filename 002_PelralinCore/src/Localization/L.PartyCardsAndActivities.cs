@@ -7,7 +7,7 @@ namespace Pelralin.Core.Localization
         /// frm.activitySettings, mnu.activity and lbl.activityGroup). Each key is looked up on its
         /// own, so editing one text leaves the others unchanged.
         /// </summary>
-        private static void LoadUi4()
+        private static void LoadPartyCardTexts()
         {
             A("prt.col.priceEx", "سعر الوحدة قبل الضريبة", "Unit Price excl. VAT");
             A("err.inventoryManual", "لا يُسمح بقيد يدوي على حساب المخزون: استخدم مستندات المخزون (أرصدة أول المدة، إدخال/صرف، جرد) حتى يبقى الأستاذ مطابقاً لحركات المخزون.", "Manual journal lines on the inventory account are not allowed: use stock documents so the ledger stays reconciled with stock movements.");
@@ -177,7 +177,7 @@ namespace Pelralin.Core.Localization
             A("lbl.suppliersCount", "عدد الموردين: {0}", "Suppliers: {0}");
         }
 
-        private static void LoadUi5()
+        private static void LoadActivityAndNoteTexts()
         {
             A("lbl.activity", "نوع النشاط", "Business Activity");
             A("lbl.activityGroup", "نوع النشاط والوحدات", "Business activity & modules");

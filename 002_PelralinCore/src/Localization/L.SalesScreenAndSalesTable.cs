@@ -8,7 +8,7 @@ namespace Pelralin.Core.Localization
         /// Each call takes a key, then the Arabic text, then the English text, in that order. A
         /// key's two texts must carry the same {n} placeholders, because both fill the same slot.
         /// </summary>
-        private static void LoadUi320()
+        private static void LoadSignInAndSalesScreenTexts()
         {
             // The sign-in keys use a prefix that matches the control type: lbl is a label, btn a
             // button, tip a tooltip.
@@ -158,7 +158,7 @@ namespace Pelralin.Core.Localization
         /// This group holds the right-click menu items on a document line and the item reports they
         /// open.
         /// </summary>
-        private static void LoadUi3205()
+        private static void LoadLineMenuTexts()
         {
             A("mnu.lineItemMoves", "كشف حركة الصنف", "Item movement");
             A("mnu.lineItemSales", "كشف مبيعات الصنف", "Item sales");
@@ -212,7 +212,7 @@ namespace Pelralin.Core.Localization
         /// <summary>
         /// This group holds the item-alternatives editor and the return-quantity checks.
         /// </summary>
-        private static void LoadUi321()
+        private static void LoadItemAlternativeTexts()
         {
             A("lbl.alternatives", "بدائل الصنف", "Item alternatives");
             // The menu name quoted inside this hint must match mnu.lineAlternatives.
@@ -242,7 +242,7 @@ namespace Pelralin.Core.Localization
         /// This group holds the sales-table report: its titles, columns, footer notes, filters and
         /// grid tools.
         /// </summary>
-        private static void LoadUi322()
+        private static void LoadSalesTableTexts()
         {
             A("mnu.rptSalesTable", "جدول فواتير المبيعات ومرتجع المبيعات", "Sales invoices and returns table");
             A("rpt.stTitleAll", "جدول فواتير المبيعات ومرتجع المبيعات", "Sales invoices and returns");
@@ -356,7 +356,7 @@ namespace Pelralin.Core.Localization
         /// This group holds the auto-update messages shown at start-up, the countdown before
         /// install and the matching setting.
         /// </summary>
-        private static void LoadUi323()
+        private static void LoadStartupUpdateTexts()
         {
             A("upd.startChecking", "جارٍ التحقق من التحديثات…", "Checking for updates…");
             A("upd.startDownloading", "جارٍ تنزيل التحديث (الإصدار {0})…", "Downloading the update (version {0})…");

@@ -5,7 +5,7 @@ namespace Pelralin.Core.Localization
     public static partial class L
     {
         // ضريبة فاتورة المورد (المادة 49/7): مستند + بطاقة مورد + تقرير.
-        private static void LoadUi331()
+        private static void LoadSupplierEvidenceTexts()
         {
             // A(key, Arabic, English) registers one entry; every "a49" key belongs to the Article
             // 49(7) supplier-evidence checks, so renaming a key here breaks every lookup that uses
@@ -131,7 +131,7 @@ namespace Pelralin.Core.Localization
             A("audit.a49.partyVat", "حفظ رقم ضريبي في بطاقة مورد", "VAT number saved on a supplier card");
         }
 
-        private static void LoadUi3311()
+        private static void LoadWebsiteAndSetupTexts()
         {
             // الموقع الرسمي: قائمة المساعدة + سطر حالة التحديث
             A("mnu.website", "موقع المحور المحاسبي (آخر إصدار والجديد)", "Mehwar ERP website (latest version, what's new)");
@@ -153,7 +153,7 @@ namespace Pelralin.Core.Localization
             // holds because the setup file is never run automatically (see "upd.needsSetupOpen").
             A("upd.setupFailed", "تعذّر تنزيل ملف الإعداد الكامل: {0}\r\nلم يُشغَّل أي ملف. حاول لاحقًا من «تعليمات ← التحقق من التحديثات».", "The full setup could not be downloaded: {0}\r\nNothing was run. Try again later from «Help → Check for updates».");
         }
-        private static void LoadUi34()
+        private static void LoadShiftAndPermissionTexts()
         {
             A("perm.op.view", "فتح", "open");
             A("perm.op.print", "طباعة", "print");
@@ -274,7 +274,7 @@ namespace Pelralin.Core.Localization
             A("scr.audit", "سجل حركات المستخدمين", "Audit trail");
         }
 
-        private static void LoadUi38()
+        private static void LoadOwnerModeTexts()
         {
             // "pay.M" is the payment-mode label for "M". The mixed-payment rules are in
             // "err.mixedSalesOnly", "err.mixedParts" and "err.mixedSum".

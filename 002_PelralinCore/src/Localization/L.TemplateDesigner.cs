@@ -4,7 +4,7 @@ namespace Pelralin.Core.Localization
     {
         /// <summary>The print-templates screens: the designer, the gallery, the transfer
         /// screen and the print-time notices.</summary>
-        private static void LoadUi329()
+        private static void LoadTemplateDesignerTexts()
         {
             // ---- screen ------------------------------------------------------
             A("scr.printTransfer", "نماذج الطباعة: تصدير واستيراد", "Print templates: export and import");

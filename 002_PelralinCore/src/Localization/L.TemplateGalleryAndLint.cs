@@ -28,7 +28,7 @@ namespace Pelralin.Core.Localization
         /// issuing a tax invoice. Each call passes a key, then the Arabic text, then the English
         /// text.
         /// </summary>
-        private static void LoadUi327()
+        private static void LoadReprintAndIssueCheckTexts()
         {
             A("scr.printReprint", "إعادة طباعة مستند مرحّل (نسخة)", "Reprint a posted document (copy)");
             // The "reoriginal" entries cover printing the original again after a failed print,
@@ -63,7 +63,7 @@ namespace Pelralin.Core.Localization
         /// Registers the texts for the print-template permissions, the printed-page captions,
         /// template errors, layout validation (lint.*) and the template gallery (gal.*).
         /// </summary>
-        private static void LoadUi328()
+        private static void LoadTemplateGalleryTexts()
         {
             A("scr.printDesign", "نماذج الطباعة: تعديل الحقول (مسودة)", "Print templates: edit fields (draft)");
             A("scr.printPublish", "نماذج الطباعة: نشر", "Print templates: publish");

@@ -5,7 +5,7 @@ namespace Pelralin.Core.Localization
         // VAT return worksheet and closing texts — `vr.`, `err.vr.`, `mnu.vatReturn`,
         // VAT return permissions and audit entries, and keys `col.vatBase` `col.vatBox` `lbl.customsPaidDate`
         // `scr.vatReturn` `scr.vatReturnPay` `scr.vatReturnOverride`.
-        private static void LoadUi326()
+        private static void LoadVatReturnTexts()
         {
 // {0} lists the periods still without a closed return. Year-end closing blocks closing them
 // afterwards, which vr.iss.fiscal also reports.

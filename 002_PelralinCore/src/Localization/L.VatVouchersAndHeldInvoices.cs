@@ -2,7 +2,7 @@ namespace Pelralin.Core.Localization
 {
     public static partial class L
     {
-        static void LoadUi324() {
+        static void LoadVatVoucherTexts() {
             A("vat.jvOut", "تعديلات ضريبة المخرجات بسندات القيد (حساب ضريبة المبيعات)",
                    "Output VAT adjustments by journal vouchers (sales VAT account)");
             A("vat.jvIn", "تعديلات ضريبة المدخلات بسندات القيد (حساب ضريبة المشتريات)",
@@ -19,7 +19,7 @@ namespace Pelralin.Core.Localization
                    "Movement on the VAT accounts from receipt / payment / opening vouchers, not counted: output {0} — input {1}");
         }
 
-        static void LoadUi325() {
+        static void LoadHeldInvoiceTexts() {
             A("btn.holdF7", "تعليق F7", "Hold F7");
             A("btn.heldListSF7", "المعلّقة Shift+F7", "Held Shift+F7");
             A("mnu.heldInvoices", "الفواتير المعلّقة", "Held invoices");

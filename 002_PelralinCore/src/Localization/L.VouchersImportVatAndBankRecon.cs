@@ -9,7 +9,7 @@ namespace Pelralin.Core.Localization
         /// and its English text second, so every key here must exist once with both languages
         /// filled.
         /// </summary>
-        private static void LoadUi313()
+        private static void LoadVoucherTemplateTexts()
         {
             A("mnu.newMultiReceipt", "سند قبض متعدد (أكثر من عميل)", "Multi-party receipt voucher");
             A("mnu.newMultiPayment", "سند صرف متعدد (أكثر من مورد)", "Multi-party payment voucher");
@@ -84,7 +84,7 @@ namespace Pelralin.Core.Localization
         /// <summary>
         /// VAT texts for imports and reverse-charge purchases.
         /// </summary>
-        private static void LoadUi314()
+        private static void LoadImportVatTexts()
         {
             A("lbl.importVat", "معاملة الضريبة", "VAT treatment");
             A("lbl.vatNonRecoverable", "ضريبة غير قابلة للاسترداد (تُضاف للتكلفة)", "VAT not deductible (added to cost)");
@@ -143,7 +143,7 @@ namespace Pelralin.Core.Localization
         /// Texts for bank reconciliation and for settling card-network and delivery-app
         /// collections.
         /// </summary>
-        private static void LoadUi315()
+        private static void LoadBankReconAndSettlementTexts()
         {
             A("rb.grpCheques", "البنوك والشيكات والأصول", "Banks, cheques & assets");
             A("mnu.bankRecon", "تسوية البنك (مطابقة كشف الحساب)", "Bank reconciliation");
