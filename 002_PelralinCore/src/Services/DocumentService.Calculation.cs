@@ -11,7 +11,7 @@ namespace Pelralin.Core.Services
 {
     public sealed partial class DocumentService
     {
-        // ===== ESK-ADV-1.1: advance-payment invoice =====
+        // ===== advance-payment invoice =====
 
         /// <summary>A fresh advance invoice: one standard-rated line of the advance item at the company VAT rate.</summary>
         public Document NewAdvanceDraft()
@@ -34,7 +34,7 @@ namespace Pelralin.Core.Services
         }
 
         /// <summary>Replaces this document's allocation of one advance. A zero gross removes it.
-        /// Calculate reprices the invoice by it (ESK-ADV-2.0).</summary>
+        /// Calculate reprices the invoice by it.</summary>
         public void SetAdvance(Document d, int advanceDocId, decimal gross)
         {
             d.Advances.RemoveAll(a => a.AdvanceDocId == advanceDocId);
@@ -60,7 +60,7 @@ namespace Pelralin.Core.Services
                     if (ln.Factor <= 0) ln.Factor = 1;
                     ln.BaseQty = Money.R4(ln.Qty * ln.Factor);
 
-                    // VAT regime (ESK-VAT-3.0). Standard lines keep VatRate; zero/exempt lines cannot carry VAT.
+                    // VAT regime. Standard lines keep VatRate; zero/exempt lines cannot carry VAT.
                     if (t.HasVat && !TaxCat.Valid(ln.TaxCategory))
                         ln.TaxCategory = ln.VatRate > 0 ? "S" : "Z";
                     // A standard line at rate 0 is reclassified as zero-rated so that an "S" line
@@ -75,7 +75,7 @@ namespace Pelralin.Core.Services
                     if (t.HasVat && ln.TaxCategory != "S")
                         ln.VatRate = 0;
 
-                    // Essential goods (ESK-VAT-7.7): only purchase invoices and returns carry the switch.
+                    // Essential goods: only purchase invoices and returns carry the switch.
                     ln.VatNonRecoverable = t.HasVat && (d.DocType == "PI" || d.DocType == "PR") && d.VatNonRecoverable;
 
                     // Non-VAT documents show no VAT and no tax rate at all.
@@ -130,7 +130,7 @@ namespace Pelralin.Core.Services
                         }
                         else if (d.PricesIncVat && t.HasVat)
                         {
-                            // ESK-SIENTRY-1.40: UNIT PRICE is the VAT-INCLUSIVE reference;
+                            // UNIT PRICE is the VAT-INCLUSIVE reference;
                             // net = gross/(1+rate), vat = gross - net. TOTAL = net + vat. Unit price shows net for display.
                             decimal gross = Money.R2(ln.Qty * ln.GrossPrice - ln.DiscountAmt);
                             // The VAT-inclusive entry path uses the same split as the
@@ -172,7 +172,7 @@ namespace Pelralin.Core.Services
             }
 
             d.SubTotal = t.Lines == LineKind.Accounts ? tot : sub;
-            // Advance set-off (ESK-ADV-1.1): the gross settled by slips reduces what the invoice owes.
+            // Advance set-off: the gross settled by slips reduces what the invoice owes.
             d.Prepaid = d.Advances == null ? 0 : d.Advances.Sum(a => a.NetAmount + a.VatAmount);
             d.DiscountTotal = disc;
             d.VatTotal = vat;
@@ -202,7 +202,7 @@ namespace Pelralin.Core.Services
             if (d.ImportVat != "CUS") d.CustomsPaidDate = null;
             if (d.ImportVat == "RCM")
             {
-                // Saudi RCM base is always the invoice net total (ESK-VAT-5.0).
+                // Saudi RCM base is always the invoice net total.
                 d.ImportVatBase = d.SubTotal;
                 d.ImportVatAmount = Money.R2(d.SubTotal * d.ImportVatRate / 100);
                 d.CustomsDeclNo = ""; d.CustomsDeclDate = null; d.ImportVatAccountId = null;
@@ -233,7 +233,7 @@ namespace Pelralin.Core.Services
             if (d.DocType == "PI" && d.ImportVat == "RCM" && d.ImportVatRate <= 0) d.ImportVatRate = _s.Company.VatRate;
         }
 
-        /// <summary>An RCM return cannot reverse more source VAT than the original recorded (ESK-VAT-5.0).</summary>
+        /// <summary>An RCM return cannot reverse more source VAT than the original recorded.</summary>
         void CapReturnImport(Document d)
         {
             if (d.DocType != "PR" || !d.SourceDocId.HasValue || d.ImportVat != "RCM") return;
@@ -302,7 +302,7 @@ namespace Pelralin.Core.Services
         }
 
         /// <summary>Business rules on a party: blocked flag always; credit-limit and
-        /// overdue-debt gates only for a credit sales invoice to a customer (ESK-QN-1.0).</summary>
+        /// overdue-debt gates only for a credit sales invoice to a customer.</summary>
         void CheckPartyRules(Document d, Party p)
         {
             if (!p.IsActive) throw new BusinessException(L.T("err.partyBlocked", p.Name(L.Arabic)));
@@ -322,7 +322,7 @@ namespace Pelralin.Core.Services
             }
         }
 
-        /// <summary>Trimmed text clipped to the column limit (ESK-OFFER-1.0).</summary>
+        /// <summary>Trimmed text clipped to the column limit.</summary>
         static string Clip(string s, int n)
         {
             s = (s ?? "").Trim();
@@ -340,7 +340,7 @@ namespace Pelralin.Core.Services
             if (d.DueDate.HasValue && d.DueDate.Value.Date < d.DocDate.Date)
                 throw new BusinessException(L.T("err.dueBeforeDate"));
 
-            // Offer ride-along (ESK-OFFER-1.0): sales offers only (QT/SO); stripped for other types.
+            // Offer ride-along: sales offers only (QT/SO); stripped for other types.
             if (!quote)
             {
                 d.QtAttention = d.QtPhone = d.QtEmail = d.QtSubject = null;
@@ -364,7 +364,7 @@ namespace Pelralin.Core.Services
                     throw new BusinessException(L.T("err.emailFormat"));
             }
 
-            // A source keeps only its OWN active-conversion owner (ESK-DOC-7.0): a cancelled
+            // A source keeps only its OWN active-conversion owner: a cancelled
             // child releases it; a second active child is impossible.
             if (d.ConvertedFromId == null) return;
 
@@ -384,11 +384,11 @@ namespace Pelralin.Core.Services
             if (convLive > 0) throw new BusinessException(L.T("err.alreadyConverted"));
         }
 
-        // ===== Quotes / sales orders I (ESK-DOC-7.0) — sales-conversion working list =====
+        // ===== Quotes / sales orders — sales-conversion working list =====
 
         /// <summary>Open offers for the conversion picker: a quote/sales order that no ACTIVE child has
-        /// converted to, and that has not been cancelled. A cancelled child releases its source
-        /// (ESK-DOC-7.0). Validity (if set) is enforced; SO rows carry no validity (guard #2).
+        /// converted to, and that has not been cancelled. A cancelled child releases its source.
+        /// Validity (if set) is enforced; SO rows carry no validity.
         /// Optionally one customer.
         /// Rows: Id, type name (localized), no, date, valid-until (date or null), party, total.</summary>
         public List<object[]> OpenQuotes(int? partyId)
@@ -396,7 +396,7 @@ namespace Pelralin.Core.Services
             bool showQt = _s.Can(Perm.DocView("QT")), showSo = _s.Can(Perm.DocView("SO"));
             // With neither permission, Demand is called to refuse access instead of returning an
             // empty list.
-            if (!showQt && !showSo) _s.Demand(Perm.DocView("QT"));   // refuse, never an empty silent list (guard #7)
+            if (!showQt && !showSo) _s.Demand(Perm.DocView("QT"));   // refuse, never an empty silent list
 
             // The argument order follows the placeholders: source status, child status, today; the
             // optional party is appended last.
@@ -418,7 +418,7 @@ WHERE " + (showQt && showSo ? "(d.DocType='QT' OR d.DocType='SO')"
                Db.D(r, "Total") }, args.ToArray());
         }
 
-        /// <summary>The latest non-cancelled child document created from a quote/SO (ESK-DOC-7.0);
+        /// <summary>The latest non-cancelled child document created from a quote/SO;
         /// 0 if none.</summary>
         public int ConvertedTo(int quoteId)
         {

@@ -329,7 +329,7 @@ namespace Pelralin.Core.Services
       public const decimal SimplifiedB2bLimit = 1000m;
     }
 
-    #region GAP-6 — purchase evidence gaps (A49 purchase evidence completion)
+    #region purchase evidence gaps (A49 purchase evidence completion)
     // Posted purchase bills (and ones cancelled after the period) whose recoverable
     // VAT still lacks evidence. The deadline is the end of the fifth year after the
     // document's year.

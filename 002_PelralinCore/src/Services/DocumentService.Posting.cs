@@ -72,7 +72,7 @@ namespace Pelralin.Core.Services
                 // claim back and the document stays a draft.
                 Validate(d, true);
 
-                // A4.9 — armed only, detect-and-warn only (PostEvidence)
+                // armed only, detect-and-warn only (PostEvidence)
                 var dupPi = PostEvidence(d, id);
 
                 StampTaxReasons(d);

@@ -8,7 +8,7 @@ using Pelralin.Core.Localization;
 
 namespace Pelralin.Core.Services
 {
-    // A40.2: خدمة مستندات البضاعة.
+    // خدمة مستندات البضاعة.
     public sealed partial class DocumentService
     {
         /// <summary>
@@ -58,24 +58,24 @@ namespace Pelralin.Core.Services
             ChequeDue = Db.NT(r, "ChequeDue"), ChequeState = Db.S(r, "ChequeState"),
             ChequeSettleDocId = Db.NI(r, "ChequeSettleDocId"),
             ValueOnly = Db.B(r, "ValueOnly"),
-            // A47.4(ب): التكلفة المحمّلة للوارد.
+            // التكلفة المحمّلة للوارد.
             LandedCost = Db.D(r, "LandedCost"), LandedAccountId = Db.NI(r, "LandedAccountId"),
             CreatedBy = Db.NI(r, "CreatedBy"), PostedBy = Db.NI(r, "PostedBy"),
-            // A50(ج-1): أعمدة المطعم على المستند.
+            // أعمدة المطعم على المستند.
             TableId = Db.NI(r, "RestTableId"), DriverId = Db.NI(r, "DriverId"),
-            // A51(ج-2): النادل + نوع الطلب على مستوى الرأس، وعدد الضيوف.
+            // النادل + نوع الطلب على مستوى الرأس، وعدد الضيوف.
             WaiterId = Db.NI(r, "WaiterId"), OrderType = Db.S(r, "OrderType"),
             GuestCount = Db.I(r, "GuestCount"), OrderSeq = Db.NI(r, "OrderSeq"),
             OrderSeqDate = Db.NT(r, "OrderSeqDate"),
-            // A52(ج-3): الدفعة المستلمة.
+            // الدفعة المستلمة.
             IsAdvance = Db.B(r, "IsAdvance"), Prepaid = Db.D(r, "Prepaid"),
-            // A54(ج-5): أعمدة ضريبة الاستيراد والجمارك.
+            // أعمدة ضريبة الاستيراد والجمارك.
             ImportVat = Db.S(r, "ImportVat"), ImportVatBase = Db.D(r, "ImportVatBase"),
             ImportVatRate = Db.D(r, "ImportVatRate"), ImportVatAmount = Db.D(r, "ImportVatAmount"),
             CustomsDeclNo = Db.S(r, "CustomsDeclNo"), CustomsDeclDate = Db.NT(r, "CustomsDeclDate"),
             ImportVatAccountId = Db.NI(r, "ImportVatAccountId"),
             CustomsPaidDate = Db.NT(r, "CustomsPaidDate"),
-            // A63(ج-13): مندوب المبيعات على المستند + بيانات عرض السعر.
+            // مندوب المبيعات على المستند + بيانات عرض السعر.
             SalesRepId = Db.NI(r, "SalesRepId"), CustomerPoNo = Db.S(r, "CustomerPoNo"),
             DueDate = Db.NT(r, "DueDate"),
             QtAttention = Db.S(r, "QtAttention"), QtPhone = Db.S(r, "QtPhone"),
@@ -90,7 +90,7 @@ namespace Pelralin.Core.Services
             SupplierInvDate = Db.NT(r, "SupplierInvDate"),
             SupplierSupplyDate = Db.NT(r, "SupplierSupplyDate"),
             SupplierInvVat = Db.D(r, "SupplierInvVat"),
-            // A57(ح-2): بيانات الفاتورة الورقية والدفع + السند الرسمي.
+            // بيانات الفاتورة الورقية والدفع + السند الرسمي.
             EvidenceKind = Db.S(r, "EvidenceKind"), EvidenceNote = Db.S(r, "EvidenceNote"),
             EvidencePayRef = Db.S(r, "EvidencePayRef"),
             SupplierNoteNo = Db.S(r, "SupplierNoteNo"),
@@ -118,17 +118,17 @@ namespace Pelralin.Core.Services
             Description = Db.S(r, "Description"),
             SourceLineId = Db.NI(r, "SourceLineId"),
             CountedQty = Db.D(r, "CountedQty"),
-            // A46.4(أ): وضع إدخال السعر — «T» أو NULL.
+            // وضع إدخال السعر — «T» أو NULL.
             PriceEntry = Db.S(r, "PriceEntry") == "T" ? "T" : null,
             TaxCategory = Db.S(r, "TaxCategory") == "" ? null : Db.S(r, "TaxCategory"),
             VatNonRecoverable = Db.B(r, "VatNonRecoverable"),
             CostCenterId = Db.NI(r, "CostCenterId"), ProjectId = Db.NI(r, "ProjectId"),
-            // A48(د): قاعدة توزيع التكلفة على البند.
+            // قاعدة توزيع التكلفة على البند.
             AllocRuleId = Db.NI(r, "AllocRuleId"),
             AllocBasis = Db.S(r, "AllocBasis") == "" ? null : Db.S(r, "AllocBasis"),
-            // A49.4(هـ 2.6): lot/expiry.
+            // lot/expiry.
             BatchNo = Db.S(r, "BatchNo"), ExpiryDate = Db.NT(r, "ExpiryDate"),
-            // A50(ج-1): مفتاح البند + الأصل + ملاحظة المطبخ.
+            // مفتاح البند + الأصل + ملاحظة المطبخ.
             LineKey = Db.S(r, "LineKey"), ParentKey = Db.S(r, "ParentKey"),
             KitchenNote = Db.S(r, "KitchenNote"),
             LineNote = Db.S(r, "LineNote"),
@@ -147,7 +147,7 @@ namespace Pelralin.Core.Services
             // being kept consistent.
             d.Lines = Db.Query("SELECT * FROM DocLines WHERE DocumentId=? ORDER BY LineNum",
                 (IDataRecord r) => MapLine(r), id);
-            // A58(د): توزيع السداد على أوضاع الدفع (M = صفوف تفصيل).
+            // توزيع السداد على أوضاع الدفع (M = صفوف تفصيل).
             if (d.PayMode == "M")
             {
                 // Payment rows are loaded only when PayMode is "M"; for any other mode Payments is
@@ -156,7 +156,7 @@ namespace Pelralin.Core.Services
                     (IDataRecord r) => new DocPayment { PayMode = Db.S(r, "PayMode"), CashBankId = Db.I(r, "CashBankId"),
                         Amount = Db.D(r, "Amount") }, id);
             }
-            // A59(س-1/4): تسويات الدفع المقدّم لفاتورة المبيعات — (مستند دفعة +
+            // تسويات الدفع المقدّم لفاتورة المبيعات — (مستند دفعة +
             // نوع ضريبتها + المبالغ المُستخدمة فيها).
             if (d.DocType == "SI")
             {
@@ -178,7 +178,7 @@ namespace Pelralin.Core.Services
             return id == 0 ? null : Get(id);
         }
 
-        // A40.2: فهرس المستندات. المبالغ تُصفَّر عندما لا تُطابق صلاحية الرؤية.
+        // فهرس المستندات. المبالغ تُصفَّر عندما لا تُطابق صلاحية الرؤية.
         public List<DocListRow> List(DocFilter f)
         {
             // Demand is checked only when a type is named, so an unauthorized request for a
@@ -192,7 +192,7 @@ namespace Pelralin.Core.Services
             {
                 if (!Perm.CanSeeAmounts(_s, r.DocType))
                 {
-                    // A45.4(71.4): AmountsHidden — المبالغ مخفية وليست «صفراً».
+                    // AmountsHidden — المبالغ مخفية وليست «صفراً».
                     r.Total = 0; r.Open = 0;
                     // Total and Open are zeroed as well as flagged, so a caller that ignores
                     // AmountsHidden shows zeros rather than real figures; display code must check
@@ -245,7 +245,7 @@ namespace Pelralin.Core.Services
             return rows;
         }
 
-        // ---------- inventory.md §7: NewDraft ----------
+        // ---------- NewDraft ----------
         public Document NewDraft(string type)
         {
             var dt = DocType.Get(type);
@@ -264,11 +264,11 @@ namespace Pelralin.Core.Services
             var banks = new MasterService(_s).CashBanks();
             if (banks.Count > 0 && (dt.HasPayMode || dt.HasCashBank))
                 d.CashBankId = (banks.Find(x => x.Kind == "C") ?? banks[0]).Id;
-            // A47.3: مركز التكلفة الافتراضي في المسودة الجديدة.
+            // مركز التكلفة الافتراضي في المسودة الجديدة.
             if (dt.Posts && type != "YC" && type != "OB"
                 && type != "OS" && type != "VR")
                 d.CostCenterId = new CostCenterService(_s).DefaultId();
-            // A62(ح-12): صلاحيّة عرض السعر حسب القالب (0 = بلا صلاحيّة).
+            // صلاحيّة عرض السعر حسب القالب (0 = بلا صلاحيّة).
             if (type == "QT")
             {
                 int vd = Pelralin.Core.Services.PrintTemplateService.Default(Db, "QT").ValidityDays;
