@@ -29,7 +29,7 @@ namespace Pelralin.Core.Services
         /// Legacy is deliberately absent from All; it only reaches callers through LegacyProfile
         /// via Get.
         /// </summary>
-        public const string Legacy = "legacy";    // every company before the Phase 2.1 picker
+        public const string Legacy = "legacy";    // every company before the picker
 
         /// <summary>
         /// Order in this list is the order callers get from All, and Get returns the first match by

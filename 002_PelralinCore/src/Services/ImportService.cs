@@ -26,7 +26,7 @@ namespace Pelralin.Core.Services
         public int Valid { get { return Rows.Count - Issues.Where(i => i.IsError).Select(i => i.Row).Distinct().Count(); } }
     }
 
-    /// Spreadsheet imports (formats §16.3): preview validation — nothing written
+    /// Spreadsheet imports: preview validation — nothing written
     /// until you commit, errors per row, and the opening balances land as one opening
     /// document instead of hand entry.
     public sealed class ImportService

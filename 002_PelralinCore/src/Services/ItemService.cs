@@ -279,7 +279,7 @@ namespace Pelralin.Core.Services
 
             return Db.InTransaction(() =>
             {
-                // §28 — never insert by omission: values a role cannot SEE must keep what was there.
+                // never insert by omission: values a role cannot SEE must keep what was there.
                 if (it.Id != 0 && !_s.Can("view.cost"))
                     it.StdCost = Db.ScalarDec("SELECT StdCost FROM Items WHERE Id=?", it.Id);
                 if (it.Id != 0 && !_s.Can("view.levelPrices"))
@@ -384,7 +384,7 @@ namespace Pelralin.Core.Services
         /// </summary>
         private static string Clip(string s, int n) { s = (s ?? "").Trim(); return s.Length <= n ? s : s.Substring(0, n); }
 
-        /// <summary>The setup toggle of §19.</summary>
+        /// <summary>The setup toggle.</summary>
         public static bool AutoBarcode(Db db)
         {
             // The setting defaults to "1", so it is on unless it is stored as exactly "0".
@@ -392,7 +392,7 @@ namespace Pelralin.Core.Services
         }
 
         /// <summary>One-off action — every unit that has no barcode gets an internal EAN‑13. No schema change:
-        ///  the value lives in the existing Barcode column (§19.4).</summary>
+        ///  the value lives in the existing Barcode column.</summary>
         public int AssignMissingBarcodes()
         {
             _s.Demand("items.edit");

@@ -6,7 +6,7 @@ using Pelralin.Core.Infrastructure;
 
 namespace Pelralin.Core.Services
 {
-    /// Durable state of one external-terminal payment (HLD P1-G). Every terminal
+    /// Durable state of one external-terminal payment. Every terminal
     /// interaction is persisted BEFORE the call so a crash/timeout can never lose
     /// track of a customer debit.
     public static class PayState
@@ -74,7 +74,7 @@ namespace Pelralin.Core.Services
         public DateTime CreatedAt;
     }
 
-    /// Cash/POS payment of a sales invoice (HLD P1-G), shaped as a payment gateway:
+    /// Cash/POS payment of a sales invoice, shaped as a payment gateway:
     /// a terminal integration implements ITerminalAdapter and plugs in.
     /// Flow: Begin (one open attempt per document, persisted) → Execute/Recover →
     /// Apply(approved) posts the payment into the clearing cash/bank account.

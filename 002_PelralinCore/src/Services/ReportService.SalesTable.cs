@@ -121,13 +121,13 @@ namespace Pelralin.Core.Services
                 }, pSales.ToArray()).GroupBy(x => x.Doc).ToDictionary(g => g.Key, g => g.ToList());
             var alloc = Db.Query("SELECT x.InvoiceDocId AS I, SUM(x.Amount) AS A FROM Allocations x INNER JOIN Documents d ON d.Id=x.InvoiceDocId" + whereSql + " GROUP BY x.InvoiceDocId",
                 x => new { I = Db.I(x, "I"), A = Db.D(x, "A") }, pSales.ToArray()).ToDictionary(x => x.I, x => x.A);
-            // تفكيك تسوية محفظة العملاء (v3.29): السالب من مسدّد = تحويلٌ خرج منها، والموجب = تحويلُ وارد.
+            // تفكيك تسوية محفظة العملاء: السالب من مسدّد = تحويلٌ خرج منها، والموجب = تحويلُ وارد.
             var adjOut = Db.Query("SELECT n.SourceDocId AS I, n.DocType AS T, SUM(n.Total) AS A FROM Documents n INNER JOIN Documents d ON d.Id=n.SourceDocId" + whereSql + " AND n.Status=? AND n.PayMode=? GROUP BY n.SourceDocId, n.DocType",
                 x => new { I = Db.I(x, "I"), T = Db.S(x, "T"), A = Db.D(x, "A") }, pSales.Concat(new object[] { "P", "R" }).ToArray())
                 .GroupBy(x => x.I).ToDictionary(g => g.Key, g => { var a = new[] { 0m, 0m }; foreach (var v in g) a[v.T == "SD" ? 1 : 0] += v.A; return a; });
             var splits = Db.Query("SELECT x.DocumentId AS I, x.PayMode AS P, x.Id FROM DocPayments x INNER JOIN Documents d ON d.Id=x.DocumentId" + whereSql + " ORDER BY x.DocumentId, x.Id", x => new { I = Db.I(x, "I"), P = Db.S(x, "P") }, pSales.ToArray())
                 .GroupBy(x => x.I).ToDictionary(g => g.Key, g => g.Select(y => y.P).Distinct().ToList());
-            // حالة ZATCA لكل مستند مُرسَل (v3.30.1) — عمودٌ وتفسيرٌ تحت الجدول، على منوال طريقة الدفع:
+            // حالة ZATCA لكل مستند مُرسَل — عمودٌ وتفسيرٌ تحت الجدول، على منوال طريقة الدفع:
             // غير المُرسَل لا أثر له. في بيئةٍ غير الإنتاج يُكتَب ذلك بالنص.
             var zsts = new Dictionary<int, string[]>();
             // Older databases may lack this table; without it the ZATCA columns are never added.
