@@ -40,10 +40,10 @@ namespace Pelralin.Core.Services
             {
                 // On SQL the update lock is held until commit, so a second terminal waits on this
                 // read instead of reading the same LastNo.
-                List<qs<DateTime, int>> rows = db.Query<qs<DateTime, int>>(
+                List<CounterRow<DateTime, int>> rows = db.Query<CounterRow<DateTime, int>>(
                     (db.IsSql ? "SELECT BizDay, LastNo FROM DailyCounters WITH (UPDLOCK, HOLDLOCK) WHERE CounterKey=?"
                               : "SELECT BizDay, LastNo FROM DailyCounters WHERE CounterKey=?"),
-                    delegate(System.Data.IDataRecord r) { return new qs<DateTime, int>(Db.T(r, "BizDay"), Db.I(r, "LastNo")); }, key);
+                    delegate(System.Data.IDataRecord r) { return new CounterRow<DateTime, int>(Db.T(r, "BizDay"), Db.I(r, "LastNo")); }, key);
                 int next;
                 if (rows.Count == 0)
                 {

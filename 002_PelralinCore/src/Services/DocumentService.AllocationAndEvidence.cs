@@ -110,8 +110,8 @@ namespace Pelralin.Core.Services
         /// <summary>The open (unsettled) amount of an invoice, including the return credits issued against it.</summary>
         public decimal OpenAmount(int invoiceId)
         {
-            List<ru<string, string, string, decimal>> h = Db.Query(
-                "SELECT DocType, Status, PayMode, Total FROM Documents WHERE Id=?", (IDataRecord r) => new ru<string, string, string, decimal>(Db.S(r, "DocType"), Db.S(r, "Status"), Db.S(r, "PayMode"), Db.D(r, "Total")), invoiceId);
+            List<DocHeadRow<string, string, string, decimal>> h = Db.Query(
+                "SELECT DocType, Status, PayMode, Total FROM Documents WHERE Id=?", (IDataRecord r) => new DocHeadRow<string, string, string, decimal>(Db.S(r, "DocType"), Db.S(r, "Status"), Db.S(r, "PayMode"), Db.D(r, "Total")), invoiceId);
             // Only posted invoices in pay mode "R" have an open amount. An invoice that is
             // missing, unposted or in another pay mode gives 0.
             if (h.Count == 0 || h[0].S != "P" || h[0].P != "R") return 0m;

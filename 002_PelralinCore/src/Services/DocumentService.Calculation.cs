@@ -225,7 +225,7 @@ namespace Pelralin.Core.Services
             if (d.DocType == "PR" && d.SourceDocId.HasValue)
             {
                 var src = Db.Query(@"SELECT DocType, ImportVat, ImportVatRate, VatNonRecoverable FROM Documents WHERE Id=?"
-                    , r => new qy<string, string, decimal, bool>(Db.S(r, "DocType"), Db.S(r, "ImportVat"), Db.D(r, "ImportVatRate"), Db.B(r, "VatNonRecoverable")), d.SourceDocId.Value);
+                    , r => new ImportSourceRow<string, string, decimal, bool>(Db.S(r, "DocType"), Db.S(r, "ImportVat"), Db.D(r, "ImportVatRate"), Db.B(r, "VatNonRecoverable")), d.SourceDocId.Value);
                 if (src.Count == 1 && src[0].T == "PI") { d.ImportVat = src[0].M; d.ImportVatRate = src[0].R; d.VatNonRecoverable = src[0].NR; }
                 return;
             }
@@ -238,7 +238,7 @@ namespace Pelralin.Core.Services
         {
             if (d.DocType != "PR" || !d.SourceDocId.HasValue || d.ImportVat != "RCM") return;
             var src = Db.Query(@"SELECT SubTotal, ImportVatAmount FROM Documents WHERE Id=?"
-                , r => new qz<decimal, decimal>(Db.D(r, "SubTotal"), Db.D(r, "ImportVatAmount")), d.SourceDocId.Value);
+                , r => new NetVatRow<decimal, decimal>(Db.D(r, "SubTotal"), Db.D(r, "ImportVatAmount")), d.SourceDocId.Value);
             if (src.Count == 0) return;
             // Only posted returns of the same source other than this one are counted, so editing a
             // return does not count it against itself.
@@ -369,7 +369,7 @@ namespace Pelralin.Core.Services
             if (d.ConvertedFromId == null) return;
 
             var src = Db.Query("SELECT DocType, PartyId, Status FROM Documents WHERE Id=?"
-                , r => new ra<string, int?, string>(Db.S(r, "DocType"), Db.NI(r, "PartyId"), Db.S(r, "Status")), d.ConvertedFromId.Value);
+                , r => new ConvertSourceRow<string, int?, string>(Db.S(r, "DocType"), Db.NI(r, "PartyId"), Db.S(r, "Status")), d.ConvertedFromId.Value);
             // Only a non-cancelled QT/SO can become a sales invoice, and only a PO can become a
             // purchase invoice; every other pairing is refused.
             bool ok = src.Count == 1 && src[0].St != "C" && (invoice

@@ -192,7 +192,7 @@ namespace Pelralin.Core.Services
                 // The id list is built from integer ids only, so the IN clause holds nothing but
                 // numbers. Items with no moves in the warehouse show 0.
                 var avails = Db.Query("SELECT ItemId, SUM(QtyIn-QtyOut) AS Q FROM StockMoves WHERE WarehouseId=? AND ItemId IN ("
-                    + ids + ") GROUP BY ItemId", r => new bv<int, decimal>(Db.I(r, "ItemId"), Db.D(r, "Q")), warehouseId.Value);
+                    + ids + ") GROUP BY ItemId", r => new ItemQtyRow<int, decimal>(Db.I(r, "ItemId"), Db.D(r, "Q")), warehouseId.Value);
                 foreach (var m in hits)
                 {
                     var found = avails.Find(z => z.I == m.Id);

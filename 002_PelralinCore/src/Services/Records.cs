@@ -4,30 +4,30 @@ namespace Pelralin.Core.Services
 
     public sealed class Pair<T1, T2> { public T1 K; public T2 A; public Pair(T1 k, T2 a) { K = k; A = a; } }
 
-    public sealed class qs<T1, T2> { public T1 Day; public T2 Last; public qs(T1 day, T2 last) { Day = day; Last = last; } }
+    public sealed class CounterRow<T1, T2> { public T1 Day; public T2 Last; public CounterRow(T1 day, T2 last) { Day = day; Last = last; } }
 
-    public sealed class qz<T1, T2> { public T1 N; public T2 V; public qz(T1 n, T2 v) { N = n; V = v; } }
+    public sealed class NetVatRow<T1, T2> { public T1 N; public T2 V; public NetVatRow(T1 n, T2 v) { N = n; V = v; } }
 
-    public sealed class bv<T1, T2> { public T1 I; public T2 Q; public bv(T1 i, T2 q) { I = i; Q = q; } }
+    public sealed class ItemQtyRow<T1, T2> { public T1 I; public T2 Q; public ItemQtyRow(T1 i, T2 q) { I = i; Q = q; } }
 
-    public sealed class ra<T1, T2, T3> { public T1 T; public T2 P; public T3 St; public ra(T1 t, T2 p, T3 st) { T = t; P = p; St = st; } }
+    public sealed class ConvertSourceRow<T1, T2, T3> { public T1 T; public T2 P; public T3 St; public ConvertSourceRow(T1 t, T2 p, T3 st) { T = t; P = p; St = st; } }
 
-    public sealed class qy<T1, T2, T3, T4>
+    public sealed class ImportSourceRow<T1, T2, T3, T4>
     {
         public T1 T; public T2 M; public T3 R; public T4 NR;
-        public qy(T1 t, T2 m, T3 r, T4 nr) { T = t; M = m; R = r; NR = nr; }
+        public ImportSourceRow(T1 t, T2 m, T3 r, T4 nr) { T = t; M = m; R = r; NR = nr; }
     }
 
-    public sealed class ru<T1, T2, T3, T4>
+    public sealed class DocHeadRow<T1, T2, T3, T4>
     {
         public T1 T; public T2 S; public T3 P; public T4 Total;
-        public ru(T1 t, T2 s, T3 p, T4 total) { T = t; S = s; P = p; Total = total; }
+        public DocHeadRow(T1 t, T2 s, T3 p, T4 total) { T = t; S = s; P = p; Total = total; }
     }
 
-    public sealed class vi<T1, T2, T3, T4>
+    public sealed class AccountMoveRow<T1, T2, T3, T4>
     {
         public T1 A; public T2 N; public T3 D; public T4 C;
-        public vi(T1 a, T2 n, T3 d, T4 c) { A = a; N = n; D = d; C = c; }
+        public AccountMoveRow(T1 a, T2 n, T3 d, T4 c) { A = a; N = n; D = d; C = c; }
     }
 
     public sealed class Rec4<T1, T2, T3, T4>
@@ -36,16 +36,16 @@ namespace Pelralin.Core.Services
         public Rec4(T1 doc, T2 p, T3 cb, T4 a) { Doc = doc; P = p; Cb = cb; A = a; }
     }
 
-    public sealed class wz<T1, T2, T3, T4, T5, T6>
+    public sealed class VatLineRow<T1, T2, T3, T4, T5, T6>
     {
         public T1 T; public T2 K; public T3 Exp; public T4 NR; public T5 N; public T6 V;
-        public wz(T1 t, T2 k, T3 exp, T4 nr, T5 n, T6 v) { T = t; K = k; Exp = exp; NR = nr; N = n; V = v; }
+        public VatLineRow(T1 t, T2 k, T3 exp, T4 nr, T5 n, T6 v) { T = t; K = k; Exp = exp; NR = nr; N = n; V = v; }
     }
 
-    public sealed class xd<T1, T2, T3, T4, T5, T6>
+    public sealed class ItemSalesRow<T1, T2, T3, T4, T5, T6>
     {
         public T1 I; public T2 T; public T3 V; public T4 Q; public T5 N; public T6 C;
-        public xd(T1 i, T2 t, T3 v, T4 q, T5 n, T6 c) { I = i; T = t; V = v; Q = q; N = n; C = c; }
+        public ItemSalesRow(T1 i, T2 t, T3 v, T4 q, T5 n, T6 c) { I = i; T = t; V = v; Q = q; N = n; C = c; }
     }
 
     public sealed class Rec7<T1, T2, T3, T4, T5, T6, T7>

@@ -65,7 +65,7 @@ namespace Pelralin.Core.Services
                 "WHERE j.EntryDate>=? AND j.EntryDate<=? " +
                 "AND j.DocumentId NOT IN (SELECT Id FROM Documents WHERE DocType='YC') " +
                 "AND j.DocumentId NOT IN (SELECT Id FROM Documents WHERE DocType='OB' OR DocType='OS') " +
-                "GROUP BY j.AccountId, a.Nature", x => new vi<int, string, decimal, decimal>(Db.I(x, "A"), Db.S(x, "N"),
+                "GROUP BY j.AccountId, a.Nature", x => new AccountMoveRow<int, string, decimal, decimal>(Db.I(x, "A"), Db.S(x, "N"),
                                                              Db.D(x, "D"), Db.D(x, "C")), from.Date, to.Date);
             // Credit minus debit, so a rise in an asset is negative, i.e. cash absorbed.
             // Receivables debited 500 and credited 200 give -300.

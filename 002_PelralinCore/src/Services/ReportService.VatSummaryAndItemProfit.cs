@@ -26,7 +26,7 @@ namespace Pelralin.Core.Services
             foreach (var va in qA("d.Status=? AND d.CancelDate>=? AND d.CancelDate<=?", new object[] { "C", from.Date, to.Date })) { va.N = -va.N; va.V = -va.V; advs.Add(va); }
             lines.AddRange(advs);
 
-            var rows = lines.Select(x => new wz<string, string, bool, bool, decimal, decimal>(x.T, TaxCat.Valid(x.K) ? x.K : x.R > 0 ? "S" : "Z", x.ZR == "VATEX-SA-32" || x.ZR == "VATEX-SA-33", x.NR, x.N, x.V)).ToList();
+            var rows = lines.Select(x => new VatLineRow<string, string, bool, bool, decimal, decimal>(x.T, TaxCat.Valid(x.K) ? x.K : x.R > 0 ? "S" : "Z", x.ZR == "VATEX-SA-32" || x.ZR == "VATEX-SA-33", x.NR, x.N, x.V)).ToList();
             Func<string, decimal> sign = t => t == "SR" || t == "PR" ? -1m : 1m;
 
             Func<string, string, bool?, decimal[]> cut = (types, cat, nonRec) =>
@@ -130,7 +130,7 @@ namespace Pelralin.Core.Services
             var r = new ReportResult { Title = L.T("rpt.itemProfit"), Subtitle = Range(from, to) };
             r.Col(L.T("col.code"), ColKind.Text, 1).Col(L.T("col.item"), ColKind.Text, 3).Col(L.T("col.qty"), ColKind.Qty, 1).Col(L.T("col.net"), ColKind.Money, 1.1f).Col(L.T("col.cost"), ColKind.Money, 1.1f).Col(L.T("col.profit"), ColKind.Money, 1.1f);
             var rows = Db.Query("SELECT l.ItemId, d.DocType, d.ValueOnly, SUM(l.BaseQty) AS Q, SUM(l.NetAmount) AS N, SUM(l.CostAmount) AS C FROM DocLines l INNER JOIN Documents d ON d.Id=l.DocumentId WHERE d.Status=? AND d.DocType IN ('SI','SR','SD') AND d.IsAdvance=? AND d.DocDate>=? AND d.DocDate<=? GROUP BY l.ItemId, d.DocType, d.ValueOnly",
-                x => new xd<int, string, bool, decimal, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "DocType"), Db.B(x, "ValueOnly"), Db.D(x, "Q"), Db.D(x, "N"), Db.D(x, "C")), "P", false, from.Date, to.Date);
+                x => new ItemSalesRow<int, string, bool, decimal, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "DocType"), Db.B(x, "ValueOnly"), Db.D(x, "Q"), Db.D(x, "N"), Db.D(x, "C")), "P", false, from.Date, to.Date);
             var items = new ItemService(_s).List(false).ToDictionary(i => i.Id);
             decimal tn = 0, tc = 0; bool hasService = false;
             foreach (var g in rows.GroupBy(x => x.I))
