@@ -329,7 +329,7 @@ namespace Pelralin.Core.Services
             return s.Length <= n ? s : s.Substring(0, n);
         }
 
-        void ValidateSales320(Document d)
+        void ValidateSalesFields(Document d)
         {
             bool invoice = d.DocType == "SI";
             bool quote = d.DocType == "QT" || d.DocType == "SO";

@@ -20,7 +20,7 @@ namespace Pelralin.Core.Services
             if (forPosting) new CostCenterService(_s).CheckDocument(d);     // مراكز الكلفة
             else new CostCenterService(_s).CheckExists(d);
             if (d.Lines.Count == 0) throw new BusinessException(L.T("err.emptyDoc"));
-            ValidateSales320(d);
+            ValidateSalesFields(d);
             if (dt.PartyKind != null)
             {
                 // A party is needed on credit sales (R), on types that have no pay mode, and on
