@@ -98,7 +98,7 @@ namespace Pelralin.Core.Services {
             Db.InTransaction(() => {
                 var row = new Row().Set("DocType", t.DocType).Set("NameAr", t.Name).Set("Notes", t.Notes).Set("CashBankId", t.CashBankId);
                 bool isNew = t.Id == 0;
-                if (isNew) { row.Set("CreatedBy", _s.User.Id).Set("CreatedAt", DateTime.Now); t.Id = (int)Db.Insert("DocTemplates", row); }
+                if (isNew) { row.Set("CreatedBy", _s.User.Id).Set("CreatedAt", DateTime.Now); t.Id = Db.Insert("DocTemplates", row); }
                 else {
                     string oldType = Convert.ToString(Db.Scalar("SELECT DocType FROM DocTemplates WHERE Id=?", t.Id));
                     if (oldType == "") throw new BusinessException(L.T("err.tplMissing"));

@@ -187,7 +187,7 @@ namespace Pelralin.Core.Services
                         : NextNumber(d.DocType);
                     r.Set("DocNo", d.DocNo).Set("CreatedAt", DateTime.Now)
                       .Set("CreatedBy", _s.User.Id).Set("CreatedDevice", Db.DeviceName);
-                    d.Id = (int)Db.Insert("Documents", r);
+                    d.Id = Db.Insert("Documents", r);
                     new AuditService(Db).Log(_s.User, "create", "Document", d.Id,
                         d.DocType + " #" + d.DocNo);
                 }

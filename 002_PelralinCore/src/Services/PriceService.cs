@@ -84,8 +84,7 @@ namespace Pelralin.Core.Services
         {
             // The item discount is dropped on offer lines so it does not stack on the offer price;
             // a negative customer percentage counts as zero.
-            decimal pct = Math.Max(offer ? 0 : it.DiscountPct, Math.Max(0, customerPct));
-            return pct;
+            return Math.Max(offer ? 0 : it.DiscountPct, Math.Max(0, customerPct));
         }
     }
 }

@@ -219,8 +219,7 @@ namespace Pelralin.Core.Services
         /// <summary>يفرض الحقول الإلزامية للمستند الضريبي على القالب.</summary>
         public static PrintTemplate ApplyTaxRules(Db db, Domain.Document d, PrintTemplate t)
         {
-            var facts = FiscalPrintFacts.For(db, d, null, t.ShowQr);
-            return ApplyForcedSet(facts, t);
+            return ApplyForcedSet(FiscalPrintFacts.For(db, d, null, t.ShowQr), t);
         }
 
         /// <summary>تطبيق الحقول المفروضة على نسخة من القالب؛ يُعاد القالب كما هو لغير المستند الضريبي.</summary>

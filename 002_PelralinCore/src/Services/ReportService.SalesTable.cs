@@ -357,7 +357,7 @@ namespace Pelralin.Core.Services
             }
             // سطر الإجماليات: مجموع الأعمدة الجمعية للمستندات المحسوبة وحدها.
             var totals = new object[ni];
-            for (int i = 0; i < ni; i++) if (res.Columns[i].Additive == true) totals[i] = any[i] ? (object)sums[i] : (object)(decimal)0;
+            for (int i = 0; i < ni; i++) if (res.Columns[i].Additive == true) totals[i] = any[i] ? (object)sums[i] : (object)0m;
             totals[res.ColIndex("party")] = L.T("lbl.totalPosted");
             res.Totals = totals;
             decimal grossN = sums[res.ColIndex("net")], grossV = sums[res.ColIndex("vat")];

@@ -97,7 +97,7 @@ namespace Pelralin.Core.Services
                 // The check for an existing open shift runs inside the transaction, after the
                 // lock, not before it.
                 if (Current() != null) throw new BusinessException(L.T("err.shiftAlreadyOpen"));
-                var id = (int)Db.Insert("CashierShifts", new Row()
+                var id = Db.Insert("CashierShifts", new Row()
                     .Set("UserId", _s.User.Id).Set("UserName", _s.User.UserName)
                     .Set("Device", Db.DeviceName ?? "").Set("CashBankId", cashBankId)
                     .Set("OpenedAt", ToSecond(DateTime.Now)).Set("OpeningCash", Money.R2(openingCash))
@@ -310,7 +310,7 @@ namespace Pelralin.Core.Services
             var parentAcc = accounts.Get(parent);
             // The new code is taken as the next free 3-digit child code under that parent.
             string code = accounts.NextChildCode(parentAcc.Id, 3);
-            return (int)Db.Insert("Accounts", new Row().Set("Code", code)
+            return Db.Insert("Accounts", new Row().Set("Code", code)
                 .Set("NameAr", "فروقات الصندوق (عجز وزيادة الورديات)").Set("NameEn", "Cash shortage / overage")
                 .Set("ParentId", parentAcc.Id).Set("AccLevel", parentAcc.Level + 1).Set("IsGroup", false)
                 .Set("Nature", "X").Set("SystemKey", "CASH_DIFF").Set("IsActive", true).Set("Notes", ""));
