@@ -264,7 +264,7 @@ namespace Pelralin.Core.Services
             var info = Verify(backupFile);
             // Backups whose schema is newer than 36 are refused, since this build cannot migrate
             // them down.
-            if (info.Manifest.SchemaVersion > 36)
+            if (info.Manifest.SchemaVersion > Schema.CurrentVersion)
                 throw new BusinessException(Localization.L.T("err.restoreSchema"));
             Directory.CreateDirectory(companiesDir);
             string baseCode = info.Manifest.CompanyCode ?? "C";
@@ -299,7 +299,7 @@ namespace Pelralin.Core.Services
             if (IsSqlCompany(companyFile))
                 return SqlBackup.RestoreReplace(backupFile, companyFile, safetyDir, userName, AppVersion);
             var info = Verify(backupFile);
-            if (info.Manifest.SchemaVersion > 36) throw new BusinessException(Localization.L.T("err.restoreSchema"));
+            if (info.Manifest.SchemaVersion > Schema.CurrentVersion) throw new BusinessException(Localization.L.T("err.restoreSchema"));
             bool kind;
             // The archive flag of the current company is read before the file is replaced, so it
             // can be put back afterwards.

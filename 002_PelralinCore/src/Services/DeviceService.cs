@@ -135,7 +135,7 @@ namespace Pelralin.Core.Services
                 using (var all = root.OpenSubKey(@"SuperSocketNetLib\Tcp\IPAll"))
                     return Convert.ToInt32(root.GetValue("LoginMode", 1)) == 2
                         && tcp != null && Convert.ToInt32(tcp.GetValue("Enabled", 0)) == 1
-                        && all != null && Convert.ToString(all.GetValue("TcpPort", "")) == 14330.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        && all != null && Convert.ToString(all.GetValue("TcpPort", "")) == MultiDevice.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             catch { return false; }
         }
@@ -209,7 +209,7 @@ namespace Pelralin.Core.Services
 
                 using (RegistryKey ip = root.CreateSubKey(@"SuperSocketNetLib\Tcp\IPAll"))
                 {
-                    string port = 14330.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string port = MultiDevice.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     // A non-empty TcpDynamicPorts would make the instance pick a dynamic port as
                     // well, so it is cleared along with the fixed port being set.
                     if (Convert.ToString(ip.GetValue("TcpPort", "")) != port || Convert.ToString(ip.GetValue("TcpDynamicPorts", "")) != "")
@@ -226,7 +226,7 @@ namespace Pelralin.Core.Services
             Run("netsh.exe", "advfirewall firewall delete rule name=\"Mehwar SQL (LAN)\"");
             // The rule is deleted and re-added on every call, whether or not anything else
             // changed, so its scope is always the local subnet.
-            int rule = Run("netsh.exe", "advfirewall firewall add rule name=\"Mehwar SQL (LAN)\" dir=in action=allow protocol=TCP localport=" + 14330 + " remoteip=localsubnet profile=any");
+            int rule = Run("netsh.exe", "advfirewall firewall add rule name=\"Mehwar SQL (LAN)\" dir=in action=allow protocol=TCP localport=" + MultiDevice.Port + " remoteip=localsubnet profile=any");
             say("firewall rule (local subnet only, all profiles): exit " + rule);
 
             // sa goes off after the restart, once the instance answers again.

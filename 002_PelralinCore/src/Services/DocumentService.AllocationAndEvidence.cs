@@ -460,7 +460,7 @@ namespace Pelralin.Core.Services
         public static string EvidenceWarning(Document d)
         {
             if (d.DocType != DocTypes.PI || d.EvidenceKind != "S" || !RecoverableVat(d)) return null;
-            if (d.InvoiceTotal < 1000m) return null;
+            if (d.InvoiceTotal < SimplifiedB2bLimit) return null;
             return L.T("warn.a49.simplified1000", Money.F(d.InvoiceTotal));
         }
 

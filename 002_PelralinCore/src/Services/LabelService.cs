@@ -184,8 +184,8 @@ namespace Pelralin.Core.Services
                 ld.UnitName = u != null && units.ContainsKey(u.UnitId) ? units[u.UnitId].NameAr : "";
                 ld.Barcode = u == null ? "" : (u.Barcode ?? "");
                 decimal unitPrice = u == null ? t.PriceType == "Min" && it.MinSalePrice > 0 ? it.MinSalePrice : it.SalePrice : PriceService.SalePrice(it, u, t.PriceType);
-                ld.Price = t.PriceIncludesVat ? Math.Round(unitPrice * (1 + it.VatRate / 100m), 2, MidpointRounding.AwayFromZero)
-                    : Math.Round(unitPrice, 2, MidpointRounding.AwayFromZero);
+                ld.Price = t.PriceIncludesVat ? Math.Round(unitPrice * (1 + it.VatRate / 100m), Money.MoneyDp, MidpointRounding.AwayFromZero)
+                    : Math.Round(unitPrice, Money.MoneyDp, MidpointRounding.AwayFromZero);
                 ld.PriceText = Money.F(ld.Price) + " " + (string.IsNullOrEmpty(c.CurrencyAr) || c.CurrencyEn == "SAR" ? "ر.س" : c.CurrencyAr);
                 ld.VatNote = it.VatRate == 0 ? L.T("lbl.vatExempt") : (t.PriceIncludesVat ? L.T("lbl.priceIncVat") : L.T("lbl.priceExVat"));
                 if (string.IsNullOrWhiteSpace(ld.Barcode))

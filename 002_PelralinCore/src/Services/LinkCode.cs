@@ -23,7 +23,7 @@ namespace Pelralin.Core.Services
         /// Default port used when a LinkInfo is built in code; Decode always replaces it with the
         /// port from the code.
         /// </summary>
-        public int Port = 14330;
+        public int Port = MultiDevice.Port;
         public string Database;              // the exact DB on the server
         public string CompanyCode;
         public string CompanyName;

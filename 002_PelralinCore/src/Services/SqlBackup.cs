@@ -261,7 +261,7 @@ namespace Pelralin.Core.Services
             var m = ReadManifest(file);
             // Schema versions above 36 come from a newer program, and this build could not migrate
             // them.
-            if (m.SchemaVersion > 36) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج. حدّث البرنامج أولاً.");
+            if (m.SchemaVersion > Schema.CurrentVersion) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج. حدّث البرنامج أولاً.");
             LicenseGate.RequireCompany(m.CompanyName, m.LegalId);
             var bak = ExtractBak(file);
             try
@@ -310,7 +310,7 @@ namespace Pelralin.Core.Services
         public static string RestoreReplace(string file, string pointerFile, string safetyDir, string userName, string appVersion)
         {
             var m = ReadManifest(file);
-            if (m.SchemaVersion > 36) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج. حدّث البرنامج أولاً.");
+            if (m.SchemaVersion > Schema.CurrentVersion) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج. حدّث البرنامج أولاً.");
             LicenseGate.RequireCompany(m.CompanyName, m.LegalId);
             // A demo-only licence may not restore over a real company.
             bool isFork;
@@ -349,7 +349,7 @@ namespace Pelralin.Core.Services
                 {
                     var k = CompanyService.Load(ds);
                     LicenseGate.RequireCompany(k.NameAr, k.LegalId);
-                    if (Schema.GetVersion(ds) > 36) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج.");
+                    if (Schema.GetVersion(ds) > Schema.CurrentVersion) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج.");
                     foreach (var tr in EditionModules.EditionRegistry.SchemaTracks)
                         if (Schema.TrackVersion(ds, tr.Key) > tr.Latest) throw new BusinessException("النسخة الاحتياطية من إصدار أحدث من البرنامج (" + tr.Key + ").");
                 }

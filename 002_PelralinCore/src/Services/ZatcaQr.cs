@@ -58,7 +58,7 @@ namespace Pelralin.Core.Services
         {
             // Rounding is the precision test. 10.005 fails, while 10.5 passes and is written as
             // 10.50.
-            if (Math.Round(v, 2) != v)
+            if (Math.Round(v, Money.MoneyDp) != v)
                 throw new BusinessException(L.T("err.qrAmountPrecision", v.ToString(CultureInfo.InvariantCulture)));
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
@@ -103,7 +103,7 @@ namespace Pelralin.Core.Services
                 p.Add(L.T("err.qrNegative"));
             if (f.VatTotal > f.TotalWithVat)
                 p.Add(L.T("err.qrVatAboveTotal"));
-            if (Math.Round(f.TotalWithVat, 2) != f.TotalWithVat || Math.Round(f.VatTotal, 2) != f.VatTotal)
+            if (Math.Round(f.TotalWithVat, Money.MoneyDp) != f.TotalWithVat || Math.Round(f.VatTotal, Money.MoneyDp) != f.VatTotal)
                 p.Add(L.T("err.qrAmountPrecision",
                     f.TotalWithVat.ToString(CultureInfo.InvariantCulture) + " / " + f.VatTotal.ToString(CultureInfo.InvariantCulture)));
             return p;
