@@ -8,8 +8,8 @@ using Pelralin.Core.Services;
 using Pelralin.Core.Printing;
 using Pelralin.Core.EditionModules;
 namespace Pelralin.Core.Printing {
-/// <summary>3.29.2 - keys of the gallery's print designs.</summary>
-public static class PrintGallery3292 {
+/// <summary>Keys of the gallery's print designs.</summary>
+public static class PrintGalleryKeys {
     /// <summary>
     /// Every key a gallery print design can be looked up by; OwnLayouts must stay a subset of this
     /// list, so a key added there is added here too.
