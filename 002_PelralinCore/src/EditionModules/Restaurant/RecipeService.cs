@@ -165,23 +165,23 @@ namespace Pelralin.Core.EditionModules.Restaurant
             ActivityService.Require(Db, "recipes");
             ReportResult r = new ReportResult { Title = L.T("rpt.ingredientMovement"), Subtitle = L.T("lbl.from") + " " + Money.Dt(from) + "  " + L.T("lbl.to") + " " + Money.Dt(to), Landscape = true };
             r.Col(L.T("col.code"), ColKind.Text, .8f).Col(L.T("col.item"), ColKind.Text, 2.2f).Col(L.T("col.opening"), ColKind.Qty, 1f).Col(L.T("col.received"), ColKind.Qty, 1f).Col(L.T("col.usedRecipes"), ColKind.Qty, 1f).Col(L.T("col.waste"), ColKind.Qty, 1f).Col(L.T("col.countDiff"), ColKind.Qty, 1f).Col(L.T("col.closing"), ColKind.Qty, 1f);
-            List<cv<int, string, string>> comps = Db.Query<cv<int, string, string>>(
+            List<ComponentRow<int, string, string>> comps = Db.Query<ComponentRow<int, string, string>>(
                 "SELECT DISTINCT i.Id, i.Code, i.NameAr, i.NameEn FROM Recipes r INNER JOIN Items i ON i.Id=r.ComponentId",
-                delegate(System.Data.IDataRecord x) { return new cv<int, string, string>(Db.I(x, "Id"), Db.S(x, "Code"), L.Arabic || Db.S(x, "NameEn") == "" ? Db.S(x, "NameAr") : Db.S(x, "NameEn")); });
+                delegate(System.Data.IDataRecord x) { return new ComponentRow<int, string, string>(Db.I(x, "Id"), Db.S(x, "Code"), L.Arabic || Db.S(x, "NameEn") == "" ? Db.S(x, "NameAr") : Db.S(x, "NameEn")); });
             // حركات المكوّنات في الفترة، مجمّعة بنوع المستند ووضع القيد:
             // (صنف، نوع)، (هل المستند لطبق غير المكوّن = جزء وصفة)، (وارد، منصرف)
-            List<cz<int, string, bool, decimal, decimal>> moves = Db.Query<cz<int, string, bool, decimal, decimal>>(
+            List<StockMoveRow<int, string, bool, decimal, decimal>> moves = Db.Query<StockMoveRow<int, string, bool, decimal, decimal>>(
                 "SELECT m.ItemId, d.DocType, IIF(l.ItemId<>m.ItemId, 1, 0) AS Rec, SUM(m.QtyIn) AS QI, SUM(m.QtyOut) AS QO FROM (StockMoves m INNER JOIN Documents d ON d.Id=m.DocumentId) LEFT JOIN DocLines l ON l.Id=m.LineId " +
                 "WHERE m.MoveDate>=? AND m.MoveDate<=? GROUP BY m.ItemId, d.DocType, IIF(l.ItemId<>m.ItemId, 1, 0)",
-                delegate(System.Data.IDataRecord x) { return new cz<int, string, bool, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "DocType"), Db.I(x, "Rec") == 1, Db.D(x, "QI"), Db.D(x, "QO")); }, from.Date, to.Date);
-            foreach (var g in comps.OrderBy(delegate(cv<int, string, string> x) { return x.Code; }))
+                delegate(System.Data.IDataRecord x) { return new StockMoveRow<int, string, bool, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "DocType"), Db.I(x, "Rec") == 1, Db.D(x, "QI"), Db.D(x, "QO")); }, from.Date, to.Date);
+            foreach (var g in comps.OrderBy(delegate(ComponentRow<int, string, string> x) { return x.Code; }))
             {
                 // Opening balance is the net of every move strictly before the start date; with no
                 // earlier moves SUM yields nothing, which ScalarDec reads back as the starting
                 // figure.
                 decimal open = Db.ScalarDec("SELECT SUM(QtyIn-QtyOut) FROM StockMoves WHERE ItemId=? AND MoveDate<?", g.Id, from.Date);
                 decimal rec = 0, used = 0, waste = 0, diff = 0;
-                foreach (var m in moves.Where(delegate(cz<int, string, bool, decimal, decimal> x) { return x.Item == g.Id; }))
+                foreach (var m in moves.Where(delegate(StockMoveRow<int, string, bool, decimal, decimal> x) { return x.Item == g.Id; }))
                 {
                     decimal net = m.In - m.Out;
                     // A sale or sales return whose line is for another item is a recipe draw: its
@@ -212,21 +212,21 @@ namespace Pelralin.Core.EditionModules.Restaurant
             r.Col(L.T("col.code"), ColKind.Text, .8f).Col(L.T("col.item"), ColKind.Text, 2.4f).Col(L.T("col.qty"), ColKind.Qty, 1f);
             if (cost) r.Col(L.T("col.cost"), ColKind.Money, 1f);
             // الاستهلاك = صافي قيود بيع السطور حارجة المكوّنات (منصرف − مرتجع)
-            List<dc<int, string, string, decimal, decimal>> rows = Db.Query<dc<int, string, string, decimal, decimal>>(
+            List<ConsumptionRow<int, string, string, decimal, decimal>> rows = Db.Query<ConsumptionRow<int, string, string, decimal, decimal>>(
                 "SELECT m.ItemId, i.Code, i.NameAr, i.NameEn, SUM(m.QtyOut-m.QtyIn) AS Q, SUM(IIF(m.QtyOut>0,m.CostAmount,-m.CostAmount)) AS C " +
                 "FROM ((StockMoves m INNER JOIN DocLines l ON l.Id=m.LineId) INNER JOIN Documents d ON d.Id=m.DocumentId) INNER JOIN Items i ON i.Id=m.ItemId " +
                 "WHERE (d.DocType='SI' OR d.DocType='SR') AND l.ItemId<>m.ItemId AND m.MoveDate>=? AND m.MoveDate<=? GROUP BY m.ItemId, i.Code, i.NameAr, i.NameEn ORDER BY i.Code",
-                delegate(System.Data.IDataRecord x) { return new dc<int, string, string, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "Code"), L.Arabic || Db.S(x, "NameEn") == "" ? Db.S(x, "NameAr") : Db.S(x, "NameEn"), Db.D(x, "Q"), Db.D(x, "C")); }, from.Date, to.Date);
+                delegate(System.Data.IDataRecord x) { return new ConsumptionRow<int, string, string, decimal, decimal>(Db.I(x, "ItemId"), Db.S(x, "Code"), L.Arabic || Db.S(x, "NameEn") == "" ? Db.S(x, "NameAr") : Db.S(x, "NameEn"), Db.D(x, "Q"), Db.D(x, "C")); }, from.Date, to.Date);
             // Rows netting to zero in both quantity and cost are hidden, but the total still sums
             // all rows.
-            foreach (var g in rows.Where(delegate(dc<int, string, string, decimal, decimal> x) { return x.Q != 0 || x.C != 0; }))
+            foreach (var g in rows.Where(delegate(ConsumptionRow<int, string, string, decimal, decimal> x) { return x.Q != 0 || x.C != 0; }))
             {
                 if (cost) r.Add(RowLink.ToItem(g.Id), g.Code, g.N, g.Q, g.C);
                 else r.Add(RowLink.ToItem(g.Id), g.Code, g.N, g.Q);
             }
             // The total is placed under the cost column, the fourth one, and exists only when cost
             // is shown.
-            if (cost) r.Totals = new object[] { L.T("lbl.total"), null, null, rows.Sum(delegate(dc<int, string, string, decimal, decimal> x) { return x.C; }) };
+            if (cost) r.Totals = new object[] { L.T("lbl.total"), null, null, rows.Sum(delegate(ConsumptionRow<int, string, string, decimal, decimal> x) { return x.C; }) };
             return r;
         }
     }

@@ -12,7 +12,7 @@ namespace Pelralin.Core.EditionModules.Restaurant
 {
     public sealed class RestaurantModule : EditionModule
     {
-        private static readonly Func<System.Data.IDataRecord, dk<string, string>> keyNameRow = rd => new dk<string, string>(Db.S(rd, "K"), Db.S(rd, "N"));
+        private static readonly Func<System.Data.IDataRecord, KeyNameRow<string, string>> keyNameRow = rd => new KeyNameRow<string, string>(Db.S(rd, "K"), Db.S(rd, "N"));
         public override string EditionId { get { return "restaurant"; } }
         public override string Version { get { return "1.2.1"; } }
         public override string RequiredCore { get { return "3.7.3"; } }
@@ -77,7 +77,7 @@ namespace Pelralin.Core.EditionModules.Restaurant
             // trip fills up to three labels; any key other than T or W is taken as the driver. A
             // branch is added only when its id has a value, and ids are written in invariant
             // culture because they are spliced into the SQL text.
-            foreach (dk<string, string> p in db.Query<dk<string, string>>(string.Join(" UNION ALL ", parts.ToArray()), keyNameRow))
+            foreach (KeyNameRow<string, string> p in db.Query<KeyNameRow<string, string>>(string.Join(" UNION ALL ", parts.ToArray()), keyNameRow))
                 bag[p.K == "T" ? "Rest.Table" : (p.K == "W" ? "Rest.Waiter" : "Rest.Driver")] = p.N;
         }
 
