@@ -75,8 +75,8 @@ namespace Pelralin.Core.Domain
         public string Category = "";  // تصنيف العميل
         public int? SalesRepId;         // كود مندوب المبيعات المسؤول عن العميل
         public string SalesRep = "";    // اسم المندوب
-        public string PartyType = "";   // lead/prospect/customer/potential_customer (v3.28.0)
-        public string PriceBasis = "Sale"; // Sale | Cost (v3.28.0)
+        public string PartyType = "";   // lead/prospect/customer/potential_customer
+        public string PriceBasis = "Sale"; // Sale | Cost
         public string Website = "";     // موقع العميل الإلكتروني
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Pelralin.Core.Domain
         public string Origin = "";
         public string Warranty = "";
         public string Notes;
-        // v2.2.0 — les promotions et les remises : الخصم a l'article et l'offre a quantite
+        // les promotions et les remises : الخصم a l'article et l'offre a quantite
         public decimal DiscountPct;   // الخصم (%) appliqué au prix de l'article
         public decimal OfferQty;      // العرض / Offre : le client recoit cette quantité offerte...
         public decimal OfferPrice;    // ...au prix de l'offre

@@ -46,7 +46,7 @@ namespace Pelralin.Core.Domain
         public decimal UnitCost;
         public decimal CostAmount;
         public string TaxCategory;                   // per-line method (S/Z/E/O)
-        public bool VatNonRecoverable;               // ATTACHED expense (v3.28.0)
+        public bool VatNonRecoverable;               // ATTACHED expense
         public decimal? VatBase;  // amount the VAT is charged on.
         public int? VatBox;       // VAT return box override.
         public string PriceEntry;
@@ -100,7 +100,7 @@ namespace Pelralin.Core.Domain
         public string ChequeState;
         public System.DateTime? ChequeDue;
         public int? ChequeSettleDocId;
-        // v3.28.0 — Imported value vs landed cost, and import VAT.
+        // Imported value vs landed cost, and import VAT.
         public decimal LandedCost;              // portion payable to the FORWARDER
         public int? LandedAccountId;            // and WHICH account it is credited to
         public string CustomsDeclNo;

@@ -11,7 +11,7 @@ namespace Pelralin.Core.Domain
         public BusinessException(string message) : base(message) { }
     }
 
-    // v3.28.0 — Supplier paper evidence kinds.
+    // Supplier paper evidence kinds.
     public static class EvidenceKinds
     {
         public const string Tax = "T";         // invoice on the supplier's own letterhead
@@ -57,7 +57,7 @@ namespace Pelralin.Core.Domain
         public PermissionDeniedException(string message) : base(message) { }
     }
 
-    /// <summary>v3.28.0 — the permission denial that means the password must be changed.</summary>
+    /// <summary>The permission denial that means the password must be changed.</summary>
     public sealed class PasswordChangeRequiredException : PermissionDeniedException
     {
         /// <summary>

@@ -88,7 +88,7 @@ namespace Pelralin.Core.Domain
         public static bool IsCheque(string k) { return k == ChequesIn || k == ChequesOut; }
     }
 
-    /// <summary>The import treatment of a cost or an import line (v3.28.0).</summary>
+    /// <summary>The import treatment of a cost or an import line.</summary>
     public static class ImportVatMode
     {
         public const string None = "";          // ordinary purchase
@@ -169,7 +169,7 @@ namespace Pelralin.Core.Domain
             new DocType { Code="JV", NameAr="سند قيد",        NameEn="Journal voucher",      OrigTyp=23, Lines=LineKind.Accounts, Posts=true, Group="vouchers" },
             new DocType { Code="OB", NameAr="قيد الأرصدة الافتتاحية", NameEn="Opening balances entry", OrigTyp=0, Lines=LineKind.Accounts, Posts=true, Group="vouchers" },
             new DocType { Code="YC", NameAr="قيد إقفال السنة المالية", NameEn="Year-end closing entry", OrigTyp=0, Lines=LineKind.Accounts, Posts=true, Group="system" },
-            // v3.28.0 — VAT settlement against the tax authority.
+            // VAT settlement against the tax authority.
             new DocType { Code="VR", NameAr="تسوية إقرار ضريبي", NameEn="VAT return settlement", OrigTyp=0, Lines=LineKind.Accounts, Posts=true, Group="system" },
         };
 
