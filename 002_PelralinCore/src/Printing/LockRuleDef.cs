@@ -12,7 +12,7 @@ using Pelralin.Core.Services;
 using Pelralin.Core.Printing;
 using Pelralin.Core.EditionModules;
 namespace Pelralin.Core.Printing {
-/// <summary>3.31.1 dependency rule: a register, the groups of bindings it needs, the condition
+/// <summary>Dependency rule: a register, the groups of bindings it needs, the condition
 /// under which it applies and its captions. Bindings lists every binding of every group.</summary>
 public sealed class LockRuleDef {
     /// <summary>

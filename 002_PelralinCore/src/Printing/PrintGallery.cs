@@ -9,7 +9,7 @@ namespace Pelralin.Core.Printing
 {
     /// <summary>
     /// معرض القوالب الجاهزة: فواتير ومستندات محاسبية وإيصالات حرارية والتقارير وكشف الحساب،
-    /// مع الترويسة ثنائية اللغة في كل منها (#199).
+    /// مع الترويسة ثنائية اللغة في كل منها.
     ///
     /// القواعد المشتركة: لا QR في المستندات الداخلية وعروض الأسعار؛ أعمدة التكلفة في
     /// المستند المخزني مخفية افتراضيًا.
@@ -19,7 +19,7 @@ namespace Pelralin.Core.Printing
         // لون الشريط/الزاوية الافتراضي لقوالب المعرض
         private const string Band1 = "#1F4E79";
 
-        // ===================== تحديث القوالب المنشورة (#253، #254) =====================
+        // ===================== تحديث القوالب المنشورة =====================
         // القالب المستنسخ من المعرض يحمل SystemKey وSystemRevision؛ يُعرض التحديث حين تصدر
         // نسخة معرض أحدث لم يتجاوزها المستخدم.
 
@@ -173,7 +173,7 @@ namespace Pelralin.Core.Printing
             return new TplStyle { Border = 3, Size = size, Fill = fill };
         }
 
-        // ------------------- كتل الترويسة والملخص (#254) -------------------
+        // ------------------- كتل الترويسة والملخص -------------------
 
         private static void SellerRows(TplElement s, bool big)
         {
@@ -187,7 +187,7 @@ namespace Pelralin.Core.Printing
             Row(s, "Company.Phone", "الهاتف", "Phone", false, 0);
         }
 
-        // بيانات الإشعار: الفاتورة الأصلية وتاريخها وسبب الإشعار (#199)
+        // بيانات الإشعار: الفاتورة الأصلية وتاريخها وسبب الإشعار
         private static void NoteRows(TplElement e)
         {
             // Credit and debit note fields. Templates that hide them for plain invoices put them
@@ -236,7 +236,7 @@ namespace Pelralin.Core.Printing
             return e;
         }
 
-        // ------------------- القوالب المشتقة (#253) -------------------
+        // ------------------- القوالب المشتقة -------------------
 
         private static Tpl A406()  // عرض سعر / طلبية
         {
@@ -380,7 +380,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A401()  // فاتورة ضريبية A4 (#253/#259) — ترويسة يمين، QR يسار
+        private static Tpl A401()  // فاتورة ضريبية A4 — ترويسة يمين، QR يسار
         {
             // Page defaults from New: invoice kinds, sales document types and 100 margins on every
             // side.
@@ -438,7 +438,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A402()  // فاتورة ضريبية A4 (#199) بترتيب النموذج الإيضاحي للفاتورة الضريبية
+        private static Tpl A402()  // فاتورة ضريبية A4 بترتيب النموذج الإيضاحي للفاتورة الضريبية
         {
             // Unlike A401 the title and the document info sit beside the QR at x 390, and the
             // seller moves into a framed box lower down.
@@ -502,7 +502,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A409()  // تجزئة كبرى ثنائي اللغة (#199)
+        private static Tpl A409()  // تجزئة كبرى ثنائي اللغة
         {
             var t = New("A4", "ArEn", roll: false);
             // A smaller base size leaves room for the denser retail table.
@@ -677,7 +677,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl T8002()  // كاشير بالشعار والعنوان — ترتيب النموذج الإيضاحي (#199)
+        private static Tpl T8002()  // كاشير بالشعار والعنوان — ترتيب النموذج الإيضاحي
         {
             var t = New("Roll80", "Ar", roll: true);
             ThermalHead(t, logo: true, addressBig: true);
@@ -709,7 +709,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl T8008()  // تجزئة حراري ثنائي اللغة — نسخة حرارية من «تجزئة كبرى» (#199)
+        private static Tpl T8008()  // تجزئة حراري ثنائي اللغة — نسخة حرارية من «تجزئة كبرى»
         {
             var t = New("Roll80", "ArEn", roll: true);
             // Header band 640 to fit the extra barcode and the bilingual title.
@@ -774,7 +774,7 @@ namespace Pelralin.Core.Printing
             return new TplStyle { Color = "#FFFFFF", Fill = Band1, Size = size, Bold = bold, Align = "Start" };
         }
 
-        private static Tpl A403()  // عصري بشريط (#253)
+        private static Tpl A403()  // عصري بشريط
         {
             var t = New("A4", "ArEn", roll: false);
             Band(t, "rh", "ReportHeader", 760);
@@ -854,7 +854,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A404()  // مختصر كثير البنود (#253)
+        private static Tpl A404()  // مختصر كثير البنود
         {
             var t = New("A4", "Ar", roll: false);
             // Small text and 80 margins fit more lines per page.
@@ -921,7 +921,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A405()  // ورق مطبوع الترويسة (#253)
+        private static Tpl A405()  // ورق مطبوع الترويسة
         {
             var t = New("A4", "Ar", roll: false);
             // Margins here are tenths of a millimetre, per the existing notes: 450 = 45 mm and 250
@@ -984,7 +984,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A410(bool quote)  // عصري بزاوية لونية — المستندات والطلبيات (#253)
+        private static Tpl A410(bool quote)  // عصري بزاوية لونية — المستندات والطلبيات
         {
             // Quote mode uses the quote family with no invoice kinds; invoice mode uses the sales
             // invoice defaults.
@@ -1108,7 +1108,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl T8003()  // كاشير مختصر (#253)
+        private static Tpl T8003()  // كاشير مختصر
         {
             var t = New("Roll80", "Ar", roll: true);
             // No logo, to save paper.
@@ -1151,7 +1151,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl T8004()  // كاشير بضريبة كل بند (#253)
+        private static Tpl T8004()  // كاشير بضريبة كل بند
         {
             var t = New("Roll80", "Ar", roll: true);
             ThermalHead(t, logo: true, addressBig: false);
@@ -1192,7 +1192,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl T5805()  // إيصال 58 مم (#253)
+        private static Tpl T5805()  // إيصال 58 مم
         {
             var t = New("Roll58", "Ar", roll: true);
             // 58 mm roll: with 50 side margins the usable width is the 480 that every element here
@@ -1240,7 +1240,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl Voucher(string paper)  // سند قبض / صرف (#253): A5 بالعرض أو A4
+        private static Tpl Voucher(string paper)  // سند قبض / صرف: A5 بالعرض أو A4
         {
             // The voucher family has no invoice kinds. Paper and language are set after creation
             // because NewNf always starts with A4 and ArEn.
@@ -1312,7 +1312,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl A411()  // قيد يومية (#253)
+        private static Tpl A411()  // قيد يومية
         {
             var t = NewNf("Journal");
             t.Language = "Ar";
@@ -1361,7 +1361,7 @@ namespace Pelralin.Core.Printing
         /// The cost columns and the cost total are hidden by default; the gallery entry says they
         /// appear only for users with the cost permission.
         /// </summary>
-        private static Tpl A412()  // مستند مخزني (#253): أعمدة التكلفة مخفية افتراضيًا
+        private static Tpl A412()  // مستند مخزني: أعمدة التكلفة مخفية افتراضيًا
         {
             var t = NewNf("StockDoc");
             t.Language = "Ar";
@@ -1426,7 +1426,7 @@ namespace Pelralin.Core.Printing
         {
             return Stamps(Look(A407(), "#1F5F8B", "Arial", 3, "#EAF1F7", "#F2F6FA"), "الختم", "توقيع المدير", 240);
         }
-        // سند قبض/صرف A5 (#253): إطارات سميكة وخط كلاسيكي
+        // سند قبض/صرف A5: إطارات سميكة وخط كلاسيكي
         private static Tpl A523V()
         {
             // Border 6 thickens every framed non-table block. A null stripe leaves the table
@@ -1439,7 +1439,7 @@ namespace Pelralin.Core.Printing
             return Stamps(Look(A412(), "#334155", "Arial", 5, "#EEF2F6", "#F4F6F9"), "ختم المستودع", "توقيع المستلم", 220);
         }
 
-        // ------------------- قوالب الإطارات والعائلات الجديدة (#253) -------------------
+        // ------------------- قوالب الإطارات والعائلات الجديدة -------------------
 
         // إطار تقارير مشترك: الورق والخط ونوع المستند؛ الورق الحراري بهوامش أضيق
         private static Tpl NewFrame(string family, string paper, bool landscape)
@@ -1470,7 +1470,7 @@ namespace Pelralin.Core.Printing
             return tb;
         }
 
-        // خط فاصل ثم «طُبع بواسطة … في …» و«صفحة n من m» (#253)
+        // خط فاصل ثم «طُبع بواسطة … في …» و«صفحة n من m»
         private static void PrintedFooter(Tpl t, string band, int w)
         {
             var sep = El(t, band, "Line", "", 0, 0, w, 0);
@@ -1486,7 +1486,7 @@ namespace Pelralin.Core.Printing
             page.Style.Align = "End"; page.Style.Size = 75; page.Style.Color = "#444444";
         }
 
-        private static Tpl R01()  // تقرير طولي A4 قياسي (#253)
+        private static Tpl R01()  // تقرير طولي A4 قياسي
         {
             var t = NewFrame("ReportFrame", "A4", false);
             Band(t, "ph", "PageHeader", 230);
@@ -1514,7 +1514,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl R02()  // تقرير عرضي A4 (#253)
+        private static Tpl R02()  // تقرير عرضي A4
         {
             // Landscape swaps the width, so the layout uses 2770 instead of 1900.
             var t = NewFrame("ReportFrame", "A4", landscape: true);
@@ -1543,7 +1543,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl R03()  // تقرير مختصر بلا شعار (#253)
+        private static Tpl R03()  // تقرير مختصر بلا شعار
         {
             var t = NewFrame("ReportFrame", "A4", false);
             t.MarginT = 80; t.MarginB = 80;
@@ -1568,7 +1568,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl RT80()  // تقرير حراري 80 مم — تقارير الكاشير (#253)
+        private static Tpl RT80()  // تقرير حراري 80 مم — تقارير الكاشير
         {
             var t = NewFrame("ReportFrame", "Roll80", false);
             Band(t, "rh", "ReportHeader", 260);
@@ -1598,7 +1598,7 @@ namespace Pelralin.Core.Printing
             return t;
         }
 
-        private static Tpl R04()  // كشف حساب عميل/مورد (#253)
+        private static Tpl R04()  // كشف حساب عميل/مورد
         {
             var t = NewFrame("Statement", "A4", false);
             Band(t, "rh", "ReportHeader", 640);
@@ -1693,21 +1693,21 @@ namespace Pelralin.Core.Printing
                 Paper = "Roll80", DescriptionAr = "إيصال 80 مم يظهر ضريبة كل بند بجانب إجماليه، مع ملخص الضريبة.", Factory = T8004 },
             new GalleryEntry { Key = "G-T58-05", NameAr = "إيصال 58 مم", NameEn = "58 mm receipt",
                 Paper = "Roll58", DescriptionAr = "لطابعات 58 مم: كل البيانات داخل 48 مم، البند في سطر ثم الكمية × السعر = الإجمالي، QR بعرض 26 مم.", Factory = T5805 },
-            // سندات القبض والصرف (#253): A5 بالعرض وA4 كاملة
+            // سندات القبض والصرف: A5 بالعرض وA4 كاملة
             new GalleryEntry { Key = "G-A5-08", NameAr = "سند قبض / صرف A5", NameEn = "Receipt / payment voucher A5",
                 Paper = "A5", Family = "Voucher",
                 DescriptionAr = "سند A5 بالعرض: استلمنا من / صرفنا إلى، المبلغ رقمًا وكتابةً، نقدًا أو شيك، جدول الحسابات، توقيعات المحاسب والمستلم والمدير.", Factory = () => Voucher("A5") },
             new GalleryEntry { Key = "G-A4-08", NameAr = "سند قبض / صرف A4", NameEn = "Receipt / payment voucher A4",
                 Paper = "A4", Family = "Voucher",
                 DescriptionAr = "نفس السند على ورقة A4 كاملة.", Factory = () => Voucher("A4") },
-            // القيد اليومي والمخزون (#253)
+            // القيد اليومي والمخزون
             new GalleryEntry { Key = "G-A4-11", NameAr = "قيد يومية", NameEn = "Journal entry",
                 Paper = "A4", Family = "Journal",
                 DescriptionAr = "قيد يومية / افتتاحي / إقفال: الحساب والبيان والمدين والدائن لكل سطر، وإجمالي المدين = إجمالي الدائن، والتوقيعات.", Factory = A411 },
             new GalleryEntry { Key = "G-A4-12", NameAr = "مستند مخزني", NameEn = "Stock document",
                 Paper = "A4", Family = "StockDoc",
                 DescriptionAr = "مناقلة / إدخال / صرف / جرد: المستودع، الأصناف والكميات؛ أعمدة التكلفة مخفية وتظهر فقط لمن لديه صلاحية التكلفة.", Factory = A412 },
-            // ---- مظاهر جديدة بهوية بصرية مختلفة (#306) ----
+            // ---- مظاهر جديدة بهوية بصرية مختلفة ----
             new GalleryEntry { Key = "G-A4-13", NameAr = "كلاسيكي بإطارات مزدوجة", NameEn = "Classic double frame",
                 Paper = "A4", DescriptionAr = "كل جزء داخل إطار مزدوج، عنوان في المنتصف داخل إطار، خط كلاسيكي ولون كحلي، وخانتا الختم والتوقيع.", Factory = A413 },
             new GalleryEntry { Key = "G-A4-14", NameAr = "بسيط أبيض", NameEn = "Plain white",
@@ -2048,7 +2048,7 @@ namespace Pelralin.Core.Printing
 
         /// <summary>يُلوّن القالب بهوية جديدة: تُستبدل المساحات الداكنة بلون الهوية
         /// والمساحات الفاتحة بفاتح منه، وتُلوّن أسطر الجداول المتبادلة (zebra/zfill).
-        /// الخطوط الفاصلة والإطارات تُضبط أيضًا إن لزم (#306).</summary>
+        /// الخطوط الفاصلة والإطارات تُضبط أيضًا إن لزم.</summary>
         private static Tpl Look(Tpl t, string accent, string font, int border, string lightFill, string stripe)
         {
             // The old accent is saved before it is replaced, so lines drawn in it can be matched
@@ -2184,7 +2184,7 @@ namespace Pelralin.Core.Printing
         {
             var t = New("A4", "Ar", false);
             t.FontFamily = "Calibri"; t.Accent = "#3D4450"; t.BaseSize = 90;
-            // ترويسة بلا خطوط: العنوان البصري في البداية (#306)
+            // ترويسة بلا خطوط: العنوان البصري في البداية
             Band(t, "rh", "ReportHeader", 720);
             var ti = El(t, "rh", "Block", "Title", 960, 0, 940, 200);
             ti.Style = Plain("", 0, "#000000"); ti.Style.Align = "Start"; ti.Z = 1;
@@ -2225,7 +2225,7 @@ namespace Pelralin.Core.Printing
             var t = New("A4", "ArEn", false);
             t.FontFamily = "Tahoma"; t.Accent = "#0E6B6B";
             Band(t, "rh", "ReportHeader", 760);
-            // عمود عربي يمين والإنجليزي يسار (#306): الشعار في الوسط بينهما
+            // عمود عربي يمين والإنجليزي يسار: الشعار في الوسط بينهما
             var ar = El(t, "rh", "Block", "Seller", 1100, 0, 800, 230);
             ar.Format = "Stack"; ar.Style = Plain("", 0, "#000000"); ar.Style.Align = "Start"; ar.Z = 1;
             Row(ar, "Company.NameAr", "", "", true, 120);
@@ -2241,7 +2241,7 @@ namespace Pelralin.Core.Printing
             Row(en, "Company.NameEn", "", "", true, 110);
             Row(en, "Company.Phone", "الهاتف", "Phone");
             Row(en, "Company.Email", "البريد", "E-mail");
-            // شريط لوني بعرض الصفحة بالعنوانين العربي والإنجليزي (#306)
+            // شريط لوني بعرض الصفحة بالعنوانين العربي والإنجليزي
             Deco(t, "rh", "Box", 0, 250, 1900, 130, Plain("#0E6B6B"));
             var tarTitle = El(t, "rh", "Block", "Title", 960, 260, 930, 110);
             tarTitle.Format = "Stack";
@@ -2361,7 +2361,7 @@ namespace Pelralin.Core.Printing
             var t = New("A4", "ArEn", false);
             t.Accent = "#B23A0C"; t.FontFamily = "Arial";
             Band(t, "rh", "ReportHeader", 800);
-            // مربعات لونية في الزاوية (#306)
+            // مربعات لونية في الزاوية
             Deco(t, "rh", "Box", 1820, 0, 80, 80, Plain("#B23A0C"));
             Deco(t, "rh", "Box", 1740, 0, 80, 40, Plain("#F6B27A"));
             Deco(t, "rh", "Box", 1860, 80, 40, 80, Plain("#F6B27A"));
@@ -2553,7 +2553,7 @@ namespace Pelralin.Core.Printing
         /// <summary>
         /// Conversion first, then restyle: Look's colour mapping does not depend on the paper.
         /// </summary>
-        private static Tpl A520()   // فاتورة A5 (#253) — قياسي المحور مصغّر بلون كهرماني
+        private static Tpl A520()   // فاتورة A5 — قياسي المحور مصغّر بلون كهرماني
             { return Look(ToPaper(A401(), "A5"), "#7A4E00", "Segoe UI", -1, "#FBF3E4", null); }
         /// <summary>
         /// With a black accent, every dark fill and non-black dark rule turns black. Light fills
@@ -2613,7 +2613,7 @@ namespace Pelralin.Core.Printing
             th.Z = 1;
             return t;
         }
-        private static Tpl T8009()  // كاشير بإطارات — كل جزء من الإيصال في إطاره (#306)
+        private static Tpl T8009()  // كاشير بإطارات — كل جزء من الإيصال في إطاره
         {
             var t = New("Roll80", "ArEn", roll: true);
             Band(t, "rh", "ReportHeader", 640);
@@ -2662,7 +2662,7 @@ namespace Pelralin.Core.Printing
             th.Z = 1;
             return t;
         }
-        private static Tpl T5806()  // مقهى 58 مم بالشعار (#306): أسطر مكدسة وQR بعرض 30 مم
+        private static Tpl T5806()  // مقهى 58 مم بالشعار: أسطر مكدسة وQR بعرض 30 مم
         {
             // Same 58 mm geometry as T5805: 480 inner width.
             var t = New("Roll58", "Ar", roll: true);

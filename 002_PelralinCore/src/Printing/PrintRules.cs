@@ -6,7 +6,7 @@ using Pelralin.Core.Zatca;
 
 namespace Pelralin.Core.Printing
 {
-    /// <summary>The print rules (3.31.1 dependency rules): which bindings each family must print, under
+    /// <summary>The print rules (dependency rules): which bindings each family must print, under
     /// which condition, and the static locks the designer derives from them.</summary>
     public static class PrintRules
     {

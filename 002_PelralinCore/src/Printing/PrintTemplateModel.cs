@@ -20,7 +20,7 @@ namespace Pelralin.Core.Printing
         public string FontFamily = "Segoe UI"; public int BaseSize = 90, TitleSize = 150;
         public string Digits = TplDigits.Latin; public string Language = "Ar"; public string Accent = "#1F4E79";
         public int SystemRevision;
-        public string SystemKey = "";               // v15.8: typed link to the built-in system template row
+        public string SystemKey = "";               // typed link to the built-in system template row
         public List<TplBand> Bands = new List<TplBand>(); public List<TplElement> Elements = new List<TplElement>();
         /// <summary>
         /// Must stay in step with TplPaper.IsRoll; both treat only the two roll sizes as continuous

@@ -69,7 +69,7 @@ namespace Pelralin.Core.Printing
             if (scope == ScopeCompany) s.Demand("print.default");
             // Only positive ids point at a stored template; default and classic need no check.
             if (TemplateId > 0)
-            { // R12: must still exist, be unarchived, a frame, and published
+            { // must still exist, be unarchived, a frame, and published
                 TplInfo it = TemplateStore.Get(s.Db, TemplateId);
                 if (it == null || it.IsArchived || !TplFamily.IsFrame(it.Family) || TemplateStore.LatestPublished(s.Db, TemplateId) == null)
                     throw new BusinessException(L.T("err.rfNotFrame"));
@@ -90,7 +90,7 @@ namespace Pelralin.Core.Printing
     }
 
     /// <summary>The report frame: template-driven page bands around the number-free
-    /// ReportResult body (R4/R5/R7/R15). Never mutates the stored template.</summary>
+    /// ReportResult body. Never mutates the stored template.</summary>
     public static class ReportFrames
     {
         public static ResolvedTpl Resolve(Db db, ReportSubject subj, ReportFramePrefs prefs, string channel,
@@ -100,7 +100,7 @@ namespace Pelralin.Core.Printing
             // Databases without the assignments table print with no frame.
             if (!db.TableExists("PrintAssignments")) return null;
             prefs = prefs ?? new ReportFramePrefs();
-            if (prefs.TemplateId == ReportFramePrefs.Classic) return null; // R15: belt-and-braces
+            if (prefs.TemplateId == ReportFramePrefs.Classic) return null; // belt-and-braces
             // A report-level choice that is unusable is recorded in skipped and falls through to
             // the statement and general frame lookups instead of failing.
             if (prefs.TemplateId > 0)

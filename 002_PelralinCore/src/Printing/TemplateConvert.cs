@@ -8,14 +8,14 @@ using Pelralin.Core.Services;
 namespace Pelralin.Core.Printing
 {
     /// <summary>
-    /// Auto conversion of a parametric PrintTemplate into a designer template
-    /// (§3.4 conversion + §3.6 mapping). The result is saved as a draft that the
+    /// Auto conversion of a parametric PrintTemplate into a designer template.
+    /// The result is saved as a draft that the
     /// user can edit in the designer.
     /// </summary>
     public static class TemplateConvert
     {
         /// <summary>Base gallery definition for a parametric template (family,
-        /// orientation) (§3.1 + §3.4); null when the family has
+        /// orientation); null when the family has
         /// no conversion base.</summary>
         public static string BaseKey(string family, bool roll)
         {
@@ -32,7 +32,7 @@ namespace Pelralin.Core.Printing
             return "legacy:" + docType + "|" + (parametricName ?? "") + "|" + paper;
         }
 
-        /// <summary>Maps a parametric column key to a line binding (§3.6);
+        /// <summary>Maps a parametric column key to a line binding;
         /// null for unknown keys.</summary>
         public static string BindingOf(string key)
         {
@@ -176,7 +176,7 @@ namespace Pelralin.Core.Printing
                 }
                 /* Catalogue columns without a parametric counterpart sit at the
                    end of the order in catalogue order without visibility change —
-                   conversion does not hide data that was available (§3.4). */
+                   conversion does not hide data that was available. */
                 foreach (TplColumn c in lt.Columns.Where(delegate (TplColumn c) { return !pt.Columns.Any(delegate (PrintColumn pc) { return BindingOf(pc.Key) == c.Binding || fam == "Voucher" && pc.Visible && c.Binding == "Line.Amount" && (pc.Key == "debit" || pc.Key == "credit"); }); }).ToList())
                 {
                     n++;
@@ -189,7 +189,7 @@ namespace Pelralin.Core.Printing
             }
 
             /* ---- FooterText: the classic template carried footer text on every
-                  page; v2 uses the Summary band which appears once (§3.4) ---- */
+                  page; v2 uses the Summary band which appears once ---- */
             if (!string.IsNullOrWhiteSpace(pt.FooterText))
             {
                 TplBand sm = ed.T.Bands.FirstOrDefault(delegate (TplBand b) { return b.Type == "Summary"; });

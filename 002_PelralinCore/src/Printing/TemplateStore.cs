@@ -11,7 +11,7 @@ using Pelralin.Core.Services;
 
 namespace Pelralin.Core.Printing
 {
-    /// Template store + assignment registry (database design section 3.4).
+    /// Template store + assignment registry.
     /// Version rows are frozen; the draft is edited in place until published.
     public static class TemplateStore
     {
@@ -120,15 +120,14 @@ namespace Pelralin.Core.Printing
 
         // ---------------------------------------------------------------- publish
 
-        /// Create a template from the system gallery and publish it immediately
-        /// (database design section 11.2 step 4).
+        /// Create a template from the system gallery and publish it immediately.
         public static int CreateFromGallery(Session s, string systemKey, string name, IPrintMeasurer m)
         {
             return CreateFromGallery(s, systemKey, name, m, null);
         }
 
-        /// Phase 2: optionally retarget the page while copying, so the design starts
-        /// native on the chosen paper (design section 2.19).
+        /// Optionally retarget the page while copying, so the design starts
+        /// native on the chosen paper.
         public static int CreateFromGallery(Session s, string systemKey, string name, IPrintMeasurer m, string paper)
         {
             s.Demand("print.design");
@@ -248,7 +247,7 @@ namespace Pelralin.Core.Printing
         }
 
         /// <summary>
-        /// Phase 1.5 write contract (design section 3.4):
+        /// Write contract:
         /// baseHash is the JsonHash of the loaded draft, or null when there was none. When
         /// basePublishedId is supplied it must still be the latest published version.
         /// </summary>
@@ -364,7 +363,7 @@ namespace Pelralin.Core.Printing
         }
 
         /// <summary>
-        /// Designer save-and-apply (database design section 3.4.1): persist the draft and
+        /// Designer save-and-apply: persist the draft and
         /// publish it in one transaction, then optionally make it the default at useScope.
         /// Without publish rights or with a failing lint only the draft is saved.
         /// </summary>
@@ -525,7 +524,7 @@ namespace Pelralin.Core.Printing
                 "gallery " + systemKey + " r" + g.Revision);
         }
 
-        /// Database design section 11.2 step 5: the original record is untouched.
+        /// The original record is untouched.
         public static TplSaveResult SaveAs(Session s, Tpl t, string name, IPrintMeasurer m)
         {
             s.Demand("print.design");
@@ -580,7 +579,7 @@ namespace Pelralin.Core.Printing
         }
 
         /// <summary>
-        /// Database design section 6.3: a restore is a new publish, never a move. The
+        /// A restore is a new publish, never a move. The
         /// version history is append-only; the restored layout takes the next number.
         /// Returns the new version number.
         /// </summary>
@@ -670,7 +669,7 @@ namespace Pelralin.Core.Printing
             });
         }
 
-        /// Database design section 11.1: only a draft that nothing was printed from can go.
+        /// Only a draft that nothing was printed from can go.
         public static void DeleteVersion(Session s, int versionId)
         {
             s.Demand("print.publish");
@@ -881,7 +880,7 @@ namespace Pelralin.Core.Printing
 
         // ---------------------------------------------------------------- resolution
 
-        /// Does this version still pass the CURRENT rules? A1.3 'relint candidates'.
+        /// Does this version still pass the CURRENT rules?
         public static LintResult Verdict(Db db, TplVersion v, IPrintMeasurer m)
         {
             var rules = PrintRules.Phase2On(db);
@@ -942,7 +941,7 @@ namespace Pelralin.Core.Printing
         }
 
         /// <summary>
-        /// Database design section 6.2, one Document Instance at a time. Candidates in order:
+        /// One Document Instance at a time. Candidates in order:
         /// explicit template, the version the document was originally printed with, then
         /// workstation, user and company assignments. A candidate is used only if it is not
         /// archived, supports this doc/kind/channel, and its version passes the current
@@ -959,7 +958,7 @@ namespace Pelralin.Core.Printing
             return Resolve(db, ctx, m, skipped);
         }
 
-        /// <summary>Phase 2.1: the family-aware resolver (design sections 3.2, 3.3). The
+        /// <summary>The family-aware resolver. The
         /// document family comes from the context; assignments are read for that family
         /// only, so two families may legitimately hold the same pair.</summary>
         public static ResolvedTpl Resolve(Db db, Printing.ResolveContext ctx, IPrintMeasurer m, List<string> skipped)

@@ -6,7 +6,7 @@ using Pelralin.Core.Localization;
 
 namespace Pelralin.Core.Printing
 {
-    /// <summary>The designer's state machine (§6.6.11–6.6.16): the working layout, bounded undo/redo, the
+    /// <summary>The designer's state machine: the working layout, bounded undo/redo, the
     /// already-snapped drag/resize gesture, magnetised guides, and geometry commands that refuse a Pinned
     /// element. Pure, so the gesture arithmetic and the pinned guard are testable without a form; the
     /// designer page only paints what this reports and forwards what it does.</summary>
@@ -87,7 +87,7 @@ namespace Pelralin.Core.Printing
             foreach (string s in keep) _undo.Push(s);
         }
 
-        /// <summary>Refuse a change the static configuration cannot hold (§6.7, §6.11 "Designer enforces"):
+        /// <summary>Refuse a change the static configuration cannot hold:
         /// a QR shrunk below its minimum, a required captioned field moved out, its caption blanked, or a
         /// Pinned element reconfigured.</summary>
         private void CheckLocks(Tpl before)
@@ -264,7 +264,7 @@ namespace Pelralin.Core.Printing
             Raise();
         }
 
-        /// <summary>Resize from a handle by the already-snapped delta, down to the minimum size (§6.6.12);
+        /// <summary>Resize from a handle by the already-snapped delta, down to the minimum size;
         /// a line may shrink to nothing.</summary>
         public void DragResize(string id, int dw, int dh, bool fromLeft, bool fromTop, bool snap)
         {
@@ -366,7 +366,7 @@ namespace Pelralin.Core.Printing
             Raise();
         }
 
-        // ---------- pure geometry (the snapping contract, §6.6.12) ----------
+        // ---------- pure geometry (the snapping contract) ----------
 
         /// <summary>Snap a coordinate to the nearest line within <see cref="SnapRange"/>, else to the 10-pt
         /// grid. Snapping off yields the raw value.</summary>
@@ -510,7 +510,7 @@ namespace Pelralin.Core.Printing
             });
         }
 
-        /// <summary>Show or hide an optional line/column with its caption reserving no space (§6.6.16); a
+        /// <summary>Show or hide an optional line/column with its caption reserving no space; a
         /// required one stays greyed un-hideable, which the contextual check enforces through Do.</summary>
         public void SetRowVisible(string id, string binding, bool on)
         {
@@ -677,7 +677,7 @@ namespace Pelralin.Core.Printing
             return id;
         }
 
-        /// <summary>Duplicate the selection offset one cell (§6.6.15); a table block stays at one per page.</summary>
+        /// <summary>Duplicate the selection offset one cell; a table block stays at one per page.</summary>
         public void Duplicate(IList<string> ids)
         {
             var src = T.Elements.Where(e => ids.Contains(e.Id)).ToList();
@@ -721,7 +721,7 @@ namespace Pelralin.Core.Printing
             return w;
         }
 
-        // ---------- copy / paste (§6.6.15): within one template, or across templates of the same family ----------
+        // ---------- copy / paste: within one template, or across templates of the same family ----------
 
         /// <summary>Serialise a selection with every band it references (copy).</summary>
         public string CopyJson(IList<string> ids)
@@ -736,7 +736,7 @@ namespace Pelralin.Core.Printing
         }
 
         /// <summary>Paste a copied selection offset by the given delta; a table block is skipped, and in Simple
-        /// mode a paste holding advanced types is refused (§6.6.15).</summary>
+        /// mode a paste holding advanced types is refused.</summary>
         public void Paste(string json, int dx, int dy)
         {
             Tpl src;
@@ -768,7 +768,7 @@ namespace Pelralin.Core.Printing
         }
 
 
-        // ---------- alignment, distribution, ordering (§6.6.16) ----------
+        // ---------- alignment, distribution, ordering ----------
 
         public void Align(IList<string> ids, string edge)
         {
@@ -862,7 +862,7 @@ namespace Pelralin.Core.Printing
                 || type == "Box" || type == "PageNumber";
         }
 
-        /// <summary>Show/Hide (§6.6.16): set the element's condition to Never — a shipped rule, its own
+        /// <summary>Show/Hide: set the element's condition to Never — a shipped rule, its own
         /// caption never reserves space. A locked element stays in the tree but refuses the change.</summary>
         public void Hide(IList<string> ids)
         {
@@ -965,7 +965,7 @@ namespace Pelralin.Core.Printing
             });
         }
 
-        /// <summary>Row height and stripe colour for a table block (§6.6.2). Both live in Format, which the
+        /// <summary>Row height and stripe colour for a table block. Both live in Format, which the
         /// renderer reads and the linter rates for contrast; everything else is preserved as given.</summary>
         public void SetTableLook(string id, int rowHeight, string stripe)
         {
@@ -992,7 +992,7 @@ namespace Pelralin.Core.Printing
             });
         }
 
-        /// <summary>The shared fiscal stamp (§6.6.19): a bordered Box with the receipt text centred inside,
+        /// <summary>The shared fiscal stamp: a bordered Box with the receipt text centred inside,
         /// added in one undo step.</summary>
         public string AddStamp(string bandId, int x, int y)
         {
@@ -1027,7 +1027,7 @@ namespace Pelralin.Core.Printing
 
         // ---------- Images ----------
 
-        /// <summary>Place a library image (§6.6.7) at a free X and Y in a non-line band, with its role as its
+        /// <summary>Place a library image at a free X and Y in a non-line band, with its role as its
         /// Format; an unknown role falls back to the second logo.</summary>
         public string AddImage(string bandId, int x, int y, int w, int h, string hash, string role)
         {
@@ -1035,7 +1035,7 @@ namespace Pelralin.Core.Printing
             if (string.IsNullOrEmpty(hash) || hash.Length != 64) throw new BusinessException(L.T("err.tplImageType"));
             if (!TemplateImages.Roles.Contains(role)) role = "logo2";
             string id = NewId(bandId);
-            // The backdrop gets the lowest Z (§6.6.7), so every other element, caption and table draws over it.
+            // The backdrop gets the lowest Z, so every other element, caption and table draws over it.
             int z = role == "background" ? (T.Elements.Count == 0 ? 0 : T.Elements.Min(e => e.Z)) - 1 : TopZ;
             Do("image", t =>
             {

@@ -10,7 +10,7 @@ namespace Pelralin.Core.Printing
     public sealed class TplFamilyDef
     {
         public string Id = "";
-        public string Edition;                              // null = core family (every edition); a SolutionEdition.* Key = that variant only (BUSINESS.v2)
+        public string Edition;                              // null = core family (every edition); a SolutionEdition.* Key = that variant only
         public string NameKey { get { return "gal.family." + Id; } }             // stable translation Key - renaming text never orphans stored name_ar/name_en (PrintGallery.Named)
         public string Kind = "Document";                    // Document | Slip | Frame
         public string[] DocTypes = new string[0];
@@ -46,7 +46,7 @@ namespace Pelralin.Core.Printing
         /// An unknown family id is never a slip, because Def returns null.
         /// </summary>
         public static bool IsSlip(string f) { var d=Def(f); return d!=null && d.Kind=="Slip"; }
-        // v15.5: the family core (All) plus the registry's CONTRIBUTED families. Byte-identical for a
+        // The family core (All) plus the registry's CONTRIBUTED families. Byte-identical for a
         // plain install — no module contributes a print family today. Edition variants contribute
         // their own printed-document shapes this way (Printing has no variant awareness at all).
         public static IEnumerable<TplFamilyDef> Registered { get { return All.Concat(Frames).Concat(EditionRegistry.PrintFamilies()); } }
@@ -89,7 +89,7 @@ namespace Pelralin.Core.Printing
         /// it.
         /// </summary>
         static readonly string[] AllPapers = { TplPaper.A4, TplPaper.A5, TplPaper.Letter, TplPaper.Roll80, TplPaper.Roll58 };
-        // Palette carved by shape, not laziness: an account document (two-column account reading — DOCUMENTS.v2 P1/J3)
+        // Palette carved by shape, not laziness: an account document (two-column account reading)
         // has no object lines / tax treatment / order groups / bank payment; a journal pair has no buyer chip or
         // invoice QR; a stock document has none of those either.
         static readonly string[] ItemPalette = { TplBlock.Logo, TplBlock.Title, TplBlock.Seller, TplBlock.Buyer, TplBlock.DocInfo,
@@ -166,7 +166,7 @@ namespace Pelralin.Core.Printing
             }
         };
 
-        // ReportFrame / Statement - the TWO frames (DOCUMENTS.v2 P3). Every committed report is THE
+        // ReportFrame / Statement - the TWO frames. Every committed report is THE
         // ReportFrame (officially no fiscal content - the locks stay blocked); every statement of
         // account is Statement. They differ in exactly two places: the palette (a statement adds
         // buyer + totals + amount-words, a frame is header/notes/footer only) and the lock set (the
@@ -204,8 +204,8 @@ namespace Pelralin.Core.Printing
     }
     public static class TplPaper
     {
-        // v15.0: A5/Letter presets are COMPILED (same mechanism as the roll pair); A6 and the editable
-        // survey remain later. Sizes per spec §3: A5 1480x2100, Letter 2159x2794.
+        // A5/Letter presets are COMPILED (same mechanism as the roll pair); A6 and the editable
+        // survey remain later. Sizes: A5 1480x2100, Letter 2159x2794.
         public const string A4 = "A4";
         public const string A5 = "A5";
         public const string Letter = "Letter";
@@ -228,11 +228,11 @@ namespace Pelralin.Core.Printing
         public const string Latin = "Latin";
         public const string Hindi = "Hindi";
         // ASCII digits -> Eastern Arabic-Indic (U+0660). Arabic records must show Arabic-Indic digits
-        // (law-office practice; spec §M6) - DOCUMENTS.v2.md P4/M6 locks the exact mapping and scope:
+        // (law-office practice). The exact mapping and scope:
         // digits only (dates/times included, no calendar conversion) plus the decimal separator ٫
         // (U+066B) and the thousands separator ٬ (U+066C) when they sit between two digits - so
         // `1,234.50` becomes `١٬٢٣٤٫٥٠`, always RTL-safe (signs stay outside the run, separately
-        // placeable - P4/M2). Applied only to digit-carrying values that flow through DisplayText
+        // placeable). Applied only to digit-carrying values that flow through DisplayText
         // (PrintLayoutCanvas.cs). Forms/previews stay Latin.
         public static string ToHindi(string s)
         { if (string.IsNullOrEmpty(s)) return s ?? ""; var sb = new System.Text.StringBuilder(s.Length);
@@ -259,7 +259,7 @@ namespace Pelralin.Core.Printing
     public static class TplElementType { public const string Block="Block", Text="Text", Field="Field", Image="Image", Line="Line", Box="Box", Qr="QR", Barcode="Barcode", PageNumber="PageNumber";
         public static readonly string[] All = { Block, Text, Field, Image, Line, Box, Qr, Barcode, PageNumber }; }
     public static class TplBlock { public const string Logo="Logo", Title="Title", Seller="Seller", Buyer="Buyer", DocInfo="DocInfo", LinesTable="LinesTable", Totals="Totals";
-        /// DOCUMENTS.v2 P2: payment details BUILD like tax (spec §12) — the guided Transfer/Cheque/Wallet/Card rules in
+        /// Payment details BUILD like tax — the guided Transfer/Cheque/Wallet/Card rules in
         /// RenderResult.Payment fill the block; bank blocks stay backward-compat.
         public const string Payment="Payment",
         Qr="QR", AmountWords="AmountWords", TaxTreatment="TaxTreatment", TaxSummary="TaxSummary",
@@ -272,9 +272,9 @@ namespace Pelralin.Core.Printing
         public const string Always="Always", HasBuyer="HasBuyer", IsStandard="IsStandard", IsSimplified="IsSimplified", IsNote="IsNote",
                             HasDiscount="HasDiscount", HasDocDiscount="HasDocDiscount", MultiRate="MultiRate", HasNonStandardRate="HasNonStandardRate",
                             HasAdvance="HasAdvance", HasSupplyDate="HasSupplyDate", HasNotes="HasNotes", HasDueDate="HasDueDate",
-                            IsCopy="IsCopy", IsDraft="IsDraft", /* HasValue: reference truthy — PARTNERING.v2 PT-2 */ HasValue="HasValue",
+                            IsCopy="IsCopy", IsDraft="IsDraft", /* HasValue: reference truthy */ HasValue="HasValue",
                             FirstPage="FirstPage", LastPage="LastPage",
-                            Never="Never"/* design-only: hidden in runs & preview; Hidden() still counts it (PARTNERING.v2 M-3) */;
+                            Never="Never"/* design-only: hidden in runs & preview; Hidden() still counts it */;
         public static readonly string[] All = { Always, HasBuyer, IsStandard, IsSimplified, IsNote, HasDiscount, HasDocDiscount, MultiRate, HasNonStandardRate,
                                                 HasAdvance, HasSupplyDate, HasNotes, HasDueDate, IsCopy, IsDraft, HasValue, FirstPage, LastPage, Never }; }
     public sealed class TplVersion
@@ -293,7 +293,7 @@ namespace Pelralin.Core.Printing
         public bool Published { get { return Status == "Published"; } }
     }
 
-    /// v15.3 sub-step 2: type-safe row objects replacing the Dictionary<string,object> shapes (I11).
+    /// Type-safe row objects replacing the Dictionary<string,object> shapes.
     public sealed class TplInfo
     {
         public int Id;
@@ -306,7 +306,7 @@ namespace Pelralin.Core.Printing
         public int TemplateId;
         public string Family = "", DocType = "", Kind = "", Channel = "", Scope = "", ScopeKey = "";
     }
-    /// v15.3 sub-step 2 (R1): the one resolution entry point. Every doc-family caller states
+    /// The one resolution entry point. Every doc-family caller states
     /// its intent (Origin = re-render must match the sealed master's trail; Explicit = the
     /// operator chose a template) instead of positional null args across two flours.
     public sealed class ResolveContext
