@@ -25,7 +25,7 @@ namespace Pelralin.Core.Printing
 
         // ---------------------------------------------------------------- scope keys
 
-        /// Workstation = device name (design 11.1: company-owned hardware, resolves
+        /// Workstation = device name (company-owned hardware, resolves
         /// identically on any user's sign-in). User scope exists for the rare case.
         public static string ScopeKeyOf(Db db, string scope, int userId)
         {
