@@ -257,8 +257,7 @@ namespace Pelralin.Core.Printing
                     DlItem it = Txt(e.Text, 0, 0, e.W, e.H, st, Size(st), st.Bold, st.Align, _rtl, "", true);
                     // Text that cannot grow keeps its declared height even when the wrap would
                     // need more. LayBand then marks it clipped.
-                    int h = e.CanGrow ? Math.Max(e.H, WrapH(it)) : e.H;
-                    it.H = h;
+                    it.H = e.CanGrow ? Math.Max(e.H, WrapH(it)) : e.H;
                     r.Items.Add(it);
                     r.Need = it.H;
                     break;

@@ -182,8 +182,7 @@ namespace Pelralin.Core.Printing
 			p.IsCancelled = d.Status == "C";
 			p.CancelReason = (d.CancelReason ?? "").Trim();
 			bool formal = family == "SalesDoc";
-			bool p2 = PrintRules.Phase2On(db);
-			p.Phase2 = p2;
+			p.Phase2 = PrintRules.Phase2On(db);
 			p.Qr = f.Qr;
 			p.QrPayload = f.QrPayload ?? "";
 			// Only the Hold, Pending and Legacy states carry wording. Code and None leave QrText

@@ -85,8 +85,7 @@ public static class TplParts
                 e.Format = "grid";
                 // A roll grid takes the full 720. A page grid is 1900, wider than the 900 default.
                 // The four column widths (0, 140, 200, 220) are fixed for both.
-                int w = t.Roll ? 720 : 1900;
-                e.W = w; e.H = 100;
+                e.W = t.Roll ? 720 : 1900; e.H = 100;
                 e.Columns.Add(new TplColumn { Binding = "Line.Description", CaptionAr = "الصنف", CaptionEn = "Item", Width = 0, Order = 1 });
                 e.Columns.Add(new TplColumn { Binding = "Line.Qty", CaptionAr = "الكمية", CaptionEn = "Qty", Width = 140, Order = 2 });
                 e.Columns.Add(new TplColumn { Binding = "Line.Price", CaptionAr = "سعر الوحدة", CaptionEn = "Unit price", Width = 200, Order = 3 });

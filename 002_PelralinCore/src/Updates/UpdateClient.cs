@@ -345,8 +345,7 @@ namespace Pelralin.Core.Updates
                 message = result.Message;
                 LastVerdict = result.Verdict;
                 // بيان يتطلب ملف إعداد كامل → يُعرض تنزيل الإعداد في الواجهة.
-                var setupManifest = result.Verdict == UpdateVerdict.NeedsFullSetup ? result.Manifest : null;
-                LastSetupOffer = setupManifest;
+                LastSetupOffer = result.Verdict == UpdateVerdict.NeedsFullSetup ? result.Manifest : null;
                 if (!result.Ok)
                 {
                     if (result.Verdict == UpdateVerdict.Paused) { NotePaused(result.Manifest.Sequence); }

@@ -122,8 +122,7 @@ namespace Pelralin.Core.Zatca
             byte[] sigAlg = Der.Seq(Der.Oid("1.2.840.10045.4.3.2")); // ecdsa-with-SHA256
             // The signature covers only the CertificationRequestInfo bytes, so info must not
             // change after signing.
-            byte[] csr = Der.Seq(info, sigAlg, Der.Bits(key.Sign(info)));
-            return csr;
+            return Der.Seq(info, sigAlg, Der.Bits(key.Sign(info)));
         }
 
         /// <summary>غلاف PEM لطلب الشهادة بسطور من 64 رمزًا، ثم يُرمَّز النص كله base64

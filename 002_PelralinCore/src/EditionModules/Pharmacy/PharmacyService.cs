@@ -304,8 +304,7 @@ namespace Pelralin.Core.EditionModules.Pharmacy
             foreach (var id in new ItemAlternativeService(this._s).Ids(itemId))
             { if (id != itemId && !list.Any(delegate(DrugRow x) { return x.ItemId == id; })) { list.AddRange(this.Db.Query<DrugRow>(RowSelect + " WHERE i.IsActive=True AND i.Id=?", this.MapRow, id)); } }
             if (list.Count == 0) { return list; }
-            int wh = this.Warehouse();
-            this.Fill(list, wh);
+            this.Fill(list, this.Warehouse());
             // In stock first, then by strength, then by price.
             return list.OrderByDescending(delegate(DrugRow d) { return d.Valid > 0; }).ThenBy(delegate(DrugRow d) { return d.Strength; }).ThenBy(delegate(DrugRow d) { return d.Price; }).ToList();
         }
