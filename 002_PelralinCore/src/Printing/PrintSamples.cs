@@ -276,10 +276,10 @@ namespace Pelralin.Core.Printing
                 decimal d = variant == Discount && i == 1 ? 10m : 0;
                 // The net is rounded to two places before VAT is taken, so VAT is worked out on
                 // the rounded figure. The worst-case net of 1543209.765 becomes 1543209.76.
-                decimal onet = Math.Round(price * qty - d, 2);
+                decimal onet = Math.Round(price * qty - d, Money.MoneyDp);
                 // VAT is rounded on each line and the totals add up the rounded amounts. The short
                 // variant comes to 210 on 1400. With the discount, line 1 gives 90 × 0.15 = 13.50.
-                decimal vat = zero ? 0 : Math.Round(onet * 0.15m, 2);
+                decimal vat = zero ? 0 : Math.Round(onet * 0.15m, Money.MoneyDp);
                 var r = new Dictionary<string, object>();
                 var desc = worst ? "صنف تجريبي باسم طويل جداً لاختبار الالتفاف في الجدول رقم " + i.ToString("00") : "صنف " + i;
                 r["Line.Num"] = (decimal)i; r["Line.Code"] = "ITM-" + i.ToString("0000");
@@ -380,7 +380,7 @@ namespace Pelralin.Core.Printing
             {
                 // The worst-case line is 12.5 × 98765.43 = 1234567.875, which rounds to
                 // 1234567.88.
-                decimal qty = worst ? 12.5m : i, price = worst ? 98765.43m : 11.5m * i, c = Math.Round(qty * price, 2);
+                decimal qty = worst ? 12.5m : i, price = worst ? 98765.43m : 11.5m * i, c = Math.Round(qty * price, Money.MoneyDp);
                 var desc = worst ? "صنف تجريبي باسم طويل جداً لاختبار الالتفاف في الإيصال رقم " + i.ToString("00") : "صنف " + i;
                 var r = new Dictionary<string, object>();
                 r["Line.Num"] = (decimal)i; r["Line.Code"] = "ITM-" + i.ToString("0000");
@@ -428,7 +428,7 @@ namespace Pelralin.Core.Printing
                 {
                     // In the worst case 12345678.12 / 8 = 1543209.765, which Math.Round's default
                     // to-even rounding makes 1543209.76.
-                    decimal amt = Math.Round(worst ? 12345678.12m / n : 500m * i, 2);
+                    decimal amt = Math.Round(worst ? 12345678.12m / n : 500m * i, Money.MoneyDp);
                     var r = new Dictionary<string, object>();
                     r["Line.Num"] = (decimal)i;
                     r["Line.AccountCode"] = worst ? "1201000" + i.ToString("00") : "1201" + i.ToString("00");
@@ -440,7 +440,7 @@ namespace Pelralin.Core.Printing
                         // ALTERNATE sides: each odd row is a transfer's DEBIT, each even row its
                         // CREDIT, so the own-side sums agree and the footer's Debit/Credit
                         // totals balance. Odd n adds a mirror row after the loop so both sides sum.
-                        decimal j = Math.Round(worst ? 12345678.12m : 500m * ((i + 1) / 2), 2);
+                        decimal j = Math.Round(worst ? 12345678.12m : 500m * ((i + 1) / 2), Money.MoneyDp);
                         r["Line.Debit"] = i % 2 == 1 ? j : 0m; r["Line.Credit"] = i % 2 == 0 ? j : 0m;
                     }
                     else { r["Line.Debit"] = dr ? amt : 0m; r["Line.Credit"] = cr ? amt : 0m; r["Line.Amount"] = amt; total += amt; }
@@ -479,7 +479,7 @@ namespace Pelralin.Core.Printing
                 decimal qtyT = 0, costT = 0;
                 for (int i = 1; i <= n; i++)
                 {
-                    decimal qty = worst ? 123456.789m : i, cost = worst ? 98765.4321m : 10m * i, c = Math.Round(qty * cost, 2);
+                    decimal qty = worst ? 123456.789m : i, cost = worst ? 98765.4321m : 10m * i, c = Math.Round(qty * cost, Money.MoneyDp);
                     var desc = worst ? "صنف تجريبي باسم طويل جداً لاختبار الالتفاف في الجدول رقم " + i.ToString("00") : "صنف " + i;
                     var r = new Dictionary<string, object>();
                     r["Line.Num"] = (decimal)i; r["Line.Code"] = "ITM-" + i.ToString("0000");
