@@ -110,7 +110,7 @@ namespace Pelralin.Core.Updates
             if (UpdateFile != DownloadSite.UpdateNameFor(Version)) return "اسم ملف التحديث يجب أن يكون " + DownloadSite.UpdateNameFor(Version) + ".";
             if (!IsSha(UpdateSha256)) return "بصمة ملف التحديث غير صحيحة.";
             // The update package is capped at 300 MiB, far below the setup's 4 GiB cap.
-            if (UpdateSize <= 0 || UpdateSize > 300L * 1024 * 1024) return "حجم ملف التحديث غير صحيح.";
+            if (UpdateSize <= 0 || UpdateSize > UpdateManifest.MaxPackageBytes) return "حجم ملف التحديث غير صحيح.";
             // Arabic notes are required. English notes may be empty, but neither list may contain
             // a blank line.
             if (WhatsNewAr.Count == 0 || WhatsNewAr.Any(string.IsNullOrWhiteSpace)) return "اكتب «الجديد» بالعربية (سطر واحد على الأقل، بلا أسطر فارغة).";

@@ -553,7 +553,7 @@ namespace Pelralin.Core.Updates
         {
             // The limit is 300 MiB for the package plus 64 KiB for the manifest plus 4 KiB of zip
             // overhead, which is 314,642,432 bytes.
-            if (new FileInfo(bundleFile).Length > 300L * 1024 * 1024 + 65536 + 4096)
+            if (new FileInfo(bundleFile).Length > UpdateManifest.MaxPackageBytes + 65536 + 4096)
             {
                 throw new BusinessException("ملف التحديث أكبر من المسموح.");
             }
