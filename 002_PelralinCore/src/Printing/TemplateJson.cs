@@ -110,7 +110,7 @@ namespace Pelralin.Core.Printing
             t = new Tpl();
             // 1..3 تُقبل، وما فوقها يُرفض صراحة.
             t.FormatVersion = I(d, "FormatVersion", 0);
-            if (t.FormatVersion < 1 || t.FormatVersion > 3)
+            if (t.FormatVersion < 1 || t.FormatVersion > Tpl.CurrentFormat)
                 throw new BusinessException(L.T("err.tplFormat", t.FormatVersion));
 
             t.Id = S(d, "Id"); t.Name = S(d, "Name"); t.Family = S(d, "Family");
