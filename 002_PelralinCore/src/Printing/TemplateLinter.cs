@@ -446,7 +446,7 @@ namespace Pelralin.Core.Printing
             {
                 // The order index restarts at zero on each page. Only items on the same page are
                 // compared, which the per-page lists ensure.
-                pageOf_Fill(dl.Pages[pg], pg, pageOf, order);
+                FillPageOrder(dl.Pages[pg], pg, pageOf, order);
             }
 
             var previewText = L.In(true, "prt2.preview");
@@ -545,7 +545,7 @@ namespace Pelralin.Core.Printing
                 Warn(r, "narrowTable", tableEl.Id, L.T("lint.narrowTable"));
         }
 
-        private static void pageOf_Fill(DlPage page, int pg, Dictionary<DlItem, int> pageOf, Dictionary<DlItem, int> order)
+        private static void FillPageOrder(DlPage page, int pg, Dictionary<DlItem, int> pageOf, Dictionary<DlItem, int> order)
         {
             var n = 0;
             // The sort is stable: items are ordered by Z, and ties keep their list order. The
@@ -573,8 +573,8 @@ namespace Pelralin.Core.Printing
                                                     : i.Kind == DlKind.Text && i.Size >= minFont)).ToList();
                     // Data-conditional truths must be testable: a line table is satisfied only by EVERY
                     // filled slot's value, and a rate column by EVERY rate in the sample.
-                    int need_ = b.StartsWith("Line.") ? d.Lines.Count : b == "Totals.TaxableByRate" ? d.TaxRows.Count : 1;
-                    if (hits.Count >= Math.Max(1, need_)) { ok = true; break; }
+                    int needed = b.StartsWith("Line.") ? d.Lines.Count : b == "Totals.TaxableByRate" ? d.TaxRows.Count : 1;
+                    if (hits.Count >= Math.Max(1, needed)) { ok = true; break; }
                 }
                 if (!ok) return false;
             }
