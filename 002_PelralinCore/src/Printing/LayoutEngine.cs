@@ -1078,7 +1078,7 @@ namespace Pelralin.Core.Printing
             //      laid out in reading order.
             List<DlItem> cells = new List<DlItem>();
             // A report's total row is bold on a tinted band.
-            bool tot4 = line.ContainsKey("Rpt.IsTotal");
+            bool isTotal = line.ContainsKey("Rpt.IsTotal");
             // A report row marked grey prints its report cells in grey.
             bool customerColumn = line.ContainsKey("Rpt.Grey");
             for (int i = 0; i < t.Cols.Count; i++)
@@ -1102,7 +1102,7 @@ namespace Pelralin.Core.Printing
                 // The column's own alignment wins. Otherwise wrapping text is aligned to the start
                 // and everything else centered.
                 string align = !string.IsNullOrEmpty(c.Align) ? c.Align : (wrap ? "Start" : "Center");
-                DlItem it = Txt(v, t.Xs[i] + 6, 0, t.Ws[i] - 12, 0, st, size, tot4, align, !ltr && _rtl, c.Binding, wrap);
+                DlItem it = Txt(v, t.Xs[i] + 6, 0, t.Ws[i] - 12, 0, st, size, isTotal, align, !ltr && _rtl, c.Binding, wrap);
                 it.Caption = c.CaptionAr ?? "";
                 if (rc != null)
                 {
@@ -1111,7 +1111,7 @@ namespace Pelralin.Core.Printing
                     it.Binding = ReportColumns; // carried verbatim, never retyped
                     it.Rules = RulesOf(ReportColumns);
                     it.Money = ReportCells.Numeric(rc.Kind);
-                    if (customerColumn && !tot4) it.Color = "#5F5F5F";
+                    if (customerColumn && !isTotal) it.Color = "#5F5F5F";
                 }
                 // Wrapped text may grow; a money line must fit.
                 it.H = wrap ? WrapH(it) : FitLine(it, IsMoney(c.Binding) || Locked(c.Binding)
@@ -1122,7 +1122,7 @@ namespace Pelralin.Core.Printing
             }
             h = Math.Max(h, t.RowH);
 
-            if (tot4)
+            if (isTotal)
             {
                 items.Add(new DlItem { Kind = DlKind.Rect, X = 0, Y = 0, W = t.E.W, H = h, Fill = "#E9EEF5" });
                 // A heavy line above the total row.
