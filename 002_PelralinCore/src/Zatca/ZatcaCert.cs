@@ -12,7 +12,7 @@ namespace Pelralin.Core.Zatca
     public sealed class ZatcaCert
     {
         public string Base64;
-        public byte[] Der_;             // الشهادة كاملة بترميز DER
+        public byte[] DerBytes;         // الشهادة كاملة بترميز DER
         public string IssuerName;       // اسم مصدِر الشهادة
         public string SerialDecimal;    // الرقم التسلسلي بصيغة عشرية
         public string Subject;
@@ -26,10 +26,10 @@ namespace Pelralin.Core.Zatca
             // Accepts either a bare base64 body or a PEM block; everything after this works on the
             // DER bytes decoded from it.
             b64 = EgsKey.StripPem(b64);
-            var c = new ZatcaCert { Base64 = b64, Der_ = Convert.FromBase64String(b64) };
+            var c = new ZatcaCert { Base64 = b64, DerBytes = Convert.FromBase64String(b64) };
 
             // هيكل X.509 (RFC 5280): [0] tbsCertificate, 1 signatureAlgorithm, 2 signature.
-            List<Der.Node> cert = Der.Children(Der.Read(c.Der_, 0));
+            List<Der.Node> cert = Der.Children(Der.Read(c.DerBytes, 0));
             List<Der.Node> tbs = Der.Children(cert[0]);
             // الإصدار [0] اختياري؛ بعده: serialNumber, signature(alg), issuer, validity, subject, subjectPKI.
             int k = tbs[0].Tag == 0xA0 ? 1 : 0;
@@ -51,7 +51,7 @@ namespace Pelralin.Core.Zatca
             c.SignatureValue = cert[2].Value.Skip(1).ToArray();
             // Issuer, subject and expiry come from the framework parser; the instance is disposed
             // once they are copied.
-            using (var x = new X509Certificate2(c.Der_))
+            using (var x = new X509Certificate2(c.DerBytes))
             {
                 c.IssuerName = x.Issuer;
                 c.Subject = x.Subject;
