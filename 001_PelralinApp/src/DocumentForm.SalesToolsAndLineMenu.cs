@@ -34,7 +34,7 @@ namespace Pelralin.App
                 // missing or inactive.
                 var nr = _grid.Rows[_grid.Rows.Add()];
                 var it = new ItemService(S).Get(line.ItemId.Value);
-                if (it == null || !it.IsActive) { _grid.Rows.Remove(nr); continue; }   // FixPack2 O-13
+                if (it == null || !it.IsActive) { _grid.Rows.Remove(nr); continue; }
                 // This stops cell-change handlers from recomputing while the row is only partly
                 // filled. The price is applied after the flag is cleared so it can run its own
                 // logic.
@@ -66,7 +66,7 @@ namespace Pelralin.App
                     ApplyInvoiceDiscount(dlg.Value, dlg.IsPercent);
         }
 
-        // FixPack3 §5: spread a whole-invoice allowance over the lines in
+        // Spread a whole-invoice allowance over the lines in
         // proportion to each line's base amount, capping each share at its
         // line's base.
         public void ApplyInvoiceDiscount(decimal value, bool percent)
@@ -164,7 +164,7 @@ namespace Pelralin.App
             return new CalcResult_ { Net = d.PricesIncVat ? ln.LineTotal : ln.NetAmount };
         }
 
-        // FixPack3 §1 — export the quotation as an Excel file with an Arabic
+        // Export the quotation as an Excel file with an Arabic
         // header and a subject / validity / terms footer (named
         // "Quotation-number.xlsx" by the save dialog).
         void ExportQuoteExcel()
@@ -234,14 +234,14 @@ namespace Pelralin.App
 
         void AfterSave320()
         {
-            // FixPack3 §1 — a newly saved quotation then asks to print (Yes/No);
+            // A newly saved quotation then asks to print (Yes/No);
             // yes prints it.
             if (_dt.Code == "QT" && !Ui.TestMode && _doc != null && _doc.Id != 0
                 && S.Can(Perm.DocPrint("QT")) && Ui.Confirm(L.T("msg.printQuote")))
                 PrintDoc(true, false);
         }
 
-        // FixPack3 §6 — cash/card at the till. For a cash or card sale invoice
+        // Cash/card at the till. For a cash or card sale invoice
         // the tender window asks how the customer paid (cash, card or both);
         // the invoice then records the matching cash box / card machine.
         // Returns false when the user cancels.
@@ -250,7 +250,7 @@ namespace Pelralin.App
             // Returning true lets the save go on. Only a cancelled tender window stops it.
             if (_dt.Code != "SI" || d.Total <= 0) return true;
             if (d.PayMode != "C" && d.PayMode != "K") return true;
-            if (CompanyService.GetSetting(S.Db, "sales.tender", "1") == "0") return true;   // FixPack5 §7
+            if (CompanyService.GetSetting(S.Db, "sales.tender", "1") == "0") return true;
             // In test mode without a preset answer no window is shown and the document is saved as
             // it is.
             if (Ui.TestMode && TenderAnswer == null) return true;   // tests drive the split explicitly
@@ -279,7 +279,7 @@ namespace Pelralin.App
         void TenderBoxes(Document d, out int? cashBox, out int? cardBox, out string cashName, out string cardName)
         {
             var boxes = new MasterService(S).CashBanks().Where(b => b.IsActive).ToList();
-            // FixPack5 §3: the cashier's own shift box wins over the saved head.
+            // The cashier's own shift box wins over the saved head.
             CashierShift mine = null;
             // Having no open shift raises BusinessException. That counts as having no shift box,
             // and the header or first box is used instead.
@@ -350,7 +350,7 @@ namespace Pelralin.App
         string LinePriceKind(string code)
         {
             if (!_grid.Columns.Contains("price")) return null;
-            // FixPack3 §3: delivery notes and value-only documents show no prices.
+            // Delivery notes and value-only documents show no prices.
             if (code == "SD" || (code == _dt.Code && _doc != null && _doc.ValueOnly)) return "none:" + code + (code == "SD" ? "" : "V");
             if (code == "SI" || code == "SR" || code == "SD" || code == "QT" || code == "SO") return "sale";
             // Codes without a specific price right fall back to "none:" plus the code.
@@ -440,14 +440,14 @@ namespace Pelralin.App
             };
             set("lineLookup", true, edit);
             set("lineDelete", true, edit && _grid.CurrentCell != null
-                && !_grid.Rows[_grid.CurrentCell.RowIndex].IsNewRow);   // FixPack2 O-01
+                && !_grid.Rows[_grid.CurrentCell.RowIndex].IsNewRow);
             if (_dt.Lines != LineKind.Items) return;
             // Line-level reports need the reports right as well as the right for each entry.
             bool cvAuthority = S.Can("reports.view");   // item movement may leak cost
             set("lineItemMoves", cvAuthority, hasItem);
-            set("lineItemSales", cvAuthority && CanSeeItemLines(), hasItem);   // FixPack3 §20b
+            set("lineItemSales", cvAuthority && CanSeeItemLines(), hasItem);
             set("lineItemCard", S.Can("items.view"), hasItem);
-            set("lineStockCount", S.Can(Perm.DocCreate("SC")), hasItem && it.IsStock);   // FixPack3 §19
+            set("lineStockCount", S.Can(Perm.DocCreate("SC")), hasItem && it.IsStock);
             set("linePrintDesc", S.Can("items.print"), hasItem);
             set("linePrintBarcode", S.Can("items.print"), hasItem);
             set("linePicture", S.Can("items.view"), hasItem && HasPicture(it.Id));

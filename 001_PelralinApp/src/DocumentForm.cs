@@ -48,22 +48,22 @@ namespace Pelralin.App
         bool _useChq;
         readonly Dictionary<int, string> _cbKind = new Dictionary<int, string>();
         bool _useExpiry;     // does this document track expiry?
-        // Q25 - the landed side of an import receipt
+        // the landed side of an import receipt
         readonly TextBox _landed = Ui.Num(120);
         readonly ComboBox _landedAcc = Ui.SearchCombo(300);
         readonly ComboBox _imp = Ui.Combo(220);
         readonly ToolTip _tips = new ToolTip();
-        // Q26 - the customs declaration an import receipt has to carry to be deductible
+        // the customs declaration an import receipt has to carry to be deductible
         readonly TextBox _declNo = Ui.Txt(160), _impBase = Ui.Num(120), _impVat = Ui.Num(120);
         readonly DateTimePicker _declDate = Ui.Date(), _paidDate = Ui.Date();
         Label _lPaidDate;
         readonly ComboBox _impAcc = Ui.SearchCombo(300);   // which account holds this clearing
         Label _lDeclNo, _lDeclDate, _lImpBase, _lImpVat, _lImpAcc;
         string _impPrev;
-        readonly ComboBox _reason = new ComboBox { Width = Ui.Px(420), DropDownStyle = ComboBoxStyle.DropDown, Margin = new Padding(3) };   // Q46 - why a note, dropdown of the coded reasons
-        readonly ComboBox _zr = Ui.Combo(300), _er = Ui.Combo(300);   // Q38 tax reason, zero-rate or exempt
+        readonly ComboBox _reason = new ComboBox { Width = Ui.Px(420), DropDownStyle = ComboBoxStyle.DropDown, Margin = new Padding(3) };   // why a note, dropdown of the coded reasons
+        readonly ComboBox _zr = Ui.Combo(300), _er = Ui.Combo(300);   // tax reason, zero-rate or exempt
         Label _lZr, _lEr;
-        readonly CheckBox _inc = new CheckBox { Text = L.T("lbl.pricesIncVat"), AutoSize = true };   // Q13 - are these prices inclusive of VAT?
+        readonly CheckBox _inc = new CheckBox { Text = L.T("lbl.pricesIncVat"), AutoSize = true };   // are these prices inclusive of VAT?
         readonly CheckBox _nonRec = new CheckBox { Text = L.T("lbl.vatNonRecoverable"), AutoSize = true };   // is this purchase input the business can't reclaim?
         readonly Label _partyInfo = new Label { AutoSize = true, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };
         readonly Label _source = new Label { AutoSize = true, Margin = new Padding(3, 7, 3, 3), UseMnemonic = false };

@@ -142,7 +142,7 @@ namespace Pelralin.App
             _stock.Columns.Add(Ui.Col("wh", "col.warehouse", 2, ColKind.Text));
             _stock.Columns.Add(Ui.Col("q", "col.onHand", 1, ColKind.Qty));
 
-            // 9.3.1.22: fields grouped on one screen, not one undifferentiated column
+            // Fields grouped on one screen, not one undifferentiated column
             var g = Ui.Form2(2);
             Ui.Add(g, "lbl.code", _code); Ui.Add(g, "lbl.category", _cat);
             Ui.Add(g, "lbl.nameAr", _nameAr); Ui.Add(g, "lbl.nameEn", _nameEn);
@@ -177,7 +177,7 @@ namespace Pelralin.App
 
             bool can = S.Can("items.edit");
 
-            // 9.3.1.38: the extra fields sites keep wanting — a second tab, so the main
+            // The extra fields sites keep wanting — a second tab, so the main
             // screen stays usable
             var more = Ui.Form2(1);  // one column
             more.Name = "moreFields";
@@ -197,7 +197,7 @@ namespace Pelralin.App
             more.Controls.Add(hint); more.SetColumnSpan(hint, 2);
             _offerDated.CheckedChanged += (s, e) => { _offerFrom.Enabled = _offerTo.Enabled = _offerDated.Checked; };
 
-            // 9.3.2.6 — picture and alternatives on the second tab, editable in place
+            // Picture and alternatives on the second tab, editable in place
             var grpPic = new GroupBox { Text = L.T("lbl.picture"), Dock = DockStyle.Top, Height = 330, Padding = new Padding(6), Name = "pictureBox" };
             var picBtns = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
             _bPic = Ui.Btn("btn.pictureSet", (s, e) => PickPicture());
@@ -299,7 +299,7 @@ namespace Pelralin.App
             uc.Items.Clear();
             foreach (var u in _unitList) uc.Items.Add(u.Name(L.Arabic));
 
-            // 9.3.2.77: suggest the values already used for these fields
+            // Suggest the values already used for these fields
             var ms = new ItemService(S);
             foreach (var hc in new[] { new { C = _maker, F = "Manufacturer" }, new { C = _origin, F = "Origin" }, new { C = _warranty, F = "Warranty" } })
             { hc.C.Items.Clear(); foreach (string v in ms.UsedValues(hc.F)) hc.C.Items.Add(v); }
@@ -493,7 +493,7 @@ namespace Pelralin.App
                 _cur.BaseUnitId = Ui.IntVal(_unit) ?? 0;
                 _cur.ItemType = Ui.StrVal(_type) ?? "S";
                 _cur.VatRate = Ui.ParseDec(_vat.Text); _cur.SalePrice = Ui.ParseDec(_price.Text);
-                // 14.0.16 — the optional fields outside the core screen
+                // The optional fields outside the core screen
                 _cur.ShelfLocation = _location.Text; _cur.Manufacturer = _maker.Text;
                 _cur.Origin = _origin.Text; _cur.Warranty = _warranty.Text;
                 _cur.TaxCategory = Ui.StrVal(_taxCat) ?? "S";
@@ -550,7 +550,7 @@ namespace Pelralin.App
             catch (BusinessException) { _stdCostInc.Text = ""; }
         }
 
-        // ---------------------------------------------------------------- the category/brand tree (9.3.1.6)
+        // ---------------------------------------------------------------- the category/brand tree
         private void BuildTree(int? select)
         {
             _cats.BeginUpdate(); _cats.Nodes.Clear();
@@ -612,7 +612,7 @@ namespace Pelralin.App
             Ui.Run(() => { new ItemSections(S).Delete(id.Value); Reload(_cur == null ? 0 : _cur.Id); });
         }
 
-        /// <summary>Move the item (or the selected ones) to another section (9.3.2.1).</summary>
+        /// <summary>Move the item (or the selected ones) to another section.</summary>
         private void MoveItem()
         {
             // Without a selected row the item on screen is moved; an unsaved item is never moved.
@@ -634,7 +634,7 @@ namespace Pelralin.App
             Ui.Run(() => { new ItemService(S).Delete(_cur.Id); Reload(0); });
         }
 
-        // ---------------------------------------------------------------- picture + alternatives (9.3.2.6)
+        // ---------------------------------------------------------------- picture + alternatives
         private void ShowPicture()
         {
             // The old bitmap is detached before it is disposed, so the box never draws a disposed

@@ -81,7 +81,7 @@ namespace Pelralin.App {
             // profile leaves the user's choice alone.
             _act.ProfileChanged += (s, e) => { if (_act.Profile != null) _inc.Checked = _act.Profile.PricesIncludeVat; Ui.MarkError(_act.ProfileBox, false); };
             Load += (s, e) => _act.Refit();
-            // V-844: VAT rate / fiscal start are not dock-filling cells.
+            // VAT rate / fiscal start are not dock-filling cells.
             _vatRate.Anchor = AnchorStyles.Left; _fy.Anchor = AnchorStyles.Left;
             // Footer inside the dialog.
             FlowLayoutPanel bar = Ui.Bar(DockStyle.Bottom);
@@ -144,7 +144,7 @@ namespace Pelralin.App {
             catch (BusinessException ex) { Fail(req.Code.Length > 20 || ex.Message.Contains(req.Code) ? (Control)_code : _nameAr, ex.Message); return null; }
             string bad; string msg = NationalAddress.Problem(req, out bad);
             if (msg != null) {
-                var fields = new System.Collections.Generic.Dictionary<string, Control> { // V-2031-R11
+                var fields = new System.Collections.Generic.Dictionary<string, Control> {
                     { "lbl.country", _country }, { "lbl.city", _city }, { "lbl.district", _district },
                     { "lbl.street", _street }, { "lbl.buildingNo", _building }, { "lbl.postalCode", _postal } };
                 // NationalAddress.Problem names the failing field by its label key; keys not in

@@ -23,8 +23,8 @@ namespace Pelralin.App
                           _onExit = new CheckBox { Text = L.T("lbl.backupOnExit"), AutoSize = true };
         readonly CheckBox _lockOn = new CheckBox { Text = L.T("lbl.lockDate"), AutoSize = true };
         readonly DateTimePicker _lock = Ui.Date();
-        readonly TextBox _actAr = Ui.Txt(300), _actEn = Ui.Txt(300), _addrEn = Ui.Txt(300);   // Req 33 + 32
-        readonly TextBox _seller = Ui.Txt(300);   // Req 112
+        readonly TextBox _actAr = Ui.Txt(300), _actEn = Ui.Txt(300), _addrEn = Ui.Txt(300);
+        readonly TextBox _seller = Ui.Txt(300);
         readonly CheckBox _taxOn = new CheckBox { Text = L.T("lbl.taxEnabled"), AutoSize = true };
         readonly TextBox _every = Ui.Num(110), _bdir2 = Ui.Txt(300), _idleMin = Ui.Num(110);
         readonly TextBox _country = Ui.Txt(200), _region = Ui.Txt(200), _city = Ui.Txt(200),
@@ -76,7 +76,6 @@ namespace Pelralin.App
             Ui.Add(p, "lbl.email", _email);
             Ui.Add(p, "lbl.currency", _curAr);
             Ui.Add(p, "lbl.currencyEn", _curEn);
-            // Req 20 & 21
             _country.Text = a.Country; _region.Text = a.Region; _city.Text = a.City;
             _district.Text = a.District; _street.Text = a.Street; _building.Text = a.BuildingNo;
             _addNo.Text = a.AdditionalNo; _postal.Text = a.PostalCode; _email.Text = a.Email;
@@ -84,7 +83,7 @@ namespace Pelralin.App
             // 5 digits for the postal code.
             _building.MaxLength = 4; _addNo.MaxLength = 4; _postal.MaxLength = 5;
             foreach (var c in new[] { _building, _addNo, _postal, _email })
-                c.RightToLeft = RightToLeft.No;     // Req 50
+                c.RightToLeft = RightToLeft.No;
 
             _city.Name = "city"; _district.Name = "district"; _street.Name = "street";
             _building.Name = "buildingNo"; _postal.Name = "postalCode";
@@ -97,7 +96,7 @@ namespace Pelralin.App
             Ui.Add(p, "lbl.buildingNo", _building);
             Ui.Add(p, "lbl.additionalNo", _addNo);
             Ui.Add(p, "lbl.postalCode", _postal);
-            Ui.Add(p, "lbl.addressOther", _addr);     // Req 32: free text, may stay empty
+            Ui.Add(p, "lbl.addressOther", _addr);     // free text, may stay empty
 
             // An empty label fills the first column so the warning starts under the input column
             // of the two-column grid.
@@ -138,7 +137,7 @@ namespace Pelralin.App
             Ui.Add(bk, "lbl.keepBackups", _keep);
             bk.Controls.Add(new Label());
             bk.Controls.Add(_onExit);
-            // Req 16 - the copy for a different disk.
+            // The copy for a different disk.
             _every.Text = BackupProtection.EveryHours(S.Db).ToString();
             _bdir2.Text = CompanyService.GetSetting(S.Db, "backup.dir2", "");
             _idleMin.Text = SessionPolicy.IdleMinutes(S.Db).ToString();
@@ -155,7 +154,7 @@ namespace Pelralin.App
             var g3 = new GroupBox { Text = L.T("lbl.backupOptions"), Dock = DockStyle.Top, AutoSize = true };
             g3.Controls.Add(bk);
 
-            // Req 33 - company activity, labelled as Arabic and English separately.
+            // Company activity, labelled as Arabic and English separately.
             _actAr.Text = CompanyService.GetSetting(S.Db, "company.activityAr", "");
             _actEn.Text = CompanyService.GetSetting(S.Db, "company.activityEn", "");
             _addrEn.Text = CompanyService.GetSetting(S.Db, "company.addressEn", "");
@@ -165,11 +164,11 @@ namespace Pelralin.App
             var ac = Ui.Form2(2);
             Ui.Add(ac, "lbl.activityAr", _actAr);
             Ui.Add(ac, "lbl.activityEn", _actEn);
-            Ui.Add(ac, "lbl.addressEn", _addrEn);   // Req 32
+            Ui.Add(ac, "lbl.addressEn", _addrEn);
             var g4 = new GroupBox { Text = L.T("lbl.printIdentity"), Dock = DockStyle.Top, AutoSize = true };
             g4.Controls.Add(ac);
 
-            // Req 112: tax invoices.
+            // Tax invoices.
             var tx = Ui.Form2(1);
             tx.Controls.Add(new Label()); tx.Controls.Add(_taxOn);
             Ui.Add(tx, "lbl.legalSellerName", _seller);
@@ -234,7 +233,7 @@ namespace Pelralin.App
                 catch { return null; }
             };
             var logo = CompanyService.GetLogo(S.Db);
-            var wm = CompanyService.GetWatermark(S.Db);     // null => uses the same logo (Req 34)
+            var wm = CompanyService.GetWatermark(S.Db);     // null => uses the same logo
             _logoBox.Image = decode(logo);
             // With no watermark stored, the logo bytes are decoded into a second, separate Bitmap
             // for the watermark frame, so the two boxes never share one Image.
@@ -244,7 +243,7 @@ namespace Pelralin.App
             new ToolTip().SetToolTip(_wmBox, L.T(wm == null ? "lbl.watermarkUsesLogo" : "lbl.watermarkCustom"));
         }
 
-        /// <summary>Req 107 &amp; 113: validate, then store through CompanyService.</summary>
+        /// <summary>Validate, then store through CompanyService.</summary>
         public void SetImage(bool watermark, byte[] bytes)
         {
             // The image is decoded and disposed only to reject bytes that are not an image before
@@ -323,11 +322,11 @@ namespace Pelralin.App
                     // only when no second backup directory is set. Save continues past it and
                     // still reports success.
                     if (bd.SameDiskAsData && string.IsNullOrWhiteSpace(_bdir2.Text))
-                        Ui.Error(bd.Message);   // Req 16: a backup beside the data is not one
-                    CompanyService.SetSetting(S.Db, "company.activityAr", _actAr.Text.Trim());   // Req 33
+                        Ui.Error(bd.Message);   // a backup beside the data is not one
+                    CompanyService.SetSetting(S.Db, "company.activityAr", _actAr.Text.Trim());
                     CompanyService.SetSetting(S.Db, "company.activityEn", _actEn.Text.Trim());
                     CompanyService.SetSetting(S.Db, "company.addressEn", _addrEn.Text.Trim());
-                    TaxInvoiceService.SaveSettings(S, _taxOn.Checked, _seller.Text);   // Req 112
+                    TaxInvoiceService.SaveSettings(S, _taxOn.Checked, _seller.Text);
                 }
                 // The picker's time part is dropped with .Date, so the stored lock date is a whole
                 // day. An unchecked box yields null, which clears the lock.

@@ -11,7 +11,7 @@ using Pelralin.Core;
 
 namespace Pelralin.App.EditionUi.Pharmacy
 {
-    /// <summary>Counter of the drug dispensary (§33.3): medicine name/scientific-name search,
+    /// <summary>Counter of the drug dispensary: medicine name/scientific-name search,
     /// stock and expiry dates, alternatives, add-to-cart, and the sale with prescription details.</summary>
     public sealed class PharmacyForm : Form
     {
@@ -129,7 +129,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
             // pixels wide gives 605 pixels to the results.
             Ui.SplitWhenShown(this, split, delegate { return split.Width * 11 / 20; });
 
-            // prescription details for medicines that need one (§33.3 "pharmacy invoice with prescription details")
+            // prescription details for medicines that need one
             _rxBox.Text = L.T("lbl.pharmRxBox");
             var rx = Ui.Form2(3);
             Ui.Add(rx, "col.pharmRxNo", _rxNo);
@@ -225,7 +225,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
             return string.Join(" · ", f.ToArray());
         }
 
-        /// <summary>Searches by code, scientific name or medicine name (§33.3).</summary>
+        /// <summary>Searches by code, scientific name or medicine name.</summary>
         public void DoSearch()
         {
             Show(Ps.Search(_search.Text, 60), L.T("lbl.pharmResults", _search.Text.Trim()));
@@ -280,7 +280,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
         /// <summary>Test/helper hook: find a drug by item id and add it.</summary>
         public void AddItem(int itemId) { Add(Ps.Row(itemId), null); }
 
-        /// <summary>Shows in-stock medicines of the same scientific-name group (§33.3 alternatives search).</summary>
+        /// <summary>Shows in-stock medicines of the same scientific-name group.</summary>
         void ShowAlternatives()
         {
             var d = SelectedFound();
@@ -290,7 +290,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
             Show(a, L.T("lbl.pharmAlternativesOf", d.Name, d.Scientific));
         }
 
-        // ---- the drug card (§33.3.B) ----
+        // ---- the drug card ----
         /// <summary>Opens the drug card for the selected result and refreshes the search (a
         /// medicine saved there, e.g. a new alternative, then shows up).</summary>
         void EditCard()
@@ -401,7 +401,7 @@ namespace Pelralin.App.EditionUi.Pharmacy
         }
 
         /// <summary>Posts the sale with its payment; a sale that needs a prescription, or has a
-        /// prescription number, carries the prescription details (§33.3.D); a Rx slip prints after
+        /// prescription number, carries the prescription details; a Rx slip prints after
         /// the receipt when the sale has a prescription number. Returns the document id.</summary>
         public int Pay()
         {
