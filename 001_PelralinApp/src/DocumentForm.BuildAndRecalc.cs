@@ -107,7 +107,7 @@ namespace Pelralin.App
             f.VatNonRecoverable = (_dt.Code == "PI" || _dt.Code == "PR") && _nonRec.Checked;
             FillEvidence(f);
             f.IsAdvance = _doc.IsAdvance;
-            FillSales320(f);
+            FillSalesFields(f);
             // Advances are copied into new objects, so calculating the built document does not
             // alter the loaded one.
             f.Advances = (_doc.Advances ?? new List<DocAdvance>()).Select(delegate(DocAdvance a)

@@ -100,7 +100,7 @@ namespace Pelralin.App
             }
             // Added after the type-specific buttons so cancel, copy, delete, browse and close
             // always come last.
-            AddSales320Buttons();
+            AddSalesButtons();
             _buttons.Controls.Add(_bCancel = Ui.Btn("btn.cancelDoc", (s, e) => CancelDoc(), Keys.None));
             _buttons.Controls.Add(Ui.Btn("btn.copyAsNew", (s, e) => CopyAsNew(), Keys.None));
             _buttons.Controls.Add(_bDelete = Ui.Btn("btn.deleteDraft", (s, e) => DeleteDraft(), Keys.None));

@@ -53,7 +53,7 @@ namespace Pelralin.App
             int id = Svc.SaveDraft(d);
             _dirty = false;
             Show(Svc.Get(id));
-            AfterSave320();
+            AfterSave();
         }
         private void Post()
         {
@@ -69,7 +69,7 @@ namespace Pelralin.App
                 if (!Ui.Confirm(L.T("msg.confirmPost", _dt.Name(L.Arabic), Money.F(d.Total)))) return;
                 if (!NoteDeadlineOk(d)) return;
                 if (!SameDeclarationOk(d)) return; // or one whose customs declaration number is already on another invoice
-                if (!Tender320(d)) return;
+                if (!AskTender(d)) return;
                 id = SaveAndPostAsked(d);
                 ok = true;
             }
@@ -126,7 +126,7 @@ namespace Pelralin.App
                         if (_dt.Posts)
                         {
                             DocumentService.Calculate(d);          // the evidence step may have restated the lines
-                            if (!Tender320(d)) return;
+                            if (!AskTender(d)) return;
                         }
                         id = _dt.Posts ? SaveAndPostAsked(d) : Svc.SaveDraft(d);
                         saved = true;

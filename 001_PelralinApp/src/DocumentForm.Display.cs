@@ -99,7 +99,7 @@ namespace Pelralin.App
             ShowImportFields();
             ShowEvidence(d);
             ShowTaxReasons(d);
-            ShowSales320(d);
+            ShowSalesFields(d);
             if (!locked) OnPayChanged();         // the head's customer has just been loaded
             if (CanHold && _dt.Code == "SI") (MdiParent as MainForm)?.HeldChanged(null);
             _bSave.Enabled = !locked;
@@ -194,7 +194,7 @@ namespace Pelralin.App
             if (_grid.Columns.Contains("disc")) row.Cells["disc"].Value = l.DiscountAmt;
             if (_grid.Columns.Contains("rate")) row.Cells["rate"].Value = l.VatRate;
             if (_grid.Columns.Contains("unitEx")) row.Cells["unitEx"].Value = l.UnitPrice;   // ex-VAT price, visible only when header prices incl. VAT
-            FillRow320(row, l);
+            FillQuoteRow(row, l);
             _loading = false;
         }
 

@@ -468,7 +468,7 @@ namespace Pelralin.App
         /// </summary>
         void DisposeReadouts(object s, FormClosedEventArgs e) { Label[] rs = { _sPrice, _sTotal }; foreach (Label r in rs) if (r != null && r.Font != null) r.Font.Dispose(); Image i = _sPic.Image; _sPic.Image = null; if (i != null) i.Dispose(); }
         void LineChanged(object s, EventArgs e) { if (!_loading) ShowCurrentLine(); }
-        void RefreshLine(object s, EventArgs e) { if (!_loading) { RefreshStock320(); ShowCurrentLine(); } }
+        void RefreshLine(object s, EventArgs e) { if (!_loading) { RefreshQuoteStock(); ShowCurrentLine(); } }
 
         // ── Row tags and clipboard ───────────────────────────────────────────
 

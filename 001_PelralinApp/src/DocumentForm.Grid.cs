@@ -60,7 +60,7 @@ namespace Pelralin.App
                 // at least one item tracks expiry.
                 _useExpiry = (_dt.Code == "PI" || _dt.Code == "OS" || _dt.Code == "AI")
                              && S.Db.ScalarInt("SELECT COUNT(*) FROM Items WHERE TrackExpiry=?", true) > 0;
-                AddSales320Columns();   // asset/batch columns (conditional)
+                AddQuoteColumns();   // asset/batch columns (conditional)
                 if (_useExpiry)
                 {
                     _grid.Columns.Add(Ui.Col("batch", "lbl.batchNo", 0.9f, ColKind.Text, false));

@@ -35,7 +35,7 @@ namespace Pelralin.App
             this.Controls.Add(_grid);             // Fill
             this.Controls.Add(foot);              // Bottom
             this.Controls.Add(_buttons);          // Bottom — added AFTER foot so _buttons sits lower
-            BuildSales320Side();
+            BuildSalesSide();
             // Brought to front so that it is docked after the side panel and the header, filling
             // only the remaining area.
             _grid.BringToFront();
@@ -215,7 +215,7 @@ namespace Pelralin.App
                 p.SetColumnSpan(_reason, 3);
                 _reason.TextChanged += (s, e) => Dirty();
             }
-            BuildSales320Header(p);
+            BuildSalesHeader(p);
             Ui.MakeRoom(p, 4);
             Ui.Add(p, "lbl.notes", _notes);
             p.SetColumnSpan(_notes, 3);

@@ -432,7 +432,7 @@ public sealed partial class DocumentForm : Form
             // Stock counts need their system quantity brought up to date for the new lines.
             if (_dt.Stock == StockEffect.Count) RefreshSystemQty();
             Recalc(); Dirty(); ShowCurrentLine();
-            if (_dt.Code == "QT" || _dt.Code == "SO") RefreshStock320();
+            if (_dt.Code == "QT" || _dt.Code == "SO") RefreshQuoteStock();
             string msg = L.T("msg.linesPasted", added) + (skipped > 0 ? Environment.NewLine + L.T("msg.linesSkipped", skipped) : "")
                 + (custom ? "" : Environment.NewLine + L.T("msg.linesRepriced"));
             Ui.Info(msg);

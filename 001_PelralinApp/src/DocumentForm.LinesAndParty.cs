@@ -339,7 +339,7 @@ namespace Pelralin.App
             if (!_dt.HasPayMode) return;
             string p = Ui.StrVal(_pay);
             _cb.Enabled = p != "R" && (_doc == null || _doc.IsDraft);
-            Sales320PayChanged();
+            SalesPayChanged();
             if (_loading) return;
             // نوع الدفع يختار الصندوق أو البنك المناسب له إن لم يناسبه المختار حاليًا.
             var all = new MasterService(S).CashBanks();

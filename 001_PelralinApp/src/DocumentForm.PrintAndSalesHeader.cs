@@ -158,12 +158,12 @@ namespace Pelralin.App
                 Ui.Run(() => { Printing.ToPdf(DocPrint.Create(Svc.Get(_doc.Id), false), sd.FileName, false); Ui.Info(L.T("msg.exported", sd.FileName)); });
             }
         }
-        bool Sales320 { get { return _dt.Code == "SI" || _dt.Code == "QT" || _dt.Code == "SO"; } }
+        bool SalesLayout { get { return _dt.Code == "SI" || _dt.Code == "QT" || _dt.Code == "SO"; } }
         bool IsQuote { get { return _dt.Code == "QT" || _dt.Code == "SO"; } }
 
-        void BuildSales320Header(System.Windows.Forms.TableLayoutPanel f)
+        void BuildSalesHeader(System.Windows.Forms.TableLayoutPanel f)
         {
-            if (!Sales320) return;
+            if (!SalesLayout) return;
             _poNo.Name = "customerPoNo"; _poNo.MaxLength = 40;
             _poNo.TextChanged += (s, e) => Dirty();
             if (_dt.Code == "SI")
@@ -176,7 +176,7 @@ namespace Pelralin.App
                 // recompute it.
                 _due.ValueChanged += (s, e) => { if (!_loading && !_dueSetting) _dueEdited = true; Dirty(); };
             }
-            _date.ValueChanged += (s, e) => { ShowHijri(); Sales320PartyOrDateChanged(); };
+            _date.ValueChanged += (s, e) => { ShowHijri(); SalesPartyOrDateChanged(); };
             if (IsQuote)
             {
                 _qAttn.Name = "qtAttention"; _qPhone.Name = "qtPhone"; _qEmail.Name = "qtEmail"; _qSubject.Name = "qtSubject";
@@ -233,7 +233,7 @@ namespace Pelralin.App
         }
         void ShowHijri()
         {
-            if (!Sales320) return;
+            if (!SalesLayout) return;
             // A posted document shows its posting time; an unposted one shows the current clock
             // time.
             var t = _doc != null && _doc.PostedAt.HasValue ? _doc.PostedAt.Value : DateTime.Now;
@@ -244,7 +244,7 @@ namespace Pelralin.App
             if (_dt.Code != "SI") return;
             // The due date is refreshed here too, so a party change also re-derives the credit due
             // date.
-            Sales320PartyOrDateChanged();
+            SalesPartyOrDateChanged();
             // An invoice is the standard kind when the party has a VAT number or is flagged as a
             // tax customer; otherwise, including when there is no party card, it is simplified.
             var kind = _partyCard != null && (!string.IsNullOrWhiteSpace(_partyCard.VatNo) || _partyCard.IsTaxCustomer);
@@ -265,16 +265,16 @@ namespace Pelralin.App
             try { _due.Value = _date.Value.Date.AddDays(days); }
             finally { _dueSetting = false; }
         }
-        void Sales320PayChanged()
+        void SalesPayChanged()
         {
             if (_dt.Code != "SI" || _lDue == null) return;
-            // "R" is the pay mode that shows the due date. FillSales320 stores a due date only for
+            // "R" is the pay mode that shows the due date. FillSalesFields stores a due date only for
             // that mode and null otherwise.
             var cr = Ui.StrVal(_pay) == "R";
             _lDue.Visible = cr; _due.Visible = cr;
             if (cr && !_loading) DefaultDue();
         }
-        void Sales320PartyOrDateChanged()
+        void SalesPartyOrDateChanged()
         {
             if (!_loading && _dt.Code == "SI" && Ui.StrVal(_pay) == "R") DefaultDue();
         }
@@ -307,9 +307,9 @@ namespace Pelralin.App
             }
         }
 
-        void ShowSales320(Document d)
+        void ShowSalesFields(Document d)
         {
-            if (!Sales320) return;
+            if (!SalesLayout) return;
             var readOnly = !d.IsDraft;
             _poNo.Text = d.CustomerPoNo ?? "";
             if (_dt.Code == "SI")
@@ -319,7 +319,7 @@ namespace Pelralin.App
                 _dueEdited = d.DueDate.HasValue;
                 if (d.DueDate.HasValue) { _dueSetting = true; try { _due.Value = d.DueDate.Value; } finally { _dueSetting = false; } }
                 else DefaultDue();
-                Sales320PayChanged();
+                SalesPayChanged();
                 ShowInvoiceKind();
             }
             if (IsQuote)
@@ -333,7 +333,7 @@ namespace Pelralin.App
                 if (_dt.Code == "QT") _qValid.Value = d.ValidUntil ?? d.DocDate.AddDays(7);
                 _qDelivery.Value = d.DeliveryDate ?? d.DocDate;
                 // An empty delivery date is shown as the document date with the checkbox cleared.
-                // FillSales320 saves null when the box is unchecked.
+                // FillSalesFields saves null when the box is unchecked.
                 _qDelivery.Checked = d.DeliveryDate.HasValue;
                 // A zero percentage shows as blank. On save ParseDec reads the text back.
                 _tSign.Text = d.TermsSignPct == 0 ? "" : d.TermsSignPct.ToString("0.##");
@@ -345,7 +345,7 @@ namespace Pelralin.App
                     _qSubject.Text = L.T(_dt.Code == "QT" ? "lbl.qtSubjectDefault" : "lbl.soSubjectDefault");
             }
             // Every control in this list is touched even when it is not on the current layout, so
-            // all of them must already exist for every Sales320 type.
+            // all of them must already exist for every SalesLayout type.
             foreach (var c in new System.Windows.Forms.Control[] { _poNo, _due, _qAttn, _qPhone, _qEmail, _qSubject, _qValid, _qDelivery, _tSign, _tSupply, _tDelivery })
                 c.Enabled = !readOnly;
             ShowHijri();
@@ -357,9 +357,9 @@ namespace Pelralin.App
             if (_bExcel != null) _bExcel.Enabled = saved;
             UpdateSide(d);
         }
-        void FillSales320(Document d)
+        void FillSalesFields(Document d)
         {
-            if (!Sales320) return;
+            if (!SalesLayout) return;
             d.CustomerPoNo = _poNo.Text.Trim();
             // The conversion link is copied from the loaded document, because this screen never
             // edits it.
@@ -380,7 +380,7 @@ namespace Pelralin.App
                 d.TermsDeliveryPct = Ui.ParseDec(_tDelivery.Text);
             }
         }
-        void AddSales320Columns()
+        void AddQuoteColumns()
         {
             if (!IsQuote) return;
             _grid.Columns.Add(Ui.Col("stock", "col.stock", 0.7f, ColKind.Int, true));
@@ -388,7 +388,7 @@ namespace Pelralin.App
             // Line notes are limited to 255 characters at input.
             if (_grid.Columns["note"] is DataGridViewTextBoxColumn nc) nc.MaxInputLength = 255;
         }
-        void FillRow320(DataGridViewRow row, DocLine l)
+        void FillQuoteRow(DataGridViewRow row, DocLine l)
         {
             if (!IsQuote) return;
             if (l != null && _grid.Columns.Contains("note")) row.Cells["note"].Value = l.LineNote ?? "";
@@ -415,7 +415,7 @@ namespace Pelralin.App
             row.Cells["stock"].Value = Money.R4(each / (unit == null || unit.Factor <= 0 ? 1 : unit.Factor));
             _loading = prev;
         }
-        void RefreshStock320()
+        void RefreshQuoteStock()
         {
             if (!IsQuote) return;
             // The new-entry row has no item and is skipped.

@@ -12,8 +12,8 @@ using Pelralin.Core.Services;
 namespace Pelralin.App {
     /// <summary>نموذج مستند واحد: رأس + أسطر + توتال + أزرار إجراءات. يُعاد استعماله لكل أنواع المستندات.</summary>
     public sealed partial class DocumentForm : Form {
-        private void BuildSales320Side() {
-            if (!Sales320) return;
+        private void BuildSalesSide() {
+            if (!SalesLayout) return;
             if (_totals.Parent != null) _totals.Parent.Visible = false; // بلوك المجاميع القديم مخفي: الجانب الثابت يحل محله
             _side = new Panel { Dock = DockStyle.Right, Width = 236, AutoScroll = true, BackColor = Color.FromArgb(244, 247, 251), Name = "salesSide", Padding = new Padding(8) };
             var t = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Name = "salesSideTable" };
@@ -59,7 +59,7 @@ namespace Pelralin.App {
             Controls.Add(_side); _side.BringToFront();
             FormClosed += (s, e) => { foreach (var c in new Control[] { _sPrice, _sTotal }) if (c != null) c.Font?.Dispose(); var cf = _sPic.Image; _sPic.Image = null; if (cf != null) cf.Dispose(); };
             _grid.CurrentCellChanged += (s, e) => { if (!_loading) ShowCurrentLine(); };
-            _wh.SelectedIndexChanged += (s, e) => { if (!_loading) { RefreshStock320(); ShowCurrentLine(); } };
+            _wh.SelectedIndexChanged += (s, e) => { if (!_loading) { RefreshQuoteStock(); ShowCurrentLine(); } };
         }
         private void ShowCurrentLine() {
             if (_side == null || _grid.CurrentCell == null) return;
@@ -137,8 +137,8 @@ namespace Pelralin.App {
                 + (_doc.Status == "P" ? "" : " " + L.T("lbl.profitEstimate")) + (pr.ServiceCostEstimated ? " " + L.T("lbl.serviceCostEstimate") : "");
             _sProfit.ForeColor = pr.Profit < 0 ? Ui.Warn : Ui.Ok;
         }
-        private void AddSales320Buttons() {
-            if (!Sales320) return;
+        private void AddSalesButtons() {
+            if (!SalesLayout) return;
             Func<string, string, Action, ToolStripMenuItem> add = (key, name, act) => {
                 var it = new ToolStripMenuItem(L.T(key)) { Name = name };
                 it.Click += (s, e) => Ui.Run(act);
@@ -165,9 +165,9 @@ namespace Pelralin.App {
             var items = _moreMenu.Items.Find(name, false);
             if (items.Length == 1 && items[0].Enabled) items[0].PerformClick();
         }
-        private MainForm Main320 => MdiParent as MainForm; // إنشاء نافذة مع الاحتفاظ بالعمل الحالي
+        private MainForm ParentMain => MdiParent as MainForm; // إنشاء نافذة مع الاحتفاظ بالعمل الحالي
         private void OpenInNewForm(Document d) {
-            MainForm main = Main320;
+            MainForm main = ParentMain;
             if (main == null) { Show(d); _dirty = true; return; }
             var f = new DocumentForm(d.DocType, 0) { MdiParent = main, WindowState = FormWindowState.Maximized };
             f.Show();

@@ -232,7 +232,7 @@ namespace Pelralin.App
             return L.T("lbl.paymentTerms") + ": " + string.Join("، ", parts.ToArray());
         }
 
-        void AfterSave320()
+        void AfterSave()
         {
             // A newly saved quotation then asks to print (Yes/No);
             // yes prints it.
@@ -245,7 +245,7 @@ namespace Pelralin.App
         // the tender window asks how the customer paid (cash, card or both);
         // the invoice then records the matching cash box / card machine.
         // Returns false when the user cancels.
-        bool Tender320(Document d)
+        bool AskTender(Document d)
         {
             // Returning true lets the save go on. Only a cancelled tender window stops it.
             if (_dt.Code != "SI" || d.Total <= 0) return true;
