@@ -79,7 +79,7 @@ namespace Pelralin.App
                     // due 100 and card 30, cash becomes "70.00".
                     _sync = true; _cash.Text = (_due - v).ToString("0.00", CultureInfo.InvariantCulture); _sync = false;
                 }
-                Update320();
+                UpdateChange();
             };
             _cash.TextChanged += delegate
             {
@@ -92,11 +92,11 @@ namespace Pelralin.App
                 {
                     _sync = true; _card.Text = (_due - v).ToString("0.00", CultureInfo.InvariantCulture); _sync = false;
                 }
-                Update320();
+                UpdateChange();
             };
             _received.TextChanged += delegate
             {
-                Update320();
+                UpdateChange();
             };
             var bar = Ui.Bar();
             var ok = Ui.Btn("btn.confirmPay", delegate
@@ -112,8 +112,8 @@ namespace Pelralin.App
             Shown += delegate
             {
                 // The change line is computed on show because the constructor fills cash without
-                // triggering Update320 through focus.
-                _received.Select(); Update320();
+                // triggering UpdateChange through focus.
+                _received.Select(); UpdateChange();
             };
         }
 
@@ -131,7 +131,7 @@ namespace Pelralin.App
             }
         }
 
-        private void Update320()
+        private void UpdateChange()
         {
             decimal c, re;
             // An empty received box clears the change line rather than treating it as zero.
@@ -184,7 +184,7 @@ namespace Pelralin.App
         public void SetAmounts(string cash, string card, string received)
         {
             _cash.Text = cash; _card.Text = card; _received.Text = received;
-            Update320();
+            UpdateChange();
         }
 
         /// <summary>نصّ سطر المتبقي كما يُعرض.</summary>
