@@ -9,7 +9,7 @@ using Pelralin.Core.Localization;
 
 namespace Pelralin.App
 {
-    internal static class E2
+    internal static class DialogKit
     {
         public static System.Windows.Forms.Button Btn(string text, string name, EventHandler h)
         {
@@ -39,21 +39,21 @@ namespace Pelralin.App
     // -------- ربط حسابات الترحيل --------
     public sealed class AccountMappingForm : Form
     {
-        readonly DataGridView _g = E2.Grid();
+        readonly DataGridView _g = DialogKit.Grid();
         readonly ComboBox _acc = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 420 };
         List<Pelralin.Core.Services.AccountMappingService.Mapping> _list;
 
         public AccountMappingForm()
         {
             var bar = Ui.Bar(DockStyle.Bottom);
-            bar.Controls.Add(E2.Btn("ربط الحساب المحدد", "setMapping", (s, e) => Ui.Run(SetSelected)));
+            bar.Controls.Add(DialogKit.Btn("ربط الحساب المحدد", "setMapping", (s, e) => Ui.Run(SetSelected)));
             bar.Controls.Add(_acc);
-            bar.Controls.Add(E2.Btn("إغلاق", "close", (s, e) => Close()));
+            bar.Controls.Add(DialogKit.Btn("إغلاق", "close", (s, e) => Close()));
             var main = new Panel { Dock = DockStyle.Fill };
             main.Controls.Add(_g);
-            main.Controls.Add(E2.Top(E2.Note("تحدد هذه الشاشة الحسابات التي تُرحَّل إليها العمليات القادمة. تغيير الربط لا يعدّل القيود المرحّلة سابقاً. حسابات المراقبة (العملاء/الموردين) يجب أن تكون حسابات تجميعية تتفرع منها حسابات الأطراف.")));
+            main.Controls.Add(DialogKit.Top(DialogKit.Note("تحدد هذه الشاشة الحسابات التي تُرحَّل إليها العمليات القادمة. تغيير الربط لا يعدّل القيود المرحّلة سابقاً. حسابات المراقبة (العملاء/الموردين) يجب أن تكون حسابات تجميعية تتفرع منها حسابات الأطراف.")));
             _g.SelectionChanged += (s, e) => FillAccounts();
-            E2.Dlg(this, "ربط حسابات الترحيل", main, bar, new Size(860, 520));
+            DialogKit.Dlg(this, "ربط حسابات الترحيل", main, bar, new Size(860, 520));
             Reload();
         }
 
@@ -95,19 +95,19 @@ namespace Pelralin.App
     // -------- المطابقة --------
     public sealed class ReconciliationForm : Form
     {
-        readonly DataGridView _g = E2.Grid();
+        readonly DataGridView _g = DialogKit.Grid();
         readonly DateTimePicker _d = Ui.Date();
         public ReconciliationForm()
         {
             var bar = Ui.Bar(DockStyle.Bottom);
-            bar.Controls.Add(E2.Btn("تشغيل المطابقة", "run", (s, e) => Ui.Run(Run)));
+            bar.Controls.Add(DialogKit.Btn("تشغيل المطابقة", "run", (s, e) => Ui.Run(Run)));
             bar.Controls.Add(_d);
-            bar.Controls.Add(E2.Btn("نسخ النتائج", "copy", (s, e) => { _g.SelectAll(); var dao = _g.GetClipboardContent(); if (dao != null) System.Windows.Forms.Clipboard.SetDataObject(dao); }));
-            bar.Controls.Add(E2.Btn("إغلاق", "close", (s, e) => Close()));
+            bar.Controls.Add(DialogKit.Btn("نسخ النتائج", "copy", (s, e) => { _g.SelectAll(); var dao = _g.GetClipboardContent(); if (dao != null) System.Windows.Forms.Clipboard.SetDataObject(dao); }));
+            bar.Controls.Add(DialogKit.Btn("إغلاق", "close", (s, e) => Close()));
             var main = new Panel { Dock = DockStyle.Fill };
             main.Controls.Add(_g);
-            main.Controls.Add(E2.Top(E2.Note("تتحقق المطابقة من توازن القيود، ومطابقة أرصدة العملاء والموردين لحسابات المراقبة، والمخزون للأستاذ العام، والضريبة للفواتير، وإجماليات الفواتير لقيودها. عند وجود فرق يظهر التفسير ولا يُنشأ أي قيد تسوية تلقائي.")));
-            E2.Dlg(this, "مطابقة الحسابات", main, bar, new Size(1000, 560));
+            main.Controls.Add(DialogKit.Top(DialogKit.Note("تتحقق المطابقة من توازن القيود، ومطابقة أرصدة العملاء والموردين لحسابات المراقبة، والمخزون للأستاذ العام، والضريبة للفواتير، وإجماليات الفواتير لقيودها. عند وجود فرق يظهر التفسير ولا يُنشأ أي قيد تسوية تلقائي.")));
+            DialogKit.Dlg(this, "مطابقة الحسابات", main, bar, new Size(1000, 560));
             Run();
         }
         void Run()
@@ -132,12 +132,12 @@ namespace Pelralin.App
             // start of 2024-01-01 gives 2024-12-31.
             _d.Value = c.FiscalYearStart.AddYears(1).AddDays(-1);
             var bar = Ui.Bar(DockStyle.Bottom);
-            bar.Controls.Add(E2.Btn("إقفال السنة", "close-year", (s, e) => Ui.Run(Run)));
-            bar.Controls.Add(E2.Btn("إلغاء", "cancel", (s, e) => Close()));
+            bar.Controls.Add(DialogKit.Btn("إقفال السنة", "close-year", (s, e) => Ui.Run(Run)));
+            bar.Controls.Add(DialogKit.Btn("إلغاء", "cancel", (s, e) => Close()));
             var main = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-            main.Controls.Add(E2.Note("يُنشئ الإقفال قيداً واحداً (قيد إقفال السنة) يُقفل أرصدة الإيرادات والمصروفات حتى تاريخ نهاية السنة في حساب الأرباح المبقاة، ثم تُقفل الفترة فلا يمكن الترحيل بتاريخ سابق لها.\r\nقائمة الدخل للسنة المقفلة تبقى تُظهر نتيجتها. يجب ترحيل أو حذف المسودات أولاً، ولا يمكن إقفال نفس السنة مرتين."));
+            main.Controls.Add(DialogKit.Note("يُنشئ الإقفال قيداً واحداً (قيد إقفال السنة) يُقفل أرصدة الإيرادات والمصروفات حتى تاريخ نهاية السنة في حساب الأرباح المبقاة، ثم تُقفل الفترة فلا يمكن الترحيل بتاريخ سابق لها.\r\nقائمة الدخل للسنة المقفلة تبقى تُظهر نتيجتها. يجب ترحيل أو حذف المسودات أولاً، ولا يمكن إقفال نفس السنة مرتين."));
             main.Controls.Add(Ui.Lbl("lbl.date", false)); main.Controls.Add(_d);
-            E2.Dlg(this, "إقفال السنة المالية", main, bar, new Size(640, 320));
+            DialogKit.Dlg(this, "إقفال السنة المالية", main, bar, new Size(640, 320));
         }
         void Run()
         {
@@ -187,17 +187,17 @@ namespace Pelralin.App
             // The blank Label fills the third cell so the note that follows starts on its own row
             // in the layout.
             g.Controls.Add(Ui.Lbl("حساب التسوية لمدفوعات الأجهزة", false)); g.Controls.Add(_clearing); g.Controls.Add(new Label());
-            g.Controls.Add(E2.Note("لا يوجد في هذا الإصدار جهاز دفع مُعتمد مُتحقق منه. ربط أي جهاز (Hala، A920، NAMI، SURE…) يتطلب: الطراز الدقيق، المزوّد/البنك المُستحوِذ، وثائق التكامل الرسمية (ECR/SDK)، وتهيئة التاجر — ثم يُضاف كمحوّل معتمد ويُختبر على الجهاز الحقيقي. لا تُخزَّن أرقام البطاقات أو الرقم السري.", Color.DarkOrange));
+            g.Controls.Add(DialogKit.Note("لا يوجد في هذا الإصدار جهاز دفع مُعتمد مُتحقق منه. ربط أي جهاز (Hala، A920، NAMI، SURE…) يتطلب: الطراز الدقيق، المزوّد/البنك المُستحوِذ، وثائق التكامل الرسمية (ECR/SDK)، وتهيئة التاجر — ثم يُضاف كمحوّل معتمد ويُختبر على الجهاز الحقيقي. لا تُخزَّن أرقام البطاقات أو الرقم السري.", Color.DarkOrange));
             Ui.Section(g, "lbl.companyGroup"); g.Controls[g.Controls.Count - 1].Text = "واتساب للأعمال (اختياري)";
             g.Controls.Add(Ui.Lbl("معرّف رقم الهاتف (Phone number ID)", false)); g.Controls.Add(_phoneId);
             g.Controls.Add(Ui.Lbl("رمز الوصول (لا يُعرض بعد الحفظ)", false)); g.Controls.Add(_token);
             g.Controls.Add(Ui.Lbl("اسم القالب المعتمد (خارج نافذة 24 ساعة)", false)); g.Controls.Add(_tpl);
             g.Controls.Add(new Label());
-            g.Controls.Add(E2.Note("يتطلب الإرسال الآلي حساب WhatsApp Business Platform لدى Meta (أو مزوّد معتمد) برقم مسجّل ورمز وصول دائم، وقد تُفرض رسوم لكل محادثة. حالة \"تم التسليم/القراءة\" تحتاج Webhook على خادم إنترنت عام وليست ضمن هذا الإصدار؛ لذلك تظهر الرسائل المرسلة بحالة \"قُبلت لدى المزوّد\". بدون هذه الإعدادات تبقى \"المشاركة اليدوية\" متاحة.", Color.DimGray));
+            g.Controls.Add(DialogKit.Note("يتطلب الإرسال الآلي حساب WhatsApp Business Platform لدى Meta (أو مزوّد معتمد) برقم مسجّل ورمز وصول دائم، وقد تُفرض رسوم لكل محادثة. حالة \"تم التسليم/القراءة\" تحتاج Webhook على خادم إنترنت عام وليست ضمن هذا الإصدار؛ لذلك تظهر الرسائل المرسلة بحالة \"قُبلت لدى المزوّد\". بدون هذه الإعدادات تبقى \"المشاركة اليدوية\" متاحة.", Color.DimGray));
             var bar = Ui.Bar(DockStyle.Bottom);
-            bar.Controls.Add(E2.Btn("حفظ", "save", (s2, e) => Ui.Run(Save)));
-            bar.Controls.Add(E2.Btn("إغلاق", "close", (s2, e) => Close()));
-            E2.Dlg(this, "إعدادات أجهزة الدفع وواتساب", g, bar, new Size(820, 560));
+            bar.Controls.Add(DialogKit.Btn("حفظ", "save", (s2, e) => Ui.Run(Save)));
+            bar.Controls.Add(DialogKit.Btn("إغلاق", "close", (s2, e) => Close()));
+            DialogKit.Dlg(this, "إعدادات أجهزة الدفع وواتساب", g, bar, new Size(820, 560));
         }
         void Save()
         {

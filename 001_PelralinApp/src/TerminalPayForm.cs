@@ -14,8 +14,8 @@ namespace Pelralin.App
     {
         readonly Document _d;
         readonly ITerminalAdapter _adapter;
-        readonly DataGridView _g = E2.Grid();
-        readonly Label _amt = E2.Note("");
+        readonly DataGridView _g = DialogKit.Grid();
+        readonly Label _amt = DialogKit.Note("");
 
         public TerminalPayForm(Document d) : base()
         {
@@ -24,25 +24,25 @@ namespace Pelralin.App
             // case.
             _adapter = PaymentAdapters.Configured();
             var p = Ui.Bar(DockStyle.Bottom);
-            var start = E2.Btn("بدء التحصيل على الجهاز", "start",
+            var start = DialogKit.Btn("بدء التحصيل على الجهاز", "start",
                 (x, e) => Ui.Run(Start));
             start.Enabled = _adapter != null;
             p.Controls.Add(start);
-            p.Controls.Add(E2.Btn("تسوية العملية المحددة يدوياً", "resolve",
+            p.Controls.Add(DialogKit.Btn("تسوية العملية المحددة يدوياً", "resolve",
                 (x, e) => Ui.Run(Resolve)));
-            p.Controls.Add(E2.Btn("إغلاق", "close", (x, e) => Close()));
+            p.Controls.Add(DialogKit.Btn("إغلاق", "close", (x, e) => Close()));
             var g = new Panel { Dock = DockStyle.Fill };
             g.Controls.Add(_g);
             g.Controls.Add(_amt);
             _amt.Dock = DockStyle.Top;
             // Simulation is shown in red like the missing-terminal case so staff never take a
             // simulated result as collected money.
-            g.Controls.Add(E2.Top(E2.Note(_adapter == null
+            g.Controls.Add(DialogKit.Top(DialogKit.Note(_adapter == null
                 ? "لا يوجد جهاز دفع مُعتمد مُعدّ على هذا الجهاز. يمكن تسجيل الدفع بالبطاقة يدوياً بطريقة الدفع \"شبكة\" بعد التحقق من إيصال الجهاز."
                 : (_adapter.IsSimulation ? "⚠ محاكاة — لا يتم تحصيل أي أموال (للاختبار فقط)." : "الجهاز: " + _adapter.Provider),
                 _adapter == null || _adapter.IsSimulation ? System.Drawing.Color.DarkRed
                     : System.Drawing.Color.DarkGreen)));
-            E2.Dlg(this, "تحصيل " + d.Type.NameAr + " رقم " + d.DocNo + " بجهاز الدفع", g, p,
+            DialogKit.Dlg(this, "تحصيل " + d.Type.NameAr + " رقم " + d.DocNo + " بجهاز الدفع", g, p,
                 new System.Drawing.Size(900, 480));
             Reload();
         }

@@ -17,7 +17,7 @@ namespace Pelralin.App
         readonly Document _d;
         readonly TextBox _phone = Ui.Txt(220), _msg = new TextBox { Multiline = true, Width = 620, Height = 80 };
         readonly TextBox _file = Ui.Txt(420);
-        readonly Label _norm = E2.Note("");
+        readonly Label _norm = DialogKit.Note("");
         readonly Label _drag = new Label
         {
             AutoSize = false, Width = 620, Height = 64, BorderStyle = BorderStyle.FixedSingle,
@@ -59,7 +59,7 @@ namespace Pelralin.App
             f.Controls.Add(Ui.Lbl("lbl.notes", false)); f.Controls.Add(_msg);
             f.Controls.Add(new Label { Text = "اسم الملف", AutoSize = true }); f.Controls.Add(_file);
             f.Controls.Add(new Label());
-            f.Controls.Add(E2.Note("الرقم المعدّل هنا للإرسال فقط ولا يغيّر بطاقة العميل. الإرسال لا يرحّل المستند ولا ينشئ أي قيد.", System.Drawing.Color.DimGray));
+            f.Controls.Add(DialogKit.Note("الرقم المعدّل هنا للإرسال فقط ولا يغيّر بطاقة العميل. الإرسال لا يرحّل المستند ولا ينشئ أي قيد.", System.Drawing.Color.DimGray));
             // سحب الملف وإفلاته داخل واتساب (مسار متوافق مع المتصفح لا يعتمد على API).
             _drag.MouseDown += (x, e) =>
             {
@@ -68,7 +68,7 @@ namespace Pelralin.App
                 if (e.Button != MouseButtons.Left || _pdf == null || !File.Exists(_pdf)) return;
                 _drag.DoDragDrop(new DataObject(DataFormats.FileDrop, new[] { _pdf }), DragDropEffects.Copy);
             };
-            _folder = E2.Btn("فتح مجلد الملف", "openFolder", (x, e) => Ui.Run(delegate
+            _folder = DialogKit.Btn("فتح مجلد الملف", "openFolder", (x, e) => Ui.Run(delegate
             {
                 // Passing /select with the quoted path opens the folder with the file highlighted;
                 // quoting keeps paths containing spaces as one argument.
@@ -78,21 +78,21 @@ namespace Pelralin.App
             f.Controls.Add(new Label()); f.Controls.Add(_drag);
             f.Controls.Add(new Label()); f.Controls.Add(_folder);
             var bar = Ui.Bar(DockStyle.Bottom);
-            bar.Controls.Add(E2.Btn("معاينة PDF", "preview", (x, e) => Ui.Run(delegate
+            bar.Controls.Add(DialogKit.Btn("معاينة PDF", "preview", (x, e) => Ui.Run(delegate
             {
                 MakePdf();
                 ShowDrag();
                 Open(_pdf);
             })));
-            bar.Controls.Add(E2.Btn("مشاركة يدوية عبر واتساب", "manual", (x, e) => Ui.Run(Manual)));
-            var api = E2.Btn("إرسال عبر واتساب للأعمال", "api", (x, e) => Ui.Run(delegate
+            bar.Controls.Add(DialogKit.Btn("مشاركة يدوية عبر واتساب", "manual", (x, e) => Ui.Run(Manual)));
+            var api = DialogKit.Btn("إرسال عبر واتساب للأعمال", "api", (x, e) => Ui.Run(delegate
             {
                 var p = WhatsAppCloudProvider.Load();
                 if (p != null) Api(p); else ExplainApi();
             }));
             bar.Controls.Add(api);
-            bar.Controls.Add(E2.Btn("إغلاق", "close", (x, e) => Close()));
-            E2.Dlg(this, "إرسال " + d.Type.NameAr + " رقم " + d.DocNo + " عبر واتساب", f, bar,
+            bar.Controls.Add(DialogKit.Btn("إغلاق", "close", (x, e) => Close()));
+            DialogKit.Dlg(this, "إرسال " + d.Type.NameAr + " رقم " + d.DocNo + " عبر واتساب", f, bar,
                 new System.Drawing.Size(780, 460));
         }
 
