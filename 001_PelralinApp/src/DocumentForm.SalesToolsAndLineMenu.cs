@@ -148,20 +148,20 @@ namespace Pelralin.App
             Dirty();
         }
 
-        sealed class CalcResult_ { public decimal Net; }
+        sealed class CalcResult { public decimal Net; }
 
         /// <summary>
         /// One item row as the document calculation sees it. Net is the amount a discount is taken
         /// from: the VAT-inclusive line total when prices include VAT, else the net amount.
         /// </summary>
-        CalcResult_ CalcLine(DataGridViewRow row)
+        CalcResult CalcLine(DataGridViewRow row)
         {
             var d = BuildDoc();
             DocumentService.Calculate(d);
             // Lines are built from the item rows in grid order, as Recalc pairs them.
             int k = _grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow && r.Tag is ItemRow && ((ItemRow)r.Tag).Item != null).ToList().IndexOf(row);
             DocLine ln = d.Lines[k];
-            return new CalcResult_ { Net = d.PricesIncVat ? ln.LineTotal : ln.NetAmount };
+            return new CalcResult { Net = d.PricesIncVat ? ln.LineTotal : ln.NetAmount };
         }
 
         // Export the quotation as an Excel file with an Arabic

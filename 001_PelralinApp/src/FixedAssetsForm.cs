@@ -57,7 +57,7 @@ namespace Pelralin.App
             Ui.Add(r2, "lbl.date", _dispDate); Ui.Add(r2, "lbl.proceeds", _proceeds);
             Ui.Add(r2, "lbl.cashBank", _cb); Ui.Add(r2, "lbl.resultAccount", _resultAcc);
             r2.Controls.Add(new Label());
-            r2.Controls.Add(Ui.Btn("btn.dispose", (s, e) => Dispose_()));
+            r2.Controls.Add(Ui.Btn("btn.dispose", (s, e) => DisposeAsset()));
 
             var bar = Ui.Bar(DockStyle.Bottom);
             bool can = S.Can("accounts.edit");
@@ -151,7 +151,7 @@ namespace Pelralin.App
             });
         }
 
-        void Dispose_()
+        void DisposeAsset()
         {
             // Disposal needs an asset that has already been saved, so nothing happens while a new,
             // unsaved asset is shown.

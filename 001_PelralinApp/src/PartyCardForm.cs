@@ -249,7 +249,7 @@ namespace Pelralin.App
                 // other close with edits pending asks first and can be cancelled.
                 if (DialogResult != DialogResult.OK && _dirty && !Ui.Confirm(L.T("msg.discardChanges"))) e.Cancel = true;
             };
-            Load += (s, e) => Load0(id, initialName);
+            Load += (s, e) => LoadParty(id, initialName);
             Shown += (s, e) => _nameAr.Select();
         }
 
@@ -276,7 +276,7 @@ namespace Pelralin.App
 
         // ---------------- load / populate ----------------
 
-        private void Load0(int id, string initialName)
+        private void LoadParty(int id, string initialName)
         {
             var svc = new PartyService(S);
             // A new record gets the next code for its kind and defaults to Saudi Arabia and
