@@ -328,9 +328,9 @@ namespace Pelralin.App
             if (_dt.Lines == LineKind.Accounts)
                 _leaves = new AccountService(S).Leaves();
             if (_dt.Code == "PI")
-                Ui.Fill(_landedAcc, new AccountService(S).Leaves().Select(a => new Ui.Opt((object)a.Id, a.Code + " " + a.Name(L.Arabic))), true);
+                Ui.Fill(_landedAcc, new AccountService(S).Leaves().Select(a => new Ui.Opt(a.Id, a.Code + " " + a.Name(L.Arabic))), true);
             if (UseImport)
-                Ui.Fill(_impAcc, new AccountService(S).Leaves().Where(a => a.SystemKey != "VAT_IN" && a.SystemKey != "VAT_OUT" && a.SystemKey != "INVENTORY").Select(a => new Ui.Opt((object)a.Id, a.Code + " " + a.Name(L.Arabic))), true);
+                Ui.Fill(_impAcc, new AccountService(S).Leaves().Where(a => a.SystemKey != "VAT_IN" && a.SystemKey != "VAT_OUT" && a.SystemKey != "INVENTORY").Select(a => new Ui.Opt(a.Id, a.Code + " " + a.Name(L.Arabic))), true);
             // Cheque cash/bank entries are listed only when their kind matches the voucher: R on
             // RV, P on PV. Every other document type gets no cheque entries.
             string chqKind = _dt.Code == "RV" ? "R" : _dt.Code == "PV" ? "P" : null;
@@ -338,18 +338,18 @@ namespace Pelralin.App
             // The kind map is cleared before refilling, so a reload keeps no stale ids.
             _cbKind.Clear();
             foreach (var c in cbs) _cbKind[c.Id] = c.Kind;
-            Ui.Fill(_cb, cbs.Select(c => new Ui.Opt((object)c.Id, L.T("cb." + c.Kind) + ": " + c.Name(L.Arabic))), false);
-            var whs = ms.Warehouses().Where(w => w.IsActive).Select(w => new Ui.Opt((object)w.Id, w.Code + " - " + w.Name(L.Arabic))).ToList();
+            Ui.Fill(_cb, cbs.Select(c => new Ui.Opt(c.Id, L.T("cb." + c.Kind) + ": " + c.Name(L.Arabic))), false);
+            var whs = ms.Warehouses().Where(w => w.IsActive).Select(w => new Ui.Opt(w.Id, w.Code + " - " + w.Name(L.Arabic))).ToList();
             // Both warehouse lists share one list. The second one allows an empty choice and the
             // first does not.
             Ui.Fill(_wh, whs, false);
             Ui.Fill(_wh2, whs, true);
             if (_useCc)
-                Ui.Fill(_ccb, ms.CostCenters(true).Select(x => new Ui.Opt((object)x.Id, x.Code + " - " + x.Name(L.Arabic))), true);
+                Ui.Fill(_ccb, ms.CostCenters(true).Select(x => new Ui.Opt(x.Id, x.Code + " - " + x.Name(L.Arabic))), true);
             if (_usePj)
-                Ui.Fill(_pjb, new ProjectService(S).List(true).Select(p => new Ui.Opt((object)p.Id, p.Code + " - " + p.Name(L.Arabic))), true);
+                Ui.Fill(_pjb, new ProjectService(S).List(true).Select(p => new Ui.Opt(p.Id, p.Code + " - " + p.Name(L.Arabic))), true);
             if (_useRep)
-                Ui.Fill(_repb, new SalesRepService(S).List(true).Select(r => new Ui.Opt((object)r.Id, r.Code + " - " + r.Name(L.Arabic))), true);
+                Ui.Fill(_repb, new SalesRepService(S).List(true).Select(r => new Ui.Opt(r.Id, r.Code + " - " + r.Name(L.Arabic))), true);
         }
     }
 }

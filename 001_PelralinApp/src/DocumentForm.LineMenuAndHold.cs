@@ -250,7 +250,7 @@ public sealed partial class DocumentForm : Form
             decimal factor = u == null || u.Factor <= 0 ? 1 : u.Factor;
             string lineUnit = u == null ? "" : UnitName(u.UnitId), baseUnit = UnitName(it.BaseUnitId);
             var balances = new ReportService(S).WarehouseBalances(it.Id);
-            var rows = balances.Select(b => (object[])new object[] { b.Key.Id, b.Key.Name(L.Arabic),
+            var rows = balances.Select(b => new object[] { b.Key.Id, b.Key.Name(L.Arabic),
                 Money.R4(b.Value / factor), Money.R4(b.Value) }).ToList();
             // The total row uses id 0, which is not a warehouse id.
             rows.Add(new object[] { 0, L.T("lbl.total"), Money.R4(balances.Sum(b => b.Value) / factor), Money.R4(balances.Sum(b => b.Value)) });
@@ -278,14 +278,14 @@ public sealed partial class DocumentForm : Form
             if (PharmacyOn())
             {
                 var drugs = new Pelralin.Core.EditionModules.Pharmacy.PharmacyService(S).Alternatives(it.Id);
-                rows = drugs.Select(a => (object[])new object[] { a.ItemId, a.Code, a.Name, a.Strength, a.Price, a.Valid }).ToList();
+                rows = drugs.Select(a => new object[] { a.ItemId, a.Code, a.Name, a.Strength, a.Price, a.Valid }).ToList();
                 cols = new[] { "col.code", "col.name", "col.pharmStrength", "col.salePrice", "col.onHand" };
                 kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Qty };
             }
             else
             {
                 var subs = new ItemAlternativeService(S).List(it.Id, Ui.IntVal(_wh));
-                rows = subs.Select(a => (object[])new object[] { a.ItemId, a.Code, a.Name, a.Price, a.IsStock ? (object)a.OnHand : null }).ToList();
+                rows = subs.Select(a => new object[] { a.ItemId, a.Code, a.Name, a.Price, a.IsStock ? (object)a.OnHand : null }).ToList();
                 cols = new[] { "col.code", "col.name", "col.salePrice", "col.onHand" };
                 kinds = new[] { ColKind.Text, ColKind.Text, ColKind.Money, ColKind.Qty };
             }

@@ -111,9 +111,9 @@ namespace Pelralin.App
                 foreach (var r in ds.List(new DocFilter { DocType = t, From = _from.Value.Date, To = _to.Value.Date, Status = Ui.StrVal(_status), Text = _q.Text }))
                 {
                     var i = _grid.Rows.Add(DocType.Get(r.DocType).Name(L.Arabic),
-                        r.DocNo > 0 ? (object)r.DocNo : (object)DocumentService.NoText(r.DocNo), r.DocDate, r.PartyName,
+                        r.DocNo > 0 ? (object)r.DocNo : DocumentService.NoText(r.DocNo), r.DocDate, r.PartyName,
                         r.PayMode == "" ? "" : L.T("pay." + r.PayMode), L.T("status." + r.Status), r.Reference,
-                        r.AmountsHidden ? (object)"—" : (object)r.Total, r.AmountsHidden ? (object)"—" : (object)r.Open);
+                        r.AmountsHidden ? "—" : (object)r.Total, r.AmountsHidden ? "—" : (object)r.Open);
                     // The row keeps the document Id in Tag; OpenSel and PreviewSel cast it back to
                     // int, so each row added here must set it.
                     _grid.Rows[i].Tag = r.Id;

@@ -152,7 +152,7 @@ namespace Pelralin.App
                 var open = new Pelralin.Core.Services.VatReturnService(AppState.Session).OpenPeriods(_d.Value.Date.AddYears(-1).AddDays(1), _d.Value.Date);
                 // Unapproved tax periods only bring up a second confirmation; declining stops the
                 // close, while accepting goes on.
-                if (open.Count > 0 && !Ui.Confirm(L.T("vr.yearEndWarn", (object)string.Join("، ", open.Select(p => Money.Dt(p[0]) + " – " + Money.Dt(p[1])).ToArray()))))
+                if (open.Count > 0 && !Ui.Confirm(L.T("vr.yearEndWarn", string.Join("، ", open.Select(p => Money.Dt(p[0]) + " – " + Money.Dt(p[1])).ToArray()))))
                     return;
             }
             // Close returns the new document's id, which is then looked up only to show its DocNo

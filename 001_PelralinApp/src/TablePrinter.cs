@@ -221,7 +221,7 @@ namespace Pelralin.App
                 if (y + endNeed > bottom && endNeed < bottom - mb.Top && !topSlot) lastPage = false;
                 else
                 {
-                    if (R.Totals != null) { if (draw) { g.DrawLine(Pens.Black, mb.Left, y, mb.Right, y); DrawRow(g, (object[])R.Totals, y, lh + 2, FB, false); } y += lh + 2; }
+                    if (R.Totals != null) { if (draw) { g.DrawLine(Pens.Black, mb.Left, y, mb.Right, y); DrawRow(g, R.Totals, y, lh + 2, FB, false); } y += lh + 2; }
                     foreach (string eng in R.FooterLines) { if (draw) g.DrawString(eng, FS, Brushes.Black, new RectangleF(mb.Left, y, mb.Width, lh), Printing.Fmt(Rtl ? StringAlignment.Far : StringAlignment.Near, Rtl, false)); y += lh; }
                     DrawEndBlock(g, new RectangleF(mb.Left, y + 6, mb.Width, bottom - y), _counting);
                     // Marks the end material as drawn so the next check ends the document even
