@@ -1199,8 +1199,7 @@ namespace Pelralin.App
                 m.Items.Add(cols);
                 // The column the click landed on, or the first one.
                 string act = column ?? table.Columns.OrderBy(x => x.Order).Select(c => c.Binding).FirstOrDefault();
-                string colB = act;
-                var col = table.Columns.FirstOrDefault(c => c.Binding == colB);
+                var col = table.Columns.FirstOrDefault(c => c.Binding == act);
                 if (col != null)
                     item("colCaption", "des.mColCaption", () => ColumnCaption(table.Id, col.Binding))
                         .Text = L.T("des.mColCaption",

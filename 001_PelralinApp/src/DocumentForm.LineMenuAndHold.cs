@@ -92,9 +92,8 @@ public sealed partial class DocumentForm : Form
         {
             get
             {
-                var main = MdiParent as MainForm
-                           ?? throw new BusinessException(L.T("err.openFromMain"));
-                return main;
+                return MdiParent as MainForm
+                       ?? throw new BusinessException(L.T("err.openFromMain"));
             }
         }
 

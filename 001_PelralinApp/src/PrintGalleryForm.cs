@@ -786,8 +786,7 @@ namespace Pelralin.App
         }
         public System.Collections.Generic.List<string> VisibleButtons()
         {
-            var names = ButtonStates().Keys;
-            return new System.Collections.Generic.List<string>(names);
+            return new System.Collections.Generic.List<string>(ButtonStates().Keys);
         }
         public bool ButtonEnabled(string name) { bool e; return ButtonStates().TryGetValue(name, out e) && e; }
         public void TestOpen() { OpenSelected(); }
