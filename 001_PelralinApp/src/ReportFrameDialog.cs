@@ -20,7 +20,7 @@ namespace Pelralin.App
         private readonly RadioButton _me  = new RadioButton { Text = L.T("rf.scopeMe"),  AutoSize = true, Checked = true, Name = "scopeMe" };
         private readonly RadioButton _all = new RadioButton { Text = L.T("rf.scopeAll"), AutoSize = true, Name = "scopeAll" };
 
-        public static readonly string[] CashierReports = { "shifts", "daily", "shiftreport" };
+        public static readonly string[] CashierReports = { "shifts", "daily", ReportPrint.ShiftReportId };
         /// <summary>
         /// Holds template ids whose paper is a roll. The Orientation box is hidden when one of
         /// these is selected.

@@ -209,7 +209,7 @@ namespace Pelralin.App
             // In test mode the report is still built, so its query runs, but no preview window
             // opens.
             if (Ui.TestMode) return;
-            Printing.Preview(ReportPrint.Create(r, "shiftreport", "Receipt"), this);
+            Printing.Preview(ReportPrint.Create(r, ReportPrint.ShiftReportId, "Receipt"), this);
         }
     }
 }
