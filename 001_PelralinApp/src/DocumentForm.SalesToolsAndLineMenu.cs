@@ -288,9 +288,9 @@ namespace Pelralin.App
             cashBox = mine != null && usable(mine.CashBankId, "C") ? (int?)mine.CashBankId
                     : usable(d.CashBankId, "C") ? d.CashBankId
                     : boxes.Where(b => b.Kind == "C").Select(b => (int?)b.Id).FirstOrDefault();
-            int? kasha = ClearingService.DefaultBox(S.Db, "K");
+            int? cardDefault = ClearingService.DefaultBox(S.Db, "K");
             cardBox = usable(d.CashBankId, "B") ? d.CashBankId
-                    : usable(kasha, "B") ? kasha
+                    : usable(cardDefault, "B") ? cardDefault
                     : boxes.Where(b => b.Kind == "B").Select(b => (int?)b.Id).FirstOrDefault();
             // The out parameters are copied into locals because C# does not allow out parameters
             // inside lambdas.
