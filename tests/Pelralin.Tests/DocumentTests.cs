@@ -34,7 +34,7 @@ namespace Pelralin.Tests
         {
             Document d = new DocumentService(s).NewDraft(type);
             d.PartyId = party;
-            // The price typed goes where the form puts it (DocumentForm.5).
+            // The price typed goes where the form puts it (DocumentForm.BuildAndRecalc).
             foreach (DocLine l in lines) if (d.PricesIncVat && l.ItemId != null) { l.GrossPrice = l.UnitPrice; l.UnitPrice = 0; }
             d.Lines.AddRange(lines);
             return d;
