@@ -397,7 +397,7 @@ namespace Pelralin.Core.EditionModules.Laundry
         Party ByPhone(string phone)
         {
             // نطابق آخر تسعة (محلي سعودي) حتى لو حُفظ الرقم بلا الصفر أو بصيغة 966.
-            string tail = phone.Length > 9 ? phone.Substring(phone.Length - 9) : phone;
+            string tail = PhoneTail(phone);
             var m = Db.Query(
                 "SELECT Id, Mobile, Phone, IsActive FROM Parties WHERE Kind='C'"
                 + " AND (Mobile LIKE ? OR Phone LIKE ? OR Mobile LIKE ? OR Phone LIKE ?) ORDER BY Id",
