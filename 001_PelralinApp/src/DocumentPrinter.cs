@@ -142,7 +142,7 @@ namespace Pelralin.App
             catch (Exception ex) when (!(ex is PermissionDeniedException) && ReOriginalReason == null) { PrintEventLog.AuditFailure(s.Db, s.User, _d.Id, ex); }
         }
 
-        private static Image Img(byte[] b)
+        internal static Image Img(byte[] b)
         {
             if (b == null || b.Length == 0) return null;
             try { using (MemoryStream ms = new MemoryStream(b)) using (Image i = Image.FromStream(ms)) return new Bitmap(i); }

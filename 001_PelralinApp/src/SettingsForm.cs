@@ -224,20 +224,14 @@ namespace Pelralin.App
 
         void LoadImages()
         {
-            Func<byte[], Image> decode = b =>
-            {
-                if (b == null) return null;
-                // The Bitmap is made while the stream is open, and unreadable bytes give an empty
-                // preview instead of an exception.
-                try { using (var ms = new MemoryStream(b)) using (var tmp = new Bitmap(ms)) return new Bitmap(tmp); }
-                catch { return null; }
-            };
+            // DocumentPrinter.Img copies the Bitmap while its stream is open, and unreadable bytes give
+            // an empty preview instead of an exception.
             var logo = CompanyService.GetLogo(S.Db);
             var wm = CompanyService.GetWatermark(S.Db);     // null => uses the same logo
-            _logoBox.Image = decode(logo);
+            _logoBox.Image = DocumentPrinter.Img(logo);
             // With no watermark stored, the logo bytes are decoded into a second, separate Bitmap
             // for the watermark frame, so the two boxes never share one Image.
-            _wmBox.Image = decode(wm ?? logo);
+            _wmBox.Image = DocumentPrinter.Img(wm ?? logo);
             // The tooltip tells the user whether the watermark frame shows the logo as a fallback
             // or a stored watermark of its own.
             new ToolTip().SetToolTip(_wmBox, L.T(wm == null ? "lbl.watermarkUsesLogo" : "lbl.watermarkCustom"));
